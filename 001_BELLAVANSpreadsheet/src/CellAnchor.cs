@@ -1,0 +1,123 @@
+namespace BELLAVAN.Spreadsheet
+{
+    /// <summary>
+    /// Value type, so assigning or returning it copies all three fields; setting EditAs on a copy
+    /// leaves the original unchanged.
+    /// </summary>
+    internal struct CellAnchor
+    {
+        private string _EditAs;
+
+        private CellAnchorAddress _From;
+
+        private CellAnchorAddress _To;
+
+        // <xsd:complexType name="CT_TwoCellAnchor">
+        //   <xsd:sequence>
+        //     <xsd:group ref="EG_Anchor" minOccurs="2" maxOccurs="2"/>
+        //     <xsd:element name="clientData" type="CT_AnchorClientData" minOccurs="1" maxOccurs="1"/>
+        //   </xsd:sequence>
+        //   <xsd:attribute name="editAs" type="ST_EditAs" use="optional" default="twoCell"/>
+        // </xsd:complexType>
+        // <xsd:group name="EG_Anchor">
+        //   <xsd:choice>
+        //     <xsd:group ref="EG_ObjectChoices" minOccurs="1" maxOccurs="1"/>
+        //     <xsd:element name="contentPart" minOccurs="1" maxOccurs="1" type="CT_Rel"/>
+        //   </xsd:choice>
+        // </xsd:group>
+        // <xsd:group name="EG_ObjectChoices">
+        //   <xsd:choice>
+        //     <xsd:element name="sp" type="CT_Shape" minOccurs="1" maxOccurs="1"/>
+        //     <xsd:element name="grpSp" minOccurs="1" maxOccurs="1" type="CT_GroupShape"/>
+        //     <xsd:element name="graphicFrame" minOccurs="1" maxOccurs="1" type="CT_GraphicalObjectFrame"/>
+        //     <xsd:element name="cxnSp" type="CT_Connector" minOccurs="1" maxOccurs="1"/>
+        //     <xsd:element name="pic" type="CT_Picture" minOccurs="1" maxOccurs="1"/>
+        //   </xsd:choice>
+        // </xsd:group>
+        internal CellAnchor(System.Xml.XmlNode XmlCellAnchorTag)
+        {
+            // Matches the schema default, which applies when the editAs attribute is absent.
+            this._EditAs = "twoCell";
+
+            // From and To stay default here; the xdr:from and xdr:to children are accepted below
+            // but not read into them.
+            this._From = default(CellAnchorAddress);
+
+            this._To = default(CellAnchorAddress);
+             
+            foreach (System.Xml.XmlAttribute xmla in XmlCellAnchorTag.Attributes)
+            {
+                if (xmla.Name == "editAs")
+                {
+                    // Taken as written, with no check against the allowed editAs values.
+                    this._EditAs = xmla.Value;
+                }
+            }
+
+            foreach (System.Xml.XmlNode xmln in XmlCellAnchorTag.ChildNodes)
+            {
+                // Name includes any namespace prefix, so only these exact spellings match,
+                // prefixed for from and to and unprefixed for the rest.
+                switch (xmln.Name)
+                {
+                    case "xdr:from":
+                        continue;
+                    case "xdr:to":
+                        continue;
+                    case "pic":
+                        continue;
+                    case "clientData":
+                        continue;
+                    case "cxnSp":
+                        continue;
+                    case "graphicFrame":
+                        continue;
+                    case "grpSp":
+                        continue;
+                    case "sp":
+                        continue;
+                    default:
+                        // Any other child name ends the whole read, so each new child kind needs
+                        // its own case above.
+                        throw new ExcelDataFormatException("Unknown name of child element of twoCellAnchor. Name of child element - " + xmln.Name + ".");
+                }
+            }
+        }
+
+        public string EditAs
+        {
+            get
+            {
+                return this._EditAs;
+            }
+            set
+            {
+                this._EditAs = value;
+            }
+        }
+
+        public CellAnchorAddress From
+        {
+            get
+            {
+                return this._From;
+            }
+            set
+            {
+                this._From = value;
+            }
+        }
+
+        public CellAnchorAddress To
+        {
+            get
+            {
+                return this._To;
+            }
+            set
+            {
+                this._To = value;
+            }
+        }
+    }
+}

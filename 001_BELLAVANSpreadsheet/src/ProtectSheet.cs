@@ -1,0 +1,162 @@
+namespace BELLAVAN.Spreadsheet
+{
+    /// <summary>
+    /// Sheet protection settings: each action property being true means that action stays allowed.
+    /// Only select locked and unlocked cells start allowed.
+    /// </summary>
+    public class ProtectSheet
+    {
+        private bool isProtected;
+
+        private bool autoFilter = false;
+        private bool deleteColumns = false;
+        private bool deleteRows = false;
+        private bool formatCells = false;
+        private bool formatColumns = false;
+        private bool formatRows = false;
+        private bool insertColumns = false;
+        private bool insertHyperlinks = false;
+        private bool insertRows = false;
+        private bool objects = false;
+        private bool pivotTables = false;
+        private bool scenarios = false;
+        private bool selectLockedCells = true;
+        private bool selectUnlockedCells = true;
+        private bool sort = false;
+
+        public ProtectSheet()
+        {
+        }
+
+        /// <summary>
+        /// Not read by CreateTagProtection, which always marks the sheet as protected.
+        /// </summary>
+        public bool IsProtected
+        {
+            get { return isProtected; }
+            set { isProtected = value; }
+        }
+        public bool AutoFilter
+        {
+            get { return autoFilter; }
+            set { autoFilter = value; }
+        }
+        public bool DeleteColumns
+        {
+            get { return deleteColumns; }
+            set { deleteColumns = value; }
+        }
+        public bool DeleteRows
+        {
+            get { return deleteRows; }
+            set { deleteRows = value; }
+        }
+        public bool FormatCells
+        {
+            get { return formatCells; }
+            set { formatCells = value; }
+        }
+        public bool FormatColumns
+        {
+            get { return formatColumns; }
+            set { formatColumns = value; }
+        }
+        public bool FormatRows
+        {
+            get { return formatRows; }
+            set { formatRows = value; }
+        }
+        public bool InsertColumns
+        {
+            get { return insertColumns; }
+            set { insertColumns = value; }
+        }
+        public bool InsertHyperlinks
+        {
+            get { return insertHyperlinks; }
+            set { insertHyperlinks = value; }
+        }
+        public bool InsertRows
+        {
+            get { return insertRows; }
+            set { insertRows = value; }
+        }
+        public bool Objects
+        {
+            get { return objects; }
+            set { objects = value; }
+        }
+        public bool PivotTables
+        {
+            get { return pivotTables; }
+            set { pivotTables = value; }
+        }
+        public bool Scenarios
+        {
+            get { return scenarios; }
+            set { scenarios = value; }
+        }
+        public bool SelectLockedCells
+        {
+            get { return selectLockedCells; }
+            set { selectLockedCells = value; }
+        }
+        public bool SelectUnlockedCells
+        {
+            get { return selectUnlockedCells; }
+            set { selectUnlockedCells = value; }
+        }
+        public bool Sort
+        {
+            get { return sort; }
+            set { sort = value; }
+        }
+
+        /// <summary>
+        /// Builds the sheetProtection element, always with sheet="1". An attribute is written only
+        /// where the setting differs from the schema default, where 1 blocks an action and 0 allows
+        /// it.
+        /// </summary>
+        internal System.Xml.XmlElement CreateTagProtection(System.Xml.XmlDocument parentDocument)
+        {
+            System.Xml.XmlElement sparestagprotection = parentDocument.CreateElement("sheetProtection", XmlNamespaceURI.SpreadsheetMain);
+            sparestagprotection.SetAttribute("sheet", "1");
+            // These actions are blocked by default, so "0" is written only when the property
+            // allows them.
+            if (autoFilter)
+                sparestagprotection.SetAttribute("autoFilter", "0");
+            if (deleteColumns)
+                sparestagprotection.SetAttribute("deleteColumns", "0");
+            if (deleteRows)
+                sparestagprotection.SetAttribute("deleteRows", "0");
+            if (formatCells)
+                sparestagprotection.SetAttribute("formatCells", "0");
+            if (formatColumns)
+                sparestagprotection.SetAttribute("formatColumns", "0");
+            if (formatRows)
+                sparestagprotection.SetAttribute("formatRows", "0");
+            if (insertColumns)
+                sparestagprotection.SetAttribute("insertColumns", "0");
+            if (insertHyperlinks)
+                sparestagprotection.SetAttribute("insertHyperlinks", "0");
+            if (insertRows)
+                sparestagprotection.SetAttribute("insertRows", "0");
+            // Objects and scenarios are allowed by default in the schema, so "1" is written to
+            // block them when the property is false.
+            if (!objects)
+                sparestagprotection.SetAttribute("objects", "1");
+            if (pivotTables)
+                sparestagprotection.SetAttribute("pivotTables", "0");
+            if (!scenarios)
+                sparestagprotection.SetAttribute("scenarios", "1");
+            // Cell selection is allowed by default; "1" blocks it when the property is false.
+            if (!selectLockedCells)
+                sparestagprotection.SetAttribute("selectLockedCells", "1");
+            if (!selectUnlockedCells)
+                sparestagprotection.SetAttribute("selectUnlockedCells", "1");
+            if (sort)
+                sparestagprotection.SetAttribute("sort", "0");
+            return sparestagprotection;
+        }
+    }
+}
