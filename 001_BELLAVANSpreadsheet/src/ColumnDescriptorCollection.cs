@@ -271,7 +271,7 @@ namespace BELLAVAN.Spreadsheet
 			}
 			for (int i = 0; i < col.Length; i++)
 			{
-				writer.Write((short)RecordType.COLINFO);//indentifier of record
+				writer.Write((short)RecordID.COLINFO);//indentifier of record
 				// Length 12 is six two-byte fields, so indXF must be written as two bytes.
 				writer.Write((short)(12));//length of record
 				writer.Write((short)(col[i]));//index of first column

@@ -68,7 +68,7 @@ namespace BELLAVAN.Spreadsheet
             MemoryStream TempStream = new MemoryStream();
             BinaryWriter TempWriter = new BinaryWriter(TempStream);
 
-            TempWriter.Write((Int16)Biff8RecordType.HEADER);
+            TempWriter.Write((Int16)RecordID.HEADER);
             // Cast keeps only 16 bits, so past 16382 characters this length wraps.
             TempWriter.Write((Int16)((this.HeaderStr.Length * 2) + 3));
             TempWriter.Write(StringFactory.GetUnicodeBytes(this.HeaderStr, TypeOfInputString.FormulaOrSST));

@@ -23,6 +23,7 @@ namespace BELLAVAN.Spreadsheet
         private bool selectLockedCells = true;
         private bool selectUnlockedCells = true;
         private bool sort = false;
+        private string passwordHash;
 
         public ProtectSheet()
         {
@@ -110,6 +111,41 @@ namespace BELLAVAN.Spreadsheet
         {
             get { return sort; }
             set { sort = value; }
+        }
+
+        /// <summary>
+        /// Keeps the password hash of the sheet as its hexadecimal text.
+        /// </summary>
+        internal void SetHashPassword(string hash)
+        {
+            passwordHash = hash;
+        }
+
+        /// <summary>
+        /// Reads the allowed actions from a FEATHEADR record of sheet protection: after the
+        /// 12-byte future-record header, the feature type (2 = protection), a reserved byte and
+        /// the 4-byte header size comes a 4-byte mask in which a set bit allows the action.
+        /// </summary>
+        internal void SetProtection(GenericBiff biff)
+        {
+            if (biff.Data.Length < 23 || System.BitConverter.ToInt16(biff.Data, 12) != 2)
+                return;
+            int flags = System.BitConverter.ToInt32(biff.Data, 19);
+            objects = (flags & 0x0001) != 0;
+            scenarios = (flags & 0x0002) != 0;
+            formatCells = (flags & 0x0004) != 0;
+            formatColumns = (flags & 0x0008) != 0;
+            formatRows = (flags & 0x0010) != 0;
+            insertColumns = (flags & 0x0020) != 0;
+            insertRows = (flags & 0x0040) != 0;
+            insertHyperlinks = (flags & 0x0080) != 0;
+            deleteColumns = (flags & 0x0100) != 0;
+            deleteRows = (flags & 0x0200) != 0;
+            selectLockedCells = (flags & 0x0400) != 0;
+            sort = (flags & 0x0800) != 0;
+            autoFilter = (flags & 0x1000) != 0;
+            pivotTables = (flags & 0x2000) != 0;
+            selectUnlockedCells = (flags & 0x4000) != 0;
         }
 
         /// <summary>

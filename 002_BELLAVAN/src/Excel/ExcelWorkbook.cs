@@ -11,7 +11,7 @@ using BELLAVAN.Packaging;
 using System.Collections.Generic;
 using System.Drawing;
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
 	public class ExcelWorkbook
 	{
@@ -1778,6 +1778,37 @@ namespace BELLAVAN.Excel
 				Progress(this, new ProgressEventArgs(percent));
 			progressing += percent;
 		}
+
+		/******************************[ Writers ]*********************************/
+
+		#region Methods : Writers
+
+		/// <summary>
+		/// Writes the workbook as a BIFF8 .xls file.
+		/// </summary>
+		public MemoryStream WriteXLS()
+		{
+			return new WorkbookWriter(this).Save();
+		}
+
+		/// <summary>
+		/// Writes the workbook as an .xlsx package.
+		/// </summary>
+		public MemoryStream WriteXLSX()
+		{
+			throw new NotImplementedException();
+		}
+
+		/// <summary>
+		/// Writes the active worksheet as CSV with Options.CsvDelimiter and
+		/// Options.CsvCharacterEncoding.
+		/// </summary>
+		public MemoryStream WriteCSV()
+		{
+			throw new NotImplementedException();
+		}
+
+		#endregion
 
 		#region Properties : Public
 

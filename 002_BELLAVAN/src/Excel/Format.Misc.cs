@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.IO;
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     /// <summary>
     /// Sector of xls file
@@ -635,7 +635,7 @@ namespace BELLAVAN.Excel
 						if (Link.Length >= 4)
 						{
 							// Check whether the link starts with one of the available drives
-							string[] arrayDrives = Directory.GetLogicalDrives();
+							string[] arrayDrives = System.IO.Directory.GetLogicalDrives();
 							// The first three characters are compared with entries such as "C:\",
 							// so an absolute path on a present drive is kept unchanged.
 							string driveLetter = Link.Substring(0, 3);
@@ -652,7 +652,7 @@ namespace BELLAVAN.Excel
 						// Resolves a relative path against the current directory, with one ".."
 						// removing one trailing directory. Example: a current directory of
 						// C:\work\books and "../data/a.xls" give C:\work\data\a.xls.
-						string PreviousDirectory = Directory.GetCurrentDirectory();
+						string PreviousDirectory = System.IO.Directory.GetCurrentDirectory();
 						SplitLink = Link.Split('/');
 						string[] splittedDirectory = PreviousDirectory.Split('\\');
 						int countUp = 0;

@@ -1,4 +1,4 @@
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
 	using System;
 	using System.Collections;

@@ -20,7 +20,7 @@ using System.Security.Permissions;
 using System.Security.Policy;
 using System.Xml.XPath;
 using System.Xml.Xsl;
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region XmlGradientFill Class
 
@@ -333,7 +333,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region FunctionTIMEVALUE Class
 
@@ -388,7 +388,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region FunctionTAN Class
 
@@ -438,7 +438,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region FunctionSUBSTITUTE Class
 
@@ -535,7 +535,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region FunctionPI Class
 
@@ -581,7 +581,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region ExcelChart Class
 
@@ -648,7 +648,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region ExcelPictureCollection Class
 
@@ -1078,7 +1078,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region Pending Structure
 
@@ -1100,7 +1100,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region CompoundFile Class
 
@@ -1311,7 +1311,7 @@ namespace BELLAVAN.Excel
     #endregion
 }
 
-namespace BELLAVAN.Excel
+namespace BELLAVAN.Spreadsheet
 {
     #region DirectoryTree Class
 

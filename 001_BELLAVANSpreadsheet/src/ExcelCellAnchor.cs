@@ -1,16 +1,16 @@
 namespace BELLAVAN.Spreadsheet
 {
     /// <summary>
-    /// Value type, so assigning or returning it copies all three fields; setting EditAs on a copy
-    /// leaves the original unchanged.
+    /// The two-cell anchor of a picture or chart: how it moves with the cells (EditAs) and the
+    /// cells it runs from and to.
     /// </summary>
-    internal struct CellAnchor
+    public class ExcelCellAnchor
     {
         private string _EditAs;
 
-        private CellAnchorAddress _From;
+        private ExcelCellAnchorAddress _From = new ExcelCellAnchorAddress();
 
-        private CellAnchorAddress _To;
+        private ExcelCellAnchorAddress _To = new ExcelCellAnchorAddress();
 
         // <xsd:complexType name="CT_TwoCellAnchor">
         //   <xsd:sequence>
@@ -34,16 +34,15 @@ namespace BELLAVAN.Spreadsheet
         //     <xsd:element name="pic" type="CT_Picture" minOccurs="1" maxOccurs="1"/>
         //   </xsd:choice>
         // </xsd:group>
-        internal CellAnchor(System.Xml.XmlNode XmlCellAnchorTag)
+        internal ExcelCellAnchor()
+        {
+        }
+
+        internal ExcelCellAnchor(System.Xml.XmlNode XmlCellAnchorTag)
         {
             // Matches the schema default, which applies when the editAs attribute is absent.
             this._EditAs = "twoCell";
 
-            // From and To stay default here; the xdr:from and xdr:to children are accepted below
-            // but not read into them.
-            this._From = default(CellAnchorAddress);
-
-            this._To = default(CellAnchorAddress);
              
             foreach (System.Xml.XmlAttribute xmla in XmlCellAnchorTag.Attributes)
             {
@@ -61,8 +60,10 @@ namespace BELLAVAN.Spreadsheet
                 switch (xmln.Name)
                 {
                     case "xdr:from":
+                        this._From = new ExcelCellAnchorAddress(xmln);
                         continue;
                     case "xdr:to":
+                        this._To = new ExcelCellAnchorAddress(xmln);
                         continue;
                     case "pic":
                         continue;
@@ -96,7 +97,7 @@ namespace BELLAVAN.Spreadsheet
             }
         }
 
-        public CellAnchorAddress From
+        public ExcelCellAnchorAddress From
         {
             get
             {
@@ -108,7 +109,7 @@ namespace BELLAVAN.Spreadsheet
             }
         }
 
-        public CellAnchorAddress To
+        public ExcelCellAnchorAddress To
         {
             get
             {
@@ -117,6 +118,17 @@ namespace BELLAVAN.Spreadsheet
             set
             {
                 this._To = value;
+            }
+        }
+    
+        /// <summary>
+        /// The from (0) or to (1) address.
+        /// </summary>
+        internal ExcelCellAnchorAddress this[int index]
+        {
+            get
+            {
+                return index == 0 ? this._From : this._To;
             }
         }
     }
