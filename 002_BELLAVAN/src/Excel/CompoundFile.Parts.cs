@@ -13,7 +13,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// XlsHeader
 	/// </summary>
-	internal class XlsHeader
+	internal partial class XlsHeader
 	{
 		internal XlsHeader()
 		{
@@ -47,7 +47,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// FatTable
 	/// </summary>
-	internal class FatTable
+	internal partial class FatTable
 	{
 		internal FatTable()
 		{
@@ -86,7 +86,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// MiniFatTable
 	/// </summary>
-	internal class MiniFatTable
+	internal partial class MiniFatTable
 	{
 		internal MiniFatTable()
 		{
@@ -103,7 +103,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// SectorCollection
 	/// </summary>
-	internal class SectorCollection
+	internal partial class SectorCollection
 	{
 		internal SectorCollection()
 		{
@@ -132,7 +132,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Directory
 	/// </summary>
-	internal class Directory
+	internal partial class Directory
 	{
 		internal Directory()
 		{
@@ -181,7 +181,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// DirectoryEntry
 	/// </summary>
-	internal class DirectoryEntry
+	internal partial class DirectoryEntry
 	{
 		internal int ID;
 
@@ -208,7 +208,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// RedBlackTree{T}
 	/// </summary>
-	internal class RedBlackTree<T>
+	internal partial class RedBlackTree<T>
 	{
 		internal RedBlackTree()
 		{
@@ -232,7 +232,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// RedBlackTreeNode{T}
 	/// </summary>
-	internal class RedBlackTreeNode<T>
+	internal partial class RedBlackTreeNode<T>
 	{
 		internal static RedBlackTreeNode<T> Nil;
 

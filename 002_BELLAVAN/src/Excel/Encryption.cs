@@ -13,7 +13,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BiffDecrypter
 	/// </summary>
-	internal class BiffDecrypter
+	internal partial class BiffDecrypter
 	{
 		internal BiffDecrypter()
 		{
@@ -50,26 +50,9 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// FilePassRecord
 	/// </summary>
-	internal class FilePassRecord
+	internal partial class FilePassRecord
 	{
 		internal FilePassRecord(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
-	}
-
-	/// <summary>
-	/// PackageDecrypter
-	/// </summary>
-	internal class PackageDecrypter
-	{
-		internal PackageDecrypter(Stream p0, Stream p1)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal Stream Decrypt(string p0)
 		{
 			throw new NotImplementedException();
 		}

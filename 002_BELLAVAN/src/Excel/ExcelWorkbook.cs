@@ -13,7 +13,7 @@ using System.Drawing;
 
 namespace BELLAVAN.Spreadsheet
 {
-	public class ExcelWorkbook
+	public partial class ExcelWorkbook
 	{
 		internal WorkbookOptions _Options;
 
@@ -1789,14 +1789,6 @@ namespace BELLAVAN.Spreadsheet
 		public MemoryStream WriteXLS()
 		{
 			return new WorkbookWriter(this).Save();
-		}
-
-		/// <summary>
-		/// Writes the workbook as an .xlsx package.
-		/// </summary>
-		public MemoryStream WriteXLSX()
-		{
-			throw new NotImplementedException();
 		}
 
 		/// <summary>

@@ -13,7 +13,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Functions
 	/// </summary>
-	internal static class Functions
+	internal static partial class Functions
 	{
 		internal static bool IsInitialized;
 
@@ -96,7 +96,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// _2DRef
 	/// </summary>
-	internal class _2DRef
+	internal partial class _2DRef
 	{
 		internal _2DRef(int p0)
 		{
@@ -116,7 +116,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Base of every worksheet function: its Excel number, names, argument counts and classes.
 	/// </summary>
-	internal abstract class Function
+	internal abstract partial class Function
 	{
 		protected short _ID;
 		protected string _Name;
@@ -155,7 +155,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// IF(condition, value if true, value if false).
 	/// </summary>
-	internal class FunctionIF : Function
+	internal partial class FunctionIF : Function
 	{
 		public FunctionIF(int locationId)
 		{
@@ -171,7 +171,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// TIME(hour, minute, second).
 	/// </summary>
-	internal class FunctionTIME : Function
+	internal partial class FunctionTIME : Function
 	{
 		public FunctionTIME(int locationId)
 		{
@@ -192,7 +192,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A formula could not be parsed or computed.
 	/// </summary>
-	internal class FormulaException : Exception
+	internal partial class FormulaException : Exception
 	{
 		public FormulaException(string message) : base(message) { }
 	}
@@ -200,7 +200,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// An operator or function is missing an operand.
 	/// </summary>
-	internal class NotFoundOperandException : Exception
+	internal partial class NotFoundOperandException : Exception
 	{
 		public NotFoundOperandException(string message) : base(message) { }
 	}
@@ -208,7 +208,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A function got an operand it cannot use.
 	/// </summary>
-	internal class OperandOfFunctionException : Exception
+	internal partial class OperandOfFunctionException : Exception
 	{
 		public OperandOfFunctionException(string message) : base(message) { }
 	}
@@ -216,7 +216,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A cell address in a formula is not valid.
 	/// </summary>
-	internal class AddressOfCellException : Exception
+	internal partial class AddressOfCellException : Exception
 	{
 		public AddressOfCellException(string message) : base(message) { }
 		public AddressOfCellException(string message, Exception inner) : base(message, inner) { }
@@ -225,7 +225,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A formula names a function number that is not known.
 	/// </summary>
-	internal class IdOfFunctionException : Exception
+	internal partial class IdOfFunctionException : Exception
 	{
 		public IdOfFunctionException(string message) : base(message) { }
 	}

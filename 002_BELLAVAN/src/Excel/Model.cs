@@ -13,7 +13,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelWorksheet
 	/// </summary>
-	public class ExcelWorksheet
+	public partial class ExcelWorksheet
 	{
 		internal ExcelWorkbook parentWbook;
 
@@ -76,7 +76,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelWorksheetCollection
 	/// </summary>
-	public class ExcelWorksheetCollection
+	public partial class ExcelWorksheetCollection
 	{
 		internal ExcelWorksheetCollection(ExcelWorkbook p0)
 		{
@@ -112,7 +112,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelRowCollection
 	/// </summary>
-	internal class ExcelRowCollection
+	internal partial class ExcelRowCollection
 	{
 		internal void Add(ExcelRow p0)
 		{
@@ -134,7 +134,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelRow
 	/// </summary>
-	internal class ExcelRow
+	internal partial class ExcelRow
 	{
 		internal ExcelRow(GenericBiff p0, ExcelWorksheet p1, XFCollection p2)
 		{
@@ -170,7 +170,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelRowCells
 	/// </summary>
-	internal class ExcelRowCells
+	internal partial class ExcelRowCells
 	{
 		internal BasicExcelCell this[int p0]
 		{
@@ -182,7 +182,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BasicExcelCell
 	/// </summary>
-	public class BasicExcelCell
+	public partial class BasicExcelCell
 	{
 		internal BasicExcelCell(ExcelWorksheet p0)
 		{
@@ -237,14 +237,14 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelCell
 	/// </summary>
-	public class ExcelCell
+	public partial class ExcelCell
 	{
 	}
 
 	/// <summary>
 	/// ExcelCellCollection
 	/// </summary>
-	public class ExcelCellCollection
+	public partial class ExcelCellCollection
 	{
 		internal static ExcelCellAddress GetSimpleIndex(string p0, int p1)
 		{
@@ -271,7 +271,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelCellAddress
 	/// </summary>
-	internal class ExcelCellAddress
+	internal partial class ExcelCellAddress
 	{
 		internal ExcelCellAddress(int p0, int p1, int p2)
 		{
@@ -289,7 +289,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelColumn
 	/// </summary>
-	internal static class ExcelColumn
+	internal static partial class ExcelColumn
 	{
 		internal static string ColumnIndexToName(int p0)
 		{
@@ -301,7 +301,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ColumnDescriptor
 	/// </summary>
-	internal class ColumnDescriptor
+	internal partial class ColumnDescriptor
 	{
 		internal ColumnDescriptor(int p0, int p1, byte p2, BasicExcelCellStyle p3)
 		{
@@ -323,7 +323,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// MergedCellRange
 	/// </summary>
-	internal class MergedCellRange
+	internal partial class MergedCellRange
 	{
 		internal int FirstRow;
 
@@ -338,7 +338,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// RichTextString
 	/// </summary>
-	internal class RichTextString
+	internal partial class RichTextString
 	{
 		internal RichTextString(List<RichTextStruct> p0, BasicExcelCell p1)
 		{
@@ -350,7 +350,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// WorkbookOptions
 	/// </summary>
-	public class WorkbookOptions
+	public partial class WorkbookOptions
 	{
 		internal WorkbookOptions(ExcelWorkbook p0)
 		{
@@ -368,7 +368,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelViewOptions
 	/// </summary>
-	internal class ExcelViewOptions
+	internal partial class ExcelViewOptions
 	{
 		internal bool isHidden;
 
@@ -393,7 +393,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelPanes
 	/// </summary>
-	internal class ExcelPanes
+	internal partial class ExcelPanes
 	{
 		internal ExcelPanes(GenericBiff p0, ExcelWorksheet p1)
 		{
@@ -405,7 +405,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelPrintArea
 	/// </summary>
-	internal class ExcelPrintArea
+	internal partial class ExcelPrintArea
 	{
 		internal void CreatePrintArea(ExcelCellAddress p0, ExcelCellAddress p1)
 		{
@@ -413,29 +413,6 @@ namespace BELLAVAN.Spreadsheet
 		}
 
 	}
-
-	/// <summary>
-	/// ExcelHeaderFooter
-	/// </summary>
-	internal class ExcelHeaderFooter
-	{
-		internal ExcelHeaderFooter(ExcelWorksheet p0, GenericBiff p1)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal bool IsDifferentFirst;
-
-		internal bool IsDifferentOddEven;
-
-		internal string EvenPageString;
-
-		internal string FirstPageString;
-
-		internal string DefaultString;
-
-	}
-
 
 	/// <summary>
 	/// The record a cell's value comes from.

@@ -11,13 +11,21 @@ using BELLAVAN.Packaging;
 namespace BELLAVAN.Spreadsheet
 {
 	/// <summary>
-	/// GenericBiff
+	/// One BIFF record: its number, its length and its body.
 	/// </summary>
-	internal class GenericBiff
+	internal partial class GenericBiff
 	{
-		internal GenericBiff(Stream p0)
+		/// <summary>
+		/// Reads one record (2-byte number, 2-byte length, body) from the stream.
+		/// </summary>
+		internal GenericBiff(Stream stream)
 		{
-			throw new NotImplementedException();
+			BinaryReader reader = new BinaryReader(stream);
+			Id = reader.ReadInt16();
+			Length = reader.ReadUInt16();
+			Data = reader.ReadBytes(Length);
+			if (Data.Length != Length)
+				throw new ExcelDataFormatException("The record 0x" + Id.ToString("X4") + " ends before its length.");
 		}
 
 		internal short Id;
@@ -25,30 +33,64 @@ namespace BELLAVAN.Spreadsheet
 		internal byte[] Data;
 
 		internal int Length;
-
 	}
 
 	/// <summary>
-	/// StringFactory
+	/// Reads and writes the strings of BIFF8 records.
 	/// </summary>
-	internal static class StringFactory
+	internal static partial class StringFactory
 	{
-		internal static string ReadComplexString(BinaryReader p0)
+		/// <summary>
+		/// Reads an XLUnicodeString: a 2-byte character count, an option byte (bit 0: two bytes a
+		/// character; bit 2: an extended string with a 4-byte size; bit 3: rich text with a 2-byte
+		/// run count), then the characters; the runs and the extended data are skipped.
+		/// </summary>
+		internal static string ReadComplexString(BinaryReader reader)
 		{
-			throw new NotImplementedException();
+			int count = reader.ReadUInt16();
+			byte options = reader.ReadByte();
+			int runs = (options & 0x08) != 0 ? reader.ReadUInt16() : 0;
+			int extSize = (options & 0x04) != 0 ? reader.ReadInt32() : 0;
+			string result = (options & 0x01) != 0
+				? Encoding.Unicode.GetString(reader.ReadBytes(count * 2))
+				: Encoding.GetEncoding(1252).GetString(reader.ReadBytes(count));
+			if (runs > 0)
+				reader.ReadBytes(runs * 4);
+			if (extSize > 0)
+				reader.ReadBytes(extSize);
+			return result;
 		}
 
-		internal static byte[] GetUnicodeBytes(string p0, TypeOfInputString p1)
+		/// <summary>
+		/// Gives a string's bytes as a record holds them: for a link, a description and a
+		/// null-terminated string its 4-byte character count (the terminator included) and the
+		/// UTF-16 characters with a 2-byte terminator; for a formula or SST string its 2-byte
+		/// character count, the option byte 1 and the UTF-16 characters.
+		/// </summary>
+		internal static byte[] GetUnicodeBytes(string text, TypeOfInputString type)
 		{
-			throw new NotImplementedException();
+			MemoryStream stream = new MemoryStream();
+			BinaryWriter writer = new BinaryWriter(stream);
+			if (type == TypeOfInputString.FormulaOrSST)
+			{
+				writer.Write((ushort)text.Length);
+				writer.Write((byte)1);
+				writer.Write(Encoding.Unicode.GetBytes(text));
+			}
+			else
+			{
+				writer.Write(text.Length + 1);
+				writer.Write(Encoding.Unicode.GetBytes(text));
+				writer.Write((short)0);
+			}
+			return stream.ToArray();
 		}
-
 	}
 
 	/// <summary>
 	/// SST
 	/// </summary>
-	internal class SST
+	internal partial class SST
 	{
 		internal SST(GenericBiff p0, MemoryStream p1, ExcelCellFontCollection p2, ExcelWorkbook p3)
 		{
@@ -72,7 +114,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// SstEntry
 	/// </summary>
-	internal class SstEntry
+	internal partial class SstEntry
 	{
 		internal bool IsRichString;
 
@@ -83,7 +125,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BeginOfFile
 	/// </summary>
-	internal class BeginOfFile
+	internal partial class BeginOfFile
 	{
 		internal BeginOfFile(GenericBiff p0)
 		{
@@ -99,7 +141,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BoundSheet
 	/// </summary>
-	internal class BoundSheet
+	internal partial class BoundSheet
 	{
 		internal BoundSheet(GenericBiff p0)
 		{
@@ -115,7 +157,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BoundSheetCollection
 	/// </summary>
-	internal class BoundSheetCollection
+	internal partial class BoundSheetCollection
 	{
 		internal BoundSheetCollection()
 		{
@@ -137,7 +179,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Window1
 	/// </summary>
-	internal class Window1
+	internal partial class Window1
 	{
 		internal Window1()
 		{
@@ -154,7 +196,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Window2
 	/// </summary>
-	internal class Window2
+	internal partial class Window2
 	{
 		internal Window2(GenericBiff p0)
 		{
@@ -168,7 +210,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// DateMode
 	/// </summary>
-	internal class DateMode
+	internal partial class DateMode
 	{
 		internal DateMode()
 		{
@@ -185,7 +227,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Supbook
 	/// </summary>
-	internal class Supbook
+	internal partial class Supbook
 	{
 		internal Supbook(GenericBiff p0)
 		{
@@ -202,7 +244,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExternSheet
 	/// </summary>
-	internal class ExternSheet
+	internal partial class ExternSheet
 	{
 		internal ExternSheet(GenericBiff p0)
 		{
@@ -214,7 +256,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// RefStructures
 	/// </summary>
-	internal class RefStructures
+	internal partial class RefStructures
 	{
 		internal RefStructures(short p0, byte p1, byte p2)
 		{
@@ -230,7 +272,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// _3DRefCollection
 	/// </summary>
-	internal class _3DRefCollection
+	internal partial class _3DRefCollection
 	{
 		internal _3DRefCollection()
 		{
@@ -262,7 +304,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// CellName
 	/// </summary>
-	internal class CellName
+	internal partial class CellName
 	{
 		internal CellName(GenericBiff p0, _3DRefCollection p1)
 		{
@@ -292,7 +334,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// DefineCellNameCollection
 	/// </summary>
-	internal class DefineCellNameCollection
+	internal partial class DefineCellNameCollection
 	{
 		internal DefineCellNameCollection(ExcelWorkbook p0)
 		{
@@ -336,7 +378,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// DefColWidth
 	/// </summary>
-	internal class DefColWidth
+	internal partial class DefColWidth
 	{
 		internal DefColWidth(GenericBiff p0)
 		{
@@ -350,7 +392,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ColInfo
 	/// </summary>
-	internal class ColInfo
+	internal partial class ColInfo
 	{
 		internal ColInfo(GenericBiff p0)
 		{
@@ -372,7 +414,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Index
 	/// </summary>
-	internal class Index
+	internal partial class Index
 	{
 		internal Index(GenericBiff p0)
 		{
@@ -384,7 +426,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// CellRecordProperties
 	/// </summary>
-	internal class CellRecordProperties
+	internal partial class CellRecordProperties
 	{
 		internal int XfIndex;
 
@@ -397,7 +439,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// RkValue
 	/// </summary>
-	internal class RkValue
+	internal partial class RkValue
 	{
 		internal object value;
 
@@ -406,7 +448,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// RkRecord
 	/// </summary>
-	internal class RkRecord
+	internal partial class RkRecord
 	{
 		internal short xfIndex;
 
@@ -417,7 +459,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// RK
 	/// </summary>
-	internal class RK
+	internal partial class RK
 	{
 		internal RK(GenericBiff p0)
 		{
@@ -433,7 +475,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BLANK
 	/// </summary>
-	internal class BLANK
+	internal partial class BLANK
 	{
 		internal BLANK(GenericBiff p0)
 		{
@@ -447,7 +489,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// MULBLANK
 	/// </summary>
-	internal class MULBLANK
+	internal partial class MULBLANK
 	{
 		internal MULBLANK(GenericBiff p0)
 		{
@@ -467,7 +509,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// MULRK
 	/// </summary>
-	internal class MULRK
+	internal partial class MULRK
 	{
 		internal MULRK(GenericBiff p0)
 		{
@@ -487,7 +529,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// NUMBER
 	/// </summary>
-	internal class NUMBER
+	internal partial class NUMBER
 	{
 		internal NUMBER(GenericBiff p0)
 		{
@@ -503,7 +545,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// FORMULA
 	/// </summary>
-	internal class FORMULA
+	internal partial class FORMULA
 	{
 		internal FORMULA(GenericBiff p0, MemoryStream p1)
 		{
@@ -521,7 +563,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// LABELSST
 	/// </summary>
-	internal class LABELSST
+	internal partial class LABELSST
 	{
 		internal LABELSST(GenericBiff p0, SST p1)
 		{
@@ -537,7 +579,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BOOLERR
 	/// </summary>
-	internal class BOOLERR
+	internal partial class BOOLERR
 	{
 		internal BOOLERR(GenericBiff p0)
 		{
@@ -553,7 +595,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// MergeredExcelCellsCollection
 	/// </summary>
-	internal class MergeredExcelCellsCollection
+	internal partial class MergeredExcelCellsCollection
 	{
 		internal MergeredExcelCellsCollection(GenericBiff p0)
 		{
@@ -572,7 +614,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// HyperlinkRecord
 	/// </summary>
-	internal class HyperlinkRecord
+	internal partial class HyperlinkRecord
 	{
 		internal HyperlinkRecord(GenericBiff p0)
 		{
@@ -596,7 +638,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// HyperlinkOptions
 	/// </summary>
-	internal class HyperlinkOptions
+	internal partial class HyperlinkOptions
 	{
 		internal bool HasNoLink;
 
@@ -607,7 +649,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// HyperlinkToolTip
 	/// </summary>
-	internal class HyperlinkToolTip
+	internal partial class HyperlinkToolTip
 	{
 		internal HyperlinkToolTip(GenericBiff p0)
 		{
@@ -625,7 +667,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Protect
 	/// </summary>
-	internal class Protect
+	internal partial class Protect
 	{
 		internal Protect(GenericBiff p0)
 		{
@@ -639,7 +681,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Password
 	/// </summary>
-	internal class Password
+	internal partial class Password
 	{
 		internal Password(GenericBiff p0)
 		{
@@ -653,7 +695,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Setup
 	/// </summary>
-	internal class Setup
+	internal partial class Setup
 	{
 		internal Setup(GenericBiff p0)
 		{
@@ -667,7 +709,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// HorizontalPageBreakCollection
 	/// </summary>
-	internal class HorizontalPageBreakCollection
+	internal partial class HorizontalPageBreakCollection
 	{
 		internal HorizontalPageBreakCollection(GenericBiff p0)
 		{
@@ -684,7 +726,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// VerticalPageBreakCollection
 	/// </summary>
-	internal class VerticalPageBreakCollection
+	internal partial class VerticalPageBreakCollection
 	{
 		internal VerticalPageBreakCollection(GenericBiff p0)
 		{
@@ -755,5 +797,55 @@ namespace BELLAVAN.Spreadsheet
 	{
 		WorkbookGlobals = 0x0005,
 		Worksheet = 0x0010
+	}
+
+	/// <summary>
+	/// A worksheet's header or footer: the text of every page, or of the first and the even pages
+	/// where they differ.
+	/// </summary>
+	internal partial class ExcelHeaderFooter
+	{
+		internal ExcelWorksheet ParentWorksheet;
+		internal bool IsFooter;
+		internal string DefaultString;
+		internal string FirstPageString;
+		internal string EvenPageString;
+		internal bool IsDifferentFirst;
+		internal bool IsDifferentOddEven;
+
+		/// <summary>
+		/// An empty header or footer of the worksheet.
+		/// </summary>
+		internal ExcelHeaderFooter(ExcelWorksheet worksheet, bool isFooter)
+		{
+			ParentWorksheet = worksheet;
+			IsFooter = isFooter;
+		}
+
+		/// <summary>
+		/// Reads a HEADER or FOOTER record through ExcelHeader or ExcelFooter.
+		/// </summary>
+		internal ExcelHeaderFooter(ExcelWorksheet worksheet, GenericBiff biff)
+		{
+			ParentWorksheet = worksheet;
+			IsFooter = biff.Id == (short)RecordID.FOOTER;
+			DefaultString = IsFooter ? new ExcelFooter(biff).FooterString : new ExcelHeader(biff).HeaderString;
+		}
+
+		/// <summary>
+		/// True when there is text to write.
+		/// </summary>
+		internal bool HasText
+		{
+			get { return !string.IsNullOrEmpty(DefaultString); }
+		}
+
+		/// <summary>
+		/// The HEADER or FOOTER record of the default text.
+		/// </summary>
+		internal MemoryStream GetStream()
+		{
+			return IsFooter ? new ExcelFooter(DefaultString).GetStream() : new ExcelHeader(DefaultString).GetStream();
+		}
 	}
 }

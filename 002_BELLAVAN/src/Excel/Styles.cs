@@ -13,7 +13,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelCellStyle
 	/// </summary>
-	internal class ExcelCellStyle
+	internal partial class ExcelCellStyle
 	{
 		internal BasicExcelCellStyle BasicStyle;
 
@@ -28,7 +28,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// BasicExcelCellStyle
 	/// </summary>
-	internal class BasicExcelCellStyle
+	internal partial class BasicExcelCellStyle
 	{
 		internal BasicExcelCellStyle(XF p0, BasicExcelCell p1)
 		{
@@ -47,7 +47,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelCellFont
 	/// </summary>
-	public class ExcelCellFont
+	public partial class ExcelCellFont
 	{
 		internal ExcelCellFont()
 		{
@@ -73,7 +73,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ExcelCellFontCollection
 	/// </summary>
-	internal class ExcelCellFontCollection
+	internal partial class ExcelCellFontCollection
 	{
 		internal ExcelCellFontCollection()
 		{
@@ -95,7 +95,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Format
 	/// </summary>
-	internal class Format
+	internal partial class Format
 	{
 		internal Format(GenericBiff p0)
 		{
@@ -107,7 +107,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// FormatCollection
 	/// </summary>
-	internal class FormatCollection
+	internal partial class FormatCollection
 	{
 		internal FormatCollection()
 		{
@@ -134,7 +134,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// XF
 	/// </summary>
-	internal class XF
+	internal partial class XF
 	{
 		internal XF(GenericBiff p0, ExcelCellFontCollection p1, FormatCollection p2)
 		{
@@ -168,7 +168,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// XFCollection
 	/// </summary>
-	internal class XFCollection
+	internal partial class XFCollection
 	{
 		internal XFCollection()
 		{
@@ -195,7 +195,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// StandartXFCollection
 	/// </summary>
-	internal class StandartXFCollection
+	internal partial class StandartXFCollection
 	{
 		internal StandartXFCollection()
 		{
@@ -212,7 +212,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// StandartFonts
 	/// </summary>
-	internal class StandartFonts
+	internal partial class StandartFonts
 	{
 		internal StandartFonts()
 		{
@@ -229,7 +229,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// StandartDefinedStyle
 	/// </summary>
-	internal class StandartDefinedStyle
+	internal partial class StandartDefinedStyle
 	{
 		internal StandartDefinedStyle()
 		{
@@ -246,7 +246,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// DefinedStyle
 	/// </summary>
-	internal class DefinedStyle
+	internal partial class DefinedStyle
 	{
 		internal DefinedStyle(GenericBiff p0)
 		{
@@ -263,7 +263,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// ColorPalette
 	/// </summary>
-	internal static class ColorPalette
+	internal static partial class ColorPalette
 	{
 		internal static bool IsInitialized;
 

@@ -13,7 +13,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// WorkbookWriter
 	/// </summary>
-	internal class WorkbookWriter
+	internal partial class WorkbookWriter
 	{
 		internal WorkbookWriter(ExcelWorkbook workbook)
 		{

@@ -13,7 +13,7 @@ namespace BELLAVAN.Packaging
 	/// <summary>
 	/// Package
 	/// </summary>
-	internal class Package
+	internal partial class Package
 	{
 		internal Package(Stream p0)
 		{
@@ -45,7 +45,7 @@ namespace BELLAVAN.Packaging
 	/// <summary>
 	/// PackagePart
 	/// </summary>
-	internal class PackagePart
+	internal partial class PackagePart
 	{
 		internal byte[] PartData;
 
@@ -71,7 +71,7 @@ namespace BELLAVAN.Packaging
 	/// <summary>
 	/// Relationship
 	/// </summary>
-	internal class Relationship
+	internal partial class Relationship
 	{
 		internal Uri TargetUri;
 
