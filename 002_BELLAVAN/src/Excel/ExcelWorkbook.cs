@@ -1642,7 +1642,7 @@ namespace BELLAVAN.Spreadsheet
 					first = i + 1;
 				}
 			}
-			words.Add(InputString.Substring(first, InputString.Length - first));
+			words.Add(InputString.Substring(first, InputString.Length - first).Replace("\"", ""));
 
 			return words;
 		}
@@ -1797,7 +1797,32 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		public MemoryStream WriteCSV()
 		{
-			throw new NotImplementedException();
+			MemoryStream stream = new MemoryStream();
+			StreamWriter writer = new StreamWriter(stream, Options.CsvCharacterEncoding);
+			char delimiter = Options.CsvDelimiter;
+			char[] special = { delimiter, '\n', '\r', '"' };
+			ExcelWorksheet worksheet = Worksheets[Options.ActiveWorksheet];
+			ExcelRow[] rows = worksheet.Rows.GetRows();
+			for (int r = 0, ri = 0; ri < rows.Length; r++)
+			{
+				ExcelRow row = rows[ri].RowIndex == r ? rows[ri++] : null;
+				for (int c = 0; row != null && c < row.ColumnCount; c++)
+				{
+					if (c > 0)
+						writer.Write(delimiter);
+					object value = row.GetValue(c);
+					string text = value is double ? ((double)value).ToString("R", CultureInfo.CurrentCulture)
+						: Convert.ToString(value, CultureInfo.CurrentCulture);
+					// A quote is doubled inside a quoted field, so that ReadCSV's quote pairs stay even.
+					if (text.IndexOfAny(special) >= 0)
+						text = "\"" + text.Replace("\"", "\"\"") + "\"";
+					writer.Write(text);
+				}
+				writer.Write("\r\n");
+			}
+			writer.Flush();
+			stream.Position = 0;
+			return stream;
 		}
 
 		#endregion
