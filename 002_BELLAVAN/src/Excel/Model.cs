@@ -749,6 +749,10 @@ namespace BELLAVAN.Spreadsheet
 
 		internal int LastColumn;
 
+		internal MergedCellRange()
+		{
+		}
+
 		internal MergedCellRange(int firstRow, int firstColumn, int lastRow, int lastColumn)
 		{
 			FirstRow = Math.Min(firstRow, lastRow);
