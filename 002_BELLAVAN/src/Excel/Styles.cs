@@ -376,26 +376,26 @@ namespace BELLAVAN.Spreadsheet
 
 		internal byte LeftLineStyle
 		{
-			get { return Borders == null ? leftLineStyle : (byte)Borders.leftLineStyle; }
-			set { leftLineStyle = value; if (Borders != null) Borders.leftLineStyle = (TypeOfBorderLine)value; }
+			get { return (object)Borders == null ? leftLineStyle : (byte)Borders.leftLineStyle; }
+			set { leftLineStyle = value; if ((object)Borders != null) Borders.leftLineStyle = (TypeOfBorderLine)value; }
 		}
 
 		internal byte RightLineStyle
 		{
-			get { return Borders == null ? rightLineStyle : (byte)Borders.rightLineStyle; }
-			set { rightLineStyle = value; if (Borders != null) Borders.rightLineStyle = (TypeOfBorderLine)value; }
+			get { return (object)Borders == null ? rightLineStyle : (byte)Borders.rightLineStyle; }
+			set { rightLineStyle = value; if ((object)Borders != null) Borders.rightLineStyle = (TypeOfBorderLine)value; }
 		}
 
 		internal byte TopLineStyle
 		{
-			get { return Borders == null ? topLineStyle : (byte)Borders.topLineStyle; }
-			set { topLineStyle = value; if (Borders != null) Borders.topLineStyle = (TypeOfBorderLine)value; }
+			get { return (object)Borders == null ? topLineStyle : (byte)Borders.topLineStyle; }
+			set { topLineStyle = value; if ((object)Borders != null) Borders.topLineStyle = (TypeOfBorderLine)value; }
 		}
 
 		internal byte BottomLineStyle
 		{
-			get { return Borders == null ? bottomLineStyle : (byte)Borders.bottomLineStyle; }
-			set { bottomLineStyle = value; if (Borders != null) Borders.bottomLineStyle = (TypeOfBorderLine)value; }
+			get { return (object)Borders == null ? bottomLineStyle : (byte)Borders.bottomLineStyle; }
+			set { bottomLineStyle = value; if ((object)Borders != null) Borders.bottomLineStyle = (TypeOfBorderLine)value; }
 		}
 
 		/// <summary>
@@ -403,44 +403,44 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal byte Diagonal
 		{
-			get { return Borders == null ? diagonal : (byte)Borders.diagonal; }
-			set { diagonal = value; if (Borders != null) Borders.diagonal = (TypeOfDiagonal)value; }
+			get { return (object)Borders == null ? diagonal : (byte)Borders.diagonal; }
+			set { diagonal = value; if ((object)Borders != null) Borders.diagonal = (TypeOfDiagonal)value; }
 		}
 
 		internal byte DiagonalLineStyle
 		{
-			get { return Borders == null ? diagonalLineStyle : (byte)Borders.diagonalLineStyle; }
-			set { diagonalLineStyle = value; if (Borders != null) Borders.diagonalLineStyle = (TypeOfBorderLine)value; }
+			get { return (object)Borders == null ? diagonalLineStyle : (byte)Borders.diagonalLineStyle; }
+			set { diagonalLineStyle = value; if ((object)Borders != null) Borders.diagonalLineStyle = (TypeOfBorderLine)value; }
 		}
 
 		internal Color LeftLineColor
 		{
-			get { return Borders == null ? leftLineColor : Borders.leftLineColor; }
-			set { leftLineColor = value; if (Borders != null) Borders.leftLineColor = value; }
+			get { return (object)Borders == null ? leftLineColor : Borders.leftLineColor; }
+			set { leftLineColor = value; if ((object)Borders != null) Borders.leftLineColor = value; }
 		}
 
 		internal Color RightLineColor
 		{
-			get { return Borders == null ? rightLineColor : Borders.rightLineColor; }
-			set { rightLineColor = value; if (Borders != null) Borders.rightLineColor = value; }
+			get { return (object)Borders == null ? rightLineColor : Borders.rightLineColor; }
+			set { rightLineColor = value; if ((object)Borders != null) Borders.rightLineColor = value; }
 		}
 
 		internal Color TopLineColor
 		{
-			get { return Borders == null ? topLineColor : Borders.topLineColor; }
-			set { topLineColor = value; if (Borders != null) Borders.topLineColor = value; }
+			get { return (object)Borders == null ? topLineColor : Borders.topLineColor; }
+			set { topLineColor = value; if ((object)Borders != null) Borders.topLineColor = value; }
 		}
 
 		internal Color BottomLineColor
 		{
-			get { return Borders == null ? bottomLineColor : Borders.bottomLineColor; }
-			set { bottomLineColor = value; if (Borders != null) Borders.bottomLineColor = value; }
+			get { return (object)Borders == null ? bottomLineColor : Borders.bottomLineColor; }
+			set { bottomLineColor = value; if ((object)Borders != null) Borders.bottomLineColor = value; }
 		}
 
 		internal Color DiagonalLineColor
 		{
-			get { return Borders == null ? diagonalLineColor : Borders.diagonalLineColor; }
-			set { diagonalLineColor = value; if (Borders != null) Borders.diagonalLineColor = value; }
+			get { return (object)Borders == null ? diagonalLineColor : Borders.diagonalLineColor; }
+			set { diagonalLineColor = value; if ((object)Borders != null) Borders.diagonalLineColor = value; }
 		}
 
 		#endregion
