@@ -138,7 +138,7 @@ namespace BELLAVAN.Spreadsheet
 							if (ch == '-' || ch == '+')
 								if (i > 0)
 								{
-									if ((Formula[i - 1] == ')') || (Formula[i - 1] == '(') || (Formula[i - 1] == ';') || (Formula[i - 1] == ':') || Functions.IsOperator(Formula[(i - 1)]))
+									if ((Formula[i - 1] == '(') || (Formula[i - 1] == ';') || (Formula[i - 1] == ':') || (Functions.IsOperator(Formula[(i - 1)]) && Formula[i - 1] != ')' && Formula[i - 1] != '%'))
 									{
 										if (ch == '-')
 											s = "_-";
@@ -153,18 +153,14 @@ namespace BELLAVAN.Spreadsheet
 										s = "_+";
 
 							if (ch == ')')
-								SetOrerators(ref stack, ref list);
+								SetOrerators(ref stack, ref list, true);
 							else
-								if (stack.Count > 0)
-									if (GetPriorityOfOperator(Functions.GetOperatorID(s), stack) == -1)
-										stack.Push(Functions.GetOperatorID(s));
-									else
-									{
-										SetOrerators(ref stack, ref list);
-										stack.Push(Functions.GetOperatorID(s));
-									}
-								else
-									stack.Push(Functions.GetOperatorID(s));
+							{
+								if (s[0] != '_')
+									while (GetPriorityOfOperator(Functions.GetOperatorID(s), stack) != -1)
+										list.Add(stack.Pop());
+								stack.Push(Functions.GetOperatorID(s));
+							}
 						}
 					}
 					#endregion
@@ -1052,6 +1048,9 @@ namespace BELLAVAN.Spreadsheet
 							SetFunctionInStack(RPNList, i, 0x2, 0x1, stack);
 						i = i + 3;
 						break;
+					case 0x1d:
+						i += SetOperandInStack(RPNList, i, 0x2, stack);
+						break;
 					case 0x1e:
 						i += SetOperandInStack(RPNList, i, 0x3, stack);
 						break;
@@ -1127,6 +1126,7 @@ namespace BELLAVAN.Spreadsheet
 					{
 						#region for calculate string
 
+						case 0x12:
 						case 0x15:
 							break;
 
@@ -2347,36 +2347,20 @@ namespace BELLAVAN.Spreadsheet
 			RPN.AddRange(BitConverter.GetBytes(Value));
 		}
 
-		private static void SetOrerators(ref Stack<byte> stack, ref List<byte> RPN)
+		/// <summary>
+		/// Moves the operators of the stack to the RPN in the order they apply, down to the marker of
+		/// the last argument separator or to the open parenthesis, which only Closing takes (as tParen).
+		/// </summary>
+		private static void SetOrerators(ref Stack<byte> stack, ref List<byte> RPN, bool Closing = false)
 		{
-			byte[][] Priority = new byte[][] {
-												new byte[]{0x13, 0x12},													//-	+		UnarMinus UnarPlus
-												new byte[]{0x14},														//%				Percent
-												new byte[]{0x07},														//^				Expon
-												new byte[]{0x05, 0x06},													//*	/				Mult	Divide
-												new byte[]{0x03, 0x04},													//+	-				Plus	Minus
-												new byte[]{0x08, 0x0C, 0x0A, 0x0B, 0x0E, 0x09, 0x0D} };					// &	>=	<=	=	<>	<	>	Concat	GE		LE		EQ		NE		LT		GT
-			List<byte> templ = new List<byte>();
-			if (stack.Count > 0)
+			while (stack.Count > 0 && (Closing || stack.Peek() != 0x15))
 			{
-				while (stack.Count > 0)
-				{
-					byte temp = stack.Pop();
-					templ.Add(temp);
-					if ((temp == 0x17) || (temp == 0x15))
-						break;
-				}
-				for (int i = 0; i < Priority.Length; i++)
-					for (int j = 0; j < Priority[i].Length; j++)
-						for (int z = 0; z < templ.Count; z++)
-							if (Priority[i][j] == templ[z])
-							{
-								RPN.Add(templ[z]);
-								break;
-							}
-				int l = templ.Count - 1;
-				if (templ[l] == 0x15)
-					RPN.Add(0x15);
+				byte temp = stack.Pop();
+				if (temp == 0x17)
+					break;
+				RPN.Add(temp);
+				if (temp == 0x15)
+					break;
 			}
 		}
 		private static int GetPriorityOfOperator(byte FirstOperatorId, Stack<byte> stack)
@@ -2386,7 +2370,7 @@ namespace BELLAVAN.Spreadsheet
 			if (stack.Count == 0)
 				return -1;
 			byte SecOperatorId = stack.Peek();
-			if (stack.Peek() == 0x15)
+			if (stack.Peek() == 0x15 || stack.Peek() == 0x17)
 				return -1;
 			byte[][] Priority = new byte[][] {
 												new byte[]{0x13, 0x12},													//-	+		UnarMinus UnarPlus

@@ -1,117 +1,219 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Data;
-using System.Drawing;
-using System.IO;
-using System.Text;
-using System.Xml;
-using BELLAVAN.Packaging;
+using System.Globalization;
 
 namespace BELLAVAN.Spreadsheet
 {
 	/// <summary>
-	/// Functions
+	/// The registry of worksheet functions, indexed by Excel's function number, and the helpers the
+	/// formula parser uses to classify the parts of a formula.
 	/// </summary>
 	internal static partial class Functions
 	{
+		/// <summary>
+		/// True once InitFunctions has filled the registry.
+		/// </summary>
 		internal static bool IsInitialized;
+
+		/// <summary>
+		/// Language of the local function names: 0 English, 1 Norwegian, 2 German, 3 Spanish,
+		/// 4 French, 5 Italian, 6 Portuguese (the order of each function's Names table).
+		/// </summary>
+		internal static int LocId;
+
+		/// <summary>
+		/// The registered functions at the index of their Excel function number; other numbers hold null.
+		/// </summary>
+		internal static List<Function> FunctionsList;
+
+		/// <summary>
+		/// The names of TRUE, which is a constant of the parser and not a registered function.
+		/// </summary>
+		private static readonly string[] TrueNames = { "TRUE", "SANN", "WAHR", "VERDADERO", "VRAI", "VERO", "VERDADEIRO" };
 
 		internal static void InitFunctions()
 		{
-			throw new NotImplementedException();
+			Function[] functions = {
+				new FunctionIF(LocId), new FunctionSUM(LocId), new FunctionTAN(LocId), new FunctionPI(LocId),
+				new FunctionFALSE(LocId), new FunctionTIME(LocId), new FunctionSUBSTITUTE(LocId),
+				new FunctionTIMEVALUE(LocId), new FunctionSLN(LocId), new FunctionROUNDUP(LocId) };
+			List<Function> list = new List<Function>();
+			foreach (Function function in functions)
+			{
+				while (list.Count <= function.ID)
+					list.Add(null);
+				list[function.ID] = function;
+			}
+			FunctionsList = list;
+			IsInitialized = true;
 		}
 
-		internal static int LocId;
-
-		internal static List<Function> FunctionsList;
-
-		internal static double[] ObjectToDouble(object[] p0)
+		/// <summary>
+		/// Converts function arguments to numbers as Excel does: empty is 0, TRUE is 1, FALSE is 0,
+		/// text must read as a number.
+		/// </summary>
+		/// <exception cref="OperandOfFunctionException">An argument is not a number.</exception>
+		internal static double[] ObjectToDouble(object[] values)
 		{
-			throw new NotImplementedException();
+			double[] numbers = new double[values.Length];
+			for (int i = 0; i < values.Length; i++)
+			{
+				if (values[i] == null || values[i] as string == "")
+					numbers[i] = 0;
+				else if (IsDouble(values[i]))
+					numbers[i] = Convert.ToDouble(values[i], CultureInfo.InvariantCulture);
+				else
+					throw new OperandOfFunctionException("The argument \"" + values[i] + "\" is not a number.");
+			}
+			return numbers;
 		}
 
-		internal static bool IsNumber(char p0)
+		internal static bool IsNumber(char ch)
 		{
-			throw new NotImplementedException();
+			return ch >= '0' && ch <= '9';
 		}
 
-		internal static bool IsNumber(string p0)
+		/// <summary>
+		/// True when the text is an unsigned whole number.
+		/// </summary>
+		internal static bool IsNumber(string text)
 		{
-			throw new NotImplementedException();
+			if (string.IsNullOrEmpty(text))
+				return false;
+			foreach (char ch in text)
+				if (!IsNumber(ch))
+					return false;
+			return true;
 		}
 
-		internal static bool IsDouble(object p0)
+		/// <summary>
+		/// True when the value is a number, a boolean or a text that reads as a number.
+		/// </summary>
+		internal static bool IsDouble(object value)
 		{
-			throw new NotImplementedException();
+			if (value is string)
+			{
+				double number;
+				return double.TryParse((string)value, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+			}
+			return value is double || value is int || value is short || value is long || value is float ||
+				value is decimal || value is byte || value is bool;
 		}
 
-		internal static bool IsBool(string p0)
+		/// <summary>
+		/// True when the text names the constant TRUE or FALSE.
+		/// </summary>
+		internal static bool IsBool(string text)
 		{
-			throw new NotImplementedException();
+			return FunctionsList[35].HasName(text) || string.Equals(text, TrueNames[0], StringComparison.OrdinalIgnoreCase) ||
+				string.Equals(text, TrueNames[LocId], StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal static bool Is2DRef(object p0)
+		internal static bool Is2DRef(object value)
 		{
-			throw new NotImplementedException();
+			return value is _2DRef;
 		}
 
-		internal static bool IsOperator(char p0)
+		/// <summary>
+		/// True for the characters of operators and for the closing parenthesis, which the parser
+		/// handles with them.
+		/// </summary>
+		internal static bool IsOperator(char ch)
 		{
-			throw new NotImplementedException();
+			return "+-*/^&=<>%)".IndexOf(ch) >= 0;
 		}
 
-		internal static byte GetOperatorID(string p0)
+		/// <summary>
+		/// The token number of an operator; "_-" and "_+" are unary minus and plus.
+		/// </summary>
+		internal static byte GetOperatorID(string text)
 		{
-			throw new NotImplementedException();
+			switch (text)
+			{
+				case "+": return 0x03;
+				case "-": return 0x04;
+				case "*": return 0x05;
+				case "/": return 0x06;
+				case "^": return 0x07;
+				case "&": return 0x08;
+				case "<": return 0x09;
+				case "<=": return 0x0A;
+				case "=": return 0x0B;
+				case ">=": return 0x0C;
+				case ">": return 0x0D;
+				case "<>": return 0x0E;
+				case "_+": return 0x12;
+				case "_-": return 0x13;
+				case "%": return 0x14;
+				case ")": return 0x15;
+				default:
+					throw new FormulaException("Unknown operator " + text + ".");
+			}
 		}
 
-		internal static bool IsFunction(string p0)
+		internal static bool IsFunction(string name)
 		{
-			throw new NotImplementedException();
+			return FunctionsList.Exists(function => function != null && function.HasName(name));
 		}
 
-		internal static bool IsWorsheetName(string p0, ExcelWorksheet p1)
+		/// <summary>
+		/// True when the workbook of the worksheet has a worksheet of that name.
+		/// </summary>
+		internal static bool IsWorsheetName(string name, ExcelWorksheet worksheet)
 		{
-			throw new NotImplementedException();
+			foreach (string sheetName in worksheet.ParentWbook.Worksheets.Names)
+				if (string.Equals(sheetName, name, StringComparison.OrdinalIgnoreCase))
+					return true;
+			return false;
 		}
 
-		internal static Function GetFunction(int p0)
+		/// <exception cref="IdOfFunctionException">No function of that number is registered.</exception>
+		internal static Function GetFunction(int id)
 		{
-			throw new NotImplementedException();
+			if (id < 0 || id >= FunctionsList.Count || FunctionsList[id] == null)
+				throw new IdOfFunctionException("Function number " + id + " is not known.");
+			return FunctionsList[id];
 		}
 
-		internal static Function GetFunction(string p0)
+		/// <exception cref="IdOfFunctionException">No function of that name is registered.</exception>
+		internal static Function GetFunction(string name)
 		{
-			throw new NotImplementedException();
+			Function found = FunctionsList.Find(function => function != null && function.HasName(name));
+			if (found == null)
+				throw new IdOfFunctionException("Function " + name + " is not known.");
+			return found;
 		}
 
-		internal static object Calculate(short p0, object[] p1)
+		/// <summary>
+		/// Computes a function from its arguments, which come last argument first.
+		/// </summary>
+		internal static object Calculate(short id, object[] values)
 		{
-			throw new NotImplementedException();
+			return GetFunction(id).Calculate(values);
 		}
-
 	}
 
 	/// <summary>
-	/// _2DRef
+	/// The values of a cell range, row by row, as one operand of the evaluation stack.
 	/// </summary>
 	internal partial class _2DRef
 	{
-		internal _2DRef(int p0)
+		private readonly object[] values;
+
+		internal _2DRef(int count)
 		{
-			throw new NotImplementedException();
+			values = new object[count];
 		}
 
-		internal int Count;
+		internal int Count { get { return values.Length; } }
 
-		internal object this[int p0]
+		internal object this[int index]
 		{
-			get { throw new NotImplementedException(); } set { throw new NotImplementedException(); }
+			get { return values[index]; }
+			set { values[index] = value; }
 		}
-
 	}
-
 
 	/// <summary>
 	/// Base of every worksheet function: its Excel number, names, argument counts and classes.
@@ -141,53 +243,167 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		public bool IsFuncVar { get { return _MinPar != _MaxPar; } }
 
+		/// <summary>
+		/// True when the name, in any case, is the English or the local name of the function.
+		/// </summary>
 		public bool HasName(string name)
 		{
-			throw new NotImplementedException();
+			return string.Equals(name, _Name, StringComparison.OrdinalIgnoreCase) ||
+				string.Equals(name, LocalName, StringComparison.OrdinalIgnoreCase);
 		}
 
 		/// <summary>
-		/// Computes the function from its argument values.
+		/// Computes the function from its argument values, which come last argument first.
 		/// </summary>
 		public abstract object Calculate(object[] Values);
 	}
 
+	#region Functions
+
 	/// <summary>
-	/// IF(condition, value if true, value if false).
+	/// IF(condition, value if true[, value if false]).
 	/// </summary>
 	internal partial class FunctionIF : Function
 	{
 		public FunctionIF(int locationId)
 		{
-			throw new NotImplementedException();
+			string[] Names = { "IF", "HVIS", "WENN", "SI", "SI", "SE", "SE" };
+			_ID = 1;
+			_Name = "IF";
+			LocalName = Names[locationId];
+			_MinPar = 2;
+			_MaxPar = 3;
+			_RetClass = 'R';
+			_ParamClass = new char[] { 'V', 'R', 'R' };
 		}
 
+		/// <summary>
+		/// The second argument when the condition holds, else the third, or FALSE without one.
+		/// </summary>
+		/// <exception cref="OperandOfFunctionException">The condition is a text other than TRUE or FALSE.</exception>
 		public override object Calculate(object[] Values)
 		{
-			throw new NotImplementedException();
+			object condition = Values[Values.Length - 1];
+			bool holds;
+			if (condition is bool)
+				holds = (bool)condition;
+			else if (condition is string && !Functions.IsDouble(condition) && (string)condition != "")
+			{
+				if (!Functions.IsBool((string)condition))
+					throw new OperandOfFunctionException("The condition of IF is not a truth value.");
+				holds = !Functions.FunctionsList[35].HasName((string)condition);
+			}
+			else
+				holds = Functions.ObjectToDouble(new object[] { condition })[0] != 0;
+			if (holds)
+				return Values[Values.Length - 2];
+			return Values.Length == 3 ? Values[0] : false;
 		}
 	}
 
 	/// <summary>
-	/// TIME(hour, minute, second).
+	/// SUM(number1, ...): the sum of the numbers; texts and booleans of ranges are left out.
+	/// </summary>
+	internal partial class FunctionSUM : Function
+	{
+		private static readonly string[] Errors = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
+
+		public FunctionSUM(int locationId)
+		{
+			string[] Names = { "SUM", "SUMMER", "SUMME", "SUMA", "SOMME", "SOMMA", "SOMA" };
+			_ID = 4;
+			_Name = "SUM";
+			LocalName = Names[locationId];
+			_MinPar = 1;
+			_MaxPar = 30;
+			_RetClass = 'V';
+			_ParamClass = new char[_MaxPar];
+			for (int i = 0; i < _MaxPar; i++)
+				_ParamClass[i] = 'R';
+		}
+
+		/// <summary>
+		/// The sum of the numeric values; an error value among them is the result.
+		/// </summary>
+		public override object Calculate(object[] Values)
+		{
+			double sum = 0;
+			foreach (object value in Values)
+			{
+				if (value is string)
+				{
+					if (Array.IndexOf(Errors, value) >= 0)
+						return value;
+				}
+				else if (!(value is bool) && Functions.IsDouble(value))
+					sum += Convert.ToDouble(value, CultureInfo.InvariantCulture);
+			}
+			return sum;
+		}
+	}
+
+	/// <summary>
+	/// TIME(hour, minute, second): the time as a fraction of a day.
 	/// </summary>
 	internal partial class FunctionTIME : Function
 	{
 		public FunctionTIME(int locationId)
 		{
-			throw new NotImplementedException();
+			string[] Names = { "TIME", "TID", "ZEIT", "NSHORA", "TEMPS", "ORARIO", "TEMPO" };
+			_ID = 65;
+			_Name = "TIME";
+			LocalName = Names[locationId];
+			_MinPar = 3;
+			_MaxPar = 3;
+			_RetClass = 'V';
+			_ParamClass = new char[] { 'V', 'V', 'V' };
 		}
 
+		/// <summary>
+		/// The whole hours, minutes and seconds as a fraction of a day, past whole days dropped.
+		/// </summary>
+		/// <exception cref="OverflowException">The time is negative (#NUM!).</exception>
 		public object Calculate(double hour, double minute, double second)
 		{
-			throw new NotImplementedException();
+			double seconds = Math.Truncate(hour) * 3600 + Math.Truncate(minute) * 60 + Math.Truncate(second);
+			if (seconds < 0)
+				throw new OverflowException("TIME gives a negative time.");
+			return (seconds % 86400) / 86400;
 		}
 
 		public override object Calculate(object[] Values)
 		{
-			throw new NotImplementedException();
+			double[] numbers = Functions.ObjectToDouble(Values);
+			return Calculate(numbers[2], numbers[1], numbers[0]);
 		}
 	}
+
+	/// <summary>
+	/// FALSE(): the boolean FALSE.
+	/// </summary>
+	internal partial class FunctionFALSE : Function
+	{
+		public FunctionFALSE(int locationId)
+		{
+			string[] Names = { "FALSE", "USANN", "FALSCH", "FALSO", "FAUX", "FALSO", "FALSO" };
+			_ID = 35;
+			_Name = "FALSE";
+			LocalName = Names[locationId];
+			_MinPar = 0;
+			_MaxPar = 0;
+			_RetClass = 'V';
+			_ParamClass = new char[0];
+		}
+
+		public override object Calculate(object[] Values)
+		{
+			return false;
+		}
+	}
+
+	#endregion
+
+	#region Exceptions
 
 	/// <summary>
 	/// A formula could not be parsed or computed.
@@ -223,10 +439,12 @@ namespace BELLAVAN.Spreadsheet
 	}
 
 	/// <summary>
-	/// A formula names a function number that is not known.
+	/// A formula names a function that is not registered.
 	/// </summary>
 	internal partial class IdOfFunctionException : Exception
 	{
 		public IdOfFunctionException(string message) : base(message) { }
 	}
+
+	#endregion
 }
