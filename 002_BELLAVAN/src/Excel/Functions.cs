@@ -195,6 +195,67 @@ namespace BELLAVAN.Spreadsheet
 	}
 
 	/// <summary>
+	/// The formula side of a cell: whether it holds a formula, the formula cells that read it, and
+	/// the computing of its value.
+	/// </summary>
+	public partial class BasicExcelCell
+	{
+		/// <summary>
+		/// The formula cells whose formulas read this cell.
+		/// </summary>
+		internal List<BasicExcelCell> UsedInCell;
+
+		/// <summary>
+		/// True while the cell's new value is passed on to UsedInCell, which ends a circular reference.
+		/// </summary>
+		private bool recounting;
+
+		internal bool IsFormula
+		{
+			get { return _RPN != null && _RPN.Length > 0; }
+		}
+
+		/// <summary>
+		/// Enters this formula cell in UsedInCell of each cell its formula reads (for a whole
+		/// column, FindUsedCells enters it with the column).
+		/// </summary>
+		internal void FindConnection()
+		{
+			foreach (BasicExcelCell cell in FormulaParser.FindUsedCells(_RPN, this, ParentWsheet))
+			{
+				if (cell.UsedInCell == null)
+					cell.UsedInCell = new List<BasicExcelCell>();
+				if (!cell.UsedInCell.Contains(this))
+					cell.UsedInCell.Add(this);
+			}
+		}
+
+		/// <summary>
+		/// Computes the formula into the cell's value (an error value as its text); when the value
+		/// changes, the formula cells already computed that read this cell are computed again.
+		/// </summary>
+		internal void ReCountFormula()
+		{
+			object value = FormulaParser.Calculate(_RPN, ParentWsheet);
+			bool changed = !Equals(value, _Value);
+			_Value = value;
+			if (!changed || UsedInCell == null || recounting)
+				return;
+			recounting = true;
+			try
+			{
+				foreach (BasicExcelCell cell in UsedInCell)
+					if (cell.IsFormula && cell._FormulaString != null)
+						cell.ReCountFormula();
+			}
+			finally
+			{
+				recounting = false;
+			}
+		}
+	}
+
+	/// <summary>
 	/// The values of a cell range, row by row, as one operand of the evaluation stack.
 	/// </summary>
 	internal partial class _2DRef

@@ -496,18 +496,6 @@ namespace BELLAVAN.Spreadsheet
 			}
 		}
 
-		internal bool IsFormula;
-
-		internal void FindConnection()
-		{
-			throw new NotImplementedException();
-		}
-
-		internal void ReCountFormula()
-		{
-			throw new NotImplementedException();
-		}
-
 		/// <summary>
 		/// The cell's style; its first use gives the cell its own XF entry (and font), so changing
 		/// it changes no other cell.
@@ -698,12 +686,12 @@ namespace BELLAVAN.Spreadsheet
 	internal static partial class ExcelColumn
 	{
 		/// <summary>
-		/// The letters of a zero-based column index: 0 "A", 25 "Z", 26 "AA".
+		/// The letters of a one-based column number (FormulaParser passes index + 1): 1 "A", 26 "Z", 27 "AA".
 		/// </summary>
 		internal static string ColumnIndexToName(int index)
 		{
 			string name = "";
-			for (index++; index > 0; index = (index - 1) / 26)
+			for (; index > 0; index = (index - 1) / 26)
 				name = (char)('A' + (index - 1) % 26) + name;
 			return name;
 		}
