@@ -57,7 +57,7 @@ namespace BELLAVAN.Tests
 			Assert.Equal(2.5, second.Cells[2, 1].Value);
 			Assert.Null(second.Cells["AA10"].Value);
 			Assert.Equal(26, ExcelCellCollection.GetSimpleIndex("AA10", 1).ColumnIndex);
-			Assert.Equal("AA", ExcelColumn.ColumnIndexToName(26));
+			Assert.Equal("AA", ExcelColumn.ColumnIndexToName(27));
 			Assert.Equal(new[] { 2, 9 }, Array.ConvertAll(second.Rows.GetRows(), r => r.RowIndex));
 		}
 
