@@ -97,16 +97,6 @@ namespace BELLAVAN.Spreadsheet
 			throw new NotImplementedException();
 		}
 
-		internal SST(PackagePart p0, ExcelWorkbook p1)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal SST(ExcelWorkbook p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal List<SstEntry> RichStringList;
 
 	}
@@ -307,11 +297,6 @@ namespace BELLAVAN.Spreadsheet
 	internal partial class CellName
 	{
 		internal CellName(GenericBiff p0, _3DRefCollection p1)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal CellName(string p0, ExcelCellAddress p1, ExcelCellAddress p2)
 		{
 			throw new NotImplementedException();
 		}
@@ -716,11 +701,6 @@ namespace BELLAVAN.Spreadsheet
 			throw new NotImplementedException();
 		}
 
-		internal HorizontalPageBreakCollection(XmlNode p0)
-		{
-			throw new NotImplementedException();
-		}
-
 	}
 
 	/// <summary>
@@ -729,11 +709,6 @@ namespace BELLAVAN.Spreadsheet
 	internal partial class VerticalPageBreakCollection
 	{
 		internal VerticalPageBreakCollection(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal VerticalPageBreakCollection(XmlNode p0)
 		{
 			throw new NotImplementedException();
 		}
