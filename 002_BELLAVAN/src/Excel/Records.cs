@@ -102,14 +102,44 @@ namespace BELLAVAN.Spreadsheet
 	}
 
 	/// <summary>
-	/// SstEntry
+	/// One string of the shared string table: plain text, or rich text as runs of text each with its font.
 	/// </summary>
 	internal partial class SstEntry
 	{
-		internal bool IsRichString;
+		internal string Text;
 
+		/// <summary>
+		/// The runs of a rich string; null for a plain one.
+		/// </summary>
 		internal List<RichTextStruct> RichString;
 
+		internal SstEntry(string text)
+		{
+			Text = text;
+		}
+
+		internal SstEntry(List<RichTextStruct> richString)
+		{
+			RichString = richString;
+		}
+
+		internal bool IsRichString
+		{
+			get { return RichString != null; }
+		}
+
+		/// <summary>
+		/// The whole text (of a rich string, its runs joined).
+		/// </summary>
+		public override string ToString()
+		{
+			if (RichString == null)
+				return Text;
+			StringBuilder builder = new StringBuilder();
+			foreach (RichTextStruct run in RichString)
+				builder.Append(run._RichString);
+			return builder.ToString();
+		}
 	}
 
 	/// <summary>
@@ -301,8 +331,14 @@ namespace BELLAVAN.Spreadsheet
 			throw new NotImplementedException();
 		}
 
-		internal int worksheetInd;
+		/// <summary>
+		/// The worksheet the name's range lies on; -1 when the name is no cell range.
+		/// </summary>
+		internal int worksheetInd = -1;
 
+		/// <summary>
+		/// The name; a built-in name such as Print_Area by its name without prefix.
+		/// </summary>
 		internal string name;
 
 		internal ExcelCellAddress topLeft;
@@ -696,6 +732,11 @@ namespace BELLAVAN.Spreadsheet
 	/// </summary>
 	internal partial class HorizontalPageBreakCollection
 	{
+		/// <summary>
+		/// The page breaks' rows: each the index of the first row below a break.
+		/// </summary>
+		internal List<int> Breaks = new List<int>();
+
 		internal HorizontalPageBreakCollection(GenericBiff p0)
 		{
 			throw new NotImplementedException();
@@ -708,6 +749,11 @@ namespace BELLAVAN.Spreadsheet
 	/// </summary>
 	internal partial class VerticalPageBreakCollection
 	{
+		/// <summary>
+		/// The page breaks' columns: each the index of the first column right of a break.
+		/// </summary>
+		internal List<int> Breaks = new List<int>();
+
 		internal VerticalPageBreakCollection(GenericBiff p0)
 		{
 			throw new NotImplementedException();
