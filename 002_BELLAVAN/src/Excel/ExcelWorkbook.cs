@@ -521,6 +521,7 @@ namespace BELLAVAN.Spreadsheet
 
 								case (short)RecordID.HLINK:
 									HyperlinkRecord hyperlinkRecord = new HyperlinkRecord(genericBiff);
+									worksheet.HyperlinkList.Add(hyperlinkRecord);
 									break;
 
 								case (short)RecordID.HLINKTOOLTIP:

@@ -33,6 +33,12 @@ namespace BELLAVAN.Spreadsheet
 		internal byte[] Data;
 
 		internal int Length;
+
+		/// <summary>
+		/// The decrypter that decrypted this record; the records read along with it (the CONTINUE
+		/// records of an SST, the STRING record after a FORMULA) are decrypted with it too.
+		/// </summary>
+		internal BiffDecrypter Decrypter;
 	}
 
 	/// <summary>
@@ -88,17 +94,164 @@ namespace BELLAVAN.Spreadsheet
 	}
 
 	/// <summary>
-	/// SST
+	/// Reads a record's body and the CONTINUE records that follow it as one run of bytes. Where a
+	/// string's characters go on in a CONTINUE record, that record begins with a fresh option byte.
+	/// </summary>
+	internal class ContinuedRecordReader
+	{
+		const short ContinueId = 0x003C;
+
+		readonly List<byte[]> parts = new List<byte[]>();
+		int part;
+		int position;
+
+		/// <summary>
+		/// Takes the record and reads the CONTINUE records after it from the stream, decrypting them
+		/// with the record's decrypter when the stream is encrypted.
+		/// </summary>
+		internal ContinuedRecordReader(GenericBiff biff, Stream stream)
+		{
+			parts.Add(biff.Data);
+			while (stream.Length - stream.Position >= 4 && PeekId(stream) == ContinueId)
+			{
+				GenericBiff next = new GenericBiff(stream);
+				if (biff.Decrypter != null)
+					next = biff.Decrypter.Decrypt(next);
+				parts.Add(next.Data);
+			}
+		}
+
+		/// <summary>
+		/// The number of the next record in the stream, which stays where it is.
+		/// </summary>
+		internal static short PeekId(Stream stream)
+		{
+			int low = stream.ReadByte();
+			int high = stream.ReadByte();
+			stream.Position -= 2;
+			return (short)(low | (high << 8));
+		}
+
+		bool AtPartEnd
+		{
+			get { return position >= parts[part].Length; }
+		}
+
+		void NextPart()
+		{
+			if (part + 1 >= parts.Count)
+				throw new ExcelDataFormatException("A record ends before its data.");
+			part++;
+			position = 0;
+		}
+
+		internal byte ReadByte()
+		{
+			while (AtPartEnd)
+				NextPart();
+			return parts[part][position++];
+		}
+
+		internal int ReadUInt16()
+		{
+			return ReadByte() | (ReadByte() << 8);
+		}
+
+		internal int ReadInt32()
+		{
+			return ReadUInt16() | (ReadUInt16() << 16);
+		}
+
+		internal void Skip(int count)
+		{
+			for (int i = 0; i < count; i++)
+				ReadByte();
+		}
+
+		/// <summary>
+		/// Reads the characters of a string, one or two bytes each; a CONTINUE record on the way
+		/// begins with the option byte of the characters in it.
+		/// </summary>
+		internal string ReadChars(int count, bool twoBytes)
+		{
+			StringBuilder builder = new StringBuilder(count);
+			for (int i = 0; i < count; i++)
+			{
+				if (AtPartEnd)
+				{
+					NextPart();
+					twoBytes = (ReadByte() & 0x01) != 0;
+				}
+				builder.Append(twoBytes ? (char)ReadUInt16() : (char)Encoding1252.GetChars(new byte[] { ReadByte() })[0]);
+			}
+			return builder.ToString();
+		}
+
+		static readonly Encoding Encoding1252 = Encoding.GetEncoding(1252);
+	}
+
+	/// <summary>
+	/// The shared string table: the strings that LABELSST cells refer to by index.
 	/// </summary>
 	internal partial class SST
 	{
-		internal SST(GenericBiff p0, MemoryStream p1, ExcelCellFontCollection p2, ExcelWorkbook p3)
+		internal List<SstEntry> RichStringList = new List<SstEntry>();
+
+		/// <summary>
+		/// Reads the SST record and its CONTINUE records: the total and unique counts, then each
+		/// string with its options, its rich-text runs (character index and font index) and its
+		/// extended data, which is skipped.
+		/// </summary>
+		internal SST(GenericBiff biff, MemoryStream workbookStream, ExcelCellFontCollection fonts, ExcelWorkbook workbook)
 		{
-			throw new NotImplementedException();
+			ContinuedRecordReader reader = new ContinuedRecordReader(biff, workbookStream);
+			reader.ReadInt32();
+			int unique = reader.ReadInt32();
+			for (int i = 0; i < unique; i++)
+			{
+				int count = reader.ReadUInt16();
+				byte options = reader.ReadByte();
+				int runs = (options & 0x08) != 0 ? reader.ReadUInt16() : 0;
+				int extSize = (options & 0x04) != 0 ? reader.ReadInt32() : 0;
+				string text = reader.ReadChars(count, (options & 0x01) != 0);
+				if (runs == 0)
+				{
+					reader.Skip(extSize);
+					RichStringList.Add(new SstEntry(text));
+					continue;
+				}
+				int[] starts = new int[runs];
+				int[] fontIndexes = new int[runs];
+				for (int r = 0; r < runs; r++)
+				{
+					starts[r] = reader.ReadUInt16();
+					fontIndexes[r] = reader.ReadUInt16();
+				}
+				reader.Skip(extSize);
+				List<RichTextStruct> richString = new List<RichTextStruct>();
+				if (starts[0] > 0)
+					richString.Add(NewRun(text.Substring(0, Math.Min(starts[0], text.Length)), 0, fonts));
+				for (int r = 0; r < runs; r++)
+				{
+					int from = Math.Min(starts[r], text.Length);
+					int to = r + 1 < runs ? Math.Min(starts[r + 1], text.Length) : text.Length;
+					if (to > from)
+						richString.Add(NewRun(text.Substring(from, to - from), fontIndexes[r], fonts));
+				}
+				RichStringList.Add(new SstEntry(richString));
+			}
 		}
 
-		internal List<SstEntry> RichStringList;
-
+		/// <summary>
+		/// A run of rich text with the font of a BIFF font index (the records skip index 4).
+		/// </summary>
+		static RichTextStruct NewRun(string text, int fontIndex, ExcelCellFontCollection fonts)
+		{
+			int index = fontIndex > 4 ? fontIndex - 1 : fontIndex;
+			RichTextStruct run = new RichTextStruct(text, index < fonts.Count ? fonts[index] : null);
+			run.IndFont = index;
+			return run;
+		}
 	}
 
 	/// <summary>
@@ -142,194 +295,302 @@ namespace BELLAVAN.Spreadsheet
 		}
 	}
 
+	#region Workbook globals
+
 	/// <summary>
-	/// BeginOfFile
+	/// The BOF record that opens a substream: its BIFF version and the kind of substream.
 	/// </summary>
 	internal partial class BeginOfFile
 	{
-		internal BeginOfFile(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal int Version;
 
 		internal TypeBOF Type;
 
+		internal BeginOfFile(GenericBiff biff)
+		{
+			Version = BitConverter.ToUInt16(biff.Data, 0);
+			Type = (TypeBOF)BitConverter.ToUInt16(biff.Data, 2);
+		}
 	}
 
 	/// <summary>
-	/// BoundSheet
+	/// A BOUNDSHEET record: a sheet's name and whether it is hidden.
 	/// </summary>
 	internal partial class BoundSheet
 	{
-		internal BoundSheet(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal string Name;
 
+		/// <summary>
+		/// The sheet's state: 0 visible, 1 hidden, 2 very hidden.
+		/// </summary>
 		internal int Type;
 
+		/// <summary>
+		/// Reads the stream position of the sheet's BOF (4 bytes, not needed here), the state byte,
+		/// the sheet type byte and the name (1-byte character count, option byte, characters).
+		/// </summary>
+		internal BoundSheet(GenericBiff biff)
+		{
+			Type = biff.Data[4] & 0x03;
+			Name = ReadShortString(biff.Data, 6);
+		}
+
+		/// <summary>
+		/// Reads a ShortXLUnicodeString: a 1-byte character count, the option byte and the characters.
+		/// </summary>
+		internal static string ReadShortString(byte[] data, int offset)
+		{
+			int count = data[offset];
+			return (data[offset + 1] & 0x01) != 0
+				? Encoding.Unicode.GetString(data, offset + 2, count * 2)
+				: Encoding.GetEncoding(1252).GetString(data, offset + 2, count);
+		}
 	}
 
 	/// <summary>
-	/// BoundSheetCollection
+	/// The workbook's BOUNDSHEET records in the order of the sheets.
 	/// </summary>
 	internal partial class BoundSheetCollection
 	{
+		readonly List<BoundSheet> sheets = new List<BoundSheet>();
+
 		internal BoundSheetCollection()
 		{
-			throw new NotImplementedException();
 		}
 
-		internal void AddBoundSheet(BoundSheet p0)
+		internal void AddBoundSheet(BoundSheet sheet)
 		{
-			throw new NotImplementedException();
+			sheets.Add(sheet);
 		}
 
-		internal BoundSheet this[int p0]
+		internal int Count
 		{
-			get { throw new NotImplementedException(); }
+			get { return sheets.Count; }
 		}
 
+		internal BoundSheet this[int index]
+		{
+			get { return sheets[index]; }
+		}
 	}
 
 	/// <summary>
-	/// Window1
+	/// The WINDOW1 record: the workbook window's position and size, its options, the active and
+	/// first visible tab, the number of selected tabs and the tab bar's width ratio.
 	/// </summary>
 	internal partial class Window1
 	{
+		internal short Left = 0x0168;
+		internal short Top = 0x010E;
+		internal short Width = 0x3A5C;
+		internal short Height = 0x23BE;
+		internal short Options = 0x0038;
+		internal short ActiveSheet;
+		internal short FirstVisibleSheet;
+		internal short SelectedSheets = 1;
+		internal short TabRatio = 0x0258;
+
+		/// <summary>
+		/// The window of a new workbook.
+		/// </summary>
 		internal Window1()
 		{
-			throw new NotImplementedException();
 		}
 
-		internal Window1(GenericBiff p0)
+		internal Window1(GenericBiff biff)
 		{
-			throw new NotImplementedException();
+			BinaryReader reader = new BinaryReader(new MemoryStream(biff.Data));
+			Left = reader.ReadInt16();
+			Top = reader.ReadInt16();
+			Width = reader.ReadInt16();
+			Height = reader.ReadInt16();
+			Options = reader.ReadInt16();
+			ActiveSheet = reader.ReadInt16();
+			FirstVisibleSheet = reader.ReadInt16();
+			SelectedSheets = reader.ReadInt16();
+			TabRatio = reader.ReadInt16();
 		}
-
 	}
 
 	/// <summary>
-	/// Window2
+	/// The WINDOW2 record of a sheet: its view options (bit 9: the sheet is the active one), the
+	/// top row and left column shown and the grid line colour.
 	/// </summary>
 	internal partial class Window2
 	{
-		internal Window2(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal int option;
 
+		internal int TopRow;
+
+		internal int LeftColumn;
+
+		internal int GridLineColor;
+
+		internal Window2(GenericBiff biff)
+		{
+			option = BitConverter.ToUInt16(biff.Data, 0);
+			TopRow = BitConverter.ToUInt16(biff.Data, 2);
+			LeftColumn = BitConverter.ToUInt16(biff.Data, 4);
+			GridLineColor = BitConverter.ToUInt16(biff.Data, 6);
+		}
 	}
 
 	/// <summary>
-	/// DateMode
+	/// The DATEMODE record: whether dates count from 1904 instead of 1900.
 	/// </summary>
 	internal partial class DateMode
 	{
+		internal bool Is1904;
+
+		/// <summary>
+		/// The 1900 date system of a new workbook.
+		/// </summary>
 		internal DateMode()
 		{
-			throw new NotImplementedException();
 		}
 
-		internal DateMode(GenericBiff p0)
+		internal DateMode(GenericBiff biff)
 		{
-			throw new NotImplementedException();
+			Is1904 = BitConverter.ToUInt16(biff.Data, 0) != 0;
 		}
-
 	}
 
+	#endregion
+
+	#region References to sheets and defined names
+
 	/// <summary>
-	/// Supbook
+	/// A SUPBOOK record: a workbook that 3-D references point to, this one (internal) or another.
 	/// </summary>
 	internal partial class Supbook
 	{
-		internal Supbook(GenericBiff p0)
+		internal int SheetCount;
+
+		/// <summary>
+		/// True for the workbook itself.
+		/// </summary>
+		internal bool IsInternal;
+
+		/// <summary>
+		/// Reads the sheet count and the marker 0x0401 of the workbook itself (another marker or a
+		/// path stands for an add-in or an external workbook).
+		/// </summary>
+		internal Supbook(GenericBiff biff)
 		{
-			throw new NotImplementedException();
+			SheetCount = BitConverter.ToUInt16(biff.Data, 0);
+			IsInternal = biff.Length == 4 && BitConverter.ToUInt16(biff.Data, 2) == 0x0401;
 		}
 
-		internal Supbook(int p0)
+		/// <summary>
+		/// The workbook itself with its number of sheets.
+		/// </summary>
+		internal Supbook(int sheetCount)
 		{
-			throw new NotImplementedException();
+			SheetCount = sheetCount;
+			IsInternal = true;
 		}
-
 	}
 
 	/// <summary>
-	/// ExternSheet
+	/// An EXTERNSHEET record: the list of sheet ranges (each of a SUPBOOK) that 3-D references
+	/// name by their index in it.
 	/// </summary>
 	internal partial class ExternSheet
 	{
-		internal ExternSheet(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
+		internal List<RefStructures> Refs = new List<RefStructures>();
 
+		internal ExternSheet(GenericBiff biff)
+		{
+			int count = BitConverter.ToUInt16(biff.Data, 0);
+			for (int i = 0; i < count && 2 + i * 6 + 6 <= biff.Length; i++)
+			{
+				int offset = 2 + i * 6;
+				Refs.Add(new RefStructures(BitConverter.ToInt16(biff.Data, offset),
+					BitConverter.ToInt16(biff.Data, offset + 2), BitConverter.ToInt16(biff.Data, offset + 4)));
+			}
+		}
 	}
 
 	/// <summary>
-	/// RefStructures
+	/// One entry of EXTERNSHEET: a SUPBOOK index and the first and last sheet it spans (-2 for a
+	/// deleted sheet).
 	/// </summary>
 	internal partial class RefStructures
 	{
-		internal RefStructures(short p0, byte p1, byte p2)
-		{
-			throw new NotImplementedException();
-		}
+		internal short IndSupbook;
 
 		internal short IndFirstSheet;
 
 		internal short IndLastSheet;
 
+		internal RefStructures(short indSupbook, short indFirstSheet, short indLastSheet)
+		{
+			IndSupbook = indSupbook;
+			IndFirstSheet = indFirstSheet;
+			IndLastSheet = indLastSheet;
+		}
 	}
 
 	/// <summary>
-	/// _3DRefCollection
+	/// The workbook's SUPBOOK records and EXTERNSHEET entries, which 3-D references and names use.
 	/// </summary>
 	internal partial class _3DRefCollection
 	{
+		internal List<Supbook> Supbooks = new List<Supbook>();
+
+		internal List<RefStructures> Refs = new List<RefStructures>();
+
 		internal _3DRefCollection()
 		{
-			throw new NotImplementedException();
 		}
 
-		internal int Add(Supbook p0)
+		/// <summary>
+		/// Adds a SUPBOOK and gives its index.
+		/// </summary>
+		internal int Add(Supbook supbook)
 		{
-			throw new NotImplementedException();
+			Supbooks.Add(supbook);
+			return Supbooks.Count - 1;
 		}
 
-		internal int Add(ExternSheet p0)
+		/// <summary>
+		/// Adds the entries of an EXTERNSHEET record and gives the number of entries.
+		/// </summary>
+		internal int Add(ExternSheet externSheet)
 		{
-			throw new NotImplementedException();
+			Refs.AddRange(externSheet.Refs);
+			return Refs.Count;
 		}
 
-		internal int Add(RefStructures p0)
+		/// <summary>
+		/// Adds an EXTERNSHEET entry and gives its index.
+		/// </summary>
+		internal int Add(RefStructures reference)
 		{
-			throw new NotImplementedException();
+			Refs.Add(reference);
+			return Refs.Count - 1;
 		}
 
-		internal RefStructures GetExternSheet(int p0)
+		internal RefStructures GetExternSheet(int index)
 		{
-			throw new NotImplementedException();
+			if (index < 0 || index >= Refs.Count)
+				throw new ExcelIndexException("There is no external sheet reference " + index + ".");
+			return Refs[index];
 		}
-
 	}
 
 	/// <summary>
-	/// CellName
+	/// A defined name and the cell range it stands for.
 	/// </summary>
 	internal partial class CellName
 	{
-		internal CellName(GenericBiff p0, _3DRefCollection p1)
-		{
-			throw new NotImplementedException();
-		}
+		/// <summary>
+		/// The names of the built-in names by their one-byte code.
+		/// </summary>
+		static readonly string[] BuiltInNames = {
+			"_xlnm.Consolidate_Area", "_xlnm.Auto_Open", "_xlnm.Auto_Close", "_xlnm.Extract", "_xlnm.Database",
+			"_xlnm.Criteria", "Print_Area", "_xlnm.Print_Titles", "_xlnm.Recorder", "_xlnm.Data_Form",
+			"_xlnm.Auto_Activate", "_xlnm.Auto_Deactivate", "_xlnm.Sheet_Title", "_xlnm._FilterDatabase" };
 
 		/// <summary>
 		/// The worksheet the name's range lies on; -1 when the name is no cell range.
@@ -345,81 +606,156 @@ namespace BELLAVAN.Spreadsheet
 
 		internal ExcelCellAddress bottomRight;
 
-		internal bool IsRange()
+		/// <summary>
+		/// Reads a NAME record: options (0x20: built-in), the name's length, the formula's length,
+		/// the name and the formula, whose first 3-D reference or area gives the range; its sheet is
+		/// the first sheet of its EXTERNSHEET entry.
+		/// </summary>
+		internal CellName(GenericBiff biff, _3DRefCollection refs)
 		{
-			throw new NotImplementedException();
+			byte[] data = biff.Data;
+			bool builtIn = (data[0] & 0x20) != 0;
+			int nameLength = data[3];
+			int formulaLength = BitConverter.ToUInt16(data, 4);
+			bool twoBytes = (data[14] & 0x01) != 0;
+			int nameBytes = twoBytes ? nameLength * 2 : nameLength;
+			name = twoBytes ? Encoding.Unicode.GetString(data, 15, nameBytes) : Encoding.GetEncoding(1252).GetString(data, 15, nameBytes);
+			if (builtIn && name.Length > 0)
+				name = name[0] < BuiltInNames.Length ? BuiltInNames[name[0]] : "_xlnm." + (int)name[0];
+			ReadRange(data, 15 + nameBytes, formulaLength, refs);
 		}
 
+		void ReadRange(byte[] data, int offset, int length, _3DRefCollection refs)
+		{
+			int end = offset + length;
+			// A list of areas starts with a mem token; the first area follows it.
+			if (offset < end && (data[offset] & 0x1F) == 0x09)
+				offset += 3;
+			else if (offset < end && (data[offset] & 0x1F) == 0x06)
+				offset += 7;
+			if (offset >= end)
+				return;
+			int token = data[offset] & 0x1F;
+			if (token != 0x1A && token != 0x1B)
+				return;
+			int sheet = refs.GetExternSheet(BitConverter.ToUInt16(data, offset + 1)).IndFirstSheet;
+			if (token == 0x1A)
+			{
+				int row = BitConverter.ToUInt16(data, offset + 3);
+				int column = BitConverter.ToUInt16(data, offset + 5) & 0x3FFF;
+				topLeft = new ExcelCellAddress(row, column, sheet);
+				bottomRight = new ExcelCellAddress(row, column, sheet);
+			}
+			else
+			{
+				topLeft = new ExcelCellAddress(BitConverter.ToUInt16(data, offset + 3),
+					BitConverter.ToUInt16(data, offset + 7) & 0x3FFF, sheet);
+				bottomRight = new ExcelCellAddress(BitConverter.ToUInt16(data, offset + 5),
+					BitConverter.ToUInt16(data, offset + 9) & 0x3FFF, sheet);
+			}
+			worksheetInd = sheet;
+		}
+
+		/// <summary>
+		/// True when the name spans more than one cell.
+		/// </summary>
+		internal bool IsRange()
+		{
+			return topLeft != null && bottomRight != null &&
+				(topLeft.RowIndex != bottomRight.RowIndex || topLeft.ColumnIndex != bottomRight.ColumnIndex);
+		}
 	}
 
 	/// <summary>
-	/// DefineCellNameCollection
+	/// The workbook's defined names, numbered from 1 as formulas refer to them.
 	/// </summary>
 	internal partial class DefineCellNameCollection
 	{
-		internal DefineCellNameCollection(ExcelWorkbook p0)
+		readonly List<CellName> names = new List<CellName>();
+
+		internal ExcelWorkbook ParentWorkbook;
+
+		internal DefineCellNameCollection(ExcelWorkbook workbook)
 		{
-			throw new NotImplementedException();
+			ParentWorkbook = workbook;
 		}
 
-		internal void Add(CellName p0)
+		internal void Add(CellName cellName)
 		{
-			throw new NotImplementedException();
+			names.Add(cellName);
 		}
 
-		internal int Count;
-
-		internal CellName GetCellName(int p0)
+		internal int Count
 		{
-			throw new NotImplementedException();
+			get { return names.Count; }
 		}
 
-		internal CellName GetCellName(string p0)
+		/// <summary>
+		/// The name of a 1-based index.
+		/// </summary>
+		internal CellName GetCellName(int index)
 		{
-			throw new NotImplementedException();
+			if (index < 1 || index > names.Count)
+				throw new ExcelIndexException("There is no defined name " + index + ".");
+			return names[index - 1];
 		}
 
+		internal CellName GetCellName(string name)
+		{
+			int index = GetIndex(name);
+			if (index == 0)
+				throw new ExcelIndexException("There is no defined name \"" + name + "\".");
+			return names[index - 1];
+		}
+
+		/// <summary>
+		/// Drops the print areas, which the sheets keep.
+		/// </summary>
 		internal void RemovePrintArea()
 		{
-			throw new NotImplementedException();
+			names.RemoveAll(delegate(CellName cellName) { return cellName.name == "Print_Area"; });
 		}
 
-		internal bool HasCellName(string p0)
+		internal bool HasCellName(string name)
 		{
-			throw new NotImplementedException();
+			return GetIndex(name) > 0;
 		}
 
-		internal int GetIndex(string p0)
+		/// <summary>
+		/// The 1-based index of a name (case does not matter), 0 when there is none.
+		/// </summary>
+		internal int GetIndex(string name)
 		{
-			throw new NotImplementedException();
+			return names.FindIndex(delegate(CellName cellName)
+			{
+				return string.Equals(cellName.name, name, StringComparison.OrdinalIgnoreCase);
+			}) + 1;
 		}
-
 	}
 
+	#endregion
+
+	#region Worksheet settings
+
 	/// <summary>
-	/// DefColWidth
+	/// The DEFCOLWIDTH record: the default column width in characters.
 	/// </summary>
 	internal partial class DefColWidth
 	{
-		internal DefColWidth(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal short Width;
 
+		internal DefColWidth(GenericBiff biff)
+		{
+			Width = BitConverter.ToInt16(biff.Data, 0);
+		}
 	}
 
 	/// <summary>
-	/// ColInfo
+	/// A COLINFO record: a range of columns with its width (1/256 of a character), format and
+	/// hidden flag.
 	/// </summary>
 	internal partial class ColInfo
 	{
-		internal ColInfo(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal int FirstColumn;
 
 		internal int LastColumn;
@@ -430,22 +766,129 @@ namespace BELLAVAN.Spreadsheet
 
 		internal int XFIndex;
 
+		internal ColInfo(GenericBiff biff)
+		{
+			FirstColumn = BitConverter.ToUInt16(biff.Data, 0);
+			LastColumn = BitConverter.ToUInt16(biff.Data, 2);
+			Width = BitConverter.ToUInt16(biff.Data, 4);
+			XFIndex = BitConverter.ToUInt16(biff.Data, 6);
+			Hidden = (byte)(biff.Data[8] & 0x01);
+		}
 	}
 
 	/// <summary>
-	/// Index
+	/// The INDEX record of a sheet: its first row and the row after its last.
 	/// </summary>
 	internal partial class Index
 	{
-		internal Index(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
+		internal int FirstRow;
 
+		internal int LastRowAfter;
+
+		internal Index(GenericBiff biff)
+		{
+			FirstRow = BitConverter.ToInt32(biff.Data, 4);
+			LastRowAfter = BitConverter.ToInt32(biff.Data, 8);
+		}
 	}
 
 	/// <summary>
-	/// CellRecordProperties
+	/// The PROTECT record: whether the sheet is protected.
+	/// </summary>
+	internal partial class Protect
+	{
+		internal bool protect;
+
+		internal Protect(GenericBiff biff)
+		{
+			protect = BitConverter.ToUInt16(biff.Data, 0) != 0;
+		}
+	}
+
+	/// <summary>
+	/// The PASSWORD record: the hash of the sheet's protection password.
+	/// </summary>
+	internal partial class Password
+	{
+		/// <summary>
+		/// The hash as 4 hexadecimal digits, as the XLSX sheetProtection element writes it; empty
+		/// without a password.
+		/// </summary>
+		internal string hash;
+
+		internal Password(GenericBiff biff)
+		{
+			int value = BitConverter.ToUInt16(biff.Data, 0);
+			hash = value == 0 ? string.Empty : value.ToString("X4");
+		}
+	}
+
+	/// <summary>
+	/// The SETUP record: the page orientation (bit 1 of the options: portrait; bit 2: the printer
+	/// settings are not set, which leaves portrait).
+	/// </summary>
+	internal partial class Setup
+	{
+		internal WorksheetOrientation Orientation;
+
+		internal Setup(GenericBiff biff)
+		{
+			int options = BitConverter.ToUInt16(biff.Data, 10);
+			Orientation = (options & 0x04) != 0 || (options & 0x02) != 0
+				? WorksheetOrientation.Portrait : WorksheetOrientation.Landscape;
+		}
+	}
+
+	/// <summary>
+	/// The HORIZONTALPAGEBREAKS record: the rows below page breaks.
+	/// </summary>
+	internal partial class HorizontalPageBreakCollection
+	{
+		/// <summary>
+		/// The page breaks' rows: each the index of the first row below a break.
+		/// </summary>
+		internal List<int> Breaks = new List<int>();
+
+		internal HorizontalPageBreakCollection(GenericBiff biff)
+		{
+			Breaks = ReadBreaks(biff);
+		}
+
+		/// <summary>
+		/// Reads the count and, of each break (6 bytes), its first 2-byte row or column.
+		/// </summary>
+		internal static List<int> ReadBreaks(GenericBiff biff)
+		{
+			List<int> breaks = new List<int>();
+			int count = BitConverter.ToUInt16(biff.Data, 0);
+			for (int i = 0; i < count; i++)
+				breaks.Add(BitConverter.ToUInt16(biff.Data, 2 + i * 6));
+			return breaks;
+		}
+	}
+
+	/// <summary>
+	/// The VERTICALPAGEBREAKS record: the columns right of page breaks.
+	/// </summary>
+	internal partial class VerticalPageBreakCollection
+	{
+		/// <summary>
+		/// The page breaks' columns: each the index of the first column right of a break.
+		/// </summary>
+		internal List<int> Breaks = new List<int>();
+
+		internal VerticalPageBreakCollection(GenericBiff biff)
+		{
+			Breaks = HorizontalPageBreakCollection.ReadBreaks(biff);
+		}
+	}
+
+	#endregion
+
+	#region Cell records
+
+	/// <summary>
+	/// The row, column and format index that begin a cell record.
 	/// </summary>
 	internal partial class CellRecordProperties
 	{
@@ -455,68 +898,82 @@ namespace BELLAVAN.Spreadsheet
 
 		internal int ColumnIndex;
 
+		internal CellRecordProperties(byte[] data)
+		{
+			RowIndex = BitConverter.ToUInt16(data, 0);
+			ColumnIndex = BitConverter.ToUInt16(data, 2);
+			XfIndex = BitConverter.ToUInt16(data, 4);
+		}
 	}
 
 	/// <summary>
-	/// RkValue
+	/// An RK number: a double of which only the high 30 bits are kept, or a 30-bit integer,
+	/// either of them possibly multiplied by 100.
 	/// </summary>
 	internal partial class RkValue
 	{
+		/// <summary>
+		/// The number as a double.
+		/// </summary>
 		internal object value;
 
+		/// <summary>
+		/// Decodes the RK: bit 0 set means divide by 100, bit 1 set means the upper 30 bits are a
+		/// signed integer, otherwise they are the upper 30 bits of a double.
+		/// </summary>
+		internal RkValue(int rk)
+		{
+			double number = (rk & 0x02) != 0
+				? (double)(rk >> 2)
+				: BitConverter.Int64BitsToDouble((long)(rk & unchecked((int)0xFFFFFFFC)) << 32);
+			value = (rk & 0x01) != 0 ? number / 100 : number;
+		}
 	}
 
 	/// <summary>
-	/// RkRecord
+	/// One cell of a MULRK record: its format index and its RK number.
 	/// </summary>
 	internal partial class RkRecord
 	{
 		internal short xfIndex;
 
 		internal RkValue rk;
-
 	}
 
 	/// <summary>
-	/// RK
+	/// An RK record: a number cell in the RK encoding.
 	/// </summary>
 	internal partial class RK
 	{
-		internal RK(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal CellRecordProperties BasicProperts;
 
 		internal RkValue Rk;
 
+		internal RK(GenericBiff biff)
+		{
+			BasicProperts = new CellRecordProperties(biff.Data);
+			Rk = new RkValue(BitConverter.ToInt32(biff.Data, 6));
+		}
 	}
 
 	/// <summary>
-	/// BLANK
+	/// A BLANK record: a cell with a format and no value.
 	/// </summary>
 	internal partial class BLANK
 	{
-		internal BLANK(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal CellRecordProperties BasicProperts;
 
+		internal BLANK(GenericBiff biff)
+		{
+			BasicProperts = new CellRecordProperties(biff.Data);
+		}
 	}
 
 	/// <summary>
-	/// MULBLANK
+	/// A MULBLANK record: blank cells of one row from a first to a last column, each with its format.
 	/// </summary>
 	internal partial class MULBLANK
 	{
-		internal MULBLANK(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal short[] XfIndex;
 
 		internal int FirstCol;
@@ -525,18 +982,22 @@ namespace BELLAVAN.Spreadsheet
 
 		internal int RowIndex;
 
+		internal MULBLANK(GenericBiff biff)
+		{
+			RowIndex = BitConverter.ToUInt16(biff.Data, 0);
+			FirstCol = BitConverter.ToUInt16(biff.Data, 2);
+			LastCol = BitConverter.ToUInt16(biff.Data, biff.Length - 2);
+			XfIndex = new short[LastCol - FirstCol + 1];
+			for (int i = 0; i < XfIndex.Length; i++)
+				XfIndex[i] = BitConverter.ToInt16(biff.Data, 4 + i * 2);
+		}
 	}
 
 	/// <summary>
-	/// MULRK
+	/// A MULRK record: RK number cells of one row from a first to a last column.
 	/// </summary>
 	internal partial class MULRK
 	{
-		internal MULRK(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal int RowIndex;
 
 		internal int FirstCol;
@@ -545,102 +1006,199 @@ namespace BELLAVAN.Spreadsheet
 
 		internal RkRecord[] RkRec;
 
+		internal MULRK(GenericBiff biff)
+		{
+			RowIndex = BitConverter.ToUInt16(biff.Data, 0);
+			FirstCol = BitConverter.ToUInt16(biff.Data, 2);
+			LastCol = BitConverter.ToUInt16(biff.Data, biff.Length - 2);
+			RkRec = new RkRecord[LastCol - FirstCol + 1];
+			for (int i = 0; i < RkRec.Length; i++)
+			{
+				RkRec[i] = new RkRecord();
+				RkRec[i].xfIndex = BitConverter.ToInt16(biff.Data, 4 + i * 6);
+				RkRec[i].rk = new RkValue(BitConverter.ToInt32(biff.Data, 6 + i * 6));
+			}
+		}
 	}
 
 	/// <summary>
-	/// NUMBER
+	/// A NUMBER record: a cell with a double.
 	/// </summary>
 	internal partial class NUMBER
 	{
-		internal NUMBER(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal CellRecordProperties BasicProperts;
 
 		internal double Num;
 
+		internal NUMBER(GenericBiff biff)
+		{
+			BasicProperts = new CellRecordProperties(biff.Data);
+			Num = BitConverter.ToDouble(biff.Data, 6);
+		}
 	}
 
 	/// <summary>
-	/// FORMULA
+	/// A FORMULA record: a cell's formula tokens and its cached result.
 	/// </summary>
 	internal partial class FORMULA
 	{
-		internal FORMULA(GenericBiff p0, MemoryStream p1)
-		{
-			throw new NotImplementedException();
-		}
+		const short StringId = 0x0207;
 
 		internal CellRecordProperties BasicProperts;
 
+		/// <summary>
+		/// The cached result: a double, a string, a bool or an error text.
+		/// </summary>
 		internal object Num;
 
+		/// <summary>
+		/// The formula's tokens (rgce) in reverse Polish order.
+		/// </summary>
 		internal byte[] FormulaData;
 
+		/// <summary>
+		/// Reads the cell, the 8-byte result (a double, or when its last two bytes are 0xFFFF a
+		/// type byte: 0 string, 1 bool, 2 error, 3 empty string), the options and the tokens. A
+		/// string result is in the STRING record that follows, which this reads from the stream.
+		/// </summary>
+		internal FORMULA(GenericBiff biff, MemoryStream workbookStream)
+		{
+			byte[] data = biff.Data;
+			BasicProperts = new CellRecordProperties(data);
+			int length = BitConverter.ToUInt16(data, 20);
+			FormulaData = new byte[length];
+			Array.Copy(data, 22, FormulaData, 0, length);
+			if (data[12] != 0xFF || data[13] != 0xFF)
+			{
+				Num = BitConverter.ToDouble(data, 6);
+				return;
+			}
+			switch (data[6])
+			{
+				case 0:
+					Num = string.Empty;
+					if (workbookStream.Length - workbookStream.Position >= 4 &&
+						ContinuedRecordReader.PeekId(workbookStream) == StringId)
+					{
+						GenericBiff stringBiff = new GenericBiff(workbookStream);
+						if (biff.Decrypter != null)
+							stringBiff = biff.Decrypter.Decrypt(stringBiff);
+						Num = StringFactory.ReadComplexString(new BinaryReader(new MemoryStream(stringBiff.Data)));
+					}
+					break;
+				case 1:
+					Num = data[8] != 0;
+					break;
+				case 2:
+					Num = BOOLERR.ErrorText(data[8]);
+					break;
+				default:
+					Num = string.Empty;
+					break;
+			}
+		}
 	}
 
 	/// <summary>
-	/// LABELSST
+	/// A LABELSST record: a string cell by its index in the shared string table.
 	/// </summary>
 	internal partial class LABELSST
 	{
-		internal LABELSST(GenericBiff p0, SST p1)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal CellRecordProperties BasicProperts;
 
 		internal int IndSST;
 
+		internal LABELSST(GenericBiff biff, SST sst)
+		{
+			BasicProperts = new CellRecordProperties(biff.Data);
+			IndSST = BitConverter.ToInt32(biff.Data, 6);
+		}
 	}
 
 	/// <summary>
-	/// BOOLERR
+	/// A BOOLERR record: a cell with a bool or an error.
 	/// </summary>
 	internal partial class BOOLERR
 	{
-		internal BOOLERR(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal CellRecordProperties BasicPropers;
 
+		/// <summary>
+		/// A bool, or an error's text such as "#DIV/0!".
+		/// </summary>
 		internal object BoolError;
 
+		internal BOOLERR(GenericBiff biff)
+		{
+			BasicPropers = new CellRecordProperties(biff.Data);
+			if (biff.Data[7] == 0)
+				BoolError = biff.Data[6] != 0;
+			else
+				BoolError = ErrorText(biff.Data[6]);
+		}
+
+		/// <summary>
+		/// The text of an error code.
+		/// </summary>
+		internal static string ErrorText(byte code)
+		{
+			switch (code)
+			{
+				case 0x00: return "#NULL!";
+				case 0x07: return "#DIV/0!";
+				case 0x0F: return "#VALUE!";
+				case 0x17: return "#REF!";
+				case 0x1D: return "#NAME?";
+				case 0x24: return "#NUM!";
+				default: return "#N/A";
+			}
+		}
 	}
 
 	/// <summary>
-	/// MergeredExcelCellsCollection
+	/// A MERGEDCELLS record: merged ranges, each first row, last row, first column, last column.
 	/// </summary>
 	internal partial class MergeredExcelCellsCollection
 	{
-		internal MergeredExcelCellsCollection(GenericBiff p0)
+		readonly List<MergedCellRange> ranges = new List<MergedCellRange>();
+
+		internal MergeredExcelCellsCollection(GenericBiff biff)
 		{
-			throw new NotImplementedException();
+			int count = BitConverter.ToUInt16(biff.Data, 0);
+			for (int i = 0; i < count; i++)
+			{
+				int offset = 2 + i * 8;
+				MergedCellRange range = new MergedCellRange();
+				range.FirstRow = BitConverter.ToUInt16(biff.Data, offset);
+				range.LastRow = BitConverter.ToUInt16(biff.Data, offset + 2);
+				range.FirstColumn = BitConverter.ToUInt16(biff.Data, offset + 4);
+				range.LastColumn = BitConverter.ToUInt16(biff.Data, offset + 6);
+				ranges.Add(range);
+			}
 		}
 
-		internal int Count;
-
-		internal MergedCellRange this[int p0]
+		internal int Count
 		{
-			get { throw new NotImplementedException(); }
+			get { return ranges.Count; }
 		}
 
+		internal MergedCellRange this[int index]
+		{
+			get { return ranges[index]; }
+		}
 	}
 
+	#endregion
+
+	#region Hyperlinks
+
 	/// <summary>
-	/// HyperlinkRecord
+	/// An HLINK record: a hyperlink of a cell range, to a URL or a file (a moniker), to a place in
+	/// the workbook (a text mark), or both, with the text shown.
 	/// </summary>
 	internal partial class HyperlinkRecord
 	{
-		internal HyperlinkRecord(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
+		static readonly Guid UrlMoniker = new Guid("79EAC9E0-BAF9-11CE-8C82-00AA004BA90B");
+		static readonly Guid FileMoniker = new Guid("00000303-0000-0000-C000-000000000046");
 
 		internal HyperlinkOptions Options;
 
@@ -648,16 +1206,86 @@ namespace BELLAVAN.Spreadsheet
 
 		internal int FirstCol;
 
+		internal int LastRow;
+
+		internal int LastCol;
+
 		internal string TextMark;
 
 		internal string Link;
 
 		internal string Description;
 
+		/// <summary>
+		/// Reads the range (8 bytes), the hyperlink class id (16), the stream version (4), the
+		/// option flags (4), then as the flags say: the display text, the target frame, the
+		/// moniker (or its string), the text mark, a GUID and a creation time.
+		/// </summary>
+		internal HyperlinkRecord(GenericBiff biff)
+		{
+			BinaryReader reader = new BinaryReader(new MemoryStream(biff.Data));
+			FirstRow = reader.ReadUInt16();
+			LastRow = reader.ReadUInt16();
+			FirstCol = reader.ReadUInt16();
+			LastCol = reader.ReadUInt16();
+			reader.ReadBytes(20);
+			Options = new HyperlinkOptions(reader.ReadInt32());
+			if (Options.HasDisplayName)
+				Description = ReadString(reader);
+			if (Options.HasFrameName)
+				ReadString(reader);
+			if (!Options.HasNoLink)
+				Link = Options.MonikerSavedAsString ? ReadString(reader) : ReadMoniker(reader);
+			if (Options.HasTextMark && (Options.HasNoLink || Link != null))
+				TextMark = ReadString(reader);
+		}
+
+		/// <summary>
+		/// Reads a string as a 4-byte character count (the terminating zero included) and UTF-16
+		/// characters.
+		/// </summary>
+		static string ReadString(BinaryReader reader)
+		{
+			return CutAtZero(Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadInt32() * 2)));
+		}
+
+		internal static string CutAtZero(string text)
+		{
+			int end = text.IndexOf('\0');
+			return end < 0 ? text : text.Substring(0, end);
+		}
+
+		/// <summary>
+		/// Reads a URL moniker (a byte count and the URL) or a file moniker (the number of parent
+		/// folders, the 8-bit path, then a Unicode path where the path is not plain 8-bit); another
+		/// moniker gives null.
+		/// </summary>
+		static string ReadMoniker(BinaryReader reader)
+		{
+			Guid id = new Guid(reader.ReadBytes(16));
+			if (id == UrlMoniker)
+				return CutAtZero(Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadInt32())));
+			if (id != FileMoniker)
+				return null;
+			int parents = reader.ReadUInt16();
+			string path = CutAtZero(Encoding.GetEncoding(1252).GetString(reader.ReadBytes(reader.ReadInt32())));
+			reader.ReadBytes(24);
+			int unicodeSize = reader.ReadInt32();
+			if (unicodeSize > 0)
+			{
+				int unicodeBytes = reader.ReadInt32();
+				reader.ReadUInt16();
+				path = Encoding.Unicode.GetString(reader.ReadBytes(unicodeBytes));
+			}
+			StringBuilder builder = new StringBuilder();
+			for (int i = 0; i < parents; i++)
+				builder.Append("..\\");
+			return builder.Append(path).ToString();
+		}
 	}
 
 	/// <summary>
-	/// HyperlinkOptions
+	/// The option flags of a hyperlink.
 	/// </summary>
 	internal partial class HyperlinkOptions
 	{
@@ -665,102 +1293,50 @@ namespace BELLAVAN.Spreadsheet
 
 		internal bool HasTextMark;
 
+		internal bool HasDisplayName;
+
+		internal bool HasFrameName;
+
+		internal bool MonikerSavedAsString;
+
+		/// <summary>
+		/// Bit 0: has a moniker; 3: a text mark; 4: a display text; 7: a frame name; 8: the moniker
+		/// is saved as a string.
+		/// </summary>
+		internal HyperlinkOptions(int flags)
+		{
+			HasNoLink = (flags & 0x01) == 0;
+			HasTextMark = (flags & 0x08) != 0;
+			HasDisplayName = (flags & 0x10) != 0;
+			HasFrameName = (flags & 0x80) != 0;
+			MonikerSavedAsString = (flags & 0x100) != 0;
+		}
 	}
 
 	/// <summary>
-	/// HyperlinkToolTip
+	/// An HLINKTOOLTIP record: the tooltip of a cell range's hyperlink.
 	/// </summary>
 	internal partial class HyperlinkToolTip
 	{
-		internal HyperlinkToolTip(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal int FirstRow;
 
 		internal int FirstCol;
 
 		internal string ToolTip;
 
-	}
-
-	/// <summary>
-	/// Protect
-	/// </summary>
-	internal partial class Protect
-	{
-		internal Protect(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal bool protect;
-
-	}
-
-	/// <summary>
-	/// Password
-	/// </summary>
-	internal partial class Password
-	{
-		internal Password(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal string hash;
-
-	}
-
-	/// <summary>
-	/// Setup
-	/// </summary>
-	internal partial class Setup
-	{
-		internal Setup(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
-		internal WorksheetOrientation Orientation;
-
-	}
-
-	/// <summary>
-	/// HorizontalPageBreakCollection
-	/// </summary>
-	internal partial class HorizontalPageBreakCollection
-	{
 		/// <summary>
-		/// The page breaks' rows: each the index of the first row below a break.
+		/// Reads the repeated record number (2 bytes), the range (first row, last row, first column,
+		/// last column) and the zero-terminated UTF-16 text.
 		/// </summary>
-		internal List<int> Breaks = new List<int>();
-
-		internal HorizontalPageBreakCollection(GenericBiff p0)
+		internal HyperlinkToolTip(GenericBiff biff)
 		{
-			throw new NotImplementedException();
+			FirstRow = BitConverter.ToUInt16(biff.Data, 2);
+			FirstCol = BitConverter.ToUInt16(biff.Data, 6);
+			ToolTip = HyperlinkRecord.CutAtZero(Encoding.Unicode.GetString(biff.Data, 10, biff.Length - 10));
 		}
-
 	}
 
-	/// <summary>
-	/// VerticalPageBreakCollection
-	/// </summary>
-	internal partial class VerticalPageBreakCollection
-	{
-		/// <summary>
-		/// The page breaks' columns: each the index of the first column right of a break.
-		/// </summary>
-		internal List<int> Breaks = new List<int>();
-
-		internal VerticalPageBreakCollection(GenericBiff p0)
-		{
-			throw new NotImplementedException();
-		}
-
-	}
-
+	#endregion
 
 	/// <summary>
 	/// BIFF8 record numbers.
