@@ -1257,8 +1257,8 @@ namespace BELLAVAN.Spreadsheet
 
 		/// <summary>
 		/// Reads a URL moniker (a byte count and the URL) or a file moniker (the number of parent
-		/// folders, the 8-bit path, then a Unicode path where the path is not plain 8-bit); another
-		/// moniker gives null.
+		/// folders, the 8-bit path, then a Unicode path where the path is not plain 8-bit), as a
+		/// relative path with "../" for each parent folder; another moniker gives null.
 		/// </summary>
 		static string ReadMoniker(BinaryReader reader)
 		{
@@ -1279,7 +1279,7 @@ namespace BELLAVAN.Spreadsheet
 			}
 			StringBuilder builder = new StringBuilder();
 			for (int i = 0; i < parents; i++)
-				builder.Append("..\\");
+				builder.Append("../");
 			return builder.Append(path).ToString();
 		}
 	}
