@@ -77,13 +77,13 @@ namespace BELLAVAN.Spreadsheet
 							}
 							break;
 						case "customWidth":
-							if (!byte.TryParse(attr.Value, out customWidth))
+							if (!byte.TryParse(attr.Value == "true" ? "1" : attr.Value == "false" ? "0" : attr.Value, out customWidth))
 							{
 								throw new ExcelDataFormatException("Incorrect value of width - attribute. Value of width - attribute = " + attr.Value + ".");
 							}
 							break;
 						case "hidden":
-							if (!byte.TryParse(attr.Value, out hidden))
+							if (!byte.TryParse(attr.Value == "true" ? "1" : attr.Value == "false" ? "0" : attr.Value, out hidden))
 							{
 								throw new ExcelDataFormatException("Incorrect value of hidden - attribute. Value of hidden - attribute = " + attr.Value + ".");
 							}

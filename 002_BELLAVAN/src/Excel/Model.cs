@@ -334,11 +334,6 @@ namespace BELLAVAN.Spreadsheet
 			Height = (int)Math.Round((BitConverter.ToUInt16(biff.Data, 6) & 0x7FFF) / 15.0);
 		}
 
-		internal ExcelRow(XmlNode p0, ExcelWorksheet p1)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal ExcelRow(int index, ExcelWorksheet worksheet)
 		{
 			RowIndex = index;
@@ -846,11 +841,6 @@ namespace BELLAVAN.Spreadsheet
 			ShowOutline = (option & 0x0080) != 0;
 			Selected = (option & 0x0200) != 0;
 			PageBreakPreview = (option & 0x0800) != 0;
-		}
-
-		internal void SetViewOptions(XmlNode p0)
-		{
-			throw new NotImplementedException();
 		}
 	}
 

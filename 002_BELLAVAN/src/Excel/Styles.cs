@@ -136,11 +136,6 @@ namespace BELLAVAN.Spreadsheet
 				: Encoding.GetEncoding(1252).GetString(data, 16, count);
 		}
 
-		internal ExcelCellFont(XmlNode p0)
-		{
-			throw new NotImplementedException();
-		}
-
 		internal bool Bold
 		{
 			get { return Weight >= 700; }
@@ -200,11 +195,6 @@ namespace BELLAVAN.Spreadsheet
 		internal int IndexOf(ExcelCellFont font)
 		{
 			return Fonts.FindIndex(f => f.SameAs(font));
-		}
-
-		internal void AddXmlFonts(XmlNode p0)
-		{
-			throw new NotImplementedException();
 		}
 
 		internal int Count
@@ -291,11 +281,6 @@ namespace BELLAVAN.Spreadsheet
 		internal void AddFormat(Format format)
 		{
 			Items[format.Index] = format;
-		}
-
-		internal void AddXmlFormats(XmlNode p0)
-		{
-			throw new NotImplementedException();
 		}
 
 		/// <summary>
@@ -546,11 +531,6 @@ namespace BELLAVAN.Spreadsheet
 		{
 			get { return Items[index]; }
 			set { value.Index = index; Items[index] = value; }
-		}
-
-		internal void AddXmlCellXfs(XmlNode p0, ExcelCellFontCollection p1, FormatCollection p2, XmlBorderCollection p3, XmlFillCollection p4, ExcelWorkbook p5)
-		{
-			throw new NotImplementedException();
 		}
 	}
 
