@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Text;
 using BELLAVAN.Packaging;
@@ -21,6 +22,77 @@ namespace BELLAVAN.Tests
 		{
 			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", name);
 		}
+
+		#region Jobs
+
+		/// <summary>
+		/// What the LibreOffice-made book.xlsx holds, read from a path, a file:// URL or, decrypted,
+		/// from an encrypted copy.
+		/// </summary>
+		static void AssertBook(ExcelWorkbook workbook)
+		{
+			Assert.Equal(new[] { "Data", "Second Sheet" }, workbook.Worksheets.Names);
+			ExcelWorksheet sheet = workbook.Worksheets[0];
+			Assert.Equal("Name", sheet.Cells["A1"].Value);
+			Assert.Equal("Apple", sheet.Cells["A2"].Value);
+			Assert.Equal(1.5, sheet.Cells["B2"].Value);
+			Assert.Equal(true, sheet.Cells["C2"].Value);
+			Assert.Equal("#DIV/0!", sheet.Cells["D2"].Value);
+			Assert.Equal("Rich text", sheet.Cells["C1"].Value);
+			Assert.Equal(3.75, sheet.Cells["C3"].Value);
+			Assert.Equal("SUM(B2:B3)", sheet.Cells["C3"]._FormulaString);
+			Assert.Equal(42.0, workbook.Worksheets[1].Cells["A1"].Value);
+
+			XF xf = sheet.Cells["A1"].CellXF;
+			Assert.True(xf.Font.Bold);
+			Assert.True(xf.Font.Italic);
+			Assert.Equal(280, xf.Font.Height);
+			Assert.Equal(Color.FromArgb(255, 0, 0, 255), xf.Font._Color);
+			Assert.Equal(TypeOfFillPattern.Solid, xf.FillPattern);
+			Assert.Equal(Color.FromArgb(255, 255, 255, 0), xf.FillForegroundColor);
+			Assert.Equal((byte)TypeOfBorderLine.Double, xf.BottomLineStyle);
+			Assert.Equal(Color.FromArgb(255, 255, 0, 0), xf.BottomLineColor);
+			Assert.Equal("0.000", workbook.Formats[sheet.Cells["B2"].CellXF.FormatIndex].FormatString);
+
+			Assert.Equal(25 * 7, sheet.ColumnWidths.GetColumnWidth(0));
+			Assert.True(sheet.Cells["B6"].IsMerged);
+			MergedCellRange merged = sheet.Cells["C6"].MergedCells;
+			Assert.Equal(new[] { 4, 0, 5, 2 }, new[] { merged.FirstRow, merged.FirstColumn, merged.LastRow, merged.LastColumn });
+			Assert.Equal("http://example.com/apple", sheet.Cells["A2"].Hyperlink.Link);
+			Assert.Equal("'Second Sheet'!A1", sheet.Cells["A3"].Hyperlink.Link);
+			CellName prices = workbook.defineCellNameList.GetCellName("Prices");
+			Assert.Equal(1, prices.topLeft.RowIndex);
+			Assert.Equal(2, prices.bottomRight.RowIndex);
+			Assert.Equal(1, prices.bottomRight.ColumnIndex);
+
+			ExcelPicture picture = sheet.ExcelPictureList[0];
+			Assert.Equal(4, picture.Anchor.From.Column);
+			Assert.Equal(1, picture.Anchor.From.Row);
+			Assert.Equal(3, picture.Anchor.To.Row);
+			Assert.Equal(599040, picture.Anchor.To.ColumnOffset);
+		}
+
+		[Fact]
+		public void ReadsWorkbookFromPath()
+		{
+			AssertBook(ExcelWorkbook.ReadXLSX(DataPath("book.xlsx")));
+		}
+
+		[Fact]
+		public void ReadsWorkbookFromFileUrl()
+		{
+			AssertBook(ExcelWorkbook.ReadXLSX(new Uri(DataPath("book.xlsx"))));
+		}
+
+		[Theory]
+		[InlineData("book-agile.xlsx")]
+		[InlineData("book-standard.xlsx")]
+		public void ReadsEncryptedWorkbookWithItsPassword(string name)
+		{
+			AssertBook(ExcelWorkbook.ReadXLSX(DataPath(name), "secret"));
+		}
+
+		#endregion
 
 		#region Package
 
