@@ -673,11 +673,8 @@ namespace BELLAVAN.Spreadsheet
 	{
 		readonly List<CellName> names = new List<CellName>();
 
-		internal ExcelWorkbook ParentWorkbook;
-
 		internal DefineCellNameCollection(ExcelWorkbook workbook)
 		{
-			ParentWorkbook = workbook;
 		}
 
 		internal void Add(CellName cellName)
