@@ -1,5 +1,7 @@
 using System;
+using System.Data;
 using System.IO;
+using System.Text;
 using BELLAVAN.Spreadsheet;
 using Xunit;
 using Directory = BELLAVAN.Spreadsheet.Directory;
@@ -154,6 +156,117 @@ namespace BELLAVAN.Tests
 		public void NonCompoundFileIsRefused()
 		{
 			Assert.Throws<ExcelDataFormatException>(() => new CompoundFile(Bytes(2048, 3)));
+		}
+
+		#endregion
+
+		#region WriteXLS
+
+		static ExcelWorkbook RoundTrip(ExcelWorkbook workbook)
+		{
+			return ExcelWorkbook.ReadXLS(new MemoryStream(workbook.WriteXLS().ToArray()));
+		}
+
+		[Fact]
+		public void WriteXLSKeepsSheetsValuesStylesWidthsAndMergedRanges()
+		{
+			ExcelWorkbook workbook = new ExcelWorkbook();
+			ExcelWorksheet first = workbook.Worksheets.Add("First");
+			ExcelWorksheet second = workbook.Worksheets.Add("Second");
+			first.Cells[0, 0].Value = 12.5;
+			first.Cells[0, 1].Value = "text";
+			first.Cells[0, 2].Value = true;
+			first.Cells[0, 3].Value = "#DIV/0!";
+			first.Cells[0, 3].CellType = TypeOfCells.BoolErr;
+			first.Cells[1, 0].Style.WrapText = true;             // a blank cell with a style of its own
+			BasicExcelCell sum = first.Cells[1, 1];
+			sum._RPN = new byte[] { 0x1E, 2, 0, 0x1E, 3, 0, 0x03 };   // 2+3
+			sum.IsFormula = true;
+			sum._Value = 5.0;
+			BasicExcelCell joined = first.Cells[1, 2];
+			joined._RPN = new byte[] { 0x17, 2, 0, (byte)'a', (byte)'b' };
+			joined.IsFormula = true;
+			joined._Value = "ab";
+			first.Cells[0, 1].Style.Font.Bold = true;
+			workbook.Formats.AddFormat(new Format(164, "0.000"));
+			first.Cells[0, 0].Style.Xf.FormatIndex = 164;
+			first.ColumnWidths.SetColumnWidth(1, 140);
+			first.Cells["A3:B4"].IsMerged = true;
+			second.Cells[2, 1].Value = "text";
+			second.Cells[3, 0].Value = -7.0;
+			second._ViewOptions.isHidden = true;
+			workbook._Options.ActiveWorksheet = 1;
+
+			ExcelWorkbook read = RoundTrip(workbook);
+
+			Assert.Equal(new[] { "First", "Second" }, read.Worksheets.Names);
+			ExcelWorksheet a = read.Worksheets[0], b = read.Worksheets[1];
+			Assert.Equal(12.5, a.Cells[0, 0].Value);
+			Assert.Equal("text", a.Cells[0, 1].Value);
+			Assert.Equal(true, a.Cells[0, 2].Value);
+			Assert.Equal("#DIV/0!", a.Cells[0, 3].Value);
+			Assert.Equal(TypeOfCells.BoolErr, a.Cells[0, 3].CellType);
+			Assert.Equal(TypeOfCells.Blank, a.Cells[1, 0].CellType);
+			Assert.True(a.Cells[1, 0].CellXF.WrapText);
+			Assert.Equal(5.0, a.Cells[1, 1].Value);
+			Assert.Equal("ab", a.Cells[1, 2].Value);
+			Assert.True(a.Cells[0, 1].CellXF.Font.Bold);
+			Assert.False(a.Cells[0, 2].CellXF.Font.Bold);
+			Assert.Equal("0.000", read.Formats[a.Cells[0, 0].CellXF.FormatIndex].FormatString);
+			Assert.Equal(140, a.ColumnWidths.GetColumnWidth(1));
+			Assert.Equal(64, a.DefaultColumnWidth);
+			MergedCellRange range = a.Cells[3, 1].MergedCells;
+			Assert.Equal(new[] { 2, 0, 3, 1 }, new[] { range.FirstRow, range.FirstColumn, range.LastRow, range.LastColumn });
+			Assert.Equal("text", b.Cells[2, 1].Value);
+			Assert.Equal(-7.0, b.Cells[3, 0].Value);
+			Assert.True(b._ViewOptions.isHidden);
+			Assert.False(a._ViewOptions.isHidden);
+			Assert.Equal(1, read._Options.ActiveWorksheet);
+		}
+
+		[Fact]
+		public void PageTableExportsAsXlsAndReadsBack()
+		{
+			DataTable table = new DataTable();
+			foreach (string column in new[] { "N", "First Name", "Last Name", "Sex", "Birth Date", "Occupation" })
+				table.Columns.Add(column);
+			table.Rows.Add("1", "Rodney", "Johnson", "M", "06.07.1964", "Adult literacy teacher");
+			table.Rows.Add("2", "Connie", "King", "F", "07.19.1989", "Occupational health and safety technician");
+			table.Rows.Add("3", "Steven", "Gray", "M", "12.24.1977", "Telephone repairer");
+			table.Rows.Add("4", "Cynthia", "Manigault", "F", "03.19.1969", "Employee assistance plan manager");
+			table.Rows.Add("5", "Gracie", "Salas", "F", "07.26.1967", "Heavy vehicle service technician");
+			ExcelWorkbook excel = new ExcelWorkbook();
+			excel.Worksheets.Add("Employees").ReadFromDataTable(table);
+
+			ExcelWorksheet sheet = RoundTrip(excel).Worksheets["Employees"];
+
+			for (int c = 0; c < table.Columns.Count; c++)
+			{
+				Assert.Equal(table.Columns[c].ColumnName, sheet.Cells[0, c].Value);
+				for (int r = 0; r < table.Rows.Count; r++)
+					Assert.Equal(table.Rows[r][c], sheet.Cells[r + 1, c].Value);
+			}
+		}
+
+		[Fact]
+		public void SharedStringsPastOneRecordReadBackWhole()
+		{
+			ExcelWorkbook workbook = new ExcelWorkbook();
+			ExcelWorksheet sheet = workbook.Worksheets.Add("Strings");
+			// 600 strings of 20 characters fill several CONTINUE records; one of 9000 characters is
+			// split inside its characters.
+			for (int r = 0; r < 600; r++)
+				sheet.Cells[r, 0].Value = "string number " + r.ToString("D6");
+			string longText = new StringBuilder().Insert(0, "\u00e9long ", 1000).ToString().Substring(0, 9000);
+			sheet.Cells[600, 0].Value = longText;
+			sheet.Cells[601, 0].Value = "string number 000007";
+
+			ExcelWorksheet read = RoundTrip(workbook).Worksheets[0];
+
+			for (int r = 0; r < 600; r++)
+				Assert.Equal("string number " + r.ToString("D6"), read.Cells[r, 0].Value);
+			Assert.Equal(longText, read.Cells[600, 0].Value);
+			Assert.Equal("string number 000007", read.Cells[601, 0].Value);
 		}
 
 		#endregion

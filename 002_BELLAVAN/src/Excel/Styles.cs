@@ -680,10 +680,6 @@ namespace BELLAVAN.Spreadsheet
 				Name = StringFactory.ReadComplexString(new BinaryReader(new MemoryStream(Data, 2, Data.Length - 2)));
 		}
 
-		internal void WriteTo(WorkbookWriter p0)
-		{
-			throw new NotImplementedException();
-		}
 	}
 
 	/// <summary>

@@ -1,23 +1,46 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data;
-using System.Drawing;
 using System.IO;
 using System.Text;
-using System.Xml;
-using BELLAVAN.Packaging;
 
 namespace BELLAVAN.Spreadsheet
 {
 	/// <summary>
-	/// WorkbookWriter
+	/// Writes a workbook as a BIFF8 workbook stream (the globals, then each sheet) and saves it in
+	/// a compound file.
 	/// </summary>
 	internal partial class WorkbookWriter
 	{
+		/// <summary>The most data one record holds; the rest goes into CONTINUE records.</summary>
+		const int MaxRecordData = 8224;
+
+		/// <summary>The cell XF of a cell without a style of its own.</summary>
+		const int DefaultCellXF = 15;
+
+		readonly ExcelWorkbook workbook;
+		readonly MemoryStream stream = new MemoryStream();
+		readonly BinaryWriter writer;
+
+		#region Tables built before writing
+
+		/// <summary>The shared strings in the order of their first use, and their positions.</summary>
+		readonly List<string> sharedStrings = new List<string>();
+		readonly Dictionary<string, int> sharedIndex = new Dictionary<string, int>();
+		int sharedTotal;
+
+		/// <summary>The fonts written, the first four as the model holds them, then the distinct others.</summary>
+		readonly List<ExcelCellFont> fonts = new List<ExcelCellFont>();
+
+		/// <summary>The XF records written, and for each XF of the model the index it is written as.</summary>
+		readonly List<byte[]> xfRecords = new List<byte[]>();
+		int[] xfMap;
+
+		#endregion
+
 		internal WorkbookWriter(ExcelWorkbook workbook)
 		{
-			throw new NotImplementedException();
+			this.workbook = workbook;
+			writer = new BinaryWriter(stream);
 		}
 
 		/// <summary>
@@ -25,8 +48,605 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal MemoryStream Save()
 		{
-			throw new NotImplementedException();
+			int sheetCount = workbook.Worksheets.Count;
+			List<BasicExcelCell>[] cells = new List<BasicExcelCell>[sheetCount];
+			for (int i = 0; i < sheetCount; i++)
+				cells[i] = CollectCells(workbook.Worksheets[i]);
+			BuildStyles();
+
+			long[] boundSheetPositions = WriteGlobals();
+			for (int i = 0; i < sheetCount; i++)
+			{
+				long position = stream.Position;
+				stream.Position = boundSheetPositions[i];
+				writer.Write((int)position);
+				stream.Position = position;
+				WriteSheet(workbook.Worksheets[i], i, cells[i]);
+			}
+			writer.Flush();
+			return new CompoundFile().Save(new[] { stream }, new[] { "Workbook" });
 		}
+
+		#region Records
+
+		/// <summary>
+		/// Writes a record, its data past 8224 bytes in CONTINUE records.
+		/// </summary>
+		internal void WriteRecord(RecordID id, byte[] data)
+		{
+			int offset = 0;
+			do
+			{
+				int length = Math.Min(MaxRecordData, data.Length - offset);
+				writer.Write((short)id);
+				writer.Write((ushort)length);
+				writer.Write(data, offset, length);
+				offset += length;
+				id = RecordID.CONTINUE;
+			}
+			while (offset < data.Length);
+		}
+
+		/// <summary>
+		/// Builds a record's data with the given writes.
+		/// </summary>
+		static byte[] Data(Action<BinaryWriter> write)
+		{
+			MemoryStream data = new MemoryStream();
+			BinaryWriter dataWriter = new BinaryWriter(data);
+			write(dataWriter);
+			dataWriter.Flush();
+			return data.ToArray();
+		}
+
+		void WriteBOF(TypeBOF type)
+		{
+			WriteRecord(RecordID.BOF, Data(w =>
+			{
+				w.Write((short)0x0600);
+				w.Write((short)type);
+				w.Write((short)0x0DBB);		// build
+				w.Write((short)0x07CC);		// year
+				w.Write(0x000100C1);		// file history flags
+				w.Write(0x00000006);		// lowest BIFF version
+			}));
+		}
+
+		/// <summary>
+		/// An XLUnicodeString (2-byte count, option byte, UTF-16 characters) or, short, a
+		/// ShortXLUnicodeString (1-byte count).
+		/// </summary>
+		static void WriteString(BinaryWriter w, string text, bool isShort)
+		{
+			if (isShort)
+				w.Write((byte)text.Length);
+			else
+				w.Write((ushort)text.Length);
+			w.Write((byte)1);
+			w.Write(Encoding.Unicode.GetBytes(text));
+		}
+
+		#endregion
+
+		#region Globals
+
+		/// <summary>
+		/// Writes the globals substream and gives the stream position of each BOUNDSHEET's offset
+		/// field, to be filled in when the sheet is written.
+		/// </summary>
+		long[] WriteGlobals()
+		{
+			WriteBOF(TypeBOF.WorkbookGlobals);
+			WriteRecord(RecordID.CODEPAGE, BitConverter.GetBytes((short)1200));
+
+			Window1 window = workbook.Win1;
+			int sheetCount = workbook.Worksheets.Count;
+			int active = Math.Max(0, Math.Min(workbook._Options.ActiveWorksheet, sheetCount - 1));
+			WriteRecord(RecordID.WINDOW1, Data(w =>
+			{
+				w.Write(window.Left);
+				w.Write(window.Top);
+				w.Write(window.Width);
+				w.Write(window.Height);
+				w.Write(window.Options);
+				w.Write((short)active);
+				w.Write((short)Math.Min((int)window.FirstVisibleSheet, active));
+				w.Write((short)1);
+				w.Write(window.TabRatio);
+			}));
+			WriteRecord(RecordID.DATEMODE, BitConverter.GetBytes((short)(workbook.DMode.Is1904 ? 1 : 0)));
+
+			for (int i = 0; i < fonts.Count; i++)
+				WriteRecord(RecordID.FONT, FontData(fonts[i]));
+			foreach (Format format in workbook.Formats.Items.Values)
+			{
+				if (format.Index >= FormatCollection.FirstCustomIndex)
+					WriteRecord(RecordID.FORMAT, Data(w =>
+					{
+						w.Write((ushort)format.Index);
+						WriteString(w, format.FormatString, false);
+					}));
+			}
+			foreach (byte[] xf in xfRecords)
+				WriteRecord(RecordID.XF, xf);
+			workbook.Styles.WriteTo(this);
+
+			long[] positions = new long[sheetCount];
+			for (int i = 0; i < sheetCount; i++)
+			{
+				ExcelWorksheet sheet = workbook.Worksheets[i];
+				positions[i] = stream.Position + 4;
+				WriteRecord(RecordID.BOUNDSHEET, Data(w =>
+				{
+					w.Write(0);
+					w.Write((byte)(sheet._ViewOptions.isHidden ? 1 : 0));
+					w.Write((byte)0);
+					WriteString(w, sheet.Name, true);
+				}));
+			}
+			WriteSST();
+			WriteRecord(RecordID.EOF, new byte[0]);
+			return positions;
+		}
+
+		/// <summary>
+		/// A FONT record's data: height, options (italic, strikeout), colour, weight, script,
+		/// underline, family, character set and name.
+		/// </summary>
+		static byte[] FontData(ExcelCellFont font)
+		{
+			return Data(w =>
+			{
+				w.Write(font.Height);
+				w.Write((short)((font.Italic ? 0x02 : 0) | (font.Strikeout ? 0x08 : 0)));
+				w.Write(font.ColorIndex);
+				w.Write(font.Weight);
+				w.Write((short)font.Script);
+				w.Write((byte)font._Underline);
+				w.Write(font.Family);
+				w.Write(font.CharSet);
+				w.Write((byte)0);
+				WriteString(w, font.Name, true);
+			});
+		}
+
+		/// <summary>
+		/// Writes the SST: its strings after the two counts, each string's header in one record and
+		/// its characters split over CONTINUE records (each part after the first starts with the
+		/// option byte again); then the EXTSST with the stream position of every dsst-th string.
+		/// </summary>
+		void WriteSST()
+		{
+			int bucketSize = Math.Max(8, sharedStrings.Count / 128 + 1);
+			List<long> bucketPositions = new List<long>();
+			List<int> bucketOffsets = new List<int>();
+
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			RecordID id = RecordID.SST;
+			Action flush = () =>
+			{
+				w.Flush();
+				WriteRecord(id, data.ToArray());
+				data.SetLength(0);
+				id = RecordID.CONTINUE;
+			};
+
+			w.Write(sharedTotal);
+			w.Write(sharedStrings.Count);
+			for (int i = 0; i < sharedStrings.Count; i++)
+			{
+				string text = sharedStrings[i];
+				// The 3-byte header and the first character stay together.
+				if (data.Length + 3 + (text.Length > 0 ? 2 : 0) > MaxRecordData)
+					flush();
+				if (i % bucketSize == 0)
+				{
+					bucketPositions.Add(stream.Position + 4 + data.Length);
+					bucketOffsets.Add(4 + (int)data.Length);
+				}
+				w.Write((ushort)text.Length);
+				w.Write((byte)1);
+				int written = 0;
+				while (true)
+				{
+					int count = Math.Min((MaxRecordData - (int)data.Length) / 2, text.Length - written);
+					w.Write(Encoding.Unicode.GetBytes(text.Substring(written, count)));
+					written += count;
+					if (written == text.Length)
+						break;
+					flush();
+					w.Write((byte)1);
+				}
+			}
+			flush();
+
+			WriteRecord(RecordID.EXTSST, Data(e =>
+			{
+				e.Write((short)bucketSize);
+				for (int i = 0; i < bucketPositions.Count; i++)
+				{
+					e.Write((int)bucketPositions[i]);
+					e.Write((short)bucketOffsets[i]);
+					e.Write((short)0);
+				}
+			}));
+		}
+
+		#endregion
+
+		#region Styles
+
+		/// <summary>
+		/// Builds the FONT and XF records to write. Equal fonts are written once; a cell XF equal to
+		/// one before it is written as that one, so that xfMap gives each model XF its written index.
+		/// </summary>
+		void BuildStyles()
+		{
+			ExcelCellFontCollection modelFonts = workbook.Fonts;
+			for (int i = 0; i < modelFonts.Count && i < 4; i++)
+				fonts.Add(modelFonts[i]);
+
+			XFCollection table = workbook.XfTable;
+			xfMap = new int[table.Count];
+			Dictionary<string, int> written = new Dictionary<string, int>();
+			for (int i = 0; i < table.Count; i++)
+			{
+				byte[] record = XFData(table[i]);
+				string key = Convert.ToBase64String(record);
+				int index;
+				if (i > DefaultCellXF && !table[i].IsStyle && written.TryGetValue(key, out index))
+				{
+					xfMap[i] = index;
+					continue;
+				}
+				xfMap[i] = xfRecords.Count;
+				written[key] = xfRecords.Count;
+				xfRecords.Add(record);
+			}
+			// A cell XF names its parent style XF by the index it is written as.
+			for (int i = 0; i < table.Count; i++)
+			{
+				if (!table[i].IsStyle && table[i].ParentIndex < table.Count)
+				{
+					byte[] record = xfRecords[xfMap[i]];
+					int flags = BitConverter.ToUInt16(record, 4) & 0x000F | xfMap[table[i].ParentIndex] << 4;
+					record[4] = (byte)flags;
+					record[5] = (byte)(flags >> 8);
+				}
+			}
+		}
+
+		/// <summary>
+		/// The BIFF font index of a font: its place among the written fonts (adding it when no equal
+		/// one is there), one more from the fifth on, as BIFF has no font 4.
+		/// </summary>
+		int FontIndex(ExcelCellFont font)
+		{
+			int index = fonts.IndexOf(font);
+			if (index < 0)
+				index = fonts.FindIndex(f => f.SameAs(font));
+			if (index < 0)
+			{
+				index = fonts.Count;
+				fonts.Add(font);
+			}
+			return index < 4 ? index : index + 1;
+		}
+
+		/// <summary>
+		/// An XF record's data (MS-XLS 2.4.353), as the XF reader reads it.
+		/// </summary>
+		byte[] XFData(XF xf)
+		{
+			ExcelCellFont font = xf.Font;
+			if (font == null)
+				font = workbook.Fonts[Math.Min(xf.FontIndex, workbook.Fonts.Count - 1)];
+			int fontIndex = FontIndex(font);
+			byte fill = (byte)xf.FillPattern > 18 ? (byte)1 : (byte)xf.FillPattern;
+			uint border1 = (uint)(xf.LeftLineStyle & 0x0F) | (uint)(xf.RightLineStyle & 0x0F) << 4 |
+				(uint)(xf.TopLineStyle & 0x0F) << 8 | (uint)(xf.BottomLineStyle & 0x0F) << 12 |
+				(uint)ColorIndex(xf.LeftLineColor, 64) << 16 | (uint)ColorIndex(xf.RightLineColor, 64) << 23 |
+				(uint)(xf.Diagonal & 0x03) << 30;
+			uint border2 = (uint)ColorIndex(xf.TopLineColor, 64) | (uint)ColorIndex(xf.BottomLineColor, 64) << 7 |
+				(uint)ColorIndex(xf.DiagonalLineColor, 64) << 14 | (uint)(xf.DiagonalLineStyle & 0x0F) << 21 |
+				(uint)fill << 26;
+			return Data(w =>
+			{
+				w.Write((ushort)fontIndex);
+				w.Write((ushort)xf.FormatIndex);
+				w.Write((ushort)((xf.Locked ? 0x01 : 0) | (xf.Hidden ? 0x02 : 0) | (xf.IsStyle ? 0x04 : 0) |
+					(xf.IsStyle ? 0xFFF : xf.ParentIndex & 0xFFF) << 4));
+				w.Write((byte)(xf.HorizontalAlignment & 0x07 | (xf.WrapText ? 0x08 : 0) | ((int)xf.VerticalAlignment & 0x07) << 4));
+				w.Write(xf.Rotation);
+				w.Write((byte)(xf.Indent & 0x0F | (xf.ShrinkToFit ? 0x10 : 0)));
+				w.Write((byte)(xf.UsedAttributes & 0xFC));
+				w.Write(border1);
+				w.Write(border2);
+				w.Write((ushort)(ColorIndex(xf.FillForegroundColor, 64) | ColorIndex(xf.FillBackgroundColor, 65) << 7));
+			});
+		}
+
+		/// <summary>
+		/// Writes a STYLE record as read, naming its style XF by the index it is written as.
+		/// </summary>
+		internal void WriteStyle(DefinedStyle style)
+		{
+			byte[] data = (byte[])style.Data.Clone();
+			int ixfe = BitConverter.ToUInt16(data, 0) & 0xF000 |
+				(style.XFIndex < xfMap.Length ? xfMap[style.XFIndex] : 0);
+			data[0] = (byte)ixfe;
+			data[1] = (byte)(ixfe >> 8);
+			WriteRecord(RecordID.STYLE, data);
+		}
+
+		/// <summary>
+		/// The palette index of a colour; the given system colour for the automatic one.
+		/// </summary>
+		static int ColorIndex(System.Drawing.Color color, int automatic)
+		{
+			return color.IsEmpty ? automatic : ColorPalette.GetIndex(color);
+		}
+
+		/// <summary>
+		/// The XF index a cell record names for the model's XF.
+		/// </summary>
+		int CellXF(BasicExcelCell cell)
+		{
+			int index = cell.CellXF == null ? DefaultCellXF : cell.CellXF.Index;
+			return index >= 0 && index < xfMap.Length ? xfMap[index] : xfMap[DefaultCellXF];
+		}
+
+		#endregion
+
+		#region Sheets
+
+		/// <summary>
+		/// The cells of a sheet that hold a value, a formula or a style of their own, in row and
+		/// column order, with their strings added to the shared strings.
+		/// </summary>
+		List<BasicExcelCell> CollectCells(ExcelWorksheet sheet)
+		{
+			List<BasicExcelCell> cells = new List<BasicExcelCell>();
+			foreach (ExcelRow row in sheet.Rows.GetRows())
+			{
+				foreach (BasicExcelCell cell in row.GetCells())
+				{
+					if (cell.Value == null && !cell.IsFormula && (cell.CellXF == null || cell.CellXF.Index == DefaultCellXF))
+						continue;
+					cells.Add(cell);
+					string text = cell.IsFormula && cell._RPN != null ? null : cell.Value as string;
+					if (text != null && cell.CellType != TypeOfCells.BoolErr && text.Length > 0)
+					{
+						sharedTotal++;
+						if (!sharedIndex.ContainsKey(text))
+						{
+							sharedIndex[text] = sharedStrings.Count;
+							sharedStrings.Add(text);
+						}
+					}
+				}
+			}
+			return cells;
+		}
+
+		/// <summary>
+		/// Writes a worksheet substream.
+		/// </summary>
+		void WriteSheet(ExcelWorksheet sheet, int sheetIndex, List<BasicExcelCell> cells)
+		{
+			WriteBOF(TypeBOF.Worksheet);
+			if (sheet._Header != null && sheet._Header.HasText)
+				sheet._Header.GetStream().WriteTo(stream);
+			if (sheet._Footer != null && sheet._Footer.HasText)
+				sheet._Footer.GetStream().WriteTo(stream);
+			WriteColumns(sheet);
+
+			int firstRow = int.MaxValue, lastRow = -1, firstColumn = int.MaxValue, lastColumn = -1;
+			foreach (BasicExcelCell cell in cells)
+			{
+				firstRow = Math.Min(firstRow, cell.CellIndex.RowIndex);
+				lastRow = Math.Max(lastRow, cell.CellIndex.RowIndex);
+				firstColumn = Math.Min(firstColumn, cell.CellIndex.ColumnIndex);
+				lastColumn = Math.Max(lastColumn, cell.CellIndex.ColumnIndex);
+			}
+			WriteRecord(RecordID.DIMENSIONS, Data(w =>
+			{
+				w.Write(lastRow < 0 ? 0 : firstRow);
+				w.Write(lastRow + 1);
+				w.Write((short)(lastRow < 0 ? 0 : firstColumn));
+				w.Write((short)(lastColumn + 1));
+				w.Write((short)0);
+			}));
+
+			foreach (BasicExcelCell cell in cells)
+				WriteCell(cell);
+
+			ExcelViewOptions view = sheet._ViewOptions;
+			bool active = sheetIndex == Math.Max(0, Math.Min(workbook._Options.ActiveWorksheet, workbook.Worksheets.Count - 1));
+			WriteRecord(RecordID.WINDOW_2, Data(w =>
+			{
+				// The view's option bits (no frozen panes: no PANE record is written); selected and
+				// shown in the window when active.
+				w.Write((short)((view.ShowFormulas ? 0x0001 : 0) | (view.ShowGridLines ? 0x0002 : 0) |
+					(view.ShowHeaders ? 0x0004 : 0) | (view.ShowZeros ? 0x0010 : 0) |
+					(view.DefaultGridColor ? 0x0020 : 0) | (view.RightToLeft ? 0x0040 : 0) |
+					(view.ShowOutline ? 0x0080 : 0) | (active ? 0x0600 : 0) | (view.PageBreakPreview ? 0x0800 : 0)));
+				w.Write((short)0);
+				w.Write((short)0);
+				w.Write(0x00000040);
+				w.Write((short)0);
+				w.Write((short)0);
+				w.Write(0);
+			}));
+
+			List<MergedCellRange> merged = sheet.MergedRanges;
+			// At most 1026 ranges a record.
+			for (int start = 0; start < merged.Count; start += 1026)
+			{
+				int count = Math.Min(1026, merged.Count - start);
+				WriteRecord(RecordID.MERGEDCELLS, Data(w =>
+				{
+					w.Write((short)count);
+					for (int i = start; i < start + count; i++)
+					{
+						w.Write((short)merged[i].FirstRow);
+						w.Write((short)merged[i].LastRow);
+						w.Write((short)merged[i].FirstColumn);
+						w.Write((short)merged[i].LastColumn);
+					}
+				}));
+			}
+			WriteRecord(RecordID.EOF, new byte[0]);
+		}
+
+		/// <summary>
+		/// Copies the DEFCOLWIDTH and COLINFO records: DEFCOLWIDTH with the sheet's default width
+		/// (pixels, 8 to a character, as the reader sets it), each COLINFO's XF index as it is written.
+		/// </summary>
+		void WriteColumns(ExcelWorksheet sheet)
+		{
+			byte[] data = sheet.ColumnWidths.GetStream().ToArray();
+			for (int offset = 0; offset + 4 <= data.Length; offset += 4 + BitConverter.ToUInt16(data, offset + 2))
+			{
+				if (BitConverter.ToInt16(data, offset) == (short)RecordID.DEFCOLWIDT)
+				{
+					data[offset + 4] = (byte)(sheet.DefaultColumnWidth / 8);
+					data[offset + 5] = (byte)(sheet.DefaultColumnWidth / 8 >> 8);
+				}
+				else if (BitConverter.ToInt16(data, offset) == (short)RecordID.COLINFO)
+				{
+					int xf = BitConverter.ToUInt16(data, offset + 10);
+					xf = xf < xfMap.Length ? xfMap[xf] : xfMap[DefaultCellXF];
+					data[offset + 10] = (byte)xf;
+					data[offset + 11] = (byte)(xf >> 8);
+				}
+			}
+			writer.Write(data);
+		}
+
+		/// <summary>
+		/// Writes a cell's record: FORMULA (with a STRING record after a string result), NUMBER,
+		/// BOOLERR, LABELSST or BLANK.
+		/// </summary>
+		void WriteCell(BasicExcelCell cell)
+		{
+			int row = cell.CellIndex.RowIndex, column = cell.CellIndex.ColumnIndex, xf = CellXF(cell);
+			Action<BinaryWriter> header = w =>
+			{
+				w.Write((ushort)row);
+				w.Write((ushort)column);
+				w.Write((ushort)xf);
+			};
+
+			if (cell.IsFormula && cell._RPN != null)
+			{
+				object result = cell._Value;
+				string text = result as string;
+				bool isError = text != null && ErrorCode(text) >= 0 && cell.CellType != TypeOfCells.LabelSST;
+				byte[] rpn = FormulaParser.RemoveNegativeIndex(cell._RPN);
+				WriteRecord(RecordID.FORMULA, Data(w =>
+				{
+					header(w);
+					if (result is bool || isError || text != null)
+					{
+						w.Write((byte)(result is bool ? 1 : isError ? 2 : text.Length == 0 ? 3 : 0));
+						w.Write((byte)0);
+						w.Write((byte)(result is bool ? ((bool)result ? 1 : 0) : isError ? ErrorCode(text) : 0));
+						w.Write((byte)0);
+						w.Write((short)0);
+						w.Write((ushort)0xFFFF);
+					}
+					else
+						w.Write(ToNumber(result));
+					w.Write((short)0);
+					w.Write(0);
+					w.Write((ushort)rpn.Length);
+					w.Write(rpn);
+				}));
+				if (text != null && text.Length > 0 && !isError)
+					WriteRecord(RecordID.STRING, Data(w => WriteString(w, text, false)));
+				return;
+			}
+
+			object value = cell.Value;
+			string label = value as string;
+			if (value is bool || label != null && cell.CellType == TypeOfCells.BoolErr && ErrorCode(label) >= 0)
+			{
+				WriteRecord(RecordID.BOOLERR, Data(w =>
+				{
+					header(w);
+					w.Write((byte)(value is bool ? ((bool)value ? 1 : 0) : ErrorCode(label)));
+					w.Write((byte)(value is bool ? 0 : 1));
+				}));
+			}
+			else if (value == null || label != null && label.Length == 0)
+				WriteRecord(RecordID.BLANK, Data(header));
+			else if (label != null)
+				WriteRecord(RecordID.LABELSST, Data(w =>
+				{
+					header(w);
+					w.Write(sharedIndex[label]);
+				}));
+			else if (value is DateTime || value is IConvertible && !(value is char))
+				WriteRecord(RecordID.NUMBER, Data(w =>
+				{
+					header(w);
+					w.Write(ToNumber(value));
+				}));
+			else
+				WriteRecord(RecordID.BLANK, Data(header));
+		}
+
+		/// <summary>
+		/// A number value as a double; a date as its serial number.
+		/// </summary>
+		double ToNumber(object value)
+		{
+			if (value is DateTime)
+				return ((DateTime)value).ToOADate() - (workbook.DMode.Is1904 ? 1462 : 0);
+			try
+			{
+				return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+			}
+			catch (Exception)
+			{
+				return 0;
+			}
+		}
+
+		/// <summary>
+		/// The BIFF8 code of an error text, or -1.
+		/// </summary>
+		static int ErrorCode(string text)
+		{
+			switch (text)
+			{
+				case "#NULL!": return 0x00;
+				case "#DIV/0!": return 0x07;
+				case "#VALUE!": return 0x0F;
+				case "#REF!": return 0x17;
+				case "#NAME?": return 0x1D;
+				case "#NUM!": return 0x24;
+				case "#N/A": return 0x2A;
+				default: return -1;
+			}
+		}
+
+		#endregion
 	}
 
+	/// <summary>
+	/// Writes a named cell style as its STYLE record.
+	/// </summary>
+	internal partial class DefinedStyle
+	{
+		/// <summary>
+		/// Writes the STYLE record, its style XF as the writer writes it.
+		/// </summary>
+		internal void WriteTo(WorkbookWriter writer)
+		{
+			writer.WriteStyle(this);
+		}
+	}
 }
