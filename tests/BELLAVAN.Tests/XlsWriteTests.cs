@@ -181,11 +181,9 @@ namespace BELLAVAN.Tests
 			first.Cells[1, 0].Style.WrapText = true;             // a blank cell with a style of its own
 			BasicExcelCell sum = first.Cells[1, 1];
 			sum._RPN = new byte[] { 0x1E, 2, 0, 0x1E, 3, 0, 0x03 };   // 2+3
-			sum.IsFormula = true;
 			sum._Value = 5.0;
 			BasicExcelCell joined = first.Cells[1, 2];
 			joined._RPN = new byte[] { 0x17, 2, 0, (byte)'a', (byte)'b' };
-			joined.IsFormula = true;
 			joined._Value = "ab";
 			first.Cells[0, 1].Style.Font.Bold = true;
 			workbook.Formats.AddFormat(new Format(164, "0.000"));
