@@ -255,7 +255,7 @@ namespace BELLAVAN.Tests
 			// split inside its characters.
 			for (int r = 0; r < 600; r++)
 				sheet.Cells[r, 0].Value = "string number " + r.ToString("D6");
-			string longText = new StringBuilder().Insert(0, "\u00e9long ", 1000).ToString().Substring(0, 9000);
+			string longText = new StringBuilder().Insert(0, "\u00e9long ", 2000).ToString().Substring(0, 9000);
 			sheet.Cells[600, 0].Value = longText;
 			sheet.Cells[601, 0].Value = "string number 000007";
 

@@ -412,11 +412,11 @@ namespace BELLAVAN.Spreadsheet
 			{
 				foreach (BasicExcelCell cell in row.GetCells())
 				{
-					if (cell.Value == null && !cell.IsFormula && (cell.CellXF == null || cell.CellXF.Index == DefaultCellXF))
+					if (IsEmpty(cell.Value) && !cell.IsFormula && (cell.CellXF == null || cell.CellXF.Index == DefaultCellXF))
 						continue;
 					cells.Add(cell);
-					string text = cell.IsFormula && cell._RPN != null ? null : cell.Value as string;
-					if (text != null && cell.CellType != TypeOfCells.BoolErr && text.Length > 0)
+					string text = cell.IsFormula ? null : Label(cell.Value);
+					if (text != null && text.Length > 0 && !IsError(cell))
 					{
 						sharedTotal++;
 						if (!sharedIndex.ContainsKey(text))
@@ -539,11 +539,11 @@ namespace BELLAVAN.Spreadsheet
 				w.Write((ushort)xf);
 			};
 
-			if (cell.IsFormula && cell._RPN != null)
+			if (cell.IsFormula)
 			{
 				object result = cell._Value;
-				string text = result as string;
-				bool isError = text != null && ErrorCode(text) >= 0 && cell.CellType != TypeOfCells.LabelSST;
+				string text = Label(result);
+				bool isError = text != null && ErrorCode(text) >= 0;
 				byte[] rpn = FormulaParser.RemoveNegativeIndex(cell._RPN);
 				WriteRecord(RecordID.FORMULA, Data(w =>
 				{
@@ -570,8 +570,8 @@ namespace BELLAVAN.Spreadsheet
 			}
 
 			object value = cell.Value;
-			string label = value as string;
-			if (value is bool || label != null && cell.CellType == TypeOfCells.BoolErr && ErrorCode(label) >= 0)
+			string label = Label(value);
+			if (value is bool || IsError(cell))
 			{
 				WriteRecord(RecordID.BOOLERR, Data(w =>
 				{
@@ -580,7 +580,7 @@ namespace BELLAVAN.Spreadsheet
 					w.Write((byte)(value is bool ? 0 : 1));
 				}));
 			}
-			else if (value == null || label != null && label.Length == 0)
+			else if (IsEmpty(value) || label != null && label.Length == 0)
 				WriteRecord(RecordID.BLANK, Data(header));
 			else if (label != null)
 				WriteRecord(RecordID.LABELSST, Data(w =>
@@ -588,14 +588,37 @@ namespace BELLAVAN.Spreadsheet
 					header(w);
 					w.Write(sharedIndex[label]);
 				}));
-			else if (value is DateTime || value is IConvertible && !(value is char))
+			else
 				WriteRecord(RecordID.NUMBER, Data(w =>
 				{
 					header(w);
 					w.Write(ToNumber(value));
 				}));
-			else
-				WriteRecord(RecordID.BLANK, Data(header));
+		}
+
+		static bool IsEmpty(object value)
+		{
+			return value == null || value is DBNull;
+		}
+
+		/// <summary>
+		/// The text a value is written as: a string, or the text of a value that is neither a
+		/// number, a date nor a bool; null for those.
+		/// </summary>
+		static string Label(object value)
+		{
+			if (value is string)
+				return (string)value;
+			return value is char || !IsEmpty(value) && !(value is IConvertible) ? value.ToString() : null;
+		}
+
+		/// <summary>
+		/// True for an error value: a BOOLERR cell holding an error's text.
+		/// </summary>
+		static bool IsError(BasicExcelCell cell)
+		{
+			string text = cell.Value as string;
+			return cell.CellType == TypeOfCells.BoolErr && text != null && ErrorCode(text) >= 0;
 		}
 
 		/// <summary>
@@ -605,14 +628,7 @@ namespace BELLAVAN.Spreadsheet
 		{
 			if (value is DateTime)
 				return ((DateTime)value).ToOADate() - (workbook.DMode.Is1904 ? 1462 : 0);
-			try
-			{
-				return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
-			}
-			catch (Exception)
-			{
-				return 0;
-			}
+			return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
