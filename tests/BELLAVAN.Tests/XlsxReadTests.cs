@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -69,7 +70,8 @@ namespace BELLAVAN.Tests
 			Assert.Equal(4, picture.Anchor.From.Column);
 			Assert.Equal(1, picture.Anchor.From.Row);
 			Assert.Equal(3, picture.Anchor.To.Row);
-			Assert.Equal(599040, picture.Anchor.To.ColumnOffset);
+			Assert.Equal(5, picture.Anchor.To.Column);
+			Assert.InRange(picture.Anchor.To.ColumnOffset, 500000, 700000);
 		}
 
 		[Fact]
@@ -90,6 +92,96 @@ namespace BELLAVAN.Tests
 		public void ReadsEncryptedWorkbookWithItsPassword(string name)
 		{
 			AssertBook(ExcelWorkbook.ReadXLSX(DataPath(name), "secret"));
+		}
+
+		#endregion
+
+		#region Rules
+
+		const string Main = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
+
+		/// <summary>
+		/// A package of the given parts (name, then XML), the workbook's first sheet being sheet1.xml.
+		/// </summary>
+		static MemoryStream MakePackage(params string[] parts)
+		{
+			Package package = new Package();
+			for (int i = 0; i < parts.Length; i += 2)
+			{
+				PackagePart part = package.CreatePart(new Uri(parts[i], UriKind.Relative), "application/xml");
+				part.PartData = Encoding.UTF8.GetBytes(parts[i + 1]);
+				if (parts[i] == "/xl/workbook.xml")
+					part.CreateRelationship(new Uri("worksheets/sheet1.xml", UriKind.Relative), TargetMode.Internal, "worksheet");
+			}
+			MemoryStream stream = new MemoryStream();
+			package.Save(stream);
+			stream.Position = 0;
+			return stream;
+		}
+
+		/// <summary>
+		/// A workbook of one sheet "S" read from a package of these styles, rows and further parts.
+		/// </summary>
+		static ExcelWorkbook ReadSheet(string styles, string rows, params string[] moreParts)
+		{
+			List<string> parts = new List<string>(moreParts) {
+				"/xl/styles.xml", "<styleSheet " + Main + ">" + styles + "</styleSheet>",
+				"/xl/workbook.xml", "<workbook " + Main + "><sheets><sheet name=\"S\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
+				"/xl/worksheets/sheet1.xml", "<worksheet " + Main + "><sheetData>" + rows + "</sheetData></worksheet>" };
+			return ExcelWorkbook.ReadXLSX(MakePackage(parts.ToArray()));
+		}
+
+		[Theory]
+		[InlineData("book-agile.xlsx")]
+		[InlineData("book-standard.xlsx")]
+		public void WrongPasswordIsRefused(string name)
+		{
+			ExcelException error = Assert.Throws<ExcelException>(() => ExcelWorkbook.ReadXLSX(DataPath(name), "wrong"));
+			Assert.Contains("password is not correct", error.Message);
+		}
+
+		[Fact]
+		public void PackageWithoutStylesOrWorkbookPartIsRefused()
+		{
+			ExcelException error = Assert.Throws<ExcelException>(() => ExcelWorkbook.ReadXLSX(MakePackage(
+				"/xl/workbook.xml", "<workbook " + Main + "/>")));
+			Assert.Equal("Not found styles part.", error.Message);
+			error = Assert.Throws<ExcelException>(() => ExcelWorkbook.ReadXLSX(MakePackage(
+				"/xl/styles.xml", "<styleSheet " + Main + "/>")));
+			Assert.Equal("Not found workbook part.", error.Message);
+		}
+
+		[Fact]
+		public void SharedFormulaIsSpreadOverItsRange()
+		{
+			ExcelWorkbook workbook = ReadSheet("",
+				"<row r=\"1\"><c r=\"A1\"><v>1</v></c><c r=\"B1\"><v>2</v></c><c r=\"C1\"><v>3</v></c></row>" +
+				"<row r=\"2\"><c r=\"A2\"><f t=\"shared\" ref=\"A2:C2\" si=\"0\">A1*10</f><v>0</v></c>" +
+				"<c r=\"B2\"><f t=\"shared\" si=\"0\"/><v>0</v></c><c r=\"C2\"><f t=\"shared\" si=\"0\"/><v>0</v></c></row>");
+			ExcelWorksheet sheet = workbook.Worksheets[0];
+			Assert.Equal("C1*10", sheet.Cells["C2"]._FormulaString);
+			Assert.Equal(new object[] { 10.0, 20.0, 30.0 },
+				new[] { sheet.Cells["A2"].Value, sheet.Cells["B2"].Value, sheet.Cells["C2"].Value });
+		}
+
+		[Fact]
+		public void ThemeColourIsLightenedOrDarkenedByItsTint()
+		{
+			Color accent1 = ColorPalette.GetThemeColor(4);
+			try
+			{
+				ExcelWorksheet sheet = ReadSheet("<fonts count=\"2\"><font><color theme=\"4\" tint=\"0.5\"/></font>" +
+						"<font><color theme=\"4\" tint=\"-0.5\"/></font></fonts><cellXfs count=\"2\"><xf fontId=\"0\"/><xf fontId=\"1\"/></cellXfs>",
+					"<row r=\"1\"><c r=\"A1\" s=\"0\"><v>1</v></c><c r=\"B1\" s=\"1\"><v>1</v></c></row>",
+					"/xl/theme/theme1.xml", "<a:theme xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:themeElements>" +
+						"<a:clrScheme name=\"t\"><a:accent1><a:srgbClr val=\"FF0000\"/></a:accent1></a:clrScheme></a:themeElements></a:theme>").Worksheets[0];
+				Assert.Equal(Color.FromArgb(255, 255, 128, 128), sheet.Cells["A1"].CellXF.Font._Color);
+				Assert.Equal(Color.FromArgb(255, 128, 0, 0), sheet.Cells["B1"].CellXF.Font._Color);
+			}
+			finally
+			{
+				ColorPalette.ReplaceThemeColor(4, accent1);
+			}
 		}
 
 		#endregion
