@@ -110,7 +110,7 @@ namespace BELLAVAN.Tests
 		[InlineData("Formulas.xlsx")]
 		public void SharedFormulaComputesEachCellOfItsRange(string name)
 		{
-			// C1:C5 hold the shared formula A1*2 in both files; D1:D4 SUM(A1:A2)+C1 is shared in the .xls.
+			// C1:C5 hold the shared formula A1*2 and E1:E4 SUM(A1:A2)+C1+$A$1-2, after an empty D.
 			ExcelWorksheet sheet = Read(name).Worksheets[0];
 			double[] columnA = { 2, 3, 0.5, 1000, 4 };
 			for (int row = 0; row < 5; row++)
@@ -120,11 +120,11 @@ namespace BELLAVAN.Tests
 			}
 			for (int row = 0; row < 4; row++)
 			{
-				Assert.Equal("SUM(A" + (row + 1) + ":A" + (row + 2) + ")+C" + (row + 1), sheet.Cells[row, 3]._FormulaString);
-				AssertValue(columnA[row] + columnA[row + 1] + columnA[row] * 2, sheet.Cells[row, 3].Value, "D" + (row + 1));
+				Assert.Equal("SUM(A" + (row + 1) + ":A" + (row + 2) + ")+C" + (row + 1) + "+$A$1-2", sheet.Cells[row, 4]._FormulaString);
+				AssertValue(columnA[row] + columnA[row + 1] + columnA[row] * 2, sheet.Cells[row, 4].Value, "E" + (row + 1));
 			}
-			// E1 is C5+1, computed before C5: C5's new value computes it again.
-			AssertValue(9.0, sheet.Cells[0, 4].Value, "E1");
+			// F1 is C5+1, computed before C5: C5's new value computes it again.
+			AssertValue(9.0, sheet.Cells[0, 5].Value, "F1");
 		}
 
 		[Theory]

@@ -1682,7 +1682,7 @@ namespace BELLAVAN.Spreadsheet
 					{
 						if (cells[ci].IsFormula)
 						{
-							FormulaParser.ReplaceAreaNToArea(ref cells[ci]._RPN, ri, ci);
+							FormulaParser.ReplaceAreaNToArea(ref cells[ci]._RPN, cells[ci].CellIndex.RowIndex, cells[ci].CellIndex.ColumnIndex);
 
 							if (FormulaParser.IsRefOnMissingSpreadsheet(cells[ci]._RPN, Worksheets[wsi]))
 							{

@@ -1889,14 +1889,7 @@ namespace BELLAVAN.Spreadsheet
 							RPN[i] = 0x44;
 						else
 							RPN[i] = 0x64;
-					UInt16 wRw = BitConverter.ToUInt16(RPN, i + 1);
-					SByte bCol = (SByte)RPN[(i + 3)];
-					short RwRef = (short)(RowIndex + wRw);
-					byte[] rwBytes = BitConverter.GetBytes(RwRef);
-					byte ColRef = (byte)(ColIndex + bCol);
-					RPN[i + 1] = rwBytes[0];
-					RPN[i + 2] = rwBytes[1];
-					RPN[i + 3] = ColRef;
+					ShiftRelative(RPN, i + 1, i + 3, RowIndex, ColIndex);
 					i = i + 4;
 				}
 			return RPN;
@@ -2031,20 +2024,9 @@ namespace BELLAVAN.Spreadsheet
 					case 0x2D + 32:
 					case 0x2D + 64:
 						OriginalRPN[i] = (byte)(OriginalRPN[i] - 0x08);
-						Int16 wRw = BitConverter.ToInt16(OriginalRPN, i + 1);
-						Int16 RwRef = (short)(RowIndex + wRw);
-						byte[] rows = BitConverter.GetBytes(RwRef);
-						OriginalRPN[i + 1] = rows[0];
-						OriginalRPN[i + 2] = rows[1];
-						wRw = BitConverter.ToInt16(OriginalRPN, i + 3);
-						RwRef = (short)(RowIndex + wRw);
-						rows = BitConverter.GetBytes(RwRef);
-						OriginalRPN[i + 3] = rows[0];
-						OriginalRPN[i + 4] = rows[1];
-						byte ColRef = (byte)(ColumnIndex + OriginalRPN[i + 5]);
-						OriginalRPN[i + 5] = ColRef;
-						ColRef = (byte)(ColumnIndex + OriginalRPN[i + 7]);
-						OriginalRPN[i + 7] = ColRef;
+						ShiftRelative(OriginalRPN, i + 1, i + 5, RowIndex, ColumnIndex);
+						ShiftRelative(OriginalRPN, i + 3, i + 7, RowIndex, ColumnIndex);
+						i += 8;
 						break;
 				}
 		}
@@ -2075,11 +2057,7 @@ namespace BELLAVAN.Spreadsheet
 					case 0x24:
 					case 0x44:
 					case 0x64:
-						Int16 buff = BitConverter.ToInt16(RPNAns, i + 1);
-						Byte[] Bbytes = BitConverter.GetBytes((Int16)(buff + RowIndex));
-						RPNAns[i + 1] = Bbytes[0];
-						RPNAns[i + 2] = Bbytes[1];
-						RPNAns[i + 3] += (byte)ColIndex;
+						ShiftRelative(RPNAns, i + 1, i + 3, RowIndex, ColIndex);
 						i += 4;
 						break;
 					case 0x22:
@@ -2090,6 +2068,8 @@ namespace BELLAVAN.Spreadsheet
 					case 0x25:
 					case 0x45:
 					case 0x65:
+						ShiftRelative(RPNAns, i + 1, i + 5, RowIndex, ColIndex);
+						ShiftRelative(RPNAns, i + 3, i + 7, RowIndex, ColIndex);
 						i += 8;
 						break;
 					case 0x3A:
@@ -2104,6 +2084,18 @@ namespace BELLAVAN.Spreadsheet
 						break;
 				}
 			return RPNAns;
+		}
+
+		/// <summary>
+		/// Adds the offsets to the relative parts of a reference of a shared formula: the row at
+		/// RowPos, the column at ColPos with its flags after it (0x80 row relative, 0x40 column relative).
+		/// </summary>
+		private static void ShiftRelative(byte[] RPN, int RowPos, int ColPos, int RowOffset, int ColOffset)
+		{
+			if ((RPN[ColPos + 1] & 0x80) != 0)
+				BitConverter.GetBytes((Int16)(BitConverter.ToInt16(RPN, RowPos) + RowOffset)).CopyTo(RPN, RowPos);
+			if ((RPN[ColPos + 1] & 0x40) != 0)
+				RPN[ColPos] = (byte)(RPN[ColPos] + ColOffset);
 		}
 
 		internal static bool IsRefOnMissingSpreadsheet(byte[] RPN, ExcelWorksheet Wsheet)

@@ -411,7 +411,7 @@ namespace BELLAVAN.Spreadsheet
 		public FunctionTIME(int locationId)
 		{
 			string[] Names = { "TIME", "TID", "ZEIT", "NSHORA", "TEMPS", "ORARIO", "TEMPO" };
-			_ID = 65;
+			_ID = 66;
 			_Name = "TIME";
 			LocalName = Names[locationId];
 			_MinPar = 3;
