@@ -202,6 +202,8 @@ namespace BELLAVAN.Tests
 		[InlineData(1.0, "IF(A1>2;\"big\")", false)]
 		[InlineData(0.0, "IF(A1;1;2)", 2.0)]
 		[InlineData("x", "IF(A1;1;2)", "#VALUE!")]
+		[InlineData(1.0, "IF(A2>=0;1;2)", 1.0)]
+		[InlineData(1.0, "IF(A2>0;1;2)", 2.0)]
 		public void IfTakesTwoOrThreeArguments(object a1, string formula, object expected)
 		{
 			AssertValue(expected, Compute(formula, NewSheet(a1)), formula);
@@ -218,6 +220,14 @@ namespace BELLAVAN.Tests
 			AssertValue(2.0, Compute("SUM(A2)", sheet), "SUM(A2)");
 			AssertValue(7.0, Compute("SUM(A1;A2;4)", sheet), "SUM(A1;A2;4)");
 			AssertValue("#N/A", Compute("SUM(A1:A4)", sheet), "SUM(A1:A4)");
+		}
+
+		[Fact]
+		public void SpaceAndVolatileTokensOfAnXlsFormulaAreSkipped()
+		{
+			// 1 tAttrSpace + tAttrVolatile 2 tAttrSpace +
+			byte[] rpn = { 0x1E, 1, 0, 0x19, 0x41, 0, 1, 0x1E, 2, 0, 0x19, 0x40, 0, 1, 0x03 };
+			Assert.Equal(3.0, FormulaParser.Calculate(rpn, null));
 		}
 
 		[Fact]

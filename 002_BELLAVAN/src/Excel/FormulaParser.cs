@@ -1323,10 +1323,10 @@ namespace BELLAVAN.Spreadsheet
 							morethan = new double[2];
 							for (int j = 0; j < (morethan.Length); j++)
 							{
-								if (!Functions.IsDouble(stack.Peek()))
+								if (!Functions.IsDouble(stack.Peek()) && stack.Peek().ToString() != "")
 									throw new OperandOfFunctionException("Operand in peak of stack is not double. Operation >=.");
 								else
-									morethan[j] = Convert.ToDouble(stack.Pop());
+									morethan[j] = Functions.ObjectToDouble(new object[] { stack.Pop() })[0];
 							}
 							bool bmorethan;
 							if (morethan[1] >= morethan[0])
@@ -1341,10 +1341,10 @@ namespace BELLAVAN.Spreadsheet
 							more = new double[2];
 							for (int j = 0; j < (more.Length); j++)
 							{
-								if (!Functions.IsDouble(stack.Peek()))
+								if (!Functions.IsDouble(stack.Peek()) && stack.Peek().ToString() != "")
 									throw new OperandOfFunctionException("Operand in peak of stack is not double. Operation >.");
 								else
-									more[j] = Convert.ToDouble(stack.Pop());
+									more[j] = Functions.ObjectToDouble(new object[] { stack.Pop() })[0];
 							}
 							bool bmore;
 							if (more[1] > more[0])
@@ -1399,8 +1399,11 @@ namespace BELLAVAN.Spreadsheet
 						case 0x19:
 							switch (RPN[i + 1])
 							{
+								case 0x1:
 								case 0x2:
 								case 0x8:
+								case 0x40:
+								case 0x41:
 									i = i + 3;
 									continue;
 								case 0x10:
