@@ -74,7 +74,6 @@ namespace BELLAVAN.Packaging
 			List<string> names = new List<string>();
 			using (ZipFile zip = new ZipFile(stream, true))
 			{
-				zip.IsStreamOwner = false;
 				foreach (ZipEntry entry in zip)
 				{
 					if (!entry.IsFile)
