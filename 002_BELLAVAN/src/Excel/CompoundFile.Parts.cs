@@ -9,7 +9,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The 512-byte header of a compound file (MS-CFB version 3, 512-byte sectors).
 	/// </summary>
-	internal partial class XlsHeader
+	internal class XlsHeader
 	{
 		static readonly byte[] Signature = { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 };
 
@@ -104,7 +104,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The file allocation table: for each sector, the next sector of its chain.
 	/// </summary>
-	internal partial class FatTable
+	internal class FatTable
 	{
 		/// <summary>The table's entries.</summary>
 		protected List<int> entries = new List<int>();
@@ -193,7 +193,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The mini FAT: the chains of the 64-byte sectors of the mini stream.
 	/// </summary>
-	internal partial class MiniFatTable : FatTable
+	internal class MiniFatTable : FatTable
 	{
 		/// <summary>
 		/// An empty table (files written here keep every stream out of the mini stream).
@@ -215,7 +215,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The sectors of a file (or of its mini stream) in order.
 	/// </summary>
-	internal partial class SectorCollection
+	internal class SectorCollection
 	{
 		List<Sector> sectors = new List<Sector>();
 
@@ -259,7 +259,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The directory of a compound file: its storages and streams below the root storage.
 	/// </summary>
-	internal partial class Directory
+	internal class Directory
 	{
 		const int EntrySize = 128;
 
@@ -405,7 +405,7 @@ namespace BELLAVAN.Spreadsheet
 	/// One 128-byte directory entry: a storage, a stream or the root storage. Entries compare as
 	/// MS-CFB orders siblings: the shorter name first, then by upper-case name.
 	/// </summary>
-	internal partial class DirectoryEntry : IComparable<DirectoryEntry>
+	internal class DirectoryEntry : IComparable<DirectoryEntry>
 	{
 		/// <summary>
 		/// A new entry of the given type (1 storage, 2 stream, 5 root, 0 unused).
@@ -497,7 +497,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A red-black tree (insertion only) ordered by the items' default comparer.
 	/// </summary>
-	internal partial class RedBlackTree<T>
+	internal class RedBlackTree<T>
 	{
 		readonly IComparer<T> comparer = Comparer<T>.Default;
 
@@ -601,7 +601,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A node of a red-black tree; Nil is the black sentinel that stands for every leaf.
 	/// </summary>
-	internal partial class RedBlackTreeNode<T>
+	internal class RedBlackTreeNode<T>
 	{
 		internal static readonly RedBlackTreeNode<T> Nil = new RedBlackTreeNode<T>(default(T), NodeColor.Black);
 

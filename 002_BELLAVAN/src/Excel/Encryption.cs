@@ -12,7 +12,7 @@ namespace BELLAVAN.Spreadsheet
 	/// that are never encrypted (BOF, FILEPASS and a few others) and the stream position at the
 	/// start of BOUNDSHEET.
 	/// </summary>
-	internal partial class BiffDecrypter
+	internal class BiffDecrypter
 	{
 		const int BlockSize = 1024;
 
@@ -186,7 +186,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The FILEPASS record of a workbook encrypted with RC4: the salt and the encrypted verifier
 	/// and verifier hash that show whether a password is right.
 	/// </summary>
-	internal partial class FilePassRecord
+	internal class FilePassRecord
 	{
 		internal byte[] Salt;
 

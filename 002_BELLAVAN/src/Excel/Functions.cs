@@ -8,7 +8,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The registry of worksheet functions, indexed by Excel's function number, and the helpers the
 	/// formula parser uses to classify the parts of a formula.
 	/// </summary>
-	internal static partial class Functions
+	internal static class Functions
 	{
 		/// <summary>
 		/// True once InitFunctions has filled the registry.
@@ -257,7 +257,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The values of a cell range, row by row, as one operand of the evaluation stack.
 	/// </summary>
-	internal partial class _2DRef
+	internal class _2DRef
 	{
 		private readonly object[] values;
 
@@ -278,7 +278,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Base of every worksheet function: its Excel number, names, argument counts and classes.
 	/// </summary>
-	internal abstract partial class Function
+	internal abstract class Function
 	{
 		protected short _ID;
 		protected string _Name;
@@ -323,7 +323,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// IF(condition, value if true[, value if false]).
 	/// </summary>
-	internal partial class FunctionIF : Function
+	internal class FunctionIF : Function
 	{
 		public FunctionIF(int locationId)
 		{
@@ -364,7 +364,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// SUM(number1, ...): the sum of the numbers; texts and booleans of ranges are left out.
 	/// </summary>
-	internal partial class FunctionSUM : Function
+	internal class FunctionSUM : Function
 	{
 		private static readonly string[] Errors = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
 
@@ -405,7 +405,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// TIME(hour, minute, second): the time as a fraction of a day.
 	/// </summary>
-	internal partial class FunctionTIME : Function
+	internal class FunctionTIME : Function
 	{
 		public FunctionTIME(int locationId)
 		{
@@ -441,7 +441,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// FALSE(): the boolean FALSE.
 	/// </summary>
-	internal partial class FunctionFALSE : Function
+	internal class FunctionFALSE : Function
 	{
 		public FunctionFALSE(int locationId)
 		{
@@ -468,7 +468,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A formula could not be parsed or computed.
 	/// </summary>
-	internal partial class FormulaException : Exception
+	internal class FormulaException : Exception
 	{
 		public FormulaException(string message) : base(message) { }
 	}
@@ -476,7 +476,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// An operator or function is missing an operand.
 	/// </summary>
-	internal partial class NotFoundOperandException : Exception
+	internal class NotFoundOperandException : Exception
 	{
 		public NotFoundOperandException(string message) : base(message) { }
 	}
@@ -484,7 +484,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A function got an operand it cannot use.
 	/// </summary>
-	internal partial class OperandOfFunctionException : Exception
+	internal class OperandOfFunctionException : Exception
 	{
 		public OperandOfFunctionException(string message) : base(message) { }
 	}
@@ -492,7 +492,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A cell address in a formula is not valid.
 	/// </summary>
-	internal partial class AddressOfCellException : Exception
+	internal class AddressOfCellException : Exception
 	{
 		public AddressOfCellException(string message) : base(message) { }
 		public AddressOfCellException(string message, Exception inner) : base(message, inner) { }
@@ -501,7 +501,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A formula names a function that is not registered.
 	/// </summary>
-	internal partial class IdOfFunctionException : Exception
+	internal class IdOfFunctionException : Exception
 	{
 		public IdOfFunctionException(string message) : base(message) { }
 	}

@@ -15,7 +15,7 @@ namespace BELLAVAN.Spreadsheet
 	/// A worksheet of the workbook: its rows and cells, column widths, view and print options,
 	/// protection, header and footer, pictures and merged ranges.
 	/// </summary>
-	public partial class ExcelWorksheet
+	public class ExcelWorksheet
 	{
 		#region Fields
 
@@ -191,7 +191,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The worksheets of a workbook in their order.
 	/// </summary>
-	public partial class ExcelWorksheetCollection
+	public class ExcelWorksheetCollection
 	{
 		internal ExcelWorkbook ParentWbook;
 
@@ -253,7 +253,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The rows of a worksheet by index; a row is made on first use.
 	/// </summary>
-	internal partial class ExcelRowCollection
+	internal class ExcelRowCollection
 	{
 		ExcelWorksheet parentSheet;
 
@@ -397,7 +397,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The cells of a row by column index.
 	/// </summary>
-	internal partial class ExcelRowCells
+	internal class ExcelRowCells
 	{
 		ExcelRow parentRow;
 
@@ -579,7 +579,7 @@ namespace BELLAVAN.Spreadsheet
 	/// A range of cells addressed as one (an "A1:B2" address or the range of a defined name).
 	/// Setting IsMerged merges the range.
 	/// </summary>
-	public partial class ExcelCell : BasicExcelCell
+	public class ExcelCell : BasicExcelCell
 	{
 		internal MergedCellRange Range;
 
@@ -606,7 +606,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The cells of a worksheet by row and column, by A1 address or by range.
 	/// </summary>
-	public partial class ExcelCellCollection
+	public class ExcelCellCollection
 	{
 		ExcelWorksheet parentSheet;
 
@@ -659,7 +659,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A cell's zero-based row and column and its worksheet's index.
 	/// </summary>
-	internal partial class ExcelCellAddress
+	internal class ExcelCellAddress
 	{
 		internal ExcelCellAddress(int row, int column, int worksheetIndex)
 		{
@@ -678,7 +678,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Column letters.
 	/// </summary>
-	internal static partial class ExcelColumn
+	internal static class ExcelColumn
 	{
 		/// <summary>
 		/// The letters of a one-based column number (FormulaParser passes index + 1): 1 "A", 26 "Z", 27 "AA".
@@ -695,7 +695,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A column's width (1/256 of a character), hidden flag and style.
 	/// </summary>
-	internal partial class ColumnDescriptor
+	internal class ColumnDescriptor
 	{
 		internal ColumnDescriptor(int columnIndex, int columnWidth, byte hidden, BasicExcelCellStyle columnStyle)
 		{
@@ -722,7 +722,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A rectangular range of cells (zero-based, inclusive).
 	/// </summary>
-	internal partial class MergedCellRange
+	internal class MergedCellRange
 	{
 		internal int FirstRow;
 
@@ -760,7 +760,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The runs of a rich text cell; the cell's value is their text.
 	/// </summary>
-	internal partial class RichTextString
+	internal class RichTextString
 	{
 		internal List<RichTextStruct> Runs;
 
@@ -777,7 +777,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Workbook settings: the active worksheet and the CSV delimiter and encoding.
 	/// </summary>
-	public partial class WorkbookOptions
+	public class WorkbookOptions
 	{
 		internal ExcelWorkbook ParentWbook;
 
@@ -839,7 +839,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A worksheet's split or frozen panes (a PANE record).
 	/// </summary>
-	internal partial class ExcelPanes
+	internal class ExcelPanes
 	{
 		internal ExcelWorksheet ParentSheet;
 
@@ -876,7 +876,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A worksheet's print area, if it has one.
 	/// </summary>
-	internal partial class ExcelPrintArea
+	internal class ExcelPrintArea
 	{
 		internal bool IsSet;
 

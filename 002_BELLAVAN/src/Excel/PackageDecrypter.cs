@@ -10,7 +10,7 @@ namespace BELLAVAN.Spreadsheet
 	/// Decrypts a password-protected .xlsx: the EncryptionInfo and EncryptedPackage streams of its
 	/// compound file, with ECMA-376 Standard or Agile encryption (MS-OFFCRYPTO 2.3.4).
 	/// </summary>
-	internal partial class PackageDecrypter
+	internal class PackageDecrypter
 	{
 		#region Fields
 

@@ -13,7 +13,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// One BIFF record: its number, its length and its body.
 	/// </summary>
-	internal partial class GenericBiff
+	internal class GenericBiff
 	{
 		/// <summary>
 		/// Reads one record (2-byte number, 2-byte length, body) from the stream.
@@ -44,7 +44,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// Reads and writes the strings of BIFF8 records.
 	/// </summary>
-	internal static partial class StringFactory
+	internal static class StringFactory
 	{
 		/// <summary>
 		/// Reads an XLUnicodeString: a 2-byte character count, an option byte (bit 0: two bytes a
@@ -257,7 +257,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// One string of the shared string table: plain text, or rich text as runs of text each with its font.
 	/// </summary>
-	internal partial class SstEntry
+	internal class SstEntry
 	{
 		internal string Text;
 
@@ -300,7 +300,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The BOF record that opens a substream: its BIFF version and the kind of substream.
 	/// </summary>
-	internal partial class BeginOfFile
+	internal class BeginOfFile
 	{
 		internal int Version;
 
@@ -316,7 +316,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A BOUNDSHEET record: a sheet's name and whether it is hidden.
 	/// </summary>
-	internal partial class BoundSheet
+	internal class BoundSheet
 	{
 		internal string Name;
 
@@ -350,7 +350,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The workbook's BOUNDSHEET records in the order of the sheets.
 	/// </summary>
-	internal partial class BoundSheetCollection
+	internal class BoundSheetCollection
 	{
 		readonly List<BoundSheet> sheets = new List<BoundSheet>();
 
@@ -378,7 +378,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The WINDOW1 record: the workbook window's position and size, its options, the active and
 	/// first visible tab, the number of selected tabs and the tab bar's width ratio.
 	/// </summary>
-	internal partial class Window1
+	internal class Window1
 	{
 		internal short Left = 0x0168;
 		internal short Top = 0x010E;
@@ -416,7 +416,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The WINDOW2 record of a sheet: its view options (bit 9: the sheet is the active one), the
 	/// top row and left column shown and the grid line colour.
 	/// </summary>
-	internal partial class Window2
+	internal class Window2
 	{
 		internal int option;
 
@@ -438,7 +438,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The DATEMODE record: whether dates count from 1904 instead of 1900.
 	/// </summary>
-	internal partial class DateMode
+	internal class DateMode
 	{
 		internal bool Is1904;
 
@@ -462,7 +462,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A SUPBOOK record: a workbook that 3-D references point to, this one (internal) or another.
 	/// </summary>
-	internal partial class Supbook
+	internal class Supbook
 	{
 		internal int SheetCount;
 
@@ -495,7 +495,7 @@ namespace BELLAVAN.Spreadsheet
 	/// An EXTERNSHEET record: the list of sheet ranges (each of a SUPBOOK) that 3-D references
 	/// name by their index in it.
 	/// </summary>
-	internal partial class ExternSheet
+	internal class ExternSheet
 	{
 		internal List<RefStructures> Refs = new List<RefStructures>();
 
@@ -515,7 +515,7 @@ namespace BELLAVAN.Spreadsheet
 	/// One entry of EXTERNSHEET: a SUPBOOK index and the first and last sheet it spans (-2 for a
 	/// deleted sheet).
 	/// </summary>
-	internal partial class RefStructures
+	internal class RefStructures
 	{
 		internal short IndSupbook;
 
@@ -534,7 +534,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The workbook's SUPBOOK records and EXTERNSHEET entries, which 3-D references and names use.
 	/// </summary>
-	internal partial class _3DRefCollection
+	internal class _3DRefCollection
 	{
 		internal List<Supbook> Supbooks = new List<Supbook>();
 
@@ -669,7 +669,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The workbook's defined names, numbered from 1 as formulas refer to them.
 	/// </summary>
-	internal partial class DefineCellNameCollection
+	internal class DefineCellNameCollection
 	{
 		readonly List<CellName> names = new List<CellName>();
 
@@ -737,7 +737,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The DEFCOLWIDTH record: the default column width in characters.
 	/// </summary>
-	internal partial class DefColWidth
+	internal class DefColWidth
 	{
 		internal short Width;
 
@@ -751,7 +751,7 @@ namespace BELLAVAN.Spreadsheet
 	/// A COLINFO record: a range of columns with its width (1/256 of a character), format and
 	/// hidden flag.
 	/// </summary>
-	internal partial class ColInfo
+	internal class ColInfo
 	{
 		internal int FirstColumn;
 
@@ -776,7 +776,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The INDEX record of a sheet: its first row and the row after its last.
 	/// </summary>
-	internal partial class Index
+	internal class Index
 	{
 		internal int FirstRow;
 
@@ -792,7 +792,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The PROTECT record: whether the sheet is protected.
 	/// </summary>
-	internal partial class Protect
+	internal class Protect
 	{
 		internal bool protect;
 
@@ -805,7 +805,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The PASSWORD record: the hash of the sheet's protection password.
 	/// </summary>
-	internal partial class Password
+	internal class Password
 	{
 		/// <summary>
 		/// The hash as 4 hexadecimal digits, as the XLSX sheetProtection element writes it; empty
@@ -824,7 +824,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The SETUP record: the page orientation (bit 1 of the options: portrait; bit 2: the printer
 	/// settings are not set, which leaves portrait).
 	/// </summary>
-	internal partial class Setup
+	internal class Setup
 	{
 		internal WorksheetOrientation Orientation;
 
@@ -887,7 +887,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The row, column and format index that begin a cell record.
 	/// </summary>
-	internal partial class CellRecordProperties
+	internal class CellRecordProperties
 	{
 		internal int XfIndex;
 
@@ -907,7 +907,7 @@ namespace BELLAVAN.Spreadsheet
 	/// An RK number: a double of which only the high 30 bits are kept, or a 30-bit integer,
 	/// either of them possibly multiplied by 100.
 	/// </summary>
-	internal partial class RkValue
+	internal class RkValue
 	{
 		/// <summary>
 		/// The number as a double.
@@ -930,7 +930,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// One cell of a MULRK record: its format index and its RK number.
 	/// </summary>
-	internal partial class RkRecord
+	internal class RkRecord
 	{
 		internal short xfIndex;
 
@@ -940,7 +940,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// An RK record: a number cell in the RK encoding.
 	/// </summary>
-	internal partial class RK
+	internal class RK
 	{
 		internal CellRecordProperties BasicProperts;
 
@@ -956,7 +956,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A BLANK record: a cell with a format and no value.
 	/// </summary>
-	internal partial class BLANK
+	internal class BLANK
 	{
 		internal CellRecordProperties BasicProperts;
 
@@ -969,7 +969,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A MULBLANK record: blank cells of one row from a first to a last column, each with its format.
 	/// </summary>
-	internal partial class MULBLANK
+	internal class MULBLANK
 	{
 		internal short[] XfIndex;
 
@@ -993,7 +993,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A MULRK record: RK number cells of one row from a first to a last column.
 	/// </summary>
-	internal partial class MULRK
+	internal class MULRK
 	{
 		internal int RowIndex;
 
@@ -1021,7 +1021,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A NUMBER record: a cell with a double.
 	/// </summary>
-	internal partial class NUMBER
+	internal class NUMBER
 	{
 		internal CellRecordProperties BasicProperts;
 
@@ -1037,7 +1037,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A FORMULA record: a cell's formula tokens and its cached result.
 	/// </summary>
-	internal partial class FORMULA
+	internal class FORMULA
 	{
 		const short StringId = 0x0207;
 
@@ -1099,7 +1099,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A LABELSST record: a string cell by its index in the shared string table.
 	/// </summary>
-	internal partial class LABELSST
+	internal class LABELSST
 	{
 		internal CellRecordProperties BasicProperts;
 
@@ -1115,7 +1115,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A BOOLERR record: a cell with a bool or an error.
 	/// </summary>
-	internal partial class BOOLERR
+	internal class BOOLERR
 	{
 		internal CellRecordProperties BasicPropers;
 
@@ -1154,7 +1154,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A MERGEDCELLS record: merged ranges, each first row, last row, first column, last column.
 	/// </summary>
-	internal partial class MergeredExcelCellsCollection
+	internal class MergeredExcelCellsCollection
 	{
 		readonly List<MergedCellRange> ranges = new List<MergedCellRange>();
 
@@ -1192,7 +1192,7 @@ namespace BELLAVAN.Spreadsheet
 	/// An HLINK record: a hyperlink of a cell range, to a URL or a file (a moniker), to a place in
 	/// the workbook (a text mark), or both, with the text shown.
 	/// </summary>
-	internal partial class HyperlinkRecord
+	internal class HyperlinkRecord
 	{
 		static readonly Guid UrlMoniker = new Guid("79EAC9E0-BAF9-11CE-8C82-00AA004BA90B");
 		static readonly Guid FileMoniker = new Guid("00000303-0000-0000-C000-000000000046");
@@ -1284,7 +1284,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The option flags of a hyperlink.
 	/// </summary>
-	internal partial class HyperlinkOptions
+	internal class HyperlinkOptions
 	{
 		internal bool HasNoLink;
 
@@ -1313,7 +1313,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// An HLINKTOOLTIP record: the tooltip of a cell range's hyperlink.
 	/// </summary>
-	internal partial class HyperlinkToolTip
+	internal class HyperlinkToolTip
 	{
 		internal int FirstRow;
 
@@ -1402,7 +1402,7 @@ namespace BELLAVAN.Spreadsheet
 	/// A worksheet's header or footer: the text of every page, or of the first and the even pages
 	/// where they differ.
 	/// </summary>
-	internal partial class ExcelHeaderFooter
+	internal class ExcelHeaderFooter
 	{
 		internal ExcelWorksheet ParentWorksheet;
 		internal bool IsFooter;

@@ -14,7 +14,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The style of one cell: an XF entry of the workbook with the cell's borders, font and wrap flag.
 	/// A cell's own style owns its XF entry, so a change reaches no other cell.
 	/// </summary>
-	internal partial class ExcelCellStyle
+	internal class ExcelCellStyle
 	{
 		internal BasicExcelCellStyle BasicStyle;
 
@@ -54,7 +54,7 @@ namespace BELLAVAN.Spreadsheet
 	/// An XF entry with its index in the workbook's XF table (the index COLINFO and cell records
 	/// write).
 	/// </summary>
-	internal partial class BasicExcelCellStyle
+	internal class BasicExcelCellStyle
 	{
 		internal XF Xf;
 
@@ -211,7 +211,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// A number format: its index and format string.
 	/// </summary>
-	internal partial class Format
+	internal class Format
 	{
 		internal int Index;
 
@@ -296,7 +296,7 @@ namespace BELLAVAN.Spreadsheet
 	/// An extended format (XF): font, number format, alignment, protection, borders and fill of a
 	/// cell or of a cell style.
 	/// </summary>
-	internal partial class XF
+	internal class XF
 	{
 		/// <summary>
 		/// Position in the workbook's XF table; -1 until the entry is added.
@@ -558,7 +558,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The 16 XF records of a new BIFF8 workbook: 15 style XFs (Normal with font 0, then two with
 	/// font 1, two with font 2 and ten with font 0) and the default cell XF 15.
 	/// </summary>
-	internal partial class StandartXFCollection
+	internal class StandartXFCollection
 	{
 		internal StandartXFCollection()
 		{
@@ -582,7 +582,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The 5 FONT records of a new BIFF8 workbook: Arial, 10 points, automatic colour.
 	/// </summary>
-	internal partial class StandartFonts
+	internal class StandartFonts
 	{
 		internal StandartFonts()
 		{
@@ -600,7 +600,7 @@ namespace BELLAVAN.Spreadsheet
 	/// The 6 STYLE records of a new BIFF8 workbook: the built-in Comma (XF 16), Comma [0] (17),
 	/// Currency (18), Currency [0] (19), Normal (0) and Percent (20) styles.
 	/// </summary>
-	internal partial class StandartDefinedStyle
+	internal class StandartDefinedStyle
 	{
 		internal StandartDefinedStyle()
 		{
@@ -665,7 +665,7 @@ namespace BELLAVAN.Spreadsheet
 	/// <summary>
 	/// The BIFF8 colour palette and the workbook theme colours.
 	/// </summary>
-	internal static partial class ColorPalette
+	internal static class ColorPalette
 	{
 		internal static bool IsInitialized;
 

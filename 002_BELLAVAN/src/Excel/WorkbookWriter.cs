@@ -9,7 +9,7 @@ namespace BELLAVAN.Spreadsheet
 	/// Writes a workbook as a BIFF8 workbook stream (the globals, then each sheet) and saves it in
 	/// a compound file.
 	/// </summary>
-	internal partial class WorkbookWriter
+	internal class WorkbookWriter
 	{
 		/// <summary>The most data one record holds; the rest goes into CONTINUE records.</summary>
 		const int MaxRecordData = 8224;

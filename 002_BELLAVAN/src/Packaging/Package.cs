@@ -12,7 +12,7 @@ namespace BELLAVAN.Packaging
 	/// content types from [Content_Types].xml and the relationships from the _rels parts, read from and
 	/// saved to a zip through SharpZipLib.
 	/// </summary>
-	internal partial class Package
+	internal class Package
 	{
 		#region Fields
 
@@ -322,7 +322,7 @@ namespace BELLAVAN.Packaging
 	/// <summary>
 	/// One part of a package: its name, content type, data and the relationships it is the source of.
 	/// </summary>
-	internal partial class PackagePart
+	internal class PackagePart
 	{
 		/// <summary>The part's bytes as they are stored in (or will be written to) the zip.</summary>
 		internal byte[] PartData;
@@ -388,7 +388,7 @@ namespace BELLAVAN.Packaging
 	/// <summary>
 	/// A relationship from a part (or the package) to a target part or external resource.
 	/// </summary>
-	internal partial class Relationship
+	internal class Relationship
 	{
 		/// <summary>The Target as written in the .rels part, relative to the source part's folder.</summary>
 		internal Uri TargetUri;
