@@ -45,6 +45,7 @@ namespace BELLAVAN.Spreadsheet
 
 			/// <summary>The cell formats written to cellXfs; the first is the workbook's default format.</summary>
 			readonly List<XF> cellFormats = new List<XF>();
+			readonly Dictionary<XF, int> cellFormatIndex = new Dictionary<XF, int>();
 
 			int drawingCount;
 
@@ -60,7 +61,7 @@ namespace BELLAVAN.Spreadsheet
 			/// </summary>
 			internal MemoryStream Save()
 			{
-				cellFormats.Add(workbook.XfTable[15]);
+				CellFormat(workbook.XfTable[15]);
 
 				PackagePart workbookPart = package.CreatePart(new Uri("/xl/workbook.xml", UriKind.Relative),
 					ContentTypeBase + "sheet.main+xml");
@@ -167,14 +168,14 @@ namespace BELLAVAN.Spreadsheet
 					writer.WriteStartElement("worksheet", MainNamespace);
 					writer.WriteAttributeString("xmlns", "r", null, RelationshipNamespace);
 					WriteColumns(writer, sheet);
-					List<MergedCellRange> merged = WriteSheetData(writer, sheet);
+					WriteSheetData(writer, sheet);
 					if (sheet._ProtectedSheet.IsProtected)
 						sheet._ProtectedSheet.CreateTagProtection(new XmlDocument()).WriteTo(writer);
-					if (merged.Count > 0)
+					if (sheet.MergedRanges.Count > 0)
 					{
 						writer.WriteStartElement("mergeCells", MainNamespace);
-						writer.WriteAttributeString("count", merged.Count.ToString(invariant));
-						foreach (MergedCellRange range in merged)
+						writer.WriteAttributeString("count", sheet.MergedRanges.Count.ToString(invariant));
+						foreach (MergedCellRange range in sheet.MergedRanges)
 						{
 							writer.WriteStartElement("mergeCell", MainNamespace);
 							writer.WriteAttributeString("ref", CellReference(range.FirstRow, range.FirstColumn)
@@ -214,7 +215,9 @@ namespace BELLAVAN.Spreadsheet
 					writer.WriteAttributeString("min", index);
 					writer.WriteAttributeString("max", index);
 					writer.WriteAttributeString("width", (column.ColumnWidth / 256.0).ToString(invariant));
-					// TODO column style index
+					int style = column.ColumnStyle == null ? 0 : CellFormat(column.ColumnStyle.Xf);
+					if (style != 0)
+						writer.WriteAttributeString("style", style.ToString(invariant));
 					writer.WriteAttributeString("customWidth", "1");
 					if (column.Hidden != 0)
 						writer.WriteAttributeString("hidden", "1");
@@ -224,16 +227,93 @@ namespace BELLAVAN.Spreadsheet
 			}
 
 			/// <summary>
-			/// The sheetData element; returns the merged ranges met on the way, each once.
+			/// The sheetData element: each row that has cells, each cell with a value, a formula or
+			/// a format of its own.
 			/// </summary>
-			List<MergedCellRange> WriteSheetData(XmlWriter writer, ExcelWorksheet sheet)
+			void WriteSheetData(XmlWriter writer, ExcelWorksheet sheet)
 			{
-				List<MergedCellRange> merged = new List<MergedCellRange>();
-				Dictionary<string, bool> mergedSeen = new Dictionary<string, bool>();
 				writer.WriteStartElement("sheetData", MainNamespace);
-				// TODO rows and cells
+				foreach (ExcelRow row in sheet._Rows.GetRows())
+				{
+					BasicExcelCell[] cells = row.GetCells();
+					if (cells.Length == 0)
+						continue;
+					writer.WriteStartElement("row", MainNamespace);
+					writer.WriteAttributeString("r", (row.RowIndex + 1).ToString(invariant));
+					foreach (BasicExcelCell cell in cells)
+						WriteCell(writer, cell, row.RowIndex, cell.CellIndex.ColumnIndex);
+					writer.WriteEndElement();
+				}
 				writer.WriteEndElement();
-				return merged;
+			}
+
+			/// <summary>
+			/// A c element: a number as it is, a boolean as 1 or 0, an error value by its text, other
+			/// text as a shared string, and a formula with its text and its last value.
+			/// </summary>
+			void WriteCell(XmlWriter writer, BasicExcelCell cell, int row, int column)
+			{
+				int style = CellFormat(cell.CellXF);
+				object value = cell.Value;
+				string formula = cell.IsFormula ? FormulaText(cell) : null;
+				if (value == null && formula == null && style == 0)
+					return;
+
+				string type = null, text = null;
+				if (value is double)
+					text = ((double)value).ToString("R", invariant);
+				else if (value is bool)
+				{
+					type = "b";
+					text = (bool)value ? "1" : "0";
+				}
+				else if (value != null)
+				{
+					text = Convert.ToString(value, invariant);
+					if ((formula != null || cell.CellType == TypeOfCells.BoolErr) && Array.IndexOf(ErrorValues, text) >= 0)
+						type = "e";
+					else if (formula != null)
+						type = "str";
+					else
+					{
+						type = "s";
+						text = SharedString(text).ToString(invariant);
+					}
+				}
+
+				writer.WriteStartElement("c", MainNamespace);
+				writer.WriteAttributeString("r", CellReference(row, column));
+				if (style != 0)
+					writer.WriteAttributeString("s", style.ToString(invariant));
+				if (type != null)
+					writer.WriteAttributeString("t", type);
+				if (formula != null)
+					writer.WriteElementString("f", MainNamespace, formula);
+				if (text != null)
+					writer.WriteElementString("v", MainNamespace, text);
+				writer.WriteEndElement();
+			}
+
+			static readonly string[] ErrorValues = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
+
+			/// <summary>
+			/// The formula text of a formula cell without its leading =, or null when its tokens do
+			/// not give one.
+			/// </summary>
+			string FormulaText(BasicExcelCell cell)
+			{
+				string text;
+				try
+				{
+					text = FormulaParser.RPNToString(cell._RPN, workbook);
+				}
+				catch (Exception)
+				{
+					text = cell._FormulaString;
+				}
+				if (string.IsNullOrEmpty(text) || text[0] == '#')
+					return null;
+				return text[0] == '=' ? text.Substring(1) : text;
 			}
 
 			int SharedString(string text)
@@ -297,14 +377,375 @@ namespace BELLAVAN.Spreadsheet
 
 			#region Styles part
 
+			/// <summary>
+			/// The cellXfs index of a cell format, adding the format when it is new.
+			/// </summary>
+			int CellFormat(XF xf)
+			{
+				if (xf == null)
+					return 0;
+				int index;
+				if (!cellFormatIndex.TryGetValue(xf, out index))
+				{
+					index = cellFormats.Count;
+					cellFormats.Add(xf);
+					cellFormatIndex.Add(xf, index);
+				}
+				return index;
+			}
+
+			/// <summary>
+			/// The styles part: the workbook's own number formats, then the fonts, fills and borders
+			/// of the cell formats, each once, and the cell formats that point at them.
+			/// </summary>
 			byte[] WriteStyles()
 			{
+				List<Format> numberFormats = new List<Format>();
+				List<ExcelCellFont> fonts = new List<ExcelCellFont>();
+				// Fills 0 and 1 are reserved for none and gray125.
+				XF gray125 = new XF();
+				gray125.FillPattern = (TypeOfFillPattern)17;
+				List<XF> fills = new List<XF> { new XF(), gray125 };
+				List<string> fillKeys = new List<string> { FillKey(fills[0]), FillKey(gray125) };
+				List<XF> borders = new List<XF> { new XF() };
+				List<string> borderKeys = new List<string> { BorderKey(borders[0]) };
+
+				int[,] ids = new int[cellFormats.Count, 3];
+				for (int i = 0; i < cellFormats.Count; i++)
+				{
+					XF xf = cellFormats[i];
+					Format format = xf.FormatIndex >= FormatCollection.FirstCustomIndex ? workbook.Formats[xf.FormatIndex] : null;
+					if (format != null && !numberFormats.Contains(format))
+						numberFormats.Add(format);
+					ExcelCellFont font = xf.Font ?? cellFormats[0].Font;
+					int fontId = font == null ? 0 : fonts.FindIndex(f => f.SameAs(font));
+					if (fontId < 0)
+					{
+						fontId = fonts.Count;
+						fonts.Add(font);
+					}
+					ids[i, 0] = Math.Max(fontId, 0);
+					ids[i, 1] = IndexOf(fills, fillKeys, xf, FillKey(xf));
+					ids[i, 2] = IndexOf(borders, borderKeys, xf, BorderKey(xf));
+				}
+				if (fonts.Count == 0)
+					fonts.Add(new ExcelCellFont());
+
 				return WriteXml(writer =>
 				{
 					writer.WriteStartElement("styleSheet", MainNamespace);
-					// TODO
+					if (numberFormats.Count > 0)
+					{
+						StartList(writer, "numFmts", numberFormats.Count);
+						foreach (Format format in numberFormats)
+						{
+							writer.WriteStartElement("numFmt", MainNamespace);
+							writer.WriteAttributeString("numFmtId", format.Index.ToString(invariant));
+							writer.WriteAttributeString("formatCode", format.FormatString);
+							writer.WriteEndElement();
+						}
+						writer.WriteEndElement();
+					}
+
+					StartList(writer, "fonts", fonts.Count);
+					foreach (ExcelCellFont font in fonts)
+						WriteFont(writer, font);
+					writer.WriteEndElement();
+
+					StartList(writer, "fills", fills.Count);
+					foreach (XF xf in fills)
+						WriteFill(writer, xf);
+					writer.WriteEndElement();
+
+					StartList(writer, "borders", borders.Count);
+					foreach (XF xf in borders)
+						WriteBorder(writer, xf);
+					writer.WriteEndElement();
+
+					StartList(writer, "cellStyleXfs", 1);
+					WriteXf(writer, cellFormats[0], ids[0, 0], ids[0, 1], ids[0, 2], false);
+					writer.WriteEndElement();
+
+					StartList(writer, "cellXfs", cellFormats.Count);
+					for (int i = 0; i < cellFormats.Count; i++)
+						WriteXf(writer, cellFormats[i], ids[i, 0], ids[i, 1], ids[i, 2], true);
+					writer.WriteEndElement();
+
+					StartList(writer, "cellStyles", 1);
+					writer.WriteStartElement("cellStyle", MainNamespace);
+					writer.WriteAttributeString("name", "Normal");
+					writer.WriteAttributeString("xfId", "0");
+					writer.WriteAttributeString("builtinId", "0");
+					writer.WriteEndElement();
+					writer.WriteEndElement();
+
 					writer.WriteEndElement();
 				});
+			}
+
+			void StartList(XmlWriter writer, string name, int count)
+			{
+				writer.WriteStartElement(name, MainNamespace);
+				writer.WriteAttributeString("count", count.ToString(invariant));
+			}
+
+			/// <summary>
+			/// The index of the entry with the key, adding the format as a new entry when there is none.
+			/// </summary>
+			static int IndexOf(List<XF> entries, List<string> keys, XF xf, string key)
+			{
+				int index = keys.IndexOf(key);
+				if (index < 0)
+				{
+					index = entries.Count;
+					entries.Add(xf);
+					keys.Add(key);
+				}
+				return index;
+			}
+
+			static string FillKey(XF xf)
+			{
+				return xf.FillPattern == TypeOfFillPattern.None ? "none"
+					: (int)xf.FillPattern + " " + xf.FillForegroundColor.ToArgb() + " " + xf.FillBackgroundColor.ToArgb();
+			}
+
+			static string BorderKey(XF xf)
+			{
+				return string.Join(" ", new object[] { xf.LeftLineStyle, xf.RightLineStyle, xf.TopLineStyle,
+					xf.BottomLineStyle, xf.Diagonal, xf.DiagonalLineStyle, xf.LeftLineColor.ToArgb(),
+					xf.RightLineColor.ToArgb(), xf.TopLineColor.ToArgb(), xf.BottomLineColor.ToArgb(),
+					xf.DiagonalLineColor.ToArgb() });
+			}
+
+			static readonly string[] HorizontalAlignments = {
+				"general", "left", "center", "right", "fill", "justify", "centerContinuous", "distributed" };
+
+			static readonly string[] VerticalAlignments = { "top", "center", "bottom", "justify", "distributed" };
+
+			/// <summary>
+			/// An xf element; a cell format also names the Normal style and says which of its parts
+			/// apply.
+			/// </summary>
+			void WriteXf(XmlWriter writer, XF xf, int fontId, int fillId, int borderId, bool cellFormat)
+			{
+				bool alignment = xf.HorizontalAlignment != 0 || xf.VerticalAlignment != TypeOfVAlignment.Bottom
+					|| xf.WrapText || xf.Rotation != 0 || xf.Indent != 0 || xf.ShrinkToFit;
+				bool protection = !xf.Locked || xf.Hidden;
+				writer.WriteStartElement("xf", MainNamespace);
+				writer.WriteAttributeString("numFmtId", xf.FormatIndex.ToString(invariant));
+				writer.WriteAttributeString("fontId", fontId.ToString(invariant));
+				writer.WriteAttributeString("fillId", fillId.ToString(invariant));
+				writer.WriteAttributeString("borderId", borderId.ToString(invariant));
+				if (cellFormat)
+				{
+					writer.WriteAttributeString("xfId", "0");
+					if (xf.FormatIndex != 0)
+						writer.WriteAttributeString("applyNumberFormat", "1");
+					if (fontId != 0)
+						writer.WriteAttributeString("applyFont", "1");
+					if (fillId != 0)
+						writer.WriteAttributeString("applyFill", "1");
+					if (borderId != 0)
+						writer.WriteAttributeString("applyBorder", "1");
+					if (alignment)
+						writer.WriteAttributeString("applyAlignment", "1");
+					if (protection)
+						writer.WriteAttributeString("applyProtection", "1");
+				}
+				if (alignment)
+				{
+					writer.WriteStartElement("alignment", MainNamespace);
+					if (xf.HorizontalAlignment != 0 && xf.HorizontalAlignment < HorizontalAlignments.Length)
+						writer.WriteAttributeString("horizontal", HorizontalAlignments[xf.HorizontalAlignment]);
+					if (xf.VerticalAlignment != TypeOfVAlignment.Bottom && (int)xf.VerticalAlignment < VerticalAlignments.Length)
+						writer.WriteAttributeString("vertical", VerticalAlignments[(int)xf.VerticalAlignment]);
+					if (xf.Rotation != 0)
+						writer.WriteAttributeString("textRotation", xf.Rotation.ToString(invariant));
+					if (xf.WrapText)
+						writer.WriteAttributeString("wrapText", "1");
+					if (xf.Indent != 0)
+						writer.WriteAttributeString("indent", xf.Indent.ToString(invariant));
+					if (xf.ShrinkToFit)
+						writer.WriteAttributeString("shrinkToFit", "1");
+					writer.WriteEndElement();
+				}
+				if (protection)
+				{
+					writer.WriteStartElement("protection", MainNamespace);
+					if (!xf.Locked)
+						writer.WriteAttributeString("locked", "0");
+					if (xf.Hidden)
+						writer.WriteAttributeString("hidden", "1");
+					writer.WriteEndElement();
+				}
+				writer.WriteEndElement();
+			}
+
+			void WriteFont(XmlWriter writer, ExcelCellFont font)
+			{
+				writer.WriteStartElement("font", MainNamespace);
+				if (font.Bold)
+					writer.WriteElementString("b", MainNamespace, string.Empty);
+				if (font.Italic)
+					writer.WriteElementString("i", MainNamespace, string.Empty);
+				if (font.Strikeout)
+					writer.WriteElementString("strike", MainNamespace, string.Empty);
+				if (font._Underline != TypeOfUnderline.None)
+					WriteValue(writer, "u", font._Underline == TypeOfUnderline.Double ? "double"
+						: font._Underline == TypeOfUnderline.SingleAccounting ? "singleAccounting"
+						: font._Underline == TypeOfUnderline.DoubleAccounting ? "doubleAccounting" : "single");
+				if (font.Script != TypeOfScript.None)
+					WriteValue(writer, "vertAlign", font.Script == TypeOfScript.Superscript ? "superscript" : "subscript");
+				WriteValue(writer, "sz", (font.Height / 20.0).ToString(invariant));
+				if (!font._Color.IsEmpty)
+					WriteColor(writer, "color", font._Color);
+				WriteValue(writer, "name", font.Name);
+				if (font.Family != 0)
+					WriteValue(writer, "family", font.Family.ToString(invariant));
+				if (font.CharSet != 0)
+					WriteValue(writer, "charset", font.CharSet.ToString(invariant));
+				writer.WriteEndElement();
+			}
+
+			static void WriteValue(XmlWriter writer, string name, string value)
+			{
+				writer.WriteStartElement(name, MainNamespace);
+				writer.WriteAttributeString("val", value);
+				writer.WriteEndElement();
+			}
+
+			static void WriteColor(XmlWriter writer, string name, Color color)
+			{
+				writer.WriteStartElement(name, MainNamespace);
+				writer.WriteAttributeString("rgb", color.ToArgb().ToString("X8", CultureInfo.InvariantCulture));
+				writer.WriteEndElement();
+			}
+
+			/// <summary>
+			/// The pattern names of the BIFF8 fill patterns 0..18.
+			/// </summary>
+			static readonly string[] PatternNames = {
+				"none", "solid", "mediumGray", "darkGray", "lightGray", "darkHorizontal", "darkVertical",
+				"darkDown", "darkUp", "darkGrid", "darkTrellis", "lightHorizontal", "lightVertical",
+				"lightDown", "lightUp", "lightGrid", "lightTrellis", "gray125", "gray0625" };
+
+			/// <summary>
+			/// A fill element: a pattern fill with its foreground and background colours, or a
+			/// gradient fill.
+			/// </summary>
+			void WriteFill(XmlWriter writer, XF xf)
+			{
+				writer.WriteStartElement("fill", MainNamespace);
+				if (xf.FillPattern >= TypeOfFillPattern.GradientVertical)
+					CreateGradientFill(xf).WriteTo(writer);
+				else
+				{
+					int pattern = (int)xf.FillPattern;
+					writer.WriteStartElement("patternFill", MainNamespace);
+					writer.WriteAttributeString("patternType", pattern < PatternNames.Length ? PatternNames[pattern] : "solid");
+					if (pattern != 0)
+					{
+						if (!xf.FillForegroundColor.IsEmpty)
+							WriteColor(writer, "fgColor", xf.FillForegroundColor);
+						if (!xf.FillBackgroundColor.IsEmpty)
+							WriteColor(writer, "bgColor", xf.FillBackgroundColor);
+					}
+					writer.WriteEndElement();
+				}
+				writer.WriteEndElement();
+			}
+
+			/// <summary>
+			/// The angles of the linear gradients, in the order of TypeOfFillPattern from
+			/// GradientVertical; every third from the second one has its foreground colour in the
+			/// middle.
+			/// </summary>
+			static readonly int[] GradientDegrees = { 0, 0, 180, 90, 90, 270, 45, 45, 225, 135, 135, 315 };
+
+			/// <summary>
+			/// The top, right, bottom and left of the path gradients, from GradientFromCornerTopLeft.
+			/// </summary>
+			static readonly string[][] GradientPaths = {
+				new[] { "0", "0", "0", "0" }, new[] { "0", "1", "0", "1" }, new[] { "1", "0", "1", "0" },
+				new[] { "1", "1", "1", "1" }, new[] { "0.5", "0.5", "0.5", "0.5" } };
+
+			/// <summary>
+			/// The gradientFill element of a gradient fill pattern: its angle or path, and stops
+			/// going from the background colour to the foreground colour (and back for a centred
+			/// gradient).
+			/// </summary>
+			XmlElement CreateGradientFill(XF xf)
+			{
+				XmlDocument document = new XmlDocument();
+				XmlElement gradient = new XmlGradientFill(document.CreateElement("fill", MainNamespace))
+					.CreateGradientFillTag(document);
+				int kind = xf.FillPattern - TypeOfFillPattern.GradientVertical;
+				bool centred = false;
+				if (kind < GradientDegrees.Length)
+				{
+					gradient.SetAttribute("degree", GradientDegrees[kind].ToString(invariant));
+					centred = kind % 3 == 1;
+				}
+				else
+				{
+					string[] path = GradientPaths[Math.Min(kind - GradientDegrees.Length, GradientPaths.Length - 1)];
+					gradient.SetAttribute("type", "path");
+					gradient.SetAttribute("top", path[0]);
+					gradient.SetAttribute("right", path[1]);
+					gradient.SetAttribute("bottom", path[2]);
+					gradient.SetAttribute("left", path[3]);
+				}
+				AddGradientStop(gradient, "0", xf.FillBackgroundColor);
+				if (centred)
+				{
+					AddGradientStop(gradient, "0.5", xf.FillForegroundColor);
+					AddGradientStop(gradient, "1", xf.FillBackgroundColor);
+				}
+				else
+					AddGradientStop(gradient, "1", xf.FillForegroundColor);
+				return gradient;
+			}
+
+			static void AddGradientStop(XmlElement gradient, string position, Color color)
+			{
+				XmlElement stop = gradient.OwnerDocument.CreateElement("stop", MainNamespace);
+				stop.SetAttribute("position", position);
+				XmlElement colorTag = gradient.OwnerDocument.CreateElement("color", MainNamespace);
+				colorTag.SetAttribute("rgb", color.ToArgb().ToString("X8", CultureInfo.InvariantCulture));
+				stop.AppendChild(colorTag);
+				gradient.AppendChild(stop);
+			}
+
+			static readonly string[] BorderStyles = {
+				"none", "thin", "medium", "dashed", "dotted", "thick", "double", "hair", "mediumDashed",
+				"dashDot", "mediumDashDot", "dashDotDot", "mediumDashDotDot", "slantDashDot" };
+
+			void WriteBorder(XmlWriter writer, XF xf)
+			{
+				writer.WriteStartElement("border", MainNamespace);
+				if ((xf.Diagonal & (byte)TypeOfDiagonal.Up) != 0)
+					writer.WriteAttributeString("diagonalUp", "1");
+				if ((xf.Diagonal & (byte)TypeOfDiagonal.Down) != 0)
+					writer.WriteAttributeString("diagonalDown", "1");
+				WriteBorderLine(writer, "left", xf.LeftLineStyle, xf.LeftLineColor);
+				WriteBorderLine(writer, "right", xf.RightLineStyle, xf.RightLineColor);
+				WriteBorderLine(writer, "top", xf.TopLineStyle, xf.TopLineColor);
+				WriteBorderLine(writer, "bottom", xf.BottomLineStyle, xf.BottomLineColor);
+				WriteBorderLine(writer, "diagonal", xf.DiagonalLineStyle, xf.DiagonalLineColor);
+				writer.WriteEndElement();
+			}
+
+			static void WriteBorderLine(XmlWriter writer, string name, byte style, Color color)
+			{
+				writer.WriteStartElement(name, MainNamespace);
+				if (style != 0 && style < BorderStyles.Length)
+				{
+					writer.WriteAttributeString("style", BorderStyles[style]);
+					if (!color.IsEmpty)
+						WriteColor(writer, "color", color);
+				}
+				writer.WriteEndElement();
 			}
 
 			#endregion
