@@ -67,6 +67,8 @@ namespace BELLAVAN.Tests
 			second.Cells[0, 0].Value = "on the second sheet";
 			second.ProtectedSheet.IsProtected = true;
 			second.ViewOptions.isHidden = true;
+			workbook.defineCellNameList.Add(new CellName("Total",
+				new ExcelCellAddress(0, 0, 1), new ExcelCellAddress(2, 1, 1)));
 
 			string imageFile = Path.GetTempFileName();
 			try
@@ -117,6 +119,9 @@ namespace BELLAVAN.Tests
 				Assert.True(readSecond.ViewOptions.isHidden);
 				Assert.False(sheet.ProtectedSheet.IsProtected);
 				Assert.False(sheet.ViewOptions.isHidden);
+				CellName total = read.defineCellNameList.GetCellName("Total");
+				Assert.Equal(new[] { 1, 0, 0, 2, 1 }, new[] { total.worksheetInd, total.topLeft.RowIndex,
+					total.topLeft.ColumnIndex, total.bottomRight.RowIndex, total.bottomRight.ColumnIndex });
 			}
 			finally
 			{

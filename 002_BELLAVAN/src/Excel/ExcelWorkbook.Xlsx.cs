@@ -510,12 +510,19 @@ namespace BELLAVAN.Spreadsheet
 					: (int)xf.FillPattern + " " + xf.FillForegroundColor.ToArgb() + " " + xf.FillBackgroundColor.ToArgb();
 			}
 
+			/// <summary>
+			/// The lines of a format's borders, each with its colour when it is drawn.
+			/// </summary>
 			static string BorderKey(XF xf)
 			{
-				return string.Join(" ", new object[] { xf.LeftLineStyle, xf.RightLineStyle, xf.TopLineStyle,
-					xf.BottomLineStyle, xf.Diagonal, xf.DiagonalLineStyle, xf.LeftLineColor.ToArgb(),
-					xf.RightLineColor.ToArgb(), xf.TopLineColor.ToArgb(), xf.BottomLineColor.ToArgb(),
-					xf.DiagonalLineColor.ToArgb() });
+				return xf.Diagonal + LineKey(xf.LeftLineStyle, xf.LeftLineColor) + LineKey(xf.RightLineStyle, xf.RightLineColor)
+					+ LineKey(xf.TopLineStyle, xf.TopLineColor) + LineKey(xf.BottomLineStyle, xf.BottomLineColor)
+					+ LineKey(xf.DiagonalLineStyle, xf.DiagonalLineColor);
+			}
+
+			static string LineKey(byte style, Color color)
+			{
+				return style == 0 ? " 0" : " " + style + "/" + color.ToArgb();
 			}
 
 			static readonly string[] HorizontalAlignments = {
