@@ -49,6 +49,7 @@ namespace BELLAVAN.Tests
 			values.Cells[0, 3].CellType = TypeOfCells.BoolErr;
 			values.Cells[1, 0].RPN = FormulaParser.StringToRPN("A1*2", values);
 			values.Cells[1, 0]._Value = 25.0;
+			values.Cells[1, 1].RPN = FormulaParser.StringToRPN("SUM(A1,A2)", values);
 
 			values.Cells[0, 1].Style.Font.Bold = true;
 			XF filled = values.Cells[0, 0].Style.Xf;
@@ -90,6 +91,9 @@ namespace BELLAVAN.Tests
 				Assert.True(sheet.Cells[1, 0].IsFormula);
 				Assert.Equal("A1*2", sheet.Cells[1, 0]._FormulaString);
 				Assert.Equal(25.0, sheet.Cells[1, 0].Value);
+				Assert.Equal(37.5, sheet.Cells[1, 1].Value);
+				Assert.Equal("SUM(A1,A2)", WrittenPart(workbook, "/xl/worksheets/sheet1.xml")
+					.GetElementsByTagName("f")[1].InnerText);
 
 				Assert.True(sheet.Cells[0, 1].CellXF.Font.Bold);
 				Assert.False(sheet.Cells[0, 0].CellXF.Font.Bold);

@@ -30,7 +30,7 @@ namespace BELLAVAN.Spreadsheet
 		{
 			#region Fields
 
-			const string MainNamespace = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+			const string MainNamespace = XmlNamespaceURI.SpreadsheetMain;
 			const string RelationshipNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 			const string ContentTypeBase = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
 
@@ -297,8 +297,9 @@ namespace BELLAVAN.Spreadsheet
 			static readonly string[] ErrorValues = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
 
 			/// <summary>
-			/// The formula text of a formula cell without its leading =, or null when its tokens do
-			/// not give one.
+			/// The formula text of a formula cell without its leading =, with commas between the
+			/// arguments as the file format has them (the parser gives semicolons), or null when its
+			/// tokens do not give one.
 			/// </summary>
 			string FormulaText(BasicExcelCell cell)
 			{
@@ -313,7 +314,17 @@ namespace BELLAVAN.Spreadsheet
 				}
 				if (string.IsNullOrEmpty(text) || text[0] == '#')
 					return null;
-				return text[0] == '=' ? text.Substring(1) : text;
+				StringBuilder formula = new StringBuilder(text.TrimStart('='));
+				char quote = '\0';
+				for (int i = 0; i < formula.Length; i++)
+				{
+					char ch = formula[i];
+					if (ch == '"' || ch == '\'')
+						quote = quote == '\0' ? ch : quote == ch ? '\0' : quote;
+					else if (ch == ';' && quote == '\0')
+						formula[i] = ',';
+				}
+				return formula.ToString();
 			}
 
 			int SharedString(string text)
