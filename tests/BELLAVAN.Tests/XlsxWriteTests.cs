@@ -139,14 +139,7 @@ namespace BELLAVAN.Tests
 		[Fact]
 		public void PageExportOfEmployeesIsReadBack()
 		{
-			DataTable table = new DataTable();
-			foreach (string column in new[] { "N", "First Name", "Last Name", "Sex", "Birth Date", "Occupation" })
-				table.Columns.Add(column);
-			table.Rows.Add("1", "Rodney", "Johnson", "M", "06.07.1964", "Adult literacy teacher");
-			table.Rows.Add("2", "Connie", "King", "F", "07.19.1989", "Occupational health and safety technician");
-			table.Rows.Add("3", "Steven", "Gray", "M", "12.24.1977", "Telephone repairer");
-			table.Rows.Add("4", "Cynthia", "Manigault", "F", "03.19.1969", "Employee assistance plan manager");
-			table.Rows.Add("5", "Gracie", "Salas", "F", "07.26.1967", "Heavy vehicle service technician");
+			DataTable table = Licence.PageTable();
 			ExcelWorkbook excel = new ExcelWorkbook();
 			ExcelWorksheet worksheet1 = excel.Worksheets.Add("Employees");
 			worksheet1.ReadFromDataTable(table);

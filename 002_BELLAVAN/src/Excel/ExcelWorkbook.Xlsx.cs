@@ -103,7 +103,7 @@ namespace BELLAVAN.Spreadsheet
 
 			byte[] WriteWorkbook(string[] sheetIds)
 			{
-				return WriteXml(writer =>
+				return Package.WriteXml(writer =>
 				{
 					writer.WriteStartElement("workbook", MainNamespace);
 					writer.WriteAttributeString("xmlns", "r", null, RelationshipNamespace);
@@ -163,7 +163,7 @@ namespace BELLAVAN.Spreadsheet
 
 			byte[] WriteWorksheet(ExcelWorksheet sheet, PackagePart sheetPart)
 			{
-				return WriteXml(writer =>
+				return Package.WriteXml(writer =>
 				{
 					writer.WriteStartElement("worksheet", MainNamespace);
 					writer.WriteAttributeString("xmlns", "r", null, RelationshipNamespace);
@@ -365,7 +365,7 @@ namespace BELLAVAN.Spreadsheet
 
 			byte[] WriteSharedStrings()
 			{
-				return WriteXml(writer =>
+				return Package.WriteXml(writer =>
 				{
 					writer.WriteStartElement("sst", MainNamespace);
 					writer.WriteAttributeString("count", sharedStringCount.ToString(invariant));
@@ -442,7 +442,7 @@ namespace BELLAVAN.Spreadsheet
 				if (fonts.Count == 0)
 					fonts.Add(new ExcelCellFont());
 
-				return WriteXml(writer =>
+				return Package.WriteXml(writer =>
 				{
 					writer.WriteStartElement("styleSheet", MainNamespace);
 					if (numberFormats.Count > 0)
@@ -767,23 +767,6 @@ namespace BELLAVAN.Spreadsheet
 			}
 
 			#endregion
-
-			/// <summary>
-			/// The bytes of an XML part written as UTF-8 without a byte order mark.
-			/// </summary>
-			static byte[] WriteXml(Action<XmlWriter> write)
-			{
-				MemoryStream stream = new MemoryStream();
-				XmlWriterSettings settings = new XmlWriterSettings();
-				settings.Encoding = new UTF8Encoding(false);
-				using (XmlWriter writer = XmlWriter.Create(stream, settings))
-				{
-					writer.WriteStartDocument(true);
-					write(writer);
-					writer.WriteEndDocument();
-				}
-				return stream.ToArray();
-			}
 		}
 
 		#endregion

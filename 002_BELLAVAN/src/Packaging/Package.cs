@@ -302,7 +302,10 @@ namespace BELLAVAN.Packaging
 			});
 		}
 
-		static byte[] WriteXml(Action<XmlWriter> write)
+		/// <summary>
+		/// The bytes of an XML part written as UTF-8 without a byte order mark.
+		/// </summary>
+		internal static byte[] WriteXml(Action<XmlWriter> write)
 		{
 			MemoryStream stream = new MemoryStream();
 			XmlWriterSettings settings = new XmlWriterSettings();
