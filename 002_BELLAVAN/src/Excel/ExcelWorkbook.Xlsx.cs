@@ -641,14 +641,6 @@ namespace BELLAVAN.Spreadsheet
 			}
 
 			/// <summary>
-			/// The pattern names of the BIFF8 fill patterns 0..18.
-			/// </summary>
-			static readonly string[] PatternNames = {
-				"none", "solid", "mediumGray", "darkGray", "lightGray", "darkHorizontal", "darkVertical",
-				"darkDown", "darkUp", "darkGrid", "darkTrellis", "lightHorizontal", "lightVertical",
-				"lightDown", "lightUp", "lightGrid", "lightTrellis", "gray125", "gray0625" };
-
-			/// <summary>
 			/// A fill element: a pattern fill with its foreground and background colours, or a
 			/// gradient fill.
 			/// </summary>
@@ -661,7 +653,7 @@ namespace BELLAVAN.Spreadsheet
 				{
 					int pattern = (int)xf.FillPattern;
 					writer.WriteStartElement("patternFill", MainNamespace);
-					writer.WriteAttributeString("patternType", pattern < PatternNames.Length ? PatternNames[pattern] : "solid");
+					writer.WriteAttributeString("patternType", pattern < XmlFillCollection.Patterns.Length ? XmlFillCollection.Patterns[pattern] : "solid");
 					if (pattern != 0)
 					{
 						if (!xf.FillForegroundColor.IsEmpty)
@@ -735,10 +727,6 @@ namespace BELLAVAN.Spreadsheet
 				gradient.AppendChild(stop);
 			}
 
-			static readonly string[] BorderStyles = {
-				"none", "thin", "medium", "dashed", "dotted", "thick", "double", "hair", "mediumDashed",
-				"dashDot", "mediumDashDot", "dashDotDot", "mediumDashDotDot", "slantDashDot" };
-
 			void WriteBorder(XmlWriter writer, XF xf)
 			{
 				writer.WriteStartElement("border", MainNamespace);
@@ -757,9 +745,9 @@ namespace BELLAVAN.Spreadsheet
 			static void WriteBorderLine(XmlWriter writer, string name, byte style, Color color)
 			{
 				writer.WriteStartElement(name, MainNamespace);
-				if (style != 0 && style < BorderStyles.Length)
+				if (style != 0 && style < XmlBorderCollection.LineStyles.Length)
 				{
-					writer.WriteAttributeString("style", BorderStyles[style]);
+					writer.WriteAttributeString("style", XmlBorderCollection.LineStyles[style]);
 					if (!color.IsEmpty)
 						WriteColor(writer, "color", color);
 				}
