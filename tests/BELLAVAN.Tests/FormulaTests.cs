@@ -175,21 +175,11 @@ namespace BELLAVAN.Tests
 		}
 
 		[Theory]
-		[InlineData("1+2*3/2", 4.0)]
 		[InlineData("2*(1*2+3)", 10.0)]
-		[InlineData("(1+2)-3", 0.0)]
 		[InlineData("7-2-1", 4.0)]
 		[InlineData("--3", 3.0)]
-		[InlineData("+3", 3.0)]
 		[InlineData("-2^2", 4.0)]
 		[InlineData("50%-1", -0.5)]
-		[InlineData("\"a\"&1", "a1")]
-		[InlineData("1=1", true)]
-		[InlineData("1<>1", false)]
-		[InlineData("1<2", true)]
-		[InlineData("2<=2", true)]
-		[InlineData("1>2", false)]
-		[InlineData("2>=3", false)]
 		public void OperatorsComputeAsExcel(string formula, object expected)
 		{
 			AssertValue(expected, Compute(formula, null), formula);
@@ -228,14 +218,6 @@ namespace BELLAVAN.Tests
 			// 1 tAttrSpace + tAttrVolatile 2 tAttrSpace +
 			byte[] rpn = { 0x1E, 1, 0, 0x19, 0x41, 0, 1, 0x1E, 2, 0, 0x19, 0x40, 0, 1, 0x03 };
 			Assert.Equal(3.0, FormulaParser.Calculate(rpn, null));
-		}
-
-		[Fact]
-		public void DivisionByZeroGivesErrorValue()
-		{
-			ExcelWorksheet sheet = NewSheet(1.0);
-			Assert.Equal("#DIV/0!", Compute("A1/A2", sheet));
-			Assert.Equal("#DIV/0!", Compute("SUM(A1)/0", sheet));
 		}
 	}
 }

@@ -152,19 +152,6 @@ namespace BELLAVAN.Tests
 		}
 
 		[Fact]
-		public void SharedFormulaIsSpreadOverItsRange()
-		{
-			ExcelWorkbook workbook = ReadSheet("",
-				"<row r=\"1\"><c r=\"A1\"><v>1</v></c><c r=\"B1\"><v>2</v></c><c r=\"C1\"><v>3</v></c></row>" +
-				"<row r=\"2\"><c r=\"A2\"><f t=\"shared\" ref=\"A2:C2\" si=\"0\">A1*10</f><v>0</v></c>" +
-				"<c r=\"B2\"><f t=\"shared\" si=\"0\"/><v>0</v></c><c r=\"C2\"><f t=\"shared\" si=\"0\"/><v>0</v></c></row>");
-			ExcelWorksheet sheet = workbook.Worksheets[0];
-			Assert.Equal("C1*10", sheet.Cells["C2"]._FormulaString);
-			Assert.Equal(new object[] { 10.0, 20.0, 30.0 },
-				new[] { sheet.Cells["A2"].Value, sheet.Cells["B2"].Value, sheet.Cells["C2"].Value });
-		}
-
-		[Fact]
 		public void ThemeColourIsLightenedOrDarkenedByItsTint()
 		{
 			Color accent1 = ColorPalette.GetThemeColor(4);

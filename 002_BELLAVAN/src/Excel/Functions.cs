@@ -153,7 +153,10 @@ namespace BELLAVAN.Spreadsheet
 
 		internal static bool IsFunction(string name)
 		{
-			return FunctionsList.Exists(function => function != null && function.HasName(name));
+			foreach (Function function in FunctionsList)
+				if (function != null && function.HasName(name))
+					return true;
+			return false;
 		}
 
 		/// <summary>
@@ -178,10 +181,10 @@ namespace BELLAVAN.Spreadsheet
 		/// <exception cref="IdOfFunctionException">No function of that name is registered.</exception>
 		internal static Function GetFunction(string name)
 		{
-			Function found = FunctionsList.Find(function => function != null && function.HasName(name));
-			if (found == null)
-				throw new IdOfFunctionException("Function " + name + " is not known.");
-			return found;
+			foreach (Function function in FunctionsList)
+				if (function != null && function.HasName(name))
+					return function;
+			throw new IdOfFunctionException("Function " + name + " is not known.");
 		}
 
 		/// <summary>

@@ -241,12 +241,21 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		public int GetIndex(string name)
 		{
-			return Items.FindIndex(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
+			for (int i = 0; i < Items.Count; i++)
+				if (string.Equals(Items[i].Name, name, StringComparison.OrdinalIgnoreCase))
+					return i;
+			return -1;
 		}
 
 		public string[] Names
 		{
-			get { return Items.ConvertAll(w => w.Name).ToArray(); }
+			get
+			{
+				string[] names = new string[Items.Count];
+				for (int i = 0; i < names.Length; i++)
+					names[i] = Items[i].Name;
+				return names;
+			}
 		}
 	}
 

@@ -194,7 +194,10 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal int IndexOf(ExcelCellFont font)
 		{
-			return Fonts.FindIndex(f => f.SameAs(font));
+			for (int i = 0; i < Fonts.Count; i++)
+				if (Fonts[i].SameAs(font))
+					return i;
+			return -1;
 		}
 
 		internal int Count
@@ -694,8 +697,12 @@ namespace BELLAVAN.Spreadsheet
 
 		internal static void InitPalette()
 		{
-			palette = Array.ConvertAll(DefaultPalette, rgb => Color.FromArgb(255, Color.FromArgb(rgb)));
-			theme = Array.ConvertAll(DefaultTheme, rgb => Color.FromArgb(255, Color.FromArgb(rgb)));
+			palette = new Color[DefaultPalette.Length];
+			for (int i = 0; i < palette.Length; i++)
+				palette[i] = Color.FromArgb(255, Color.FromArgb(DefaultPalette[i]));
+			theme = new Color[DefaultTheme.Length];
+			for (int i = 0; i < theme.Length; i++)
+				theme[i] = Color.FromArgb(255, Color.FromArgb(DefaultTheme[i]));
 			IsInitialized = true;
 		}
 
