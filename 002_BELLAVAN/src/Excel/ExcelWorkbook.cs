@@ -647,6 +647,16 @@ namespace BELLAVAN.Spreadsheet
 									}
 									break;
 
+								case (short)RecordID.BOF:
+									// An embedded chart's substream: its records are skipped up to its own EOF.
+									GenericBiff chartBiff;
+									do
+									{
+										chartBiff = new GenericBiff(workbookStream);
+										if (isEncrypt) bd.Decrypt(chartBiff);
+									} while (chartBiff.Id != (short)RecordID.EOF);
+									break;
+
 								default:
 									// Record not currently undetermined
 									break;
