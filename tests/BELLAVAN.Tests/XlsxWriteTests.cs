@@ -175,18 +175,39 @@ namespace BELLAVAN.Tests
 			Assert.Equal("same", read.Worksheets[1].Cells[1, 1].Value);
 		}
 
-		[Fact]
-		public void ProtectedSheetAllowingSortKeepsIt()
+		/// <summary>
+		/// Read back as written, and with the written "1" and "0" turned into the schema's other
+		/// booleans "true" and "false", as LibreOffice writes them.
+		/// </summary>
+		[Theory]
+		[InlineData("1", "0")]
+		[InlineData("true", "false")]
+		public void ProtectedSheetAllowingSortKeepsIt(string on, string off)
 		{
 			ExcelWorkbook workbook = new ExcelWorkbook();
 			ExcelWorksheet sheet = workbook.Worksheets.Add("Sorted");
 			sheet.ProtectedSheet.IsProtected = true;
 			sheet.ProtectedSheet.Sort = true;
 
-			ProtectSheet read = RoundTrip(workbook).Worksheets[0].ProtectedSheet;
+			Package package = new Package(workbook.WriteXLSX());
+			package.Extract();
+			PackagePart part = package.GetPart(new Uri("/xl/worksheets/sheet1.xml", UriKind.Relative));
+			XmlDocument document = new XmlDocument();
+			document.Load(new MemoryStream(part.PartData));
+			foreach (XmlAttribute attribute in document.GetElementsByTagName("sheetProtection")[0].Attributes)
+				attribute.Value = attribute.Value == "1" ? on : off;
+			MemoryStream sheetXml = new MemoryStream();
+			document.Save(sheetXml);
+			part.PartData = sheetXml.ToArray();
+			MemoryStream written = new MemoryStream();
+			package.Save(written);
+			written.Position = 0;
+			ProtectSheet read = ExcelWorkbook.ReadXLSX(written).Worksheets[0].ProtectedSheet;
 
 			Assert.True(read.IsProtected);
 			Assert.True(read.Sort);
+			Assert.False(read.Objects);
+			Assert.False(read.Scenarios);
 			Assert.False(read.AutoFilter);
 			Assert.False(read.DeleteRows);
 		}

@@ -1222,6 +1222,7 @@ namespace BELLAVAN.Spreadsheet
 				XmlAttributeCollection attributes = nodes[0].Attributes;
 				foreach (XmlAttribute attribute in attributes)
 				{
+					attribute.Value = attribute.Value == "true" ? "1" : attribute.Value == "false" ? "0" : attribute.Value;
 					switch (attribute.Name)
 					{
 						case "differentFirst":
@@ -1301,6 +1302,7 @@ namespace BELLAVAN.Spreadsheet
 				XmlAttributeCollection attributes = nodes[0].Attributes;
 				foreach (XmlAttribute attribute in attributes)
 				{
+					attribute.Value = attribute.Value == "true" ? "1" : attribute.Value == "false" ? "0" : attribute.Value;
 					switch (attribute.Name)
 					{
 						case "password":
