@@ -1360,7 +1360,7 @@ namespace BELLAVAN.Spreadsheet
 							if (attribute.Value == "1")
 								Worksheet._ProtectedSheet.SelectLockedCells = false;
 							break;
-						case "selectUnlockedCell":
+						case "selectUnlockedCells":
 							if (attribute.Value == "1")
 								Worksheet._ProtectedSheet.SelectUnlockedCells = false;
 							break;
