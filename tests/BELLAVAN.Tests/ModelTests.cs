@@ -166,6 +166,17 @@ namespace BELLAVAN.Tests
 			Assert.Equal("", lines[7]);
 		}
 
+		[Fact]
+		public void NamedRangeValueIsItsTopLeftCellInTheSheet()
+		{
+			ExcelWorkbook workbook = ExcelWorkbook.ReadXLSX(DataPath("book.xlsx"));
+			ExcelCell prices = workbook.GetCellByName("Prices");     // Data!B2:B3
+			Assert.Equal(1.5, prices.Value);
+
+			prices.Value = 7.25;
+			Assert.Equal(7.25, workbook.Worksheets[0].Cells["B2"].Value);
+		}
+
 		#endregion
 
 		#region Rules

@@ -478,7 +478,7 @@ namespace BELLAVAN.Spreadsheet
 		/// The cell's value: a number is stored as a double; writing it sets the cell type from
 		/// the value, except for a hyperlink cell.
 		/// </summary>
-		public object Value
+		public virtual object Value
 		{
 			get { return _Value; }
 			set
@@ -577,7 +577,7 @@ namespace BELLAVAN.Spreadsheet
 
 	/// <summary>
 	/// A range of cells addressed as one (an "A1:B2" address or the range of a defined name).
-	/// Setting IsMerged merges the range.
+	/// Its Value is the sheet's top-left cell of the range; setting IsMerged merges the range.
 	/// </summary>
 	public class ExcelCell : BasicExcelCell
 	{
@@ -587,6 +587,15 @@ namespace BELLAVAN.Spreadsheet
 			: base(worksheet.DefaultXF, null, worksheet, range.FirstRow, range.FirstColumn)
 		{
 			Range = range;
+		}
+
+		/// <summary>
+		/// The value of the range's top-left cell in the sheet.
+		/// </summary>
+		public override object Value
+		{
+			get { return ParentWsheet.Rows[Range.FirstRow][Range.FirstColumn].Value; }
+			set { ParentWsheet.Rows[Range.FirstRow][Range.FirstColumn].Value = value; }
 		}
 
 		/// <summary>
