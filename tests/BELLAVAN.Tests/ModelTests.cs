@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Drawing;
 using System.IO;
 using System.Text;
 using BELLAVAN.Spreadsheet;
@@ -175,6 +176,29 @@ namespace BELLAVAN.Tests
 
 			prices.Value = 7.25;
 			Assert.Equal(7.25, workbook.Worksheets[0].Cells["B2"].Value);
+		}
+
+		[Fact]
+		public void PublicBorderOfMergedRangeIsReadBackFromXlsx()
+		{
+			// The route a caller outside the library takes: public Style, ExcelCellStyle and Borders.
+			Assert.True(typeof(ExcelCellStyle).IsPublic);
+			Assert.NotNull(typeof(BasicExcelCell).GetProperty("Style"));
+			Assert.NotNull(typeof(ExcelCellStyle).GetField("Borders"));
+
+			ExcelWorkbook workbook = new ExcelWorkbook();
+			ExcelWorksheet sheet = workbook.Worksheets.Add("S");
+			sheet.Cells["B2:C3"].IsMerged = true;
+			sheet.Cells[1, 1].Style.Borders.BottomLineStyle = TypeOfBorderLine.Thick;
+			sheet.Cells[1, 1].Style.Borders.BottomLineColor = Color.FromArgb(255, 255, 0, 0);
+
+			ExcelWorksheet read = ExcelWorkbook.ReadXLSX(workbook.WriteXLSX()).Worksheets[0];
+			foreach (BasicExcelCell cell in new[] { read.Cells["B3"], read.Cells["C3"] })
+			{
+				Assert.Equal((byte)TypeOfBorderLine.Thick, cell.CellXF.BottomLineStyle);
+				Assert.Equal(Color.FromArgb(255, 255, 0, 0), cell.CellXF.BottomLineColor);
+			}
+			Assert.Equal((byte)TypeOfBorderLine.None, read.Cells["B2"].CellXF.BottomLineStyle);
 		}
 
 		#endregion

@@ -495,7 +495,7 @@ namespace BELLAVAN.Spreadsheet
 		/// The cell's style; its first use gives the cell its own XF entry (and font), so changing
 		/// it changes no other cell.
 		/// </summary>
-		internal ExcelCellStyle Style
+		public ExcelCellStyle Style
 		{
 			get
 			{

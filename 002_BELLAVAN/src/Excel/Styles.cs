@@ -14,11 +14,14 @@ namespace BELLAVAN.Spreadsheet
 	/// The style of one cell: an XF entry of the workbook with the cell's borders, font and wrap flag.
 	/// A cell's own style owns its XF entry, so a change reaches no other cell.
 	/// </summary>
-	internal class ExcelCellStyle
+	public class ExcelCellStyle
 	{
 		internal BasicExcelCellStyle BasicStyle;
 
-		internal ExcelCellBorders Borders;
+		/// <summary>
+		/// The cell's borders; a line set on a cell of a merged range is set on the range's edge.
+		/// </summary>
+		public readonly ExcelCellBorders Borders;
 
 		internal ExcelCellFont Font;
 
