@@ -36,6 +36,8 @@ namespace BELLAVAN.Spreadsheet
         // </xsd:group>
         internal ExcelCellAnchor()
         {
+            // The schema default, as the XML constructor starts with.
+            this._EditAs = "twoCell";
         }
 
         internal ExcelCellAnchor(System.Xml.XmlNode XmlCellAnchorTag)
