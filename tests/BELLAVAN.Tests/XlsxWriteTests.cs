@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Drawing;
 using System.IO;
+using System.Text;
 using System.Xml;
 using BELLAVAN.Packaging;
 using BELLAVAN.Spreadsheet;
@@ -37,7 +38,7 @@ namespace BELLAVAN.Tests
 		}
 
 		[Fact]
-		public void WorkbookWithStylesMergesProtectionAndPictureIsReadBack()
+		public void WorkbookWithStylesMergesProtectionPictureLinksAndHeaderIsReadBack()
 		{
 			ExcelWorkbook workbook = new ExcelWorkbook();
 			ExcelWorksheet values = workbook.Worksheets.Add("Values");
@@ -64,6 +65,15 @@ namespace BELLAVAN.Tests
 			values.Cells[2, 0].Style.Borders.BottomLineStyle = TypeOfBorderLine.Thick;
 			values.ColumnWidths.SetColumnWidth(1, 140);
 			values.Cells["A4:B5"].IsMerged = true;
+			values.Cells[5, 0].Hyperlink.Link = "https://example.org/page";
+			values.Cells[5, 0].Hyperlink.Description = "Example site";
+			values.Cells[5, 0].Hyperlink.Tooltip = "Opens the page";
+			values.Cells[6, 0].Hyperlink.Link = "'Second sheet'!A1";
+			values.Cells[6, 0].Hyperlink.Description = "To the second sheet";
+			values._Header.DefaultString = "&CPrice list";
+			values._Header.FirstPageString = "&CFirst page";
+			values._Header.IsDifferentFirst = true;
+			values._Footer.DefaultString = "&LFooter left";
 
 			second.Cells[0, 0].Value = "on the second sheet";
 			second.ProtectedSheet.IsProtected = true;
@@ -78,7 +88,6 @@ namespace BELLAVAN.Tests
 					bitmap.Save(imageFile, System.Drawing.Imaging.ImageFormat.Png);
 				values.ExcelPictureList.Add(imageFile);
 				values.ExcelPictureList[0].SetPosition(5, 1, 7, 3);
-				values.ExcelPictureList[0].Anchor.EditAs = "oneCell";
 
 				ExcelWorkbook read = RoundTrip(workbook);
 
@@ -116,6 +125,19 @@ namespace BELLAVAN.Tests
 				Assert.Equal(new[] { 1, 5, 3, 7 }, new[] { picture.Anchor.From.Column, picture.Anchor.From.Row,
 					picture.Anchor.To.Column, picture.Anchor.To.Row });
 				Assert.Equal(new Size(4, 3), picture.Image.Size);
+				Assert.Equal("twoCell", picture.Anchor.EditAs);
+
+				ExcelCellHyperlink url = sheet.Cells[5, 0].Hyperlink;
+				Assert.Equal("https://example.org/page", url.Link);
+				Assert.Equal("Example site", url.Description);
+				Assert.Equal("Opens the page", url.Tooltip);
+				ExcelCellHyperlink bookmark = sheet.Cells[6, 0].Hyperlink;
+				Assert.Equal("'Second sheet'!A1", bookmark.Link);
+				Assert.Equal("To the second sheet", bookmark.Description);
+				Assert.Equal("&CPrice list", sheet._Header.DefaultString);
+				Assert.Equal("&CFirst page", sheet._Header.FirstPageString);
+				Assert.True(sheet._Header.IsDifferentFirst);
+				Assert.Equal("&LFooter left", sheet._Footer.DefaultString);
 
 				ExcelWorksheet readSecond = read.Worksheets[1];
 				Assert.Equal("on the second sheet", readSecond.Cells[0, 0].Value);
@@ -173,6 +195,24 @@ namespace BELLAVAN.Tests
 			ExcelWorkbook read = RoundTrip(workbook);
 			Assert.Equal("same", read.Worksheets[0].Cells[4, 2].Value);
 			Assert.Equal("same", read.Worksheets[1].Cells[1, 1].Value);
+		}
+
+		/// <summary>
+		/// The comment of a LibreOffice-made workbook (its comments part and VML drawing) is
+		/// written back.
+		/// </summary>
+		[Fact]
+		public void CommentOfReadWorkbookIsWrittenBack()
+		{
+			ExcelWorkbook workbook = ExcelWorkbook.ReadXLSX(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+				"Data", "Comment.xlsx"));
+			ExcelWorksheet source = workbook.Worksheets[0];
+
+			ExcelWorksheet read = RoundTrip(workbook).Worksheets[0];
+
+			Assert.Contains("Check this count", Encoding.UTF8.GetString(read.commentsBuffer));
+			Assert.Equal(source.commentsBuffer, read.commentsBuffer);
+			Assert.Equal(source.vmlBuffer, read.vmlBuffer);
 		}
 
 		[Fact]

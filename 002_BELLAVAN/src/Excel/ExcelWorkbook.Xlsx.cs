@@ -49,6 +49,9 @@ namespace BELLAVAN.Spreadsheet
 
 			int drawingCount;
 
+			/// <summary>The number of sheets whose comments or VML drawing have been written.</summary>
+			int commentCount;
+
 			#endregion
 
 			internal XlsxWriter(ExcelWorkbook workbook)
@@ -184,6 +187,8 @@ namespace BELLAVAN.Spreadsheet
 						}
 						writer.WriteEndElement();
 					}
+					WriteHyperlinks(writer, sheet, sheetPart);
+					WriteHeaderFooter(writer, sheet);
 					if (sheet._ExcelPictureList != null && sheet._ExcelPictureList.Count > 0)
 					{
 						Uri drawingUri = new Uri("../drawings/drawing" + (++drawingCount) + ".xml", UriKind.Relative);
@@ -194,8 +199,104 @@ namespace BELLAVAN.Spreadsheet
 						writer.WriteAttributeString("id", RelationshipNamespace, relationship.Id);
 						writer.WriteEndElement();
 					}
+					WriteComments(writer, sheet, sheetPart);
 					writer.WriteEndElement();
 				});
+			}
+
+			/// <summary>
+			/// The hyperlinks element from the cells' hyperlinks: a bookmark as its location, any
+			/// other link through an external hyperlink relationship of the sheet part; each with
+			/// its description as display and its tooltip.
+			/// </summary>
+			void WriteHyperlinks(XmlWriter writer, ExcelWorksheet sheet, PackagePart sheetPart)
+			{
+				XmlDocument document = new XmlDocument();
+				XmlElement hyperlinks = document.CreateElement("hyperlinks", MainNamespace);
+				foreach (ExcelRow row in sheet._Rows.GetRows())
+					foreach (BasicExcelCell cell in row.GetCells())
+					{
+						ExcelCellHyperlink link = cell._Hyperlink;
+						if (link == null || link.TypeOfLink == TypeOfHyperlink.NONE)
+							continue;
+						XmlElement hyperlink = document.CreateElement("hyperlink", MainNamespace);
+						hyperlink.SetAttribute("ref", CellReference(row.RowIndex, cell.CellIndex.ColumnIndex));
+						if (link.TypeOfLink == TypeOfHyperlink.BOOKMARK)
+							hyperlink.SetAttribute("location", link.Link);
+						else
+							hyperlink.SetAttribute("id", RelationshipNamespace, sheetPart.CreateRelationship(
+								new Uri(link.Link, UriKind.RelativeOrAbsolute), TargetMode.External,
+								RelationshipNamespace + "/hyperlink").Id);
+						if (link.Description != null)
+							hyperlink.SetAttribute("display", link.Description);
+						if (link.Tooltip != null)
+							hyperlink.SetAttribute("tooltip", link.Tooltip);
+						hyperlinks.AppendChild(hyperlink);
+					}
+				if (hyperlinks.HasChildNodes)
+					hyperlinks.WriteTo(writer);
+			}
+
+			/// <summary>
+			/// The headerFooter element from the sheet's header and footer, with the first and even
+			/// page texts and the flags that say they differ.
+			/// </summary>
+			void WriteHeaderFooter(XmlWriter writer, ExcelWorksheet sheet)
+			{
+				if (sheet._Header == null || sheet._Footer == null)
+					return;
+				XmlDocument document = new XmlDocument();
+				XmlElement headerFooter = document.CreateElement("headerFooter", MainNamespace);
+				if (sheet._Header.IsDifferentOddEven || sheet._Footer.IsDifferentOddEven)
+					headerFooter.SetAttribute("differentOddEven", "1");
+				if (sheet._Header.IsDifferentFirst || sheet._Footer.IsDifferentFirst)
+					headerFooter.SetAttribute("differentFirst", "1");
+				AddText(headerFooter, "oddHeader", sheet._Header.DefaultString);
+				AddText(headerFooter, "oddFooter", sheet._Footer.DefaultString);
+				AddText(headerFooter, "evenHeader", sheet._Header.EvenPageString);
+				AddText(headerFooter, "evenFooter", sheet._Footer.EvenPageString);
+				AddText(headerFooter, "firstHeader", sheet._Header.FirstPageString);
+				AddText(headerFooter, "firstFooter", sheet._Footer.FirstPageString);
+				if (headerFooter.HasChildNodes)
+					headerFooter.WriteTo(writer);
+			}
+
+			static void AddText(XmlElement parent, string name, string text)
+			{
+				if (string.IsNullOrEmpty(text))
+					return;
+				XmlElement element = parent.OwnerDocument.CreateElement(name, MainNamespace);
+				element.InnerText = text;
+				parent.AppendChild(element);
+			}
+
+			/// <summary>
+			/// The comments part and the VML drawing part that the sheet was read with, each with its
+			/// relationship from the sheet part; the VML drawing also as the legacyDrawing element.
+			/// </summary>
+			void WriteComments(XmlWriter writer, ExcelWorksheet sheet, PackagePart sheetPart)
+			{
+				if (sheet.commentsBuffer == null && sheet.vmlBuffer == null)
+					return;
+				string number = (++commentCount).ToString(invariant);
+				if (sheet.commentsBuffer != null)
+				{
+					package.CreatePart(new Uri("/xl/comments" + number + ".xml", UriKind.Relative),
+						ContentTypeBase + "comments+xml").PartData = sheet.commentsBuffer;
+					sheetPart.CreateRelationship(new Uri("../comments" + number + ".xml", UriKind.Relative),
+						TargetMode.Internal, RelationshipNamespace + "/comments");
+				}
+				if (sheet.vmlBuffer != null)
+				{
+					package.CreatePart(new Uri("/xl/drawings/vmlDrawing" + number + ".vml", UriKind.Relative),
+						"application/vnd.openxmlformats-officedocument.vmlDrawing").PartData = sheet.vmlBuffer;
+					Relationship relationship = sheetPart.CreateRelationship(
+						new Uri("../drawings/vmlDrawing" + number + ".vml", UriKind.Relative),
+						TargetMode.Internal, RelationshipNamespace + "/vmlDrawing");
+					XmlElement legacyDrawing = new XmlDocument().CreateElement("legacyDrawing", MainNamespace);
+					legacyDrawing.SetAttribute("id", RelationshipNamespace, relationship.Id);
+					legacyDrawing.WriteTo(writer);
+				}
 			}
 
 			/// <summary>
