@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Drawing;
 using System.IO;
+using System.Text;
 using System.Xml;
 using BELLAVAN.Packaging;
 using BELLAVAN.Spreadsheet;
@@ -37,7 +38,7 @@ namespace BELLAVAN.Tests
 		}
 
 		[Fact]
-		public void WorkbookWithStylesMergesProtectionAndPictureIsReadBack()
+		public void WorkbookWithStylesMergesProtectionPictureLinksAndHeaderIsReadBack()
 		{
 			ExcelWorkbook workbook = new ExcelWorkbook();
 			ExcelWorksheet values = workbook.Worksheets.Add("Values");
@@ -64,6 +65,15 @@ namespace BELLAVAN.Tests
 			values.Cells[2, 0].Style.Borders.BottomLineStyle = TypeOfBorderLine.Thick;
 			values.ColumnWidths.SetColumnWidth(1, 140);
 			values.Cells["A4:B5"].IsMerged = true;
+			values.Cells[5, 0].Hyperlink.Link = "https://example.org/page";
+			values.Cells[5, 0].Hyperlink.Description = "Example site";
+			values.Cells[5, 0].Hyperlink.Tooltip = "Opens the page";
+			values.Cells[6, 0].Hyperlink.Link = "'Second sheet'!A1";
+			values.Cells[6, 0].Hyperlink.Description = "To the second sheet";
+			values._Header.DefaultString = "&CPrice list";
+			values._Header.FirstPageString = "&CFirst page";
+			values._Header.IsDifferentFirst = true;
+			values._Footer.DefaultString = "&LFooter left";
 
 			second.Cells[0, 0].Value = "on the second sheet";
 			second.ProtectedSheet.IsProtected = true;
@@ -78,7 +88,6 @@ namespace BELLAVAN.Tests
 					bitmap.Save(imageFile, System.Drawing.Imaging.ImageFormat.Png);
 				values.ExcelPictureList.Add(imageFile);
 				values.ExcelPictureList[0].SetPosition(5, 1, 7, 3);
-				values.ExcelPictureList[0].Anchor.EditAs = "oneCell";
 
 				ExcelWorkbook read = RoundTrip(workbook);
 
@@ -116,6 +125,19 @@ namespace BELLAVAN.Tests
 				Assert.Equal(new[] { 1, 5, 3, 7 }, new[] { picture.Anchor.From.Column, picture.Anchor.From.Row,
 					picture.Anchor.To.Column, picture.Anchor.To.Row });
 				Assert.Equal(new Size(4, 3), picture.Image.Size);
+				Assert.Equal("twoCell", picture.Anchor.EditAs);
+
+				ExcelCellHyperlink url = sheet.Cells[5, 0].Hyperlink;
+				Assert.Equal("https://example.org/page", url.Link);
+				Assert.Equal("Example site", url.Description);
+				Assert.Equal("Opens the page", url.Tooltip);
+				ExcelCellHyperlink bookmark = sheet.Cells[6, 0].Hyperlink;
+				Assert.Equal("'Second sheet'!A1", bookmark.Link);
+				Assert.Equal("To the second sheet", bookmark.Description);
+				Assert.Equal("&CPrice list", sheet._Header.DefaultString);
+				Assert.Equal("&CFirst page", sheet._Header.FirstPageString);
+				Assert.True(sheet._Header.IsDifferentFirst);
+				Assert.Equal("&LFooter left", sheet._Footer.DefaultString);
 
 				ExcelWorksheet readSecond = read.Worksheets[1];
 				Assert.Equal("on the second sheet", readSecond.Cells[0, 0].Value);
@@ -175,18 +197,57 @@ namespace BELLAVAN.Tests
 			Assert.Equal("same", read.Worksheets[1].Cells[1, 1].Value);
 		}
 
+		/// <summary>
+		/// The comment of a LibreOffice-made workbook (its comments part and VML drawing) is
+		/// written back.
+		/// </summary>
 		[Fact]
-		public void ProtectedSheetAllowingSortKeepsIt()
+		public void CommentOfReadWorkbookIsWrittenBack()
+		{
+			ExcelWorkbook workbook = ExcelWorkbook.ReadXLSX(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+				"Data", "Comment.xlsx"));
+			ExcelWorksheet source = workbook.Worksheets[0];
+
+			ExcelWorksheet read = RoundTrip(workbook).Worksheets[0];
+
+			Assert.Contains("Check this count", Encoding.UTF8.GetString(read.commentsBuffer));
+			Assert.Equal(source.commentsBuffer, read.commentsBuffer);
+			Assert.Equal(source.vmlBuffer, read.vmlBuffer);
+		}
+
+		/// <summary>
+		/// Read back as written, and with the written "1" and "0" turned into the schema's other
+		/// booleans "true" and "false", as LibreOffice writes them.
+		/// </summary>
+		[Theory]
+		[InlineData("1", "0")]
+		[InlineData("true", "false")]
+		public void ProtectedSheetAllowingSortKeepsIt(string on, string off)
 		{
 			ExcelWorkbook workbook = new ExcelWorkbook();
 			ExcelWorksheet sheet = workbook.Worksheets.Add("Sorted");
 			sheet.ProtectedSheet.IsProtected = true;
 			sheet.ProtectedSheet.Sort = true;
 
-			ProtectSheet read = RoundTrip(workbook).Worksheets[0].ProtectedSheet;
+			Package package = new Package(workbook.WriteXLSX());
+			package.Extract();
+			PackagePart part = package.GetPart(new Uri("/xl/worksheets/sheet1.xml", UriKind.Relative));
+			XmlDocument document = new XmlDocument();
+			document.Load(new MemoryStream(part.PartData));
+			foreach (XmlAttribute attribute in document.GetElementsByTagName("sheetProtection")[0].Attributes)
+				attribute.Value = attribute.Value == "1" ? on : off;
+			MemoryStream sheetXml = new MemoryStream();
+			document.Save(sheetXml);
+			part.PartData = sheetXml.ToArray();
+			MemoryStream written = new MemoryStream();
+			package.Save(written);
+			written.Position = 0;
+			ProtectSheet read = ExcelWorkbook.ReadXLSX(written).Worksheets[0].ProtectedSheet;
 
 			Assert.True(read.IsProtected);
 			Assert.True(read.Sort);
+			Assert.False(read.Objects);
+			Assert.False(read.Scenarios);
 			Assert.False(read.AutoFilter);
 			Assert.False(read.DeleteRows);
 		}

@@ -647,6 +647,16 @@ namespace BELLAVAN.Spreadsheet
 									}
 									break;
 
+								case (short)RecordID.BOF:
+									// An embedded chart's substream: its records are skipped up to its own EOF.
+									GenericBiff chartBiff;
+									do
+									{
+										chartBiff = new GenericBiff(workbookStream);
+										if (isEncrypt) bd.Decrypt(chartBiff);
+									} while (chartBiff.Id != (short)RecordID.EOF);
+									break;
+
 								default:
 									// Record not currently undetermined
 									break;
@@ -1212,6 +1222,7 @@ namespace BELLAVAN.Spreadsheet
 				XmlAttributeCollection attributes = nodes[0].Attributes;
 				foreach (XmlAttribute attribute in attributes)
 				{
+					attribute.Value = attribute.Value == "true" ? "1" : attribute.Value == "false" ? "0" : attribute.Value;
 					switch (attribute.Name)
 					{
 						case "differentFirst":
@@ -1291,6 +1302,7 @@ namespace BELLAVAN.Spreadsheet
 				XmlAttributeCollection attributes = nodes[0].Attributes;
 				foreach (XmlAttribute attribute in attributes)
 				{
+					attribute.Value = attribute.Value == "true" ? "1" : attribute.Value == "false" ? "0" : attribute.Value;
 					switch (attribute.Name)
 					{
 						case "password":
@@ -1348,7 +1360,7 @@ namespace BELLAVAN.Spreadsheet
 							if (attribute.Value == "1")
 								Worksheet._ProtectedSheet.SelectLockedCells = false;
 							break;
-						case "selectUnlockedCell":
+						case "selectUnlockedCells":
 							if (attribute.Value == "1")
 								Worksheet._ProtectedSheet.SelectUnlockedCells = false;
 							break;
