@@ -106,39 +106,39 @@ namespace BELLAVAN.Spreadsheet
 
 			byte[] WriteWorkbook(string[] sheetIds)
 			{
-				return Package.WriteXml(writer =>
+				MemoryStream stream = new MemoryStream();
+				XmlWriter writer = Package.CreateXml(stream);
+				writer.WriteStartElement("workbook", MainNamespace);
+				writer.WriteAttributeString("xmlns", "r", null, RelationshipNamespace);
+				writer.WriteStartElement("sheets", MainNamespace);
+				for (int i = 0; i < sheetIds.Length; i++)
 				{
-					writer.WriteStartElement("workbook", MainNamespace);
-					writer.WriteAttributeString("xmlns", "r", null, RelationshipNamespace);
-					writer.WriteStartElement("sheets", MainNamespace);
-					for (int i = 0; i < sheetIds.Length; i++)
-					{
-						ExcelWorksheet sheet = workbook._Worksheets[i];
-						writer.WriteStartElement("sheet", MainNamespace);
-						writer.WriteAttributeString("name", sheet.Name);
-						writer.WriteAttributeString("sheetId", (i + 1).ToString(invariant));
-						if (sheet._ViewOptions.isHidden)
-							writer.WriteAttributeString("state", "hidden");
-						writer.WriteAttributeString("id", RelationshipNamespace, sheetIds[i]);
-						writer.WriteEndElement();
-					}
+					ExcelWorksheet sheet = workbook._Worksheets[i];
+					writer.WriteStartElement("sheet", MainNamespace);
+					writer.WriteAttributeString("name", sheet.Name);
+					writer.WriteAttributeString("sheetId", (i + 1).ToString(invariant));
+					if (sheet._ViewOptions.isHidden)
+						writer.WriteAttributeString("state", "hidden");
+					writer.WriteAttributeString("id", RelationshipNamespace, sheetIds[i]);
 					writer.WriteEndElement();
+				}
+				writer.WriteEndElement();
 
-					if (workbook.defineCellNameList.Count > 0)
+				if (workbook.defineCellNameList.Count > 0)
+				{
+					writer.WriteStartElement("definedNames", MainNamespace);
+					for (int i = 1; i <= workbook.defineCellNameList.Count; i++)
 					{
-						writer.WriteStartElement("definedNames", MainNamespace);
-						for (int i = 1; i <= workbook.defineCellNameList.Count; i++)
-						{
-							CellName name = workbook.defineCellNameList.GetCellName(i);
-							writer.WriteStartElement("definedName", MainNamespace);
-							writer.WriteAttributeString("name", name.name);
-							writer.WriteString(RangeReference(name));
-							writer.WriteEndElement();
-						}
+						CellName name = workbook.defineCellNameList.GetCellName(i);
+						writer.WriteStartElement("definedName", MainNamespace);
+						writer.WriteAttributeString("name", name.name);
+						writer.WriteString(RangeReference(name));
 						writer.WriteEndElement();
 					}
 					writer.WriteEndElement();
-				});
+				}
+				writer.WriteEndElement();
+				return Package.CloseXml(writer, stream);
 			}
 
 			/// <summary>
@@ -166,42 +166,42 @@ namespace BELLAVAN.Spreadsheet
 
 			byte[] WriteWorksheet(ExcelWorksheet sheet, PackagePart sheetPart)
 			{
-				return Package.WriteXml(writer =>
+				MemoryStream stream = new MemoryStream();
+				XmlWriter writer = Package.CreateXml(stream);
+				writer.WriteStartElement("worksheet", MainNamespace);
+				writer.WriteAttributeString("xmlns", "r", null, RelationshipNamespace);
+				WriteColumns(writer, sheet);
+				WriteSheetData(writer, sheet);
+				if (sheet._ProtectedSheet.IsProtected)
+					sheet._ProtectedSheet.CreateTagProtection(new XmlDocument()).WriteTo(writer);
+				if (sheet.MergedRanges.Count > 0)
 				{
-					writer.WriteStartElement("worksheet", MainNamespace);
-					writer.WriteAttributeString("xmlns", "r", null, RelationshipNamespace);
-					WriteColumns(writer, sheet);
-					WriteSheetData(writer, sheet);
-					if (sheet._ProtectedSheet.IsProtected)
-						sheet._ProtectedSheet.CreateTagProtection(new XmlDocument()).WriteTo(writer);
-					if (sheet.MergedRanges.Count > 0)
+					writer.WriteStartElement("mergeCells", MainNamespace);
+					writer.WriteAttributeString("count", sheet.MergedRanges.Count.ToString(invariant));
+					foreach (MergedCellRange range in sheet.MergedRanges)
 					{
-						writer.WriteStartElement("mergeCells", MainNamespace);
-						writer.WriteAttributeString("count", sheet.MergedRanges.Count.ToString(invariant));
-						foreach (MergedCellRange range in sheet.MergedRanges)
-						{
-							writer.WriteStartElement("mergeCell", MainNamespace);
-							writer.WriteAttributeString("ref", CellReference(range.FirstRow, range.FirstColumn)
-								+ ":" + CellReference(range.LastRow, range.LastColumn));
-							writer.WriteEndElement();
-						}
+						writer.WriteStartElement("mergeCell", MainNamespace);
+						writer.WriteAttributeString("ref", CellReference(range.FirstRow, range.FirstColumn)
+							+ ":" + CellReference(range.LastRow, range.LastColumn));
 						writer.WriteEndElement();
 					}
-					WriteHyperlinks(writer, sheet, sheetPart);
-					WriteHeaderFooter(writer, sheet);
-					if (sheet._ExcelPictureList != null && sheet._ExcelPictureList.Count > 0)
-					{
-						Uri drawingUri = new Uri("../drawings/drawing" + (++drawingCount) + ".xml", UriKind.Relative);
-						sheet._ExcelPictureList.CreateXmlDrawing(package, drawingUri, CompressionOption.Normal);
-						Relationship relationship = sheetPart.CreateRelationship(drawingUri, TargetMode.Internal,
-							RelationshipNamespace + "/drawing");
-						writer.WriteStartElement("drawing", MainNamespace);
-						writer.WriteAttributeString("id", RelationshipNamespace, relationship.Id);
-						writer.WriteEndElement();
-					}
-					WriteComments(writer, sheet, sheetPart);
 					writer.WriteEndElement();
-				});
+				}
+				WriteHyperlinks(writer, sheet, sheetPart);
+				WriteHeaderFooter(writer, sheet);
+				if (sheet._ExcelPictureList != null && sheet._ExcelPictureList.Count > 0)
+				{
+					Uri drawingUri = new Uri("../drawings/drawing" + (++drawingCount) + ".xml", UriKind.Relative);
+					sheet._ExcelPictureList.CreateXmlDrawing(package, drawingUri, CompressionOption.Normal);
+					Relationship relationship = sheetPart.CreateRelationship(drawingUri, TargetMode.Internal,
+						RelationshipNamespace + "/drawing");
+					writer.WriteStartElement("drawing", MainNamespace);
+					writer.WriteAttributeString("id", RelationshipNamespace, relationship.Id);
+					writer.WriteEndElement();
+				}
+				WriteComments(writer, sheet, sheetPart);
+				writer.WriteEndElement();
+				return Package.CloseXml(writer, stream);
 			}
 
 			/// <summary>
@@ -466,23 +466,23 @@ namespace BELLAVAN.Spreadsheet
 
 			byte[] WriteSharedStrings()
 			{
-				return Package.WriteXml(writer =>
+				MemoryStream stream = new MemoryStream();
+				XmlWriter writer = Package.CreateXml(stream);
+				writer.WriteStartElement("sst", MainNamespace);
+				writer.WriteAttributeString("count", sharedStringCount.ToString(invariant));
+				writer.WriteAttributeString("uniqueCount", sharedStrings.Count.ToString(invariant));
+				foreach (string text in sharedStrings)
 				{
-					writer.WriteStartElement("sst", MainNamespace);
-					writer.WriteAttributeString("count", sharedStringCount.ToString(invariant));
-					writer.WriteAttributeString("uniqueCount", sharedStrings.Count.ToString(invariant));
-					foreach (string text in sharedStrings)
-					{
-						writer.WriteStartElement("si", MainNamespace);
-						writer.WriteStartElement("t", MainNamespace);
-						if (text.Length > 0 && (char.IsWhiteSpace(text[0]) || char.IsWhiteSpace(text[text.Length - 1])))
-							writer.WriteAttributeString("xml", "space", null, "preserve");
-						writer.WriteString(text);
-						writer.WriteEndElement();
-						writer.WriteEndElement();
-					}
+					writer.WriteStartElement("si", MainNamespace);
+					writer.WriteStartElement("t", MainNamespace);
+					if (text.Length > 0 && (char.IsWhiteSpace(text[0]) || char.IsWhiteSpace(text[text.Length - 1])))
+						writer.WriteAttributeString("xml", "space", null, "preserve");
+					writer.WriteString(text);
 					writer.WriteEndElement();
-				});
+					writer.WriteEndElement();
+				}
+				writer.WriteEndElement();
+				return Package.CloseXml(writer, stream);
 			}
 
 			#endregion
@@ -530,7 +530,10 @@ namespace BELLAVAN.Spreadsheet
 					if (format != null && !numberFormats.Contains(format))
 						numberFormats.Add(format);
 					ExcelCellFont font = xf.Font ?? cellFormats[0].Font;
-					int fontId = font == null ? 0 : fonts.FindIndex(f => f.SameAs(font));
+					int fontId = font == null ? 0 : -1;
+					for (int j = 0; j < fonts.Count && fontId < 0; j++)
+						if (fonts[j].SameAs(font))
+							fontId = j;
 					if (fontId < 0)
 					{
 						fontId = fonts.Count;
@@ -543,56 +546,56 @@ namespace BELLAVAN.Spreadsheet
 				if (fonts.Count == 0)
 					fonts.Add(new ExcelCellFont());
 
-				return Package.WriteXml(writer =>
+				MemoryStream stream = new MemoryStream();
+				XmlWriter writer = Package.CreateXml(stream);
+				writer.WriteStartElement("styleSheet", MainNamespace);
+				if (numberFormats.Count > 0)
 				{
-					writer.WriteStartElement("styleSheet", MainNamespace);
-					if (numberFormats.Count > 0)
+					StartList(writer, "numFmts", numberFormats.Count);
+					foreach (Format format in numberFormats)
 					{
-						StartList(writer, "numFmts", numberFormats.Count);
-						foreach (Format format in numberFormats)
-						{
-							writer.WriteStartElement("numFmt", MainNamespace);
-							writer.WriteAttributeString("numFmtId", format.Index.ToString(invariant));
-							writer.WriteAttributeString("formatCode", format.FormatString);
-							writer.WriteEndElement();
-						}
+						writer.WriteStartElement("numFmt", MainNamespace);
+						writer.WriteAttributeString("numFmtId", format.Index.ToString(invariant));
+						writer.WriteAttributeString("formatCode", format.FormatString);
 						writer.WriteEndElement();
 					}
+					writer.WriteEndElement();
+				}
 
-					StartList(writer, "fonts", fonts.Count);
-					foreach (ExcelCellFont font in fonts)
-						WriteFont(writer, font);
-					writer.WriteEndElement();
+				StartList(writer, "fonts", fonts.Count);
+				foreach (ExcelCellFont font in fonts)
+					WriteFont(writer, font);
+				writer.WriteEndElement();
 
-					StartList(writer, "fills", fills.Count);
-					foreach (XF xf in fills)
-						WriteFill(writer, xf);
-					writer.WriteEndElement();
+				StartList(writer, "fills", fills.Count);
+				foreach (XF xf in fills)
+					WriteFill(writer, xf);
+				writer.WriteEndElement();
 
-					StartList(writer, "borders", borders.Count);
-					foreach (XF xf in borders)
-						WriteBorder(writer, xf);
-					writer.WriteEndElement();
+				StartList(writer, "borders", borders.Count);
+				foreach (XF xf in borders)
+					WriteBorder(writer, xf);
+				writer.WriteEndElement();
 
-					StartList(writer, "cellStyleXfs", 1);
-					WriteXf(writer, cellFormats[0], ids[0, 0], ids[0, 1], ids[0, 2], false);
-					writer.WriteEndElement();
+				StartList(writer, "cellStyleXfs", 1);
+				WriteXf(writer, cellFormats[0], ids[0, 0], ids[0, 1], ids[0, 2], false);
+				writer.WriteEndElement();
 
-					StartList(writer, "cellXfs", cellFormats.Count);
-					for (int i = 0; i < cellFormats.Count; i++)
-						WriteXf(writer, cellFormats[i], ids[i, 0], ids[i, 1], ids[i, 2], true);
-					writer.WriteEndElement();
+				StartList(writer, "cellXfs", cellFormats.Count);
+				for (int i = 0; i < cellFormats.Count; i++)
+					WriteXf(writer, cellFormats[i], ids[i, 0], ids[i, 1], ids[i, 2], true);
+				writer.WriteEndElement();
 
-					StartList(writer, "cellStyles", 1);
-					writer.WriteStartElement("cellStyle", MainNamespace);
-					writer.WriteAttributeString("name", "Normal");
-					writer.WriteAttributeString("xfId", "0");
-					writer.WriteAttributeString("builtinId", "0");
-					writer.WriteEndElement();
-					writer.WriteEndElement();
+				StartList(writer, "cellStyles", 1);
+				writer.WriteStartElement("cellStyle", MainNamespace);
+				writer.WriteAttributeString("name", "Normal");
+				writer.WriteAttributeString("xfId", "0");
+				writer.WriteAttributeString("builtinId", "0");
+				writer.WriteEndElement();
+				writer.WriteEndElement();
 
-					writer.WriteEndElement();
-				});
+				writer.WriteEndElement();
+				return Package.CloseXml(writer, stream);
 			}
 
 			void StartList(XmlWriter writer, string name, int count)

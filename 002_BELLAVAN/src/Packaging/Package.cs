@@ -265,57 +265,62 @@ namespace BELLAVAN.Packaging
 
 		byte[] CreateContentTypes()
 		{
-			return WriteXml(writer =>
+			MemoryStream stream = new MemoryStream();
+			XmlWriter writer = CreateXml(stream);
+			writer.WriteStartElement("Types", ContentTypesNamespace);
+			writer.WriteStartElement("Default", ContentTypesNamespace);
+			writer.WriteAttributeString("Extension", "rels");
+			writer.WriteAttributeString("ContentType", RelationshipsContentType);
+			writer.WriteEndElement();
+			foreach (PackagePart part in partList)
 			{
-				writer.WriteStartElement("Types", ContentTypesNamespace);
-				writer.WriteStartElement("Default", ContentTypesNamespace);
-				writer.WriteAttributeString("Extension", "rels");
-				writer.WriteAttributeString("ContentType", RelationshipsContentType);
+				writer.WriteStartElement("Override", ContentTypesNamespace);
+				writer.WriteAttributeString("PartName", part.Name);
+				writer.WriteAttributeString("ContentType", part.ContentType ?? "application/octet-stream");
 				writer.WriteEndElement();
-				foreach (PackagePart part in partList)
-				{
-					writer.WriteStartElement("Override", ContentTypesNamespace);
-					writer.WriteAttributeString("PartName", part.Name);
-					writer.WriteAttributeString("ContentType", part.ContentType ?? "application/octet-stream");
-					writer.WriteEndElement();
-				}
-				writer.WriteEndElement();
-			});
+			}
+			writer.WriteEndElement();
+			return CloseXml(writer, stream);
 		}
 
 		static byte[] CreateRelationships(PackagePart part)
 		{
-			return WriteXml(writer =>
+			MemoryStream stream = new MemoryStream();
+			XmlWriter writer = CreateXml(stream);
+			writer.WriteStartElement("Relationships", RelationshipsNamespace);
+			foreach (Relationship relationship in part.Relationships)
 			{
-				writer.WriteStartElement("Relationships", RelationshipsNamespace);
-				foreach (Relationship relationship in part.Relationships)
-				{
-					writer.WriteStartElement("Relationship", RelationshipsNamespace);
-					writer.WriteAttributeString("Id", relationship.Id);
-					writer.WriteAttributeString("Type", relationship.RelationshipType);
-					writer.WriteAttributeString("Target", relationship.TargetUri.OriginalString);
-					if (relationship.TargetMode == TargetMode.External)
-						writer.WriteAttributeString("TargetMode", "External");
-					writer.WriteEndElement();
-				}
+				writer.WriteStartElement("Relationship", RelationshipsNamespace);
+				writer.WriteAttributeString("Id", relationship.Id);
+				writer.WriteAttributeString("Type", relationship.RelationshipType);
+				writer.WriteAttributeString("Target", relationship.TargetUri.OriginalString);
+				if (relationship.TargetMode == TargetMode.External)
+					writer.WriteAttributeString("TargetMode", "External");
 				writer.WriteEndElement();
-			});
+			}
+			writer.WriteEndElement();
+			return CloseXml(writer, stream);
 		}
 
 		/// <summary>
-		/// The bytes of an XML part written as UTF-8 without a byte order mark.
+		/// A writer of an XML part into the stream, as UTF-8 without a byte order mark; CloseXml ends it.
 		/// </summary>
-		internal static byte[] WriteXml(Action<XmlWriter> write)
+		internal static XmlWriter CreateXml(MemoryStream stream)
 		{
-			MemoryStream stream = new MemoryStream();
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Encoding = new UTF8Encoding(false);
-			using (XmlWriter writer = XmlWriter.Create(stream, settings))
-			{
-				writer.WriteStartDocument(true);
-				write(writer);
-				writer.WriteEndDocument();
-			}
+			XmlWriter writer = XmlWriter.Create(stream, settings);
+			writer.WriteStartDocument(true);
+			return writer;
+		}
+
+		/// <summary>
+		/// Ends the writer's document and gives the bytes of the part.
+		/// </summary>
+		internal static byte[] CloseXml(XmlWriter writer, MemoryStream stream)
+		{
+			writer.WriteEndDocument();
+			writer.Close();
 			return stream.ToArray();
 		}
 
