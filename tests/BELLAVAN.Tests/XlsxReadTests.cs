@@ -202,7 +202,6 @@ namespace BELLAVAN.Tests
 			Assert.Same(read, sheet.Package);
 			Assert.Equal(TargetMode.External, part.GetRelationship("rId2").TargetMode);
 			Assert.Equal("http://example.com/a", part.GetRelationship("rId2").TargetUri.OriginalString);
-			Assert.Equal("officeDocument", read.GetRelationshipList()[0].RelationshipType);
 		}
 
 		#endregion

@@ -607,14 +607,6 @@ namespace BELLAVAN.Spreadsheet
 			set { ParentWsheet.Rows[Range.FirstRow][Range.FirstColumn].Value = value; }
 		}
 
-		/// <summary>
-		/// The cells of the range, row by row.
-		/// </summary>
-		internal List<BasicExcelCell> GetCells()
-		{
-			return Range.GetCells(ParentWsheet);
-		}
-
 		internal override void SetMerged(bool merged)
 		{
 			ParentWsheet.Rows[Range.FirstRow][Range.FirstColumn].MergedCells = merged ? Range : null;
@@ -827,12 +819,10 @@ namespace BELLAVAN.Spreadsheet
 		internal bool ShowFormulas;
 		internal bool ShowGridLines = true;
 		internal bool ShowHeaders = true;
-		internal bool FrozenPanes;
 		internal bool ShowZeros = true;
 		internal bool DefaultGridColor = true;
 		internal bool RightToLeft;
 		internal bool ShowOutline = true;
-		internal bool Selected;
 		internal bool PageBreakPreview;
 
 		/// <summary>
@@ -844,12 +834,10 @@ namespace BELLAVAN.Spreadsheet
 			ShowFormulas = (option & 0x0001) != 0;
 			ShowGridLines = (option & 0x0002) != 0;
 			ShowHeaders = (option & 0x0004) != 0;
-			FrozenPanes = (option & 0x0008) != 0;
 			ShowZeros = (option & 0x0010) != 0;
 			DefaultGridColor = (option & 0x0020) != 0;
 			RightToLeft = (option & 0x0040) != 0;
 			ShowOutline = (option & 0x0080) != 0;
-			Selected = (option & 0x0200) != 0;
 			PageBreakPreview = (option & 0x0800) != 0;
 		}
 	}
@@ -859,35 +847,8 @@ namespace BELLAVAN.Spreadsheet
 	/// </summary>
 	internal class ExcelPanes
 	{
-		internal ExcelWorksheet ParentSheet;
-
-		/// <summary>
-		/// Where the vertical split is: columns when frozen, else 1/20 point.
-		/// </summary>
-		internal int VerticalSplit;
-
-		/// <summary>
-		/// Where the horizontal split is: rows when frozen, else 1/20 point.
-		/// </summary>
-		internal int HorizontalSplit;
-
-		internal int TopRow;
-
-		internal int LeftColumn;
-
-		/// <summary>
-		/// The active pane: 0 bottom right, 1 top right, 2 bottom left, 3 top left.
-		/// </summary>
-		internal byte ActivePane;
-
 		internal ExcelPanes(GenericBiff biff, ExcelWorksheet worksheet)
 		{
-			ParentSheet = worksheet;
-			VerticalSplit = BitConverter.ToUInt16(biff.Data, 0);
-			HorizontalSplit = BitConverter.ToUInt16(biff.Data, 2);
-			TopRow = BitConverter.ToUInt16(biff.Data, 4);
-			LeftColumn = BitConverter.ToUInt16(biff.Data, 6);
-			ActivePane = biff.Data[8];
 		}
 	}
 

@@ -363,11 +363,6 @@ namespace BELLAVAN.Spreadsheet
 			sheets.Add(sheet);
 		}
 
-		internal int Count
-		{
-			get { return sheets.Count; }
-		}
-
 		internal BoundSheet this[int index]
 		{
 			get { return sheets[index]; }

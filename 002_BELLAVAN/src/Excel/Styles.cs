@@ -622,7 +622,7 @@ namespace BELLAVAN.Spreadsheet
 	}
 
 	/// <summary>
-	/// A named cell style (a STYLE record): its style XF and its built-in number or name.
+	/// A named cell style (a STYLE record) and its style XF.
 	/// </summary>
 	internal partial class DefinedStyle
 	{
@@ -633,37 +633,10 @@ namespace BELLAVAN.Spreadsheet
 
 		internal int XFIndex;
 
-		internal bool IsBuiltIn;
-
-		/// <summary>
-		/// The built-in style number (0 Normal, 1 RowLevel, 2 ColLevel, 3 Comma, 4 Currency,
-		/// 5 Percent, 6 Comma [0], 7 Currency [0], ...).
-		/// </summary>
-		internal byte BuiltInId;
-
-		/// <summary>
-		/// The outline level of a RowLevel or ColLevel style (0xFF otherwise).
-		/// </summary>
-		internal byte Level = 0xFF;
-
-		/// <summary>
-		/// The name of a user-defined style.
-		/// </summary>
-		internal string Name;
-
 		internal DefinedStyle(GenericBiff biff)
 		{
 			Data = biff.Data;
-			int ixfe = BitConverter.ToUInt16(Data, 0);
-			XFIndex = ixfe & 0x0FFF;
-			IsBuiltIn = (ixfe & 0x8000) != 0;
-			if (IsBuiltIn)
-			{
-				BuiltInId = Data[2];
-				Level = Data[3];
-			}
-			else
-				Name = StringFactory.ReadComplexString(new BinaryReader(new MemoryStream(Data, 2, Data.Length - 2)));
+			XFIndex = BitConverter.ToUInt16(Data, 0) & 0x0FFF;
 		}
 
 	}

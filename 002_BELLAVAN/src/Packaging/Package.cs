@@ -189,14 +189,6 @@ namespace BELLAVAN.Packaging
 			return root.CreateRelationship(targetUri, targetMode, relationshipType);
 		}
 
-		/// <summary>
-		/// The package-level relationships.
-		/// </summary>
-		internal List<Relationship> GetRelationshipList()
-		{
-			return root.GetRelationshipList();
-		}
-
 		void AddPart(PackagePart part)
 		{
 			parts[part.Name] = part;
@@ -418,7 +410,6 @@ namespace BELLAVAN.Packaging
 	/// </summary>
 	internal enum CompressionOption
 	{
-		NotCompressed,
 		Normal
 	}
 
