@@ -705,7 +705,9 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal void RemovePrintArea()
 		{
-			names.RemoveAll(delegate(CellName cellName) { return cellName.name == "Print_Area"; });
+			for (int i = names.Count - 1; i >= 0; i--)
+				if (names[i].name == "Print_Area")
+					names.RemoveAt(i);
 		}
 
 		internal bool HasCellName(string name)
@@ -718,10 +720,10 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal int GetIndex(string name)
 		{
-			return names.FindIndex(delegate(CellName cellName)
-			{
-				return string.Equals(cellName.name, name, StringComparison.OrdinalIgnoreCase);
-			}) + 1;
+			for (int i = 0; i < names.Count; i++)
+				if (string.Equals(names[i].name, name, StringComparison.OrdinalIgnoreCase))
+					return i + 1;
+			return 0;
 		}
 	}
 
