@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace BELLAVAN.Spreadsheet
 {
     /// <summary>
@@ -146,6 +148,81 @@ namespace BELLAVAN.Spreadsheet
             autoFilter = (flags & 0x1000) != 0;
             pivotTables = (flags & 0x2000) != 0;
             selectUnlockedCells = (flags & 0x4000) != 0;
+        }
+
+        /// <summary>
+        /// The actions a sheet starts with allowed: select locked and unlocked cells.
+        /// </summary>
+        const int DefaultFlags = 0x4400;
+
+        /// <summary>
+        /// The allowed actions as the mask of a FEATHEADR record, in which a set bit allows the
+        /// action (the mirror of SetProtection).
+        /// </summary>
+        int GetProtectionFlags()
+        {
+            return (objects ? 0x0001 : 0) | (scenarios ? 0x0002 : 0) | (formatCells ? 0x0004 : 0) |
+                (formatColumns ? 0x0008 : 0) | (formatRows ? 0x0010 : 0) | (insertColumns ? 0x0020 : 0) |
+                (insertRows ? 0x0040 : 0) | (insertHyperlinks ? 0x0080 : 0) | (deleteColumns ? 0x0100 : 0) |
+                (deleteRows ? 0x0200 : 0) | (selectLockedCells ? 0x0400 : 0) | (sort ? 0x0800 : 0) |
+                (autoFilter ? 0x1000 : 0) | (pivotTables ? 0x2000 : 0) | (selectUnlockedCells ? 0x4000 : 0);
+        }
+
+        /// <summary>
+        /// The protection block of a protected sheet: PROTECT, SCENPROTECT and OBJPROTECT (1 where
+        /// scenarios or objects may not be edited) and PASSWORD where there is a hash; nothing when
+        /// the sheet is not protected.
+        /// </summary>
+        internal MemoryStream GetStream()
+        {
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(stream);
+            if (isProtected)
+            {
+                WriteFlagRecord(writer, RecordID.PROTECT, 1);
+                WriteFlagRecord(writer, RecordID.SCENPROTECT, scenarios ? 0 : 1);
+                WriteFlagRecord(writer, RecordID.OBJPROTECT, objects ? 0 : 1);
+                if (!string.IsNullOrEmpty(passwordHash))
+                    WriteFlagRecord(writer, RecordID.PASSWORD, System.Convert.ToInt32(passwordHash, 16));
+            }
+            writer.Flush();
+            return stream;
+        }
+
+        /// <summary>
+        /// A record of one 2-byte value.
+        /// </summary>
+        static void WriteFlagRecord(BinaryWriter writer, RecordID id, int value)
+        {
+            writer.Write((short)id);
+            writer.Write((short)2);
+            writer.Write((ushort)value);
+        }
+
+        /// <summary>
+        /// The FEATHEADR record of sheet protection with the mask of the allowed actions, laid out
+        /// as SetProtection reads it; nothing when the allowed actions are the defaults.
+        /// </summary>
+        internal MemoryStream GetFeatureStream()
+        {
+            MemoryStream stream = new MemoryStream();
+            int flags = GetProtectionFlags();
+            if (flags == DefaultFlags)
+                return stream;
+            BinaryWriter writer = new BinaryWriter(stream);
+            writer.Write((short)RecordID.FEATHEADR);
+            writer.Write((short)23);
+            // The future-record header: the record number again, no flags, 8 reserved bytes.
+            writer.Write((short)RecordID.FEATHEADR);
+            writer.Write((short)0);
+            writer.Write(0L);
+            writer.Write((short)2);
+            writer.Write((byte)1);
+            // The header data is the mask that follows.
+            writer.Write(-1);
+            writer.Write(flags);
+            writer.Flush();
+            return stream;
         }
 
         /// <summary>

@@ -587,7 +587,7 @@ namespace BELLAVAN.Spreadsheet
 		/// <summary>
 		/// The names of the built-in names by their one-byte code.
 		/// </summary>
-		static readonly string[] BuiltInNames = {
+		internal static readonly string[] BuiltInNames = {
 			"_xlnm.Consolidate_Area", "_xlnm.Auto_Open", "_xlnm.Auto_Close", "_xlnm.Extract", "_xlnm.Database",
 			"_xlnm.Criteria", "Print_Area", "_xlnm.Print_Titles", "_xlnm.Recorder", "_xlnm.Data_Form",
 			"_xlnm.Auto_Activate", "_xlnm.Auto_Deactivate", "_xlnm.Sheet_Title", "_xlnm._FilterDatabase" };
@@ -1342,6 +1342,11 @@ namespace BELLAVAN.Spreadsheet
 	{
 		FORMULA = 0x0006,
 		EOF = 0x000A,
+		CALCCOUNT = 0x000C,
+		CALCMODE = 0x000D,
+		REFMODE = 0x000F,
+		DELTA = 0x0010,
+		ITERATION = 0x0011,
 		PROTECT = 0x0012,
 		PASSWORD = 0x0013,
 		HEADER = 0x0014,
@@ -1351,6 +1356,8 @@ namespace BELLAVAN.Spreadsheet
 		VERTICALBREAK = 0x001A,
 		HORIZONTALBREAK = 0x001B,
 		DATEMODE = 0x0022,
+		PRINTHEADERS = 0x002A,
+		PRINTGRIDLINES = 0x002B,
 		CONTINUE = 0x003C,
 		CODEPAGE = 0x0042,
 		FILEPASS = 0x002F,
@@ -1358,8 +1365,12 @@ namespace BELLAVAN.Spreadsheet
 		WINDOW1 = 0x003D,
 		PANE = 0x0041,
 		DEFCOLWIDT = 0x0055,
+		SAVERECALC = 0x005F,
 		OBJPROTECT = 0x0063,
 		COLINFO = 0x007D,
+		GUTS = 0x0080,
+		WSBOOL = 0x0081,
+		GRIDSET = 0x0082,
 		BOUNDSHEET = 0x0085,
 		SETUP = 0x00A1,
 		MULRK = 0x00BD,
@@ -1379,6 +1390,7 @@ namespace BELLAVAN.Spreadsheet
 		STRING = 0x0207,
 		ROW = 0x0208,
 		INDEX = 0x020B,
+		DEFAULTROWHEIGHT = 0x0225,
 		WINDOW_2 = 0x023E,
 		RK = 0x027E,
 		STYLE = 0x0293,

@@ -184,9 +184,101 @@ namespace BELLAVAN.Spreadsheet
 					WriteString(w, sheet.Name, true);
 				}));
 			}
+			WriteReferences();
 			WriteSST();
 			WriteRecord(RecordID.EOF, new byte[0]);
 			return positions;
+		}
+
+		/// <summary>
+		/// Writes the SUPBOOK of this workbook, the EXTERNSHEET and a NAME record for each defined
+		/// name, when formulas or names refer to sheets. The EXTERNSHEET holds the model's entries
+		/// in their order, so that the 3-D references of the formulas keep their index, each on
+		/// that SUPBOOK; then an entry for each name's sheet that none of them spans alone.
+		/// </summary>
+		void WriteReferences()
+		{
+			DefineCellNameCollection names = workbook.defineCellNameList;
+			List<RefStructures> entries = new List<RefStructures>();
+			foreach (RefStructures reference in workbook._3DRefs.Refs)
+				entries.Add(new RefStructures(0, reference.IndFirstSheet, reference.IndLastSheet));
+			int[] nameEntries = new int[names.Count];
+			for (int i = 0; i < names.Count; i++)
+			{
+				int sheet = names.GetCellName(i + 1).worksheetInd;
+				nameEntries[i] = -1;
+				for (int j = 0; j < entries.Count && sheet >= 0 && nameEntries[i] < 0; j++)
+				{
+					if (entries[j].IndFirstSheet == sheet && entries[j].IndLastSheet == sheet)
+						nameEntries[i] = j;
+				}
+				if (sheet >= 0 && nameEntries[i] < 0)
+				{
+					nameEntries[i] = entries.Count;
+					entries.Add(new RefStructures(0, (short)sheet, (short)sheet));
+				}
+			}
+			if (entries.Count == 0 && names.Count == 0)
+				return;
+
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write((short)workbook.Worksheets.Count);
+			w.Write((short)0x0401);
+			WriteRecord(RecordID.SUPBOOK, data.ToArray());
+			data.SetLength(0);
+			w.Write((short)entries.Count);
+			foreach (RefStructures entry in entries)
+			{
+				w.Write(entry.IndSupbook);
+				w.Write(entry.IndFirstSheet);
+				w.Write(entry.IndLastSheet);
+			}
+			WriteRecord(RecordID.EXTERNSHEET, data.ToArray());
+			for (int i = 0; i < names.Count; i++)
+				WriteRecord(RecordID.NAME, NameData(names.GetCellName(i + 1), nameEntries[i]));
+		}
+
+		/// <summary>
+		/// A NAME record's data, as CellName reads it: the options (0x20 for a built-in name, then
+		/// named by its code and local to its sheet), the lengths of the name and the formula, the
+		/// name in UTF-16 and the formula, a 3-D reference or area over the given EXTERNSHEET
+		/// entry; no formula for a name without a range.
+		/// </summary>
+		static byte[] NameData(CellName name, int entry)
+		{
+			int builtIn = Array.IndexOf(CellName.BuiltInNames, name.name);
+			string text = builtIn >= 0 ? ((char)builtIn).ToString() : name.name;
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write((short)(builtIn >= 0 ? 0x20 : 0));
+			w.Write((byte)0);
+			w.Write((byte)text.Length);
+			w.Write((short)(entry < 0 ? 0 : name.IsRange() ? 11 : 7));
+			w.Write((short)0);
+			// A built-in name belongs to its sheet.
+			w.Write((short)(builtIn >= 0 ? name.worksheetInd + 1 : 0));
+			w.Write(0);
+			w.Write((byte)1);
+			w.Write(Encoding.Unicode.GetBytes(text));
+			if (entry >= 0 && name.IsRange())
+			{
+				w.Write((byte)0x3B);
+				w.Write((short)entry);
+				w.Write((short)name.topLeft.RowIndex);
+				w.Write((short)name.bottomRight.RowIndex);
+				w.Write((short)name.topLeft.ColumnIndex);
+				w.Write((short)name.bottomRight.ColumnIndex);
+			}
+			else if (entry >= 0)
+			{
+				w.Write((byte)0x3A);
+				w.Write((short)entry);
+				w.Write((short)name.topLeft.RowIndex);
+				w.Write((short)name.topLeft.ColumnIndex);
+			}
+			w.Flush();
+			return data.ToArray();
 		}
 
 		/// <summary>
@@ -431,15 +523,19 @@ namespace BELLAVAN.Spreadsheet
 		}
 
 		/// <summary>
-		/// Writes a worksheet substream.
+		/// Writes a worksheet substream in the order of BIFF8: the calculation and print settings,
+		/// header and footer, the protection block, the columns, DIMENSIONS, the cells, WINDOW2,
+		/// MERGEDCELLS, the hyperlinks and the allowed actions of protection (FEATHEADR).
 		/// </summary>
 		void WriteSheet(ExcelWorksheet sheet, int sheetIndex, List<BasicExcelCell> cells)
 		{
 			WriteBOF(TypeBOF.Worksheet);
+			WriteSheetSettings();
 			if (sheet._Header != null && sheet._Header.HasText)
 				sheet._Header.GetStream().WriteTo(stream);
 			if (sheet._Footer != null && sheet._Footer.HasText)
 				sheet._Footer.GetStream().WriteTo(stream);
+			sheet._ProtectedSheet.GetStream().WriteTo(stream);
 			WriteColumns(sheet);
 
 			int firstRow = int.MaxValue, lastRow = -1, firstColumn = int.MaxValue, lastColumn = -1;
@@ -497,7 +593,96 @@ namespace BELLAVAN.Spreadsheet
 					}
 				}));
 			}
+			foreach (BasicExcelCell cell in cells)
+			{
+				if (cell._Hyperlink != null && cell._Hyperlink.TypeOfLink != TypeOfHyperlink.NONE)
+					WriteHyperlink(cell);
+			}
+			sheet._ProtectedSheet.GetFeatureStream().WriteTo(stream);
 			WriteRecord(RecordID.EOF, new byte[0]);
+		}
+
+		/// <summary>
+		/// Writes a cell's HLINK record, as HyperlinkRecord reads it: the cell as its range, the
+		/// hyperlink class id (StreamVersion), the stream version 2 and the option flags, then the
+		/// description, and the moniker of a URL or the text mark of a bookmark; then an
+		/// HLINKTOOLTIP record where a tooltip is set.
+		/// </summary>
+		void WriteHyperlink(BasicExcelCell cell)
+		{
+			ExcelCellHyperlink link = cell._Hyperlink;
+			bool isBookmark = link.TypeOfLink == TypeOfHyperlink.BOOKMARK;
+			bool hasDescription = !string.IsNullOrEmpty(link._Description);
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			WriteCellRange(w, cell);
+			w.Write(link.StreamVersion);
+			w.Write(2);
+			// Bit 0: a moniker; 1: an absolute link; 3: a text mark; 4: a description.
+			w.Write((isBookmark ? 0x08 : 0x03) | (hasDescription ? 0x10 : 0));
+			if (hasDescription)
+				WriteHyperlinkString(w, link._Description);
+			if (isBookmark)
+				WriteHyperlinkString(w, link._Link);
+			else
+			{
+				// A URL moniker: its byte count and the URL, each with a terminating zero.
+				w.Write(link.MonikerGuid);
+				w.Write((link._Link.Length + 1) * 2);
+				w.Write(Encoding.Unicode.GetBytes(link._Link + "\0"));
+			}
+			WriteRecord(RecordID.HLINK, data.ToArray());
+
+			if (link._Tooltip == null)
+				return;
+			data.SetLength(0);
+			w.Write((short)RecordID.HLINKTOOLTIP);
+			WriteCellRange(w, cell);
+			w.Write(Encoding.Unicode.GetBytes(link._Tooltip + "\0"));
+			WriteRecord(RecordID.HLINKTOOLTIP, data.ToArray());
+		}
+
+		/// <summary>
+		/// A cell as a range: first and last row, first and last column.
+		/// </summary>
+		static void WriteCellRange(BinaryWriter w, BasicExcelCell cell)
+		{
+			w.Write((ushort)cell.CellIndex.RowIndex);
+			w.Write((ushort)cell.CellIndex.RowIndex);
+			w.Write((ushort)cell.CellIndex.ColumnIndex);
+			w.Write((ushort)cell.CellIndex.ColumnIndex);
+		}
+
+		/// <summary>
+		/// A hyperlink string: its character count with the terminating zero, and the UTF-16
+		/// characters with the zero.
+		/// </summary>
+		static void WriteHyperlinkString(BinaryWriter w, string text)
+		{
+			w.Write(text.Length + 1);
+			w.Write(Encoding.Unicode.GetBytes(text + "\0"));
+		}
+
+		/// <summary>
+		/// Writes the calculation and print settings that open a worksheet substream: automatic
+		/// calculation, 100 iterations at most with iteration off, delta 0.001, A1 references,
+		/// recalculation before saving, no row and column headings or grid lines printed, no
+		/// outline gutters, rows 12.75 points high and the sheet options (WSBOOL) of a new sheet.
+		/// </summary>
+		void WriteSheetSettings()
+		{
+			WriteRecord(RecordID.CALCMODE, BitConverter.GetBytes((short)1));
+			WriteRecord(RecordID.CALCCOUNT, BitConverter.GetBytes((short)100));
+			WriteRecord(RecordID.REFMODE, BitConverter.GetBytes((short)1));
+			WriteRecord(RecordID.ITERATION, BitConverter.GetBytes((short)0));
+			WriteRecord(RecordID.DELTA, BitConverter.GetBytes(0.001));
+			WriteRecord(RecordID.SAVERECALC, BitConverter.GetBytes((short)1));
+			WriteRecord(RecordID.PRINTHEADERS, BitConverter.GetBytes((short)0));
+			WriteRecord(RecordID.PRINTGRIDLINES, BitConverter.GetBytes((short)0));
+			WriteRecord(RecordID.GRIDSET, BitConverter.GetBytes((short)1));
+			WriteRecord(RecordID.GUTS, new byte[8]);
+			WriteRecord(RecordID.DEFAULTROWHEIGHT, BitConverter.GetBytes(0x00FF0000));
+			WriteRecord(RecordID.WSBOOL, BitConverter.GetBytes((short)0x04C1));
 		}
 
 		/// <summary>
