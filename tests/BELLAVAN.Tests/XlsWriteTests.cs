@@ -168,7 +168,7 @@ namespace BELLAVAN.Tests
 		}
 
 		[Fact]
-		public void WriteXLSKeepsSheetsValuesStylesWidthsAndMergedRanges()
+		public void WriteXLSKeepsSheetsValuesStylesWidthsMergedRangesNamesProtectionHyperlinksAndHeader()
 		{
 			ExcelWorkbook workbook = new ExcelWorkbook();
 			ExcelWorksheet first = workbook.Worksheets.Add("First");
@@ -194,6 +194,17 @@ namespace BELLAVAN.Tests
 			second.Cells[3, 0].Value = -7.0;
 			second._ViewOptions.isHidden = true;
 			workbook._Options.ActiveWorksheet = 1;
+			BasicExcelCell crossSheet = second.Cells[0, 0];
+			crossSheet._RPN = FormulaParser.StringToRPN("First!A1*2", second);
+			crossSheet._Value = 25.0;
+			workbook.defineCellNameList.Add(new CellName("Prices", new ExcelCellAddress(0, 0, 0), new ExcelCellAddress(1, 1, 0)));
+			second.ProtectedSheet.IsProtected = true;
+			second.ProtectedSheet.FormatCells = true;
+			first.Cells[4, 0].Value = "Example site";
+			first.Cells[4, 0].Hyperlink.Link = "http://example.org/page";
+			first.Cells[4, 0].Hyperlink.Tooltip = "Go there";
+			first.Cells[4, 1].Hyperlink.Link = "Second!A1";
+			first._Header.DefaultString = "Price list";
 
 			ExcelWorkbook read = RoundTrip(workbook);
 
@@ -220,6 +231,22 @@ namespace BELLAVAN.Tests
 			Assert.True(b._ViewOptions.isHidden);
 			Assert.False(a._ViewOptions.isHidden);
 			Assert.Equal(1, read._Options.ActiveWorksheet);
+
+			Assert.Equal("'First'!A1*2", FormulaParser.RPNToString(b.Cells[0, 0]._RPN, read));
+			Assert.Equal(25.0, b.Cells[0, 0].Value);
+			CellName prices = read.defineCellNameList.GetCellName("Prices");
+			Assert.Equal(new[] { 0, 0, 0, 1, 1 }, new[] { prices.worksheetInd, prices.topLeft.RowIndex,
+				prices.topLeft.ColumnIndex, prices.bottomRight.RowIndex, prices.bottomRight.ColumnIndex });
+			Assert.True(b.ProtectedSheet.IsProtected);
+			Assert.True(b.ProtectedSheet.FormatCells);
+			Assert.False(b.ProtectedSheet.Objects);
+			Assert.False(a.ProtectedSheet.IsProtected);
+			ExcelCellHyperlink url = a.Cells[4, 0].Hyperlink, bookmark = a.Cells[4, 1].Hyperlink;
+			Assert.Equal(new[] { "http://example.org/page", "Example site", "Go there" }, new[] { url.Link, url.Description, url.Tooltip });
+			Assert.Equal("Example site", a.Cells[4, 0].Value);
+			Assert.Equal("Second!A1", bookmark.Link);
+			Assert.Equal(TypeOfHyperlink.BOOKMARK, bookmark.TypeOfLink);
+			Assert.Equal("Price list", a._Header.DefaultString);
 		}
 
 		[Fact]
