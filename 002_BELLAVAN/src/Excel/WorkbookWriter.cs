@@ -87,29 +87,17 @@ namespace BELLAVAN.Spreadsheet
 			while (offset < data.Length);
 		}
 
-		/// <summary>
-		/// Builds a record's data with the given writes.
-		/// </summary>
-		static byte[] Data(Action<BinaryWriter> write)
-		{
-			MemoryStream data = new MemoryStream();
-			BinaryWriter dataWriter = new BinaryWriter(data);
-			write(dataWriter);
-			dataWriter.Flush();
-			return data.ToArray();
-		}
-
 		void WriteBOF(TypeBOF type)
 		{
-			WriteRecord(RecordID.BOF, Data(w =>
-			{
-				w.Write((short)0x0600);
-				w.Write((short)type);
-				w.Write((short)0x0DBB);		// build
-				w.Write((short)0x07CC);		// year
-				w.Write(0x000100C1);		// file history flags
-				w.Write(0x00000006);		// lowest BIFF version
-			}));
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write((short)0x0600);
+			w.Write((short)type);
+			w.Write((short)0x0DBB);		// build
+			w.Write((short)0x07CC);		// year
+			w.Write(0x000100C1);		// file history flags
+			w.Write(0x00000006);		// lowest BIFF version
+			WriteRecord(RecordID.BOF, data.ToArray());
 		}
 
 		/// <summary>
@@ -142,18 +130,18 @@ namespace BELLAVAN.Spreadsheet
 			Window1 window = workbook.Win1;
 			int sheetCount = workbook.Worksheets.Count;
 			int active = Math.Max(0, Math.Min(workbook._Options.ActiveWorksheet, sheetCount - 1));
-			WriteRecord(RecordID.WINDOW1, Data(w =>
-			{
-				w.Write(window.Left);
-				w.Write(window.Top);
-				w.Write(window.Width);
-				w.Write(window.Height);
-				w.Write(window.Options);
-				w.Write((short)active);
-				w.Write((short)Math.Min((int)window.FirstVisibleSheet, active));
-				w.Write((short)1);
-				w.Write(window.TabRatio);
-			}));
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write(window.Left);
+			w.Write(window.Top);
+			w.Write(window.Width);
+			w.Write(window.Height);
+			w.Write(window.Options);
+			w.Write((short)active);
+			w.Write((short)Math.Min((int)window.FirstVisibleSheet, active));
+			w.Write((short)1);
+			w.Write(window.TabRatio);
+			WriteRecord(RecordID.WINDOW1, data.ToArray());
 			WriteRecord(RecordID.DATEMODE, BitConverter.GetBytes((short)(workbook.DMode.Is1904 ? 1 : 0)));
 
 			for (int i = 0; i < fonts.Count; i++)
@@ -161,11 +149,12 @@ namespace BELLAVAN.Spreadsheet
 			foreach (Format format in workbook.Formats.Items.Values)
 			{
 				if (format.Index >= FormatCollection.FirstCustomIndex)
-					WriteRecord(RecordID.FORMAT, Data(w =>
-					{
-						w.Write((ushort)format.Index);
-						WriteString(w, format.FormatString, false);
-					}));
+				{
+					data.SetLength(0);
+					w.Write((ushort)format.Index);
+					WriteString(w, format.FormatString, false);
+					WriteRecord(RecordID.FORMAT, data.ToArray());
+				}
 			}
 			foreach (byte[] xf in xfRecords)
 				WriteRecord(RecordID.XF, xf);
@@ -176,13 +165,12 @@ namespace BELLAVAN.Spreadsheet
 			{
 				ExcelWorksheet sheet = workbook.Worksheets[i];
 				positions[i] = stream.Position + 4;
-				WriteRecord(RecordID.BOUNDSHEET, Data(w =>
-				{
-					w.Write(0);
-					w.Write((byte)(sheet._ViewOptions.isHidden ? 1 : 0));
-					w.Write((byte)0);
-					WriteString(w, sheet.Name, true);
-				}));
+				data.SetLength(0);
+				w.Write(0);
+				w.Write((byte)(sheet._ViewOptions.isHidden ? 1 : 0));
+				w.Write((byte)0);
+				WriteString(w, sheet.Name, true);
+				WriteRecord(RecordID.BOUNDSHEET, data.ToArray());
 			}
 			WriteReferences();
 			WriteSST();
@@ -287,19 +275,19 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		static byte[] FontData(ExcelCellFont font)
 		{
-			return Data(w =>
-			{
-				w.Write(font.Height);
-				w.Write((short)((font.Italic ? 0x02 : 0) | (font.Strikeout ? 0x08 : 0)));
-				w.Write(font.ColorIndex);
-				w.Write(font.Weight);
-				w.Write((short)font.Script);
-				w.Write((byte)font._Underline);
-				w.Write(font.Family);
-				w.Write(font.CharSet);
-				w.Write((byte)0);
-				WriteString(w, font.Name, true);
-			});
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write(font.Height);
+			w.Write((short)((font.Italic ? 0x02 : 0) | (font.Strikeout ? 0x08 : 0)));
+			w.Write(font.ColorIndex);
+			w.Write(font.Weight);
+			w.Write((short)font.Script);
+			w.Write((byte)font._Underline);
+			w.Write(font.Family);
+			w.Write(font.CharSet);
+			w.Write((byte)0);
+			WriteString(w, font.Name, true);
+			return data.ToArray();
 		}
 
 		/// <summary>
@@ -316,13 +304,6 @@ namespace BELLAVAN.Spreadsheet
 			MemoryStream data = new MemoryStream();
 			BinaryWriter w = new BinaryWriter(data);
 			RecordID id = RecordID.SST;
-			Action flush = () =>
-			{
-				w.Flush();
-				WriteRecord(id, data.ToArray());
-				data.SetLength(0);
-				id = RecordID.CONTINUE;
-			};
 
 			w.Write(sharedTotal);
 			w.Write(sharedStrings.Count);
@@ -331,7 +312,7 @@ namespace BELLAVAN.Spreadsheet
 				string text = sharedStrings[i];
 				// The 3-byte header and the first character stay together.
 				if (data.Length + 3 + (text.Length > 0 ? 2 : 0) > MaxRecordData)
-					flush();
+					WriteContinued(data, ref id);
 				if (i % bucketSize == 0)
 				{
 					bucketPositions.Add(stream.Position + 4 + data.Length);
@@ -347,22 +328,30 @@ namespace BELLAVAN.Spreadsheet
 					written += count;
 					if (written == text.Length)
 						break;
-					flush();
+					WriteContinued(data, ref id);
 					w.Write((byte)1);
 				}
 			}
-			flush();
+			WriteContinued(data, ref id);
 
-			WriteRecord(RecordID.EXTSST, Data(e =>
+			w.Write((short)bucketSize);
+			for (int i = 0; i < bucketPositions.Count; i++)
 			{
-				e.Write((short)bucketSize);
-				for (int i = 0; i < bucketPositions.Count; i++)
-				{
-					e.Write((int)bucketPositions[i]);
-					e.Write((short)bucketOffsets[i]);
-					e.Write((short)0);
-				}
-			}));
+				w.Write((int)bucketPositions[i]);
+				w.Write((short)bucketOffsets[i]);
+				w.Write((short)0);
+			}
+			WriteRecord(RecordID.EXTSST, data.ToArray());
+		}
+
+		/// <summary>
+		/// Writes the SST or CONTINUE record with the data so far, and starts a CONTINUE record.
+		/// </summary>
+		void WriteContinued(MemoryStream data, ref RecordID id)
+		{
+			WriteRecord(id, data.ToArray());
+			data.SetLength(0);
+			id = RecordID.CONTINUE;
 		}
 
 		#endregion
@@ -416,8 +405,9 @@ namespace BELLAVAN.Spreadsheet
 		int FontIndex(ExcelCellFont font)
 		{
 			int index = fonts.IndexOf(font);
-			if (index < 0)
-				index = fonts.FindIndex(f => f.SameAs(font));
+			for (int i = 0; i < fonts.Count && index < 0; i++)
+				if (fonts[i].SameAs(font))
+					index = i;
 			if (index < 0)
 			{
 				index = fonts.Count;
@@ -443,20 +433,20 @@ namespace BELLAVAN.Spreadsheet
 			uint border2 = (uint)ColorIndex(xf.TopLineColor, 64) | (uint)ColorIndex(xf.BottomLineColor, 64) << 7 |
 				(uint)ColorIndex(xf.DiagonalLineColor, 64) << 14 | (uint)(xf.DiagonalLineStyle & 0x0F) << 21 |
 				(uint)fill << 26;
-			return Data(w =>
-			{
-				w.Write((ushort)fontIndex);
-				w.Write((ushort)xf.FormatIndex);
-				w.Write((ushort)((xf.Locked ? 0x01 : 0) | (xf.Hidden ? 0x02 : 0) | (xf.IsStyle ? 0x04 : 0) |
-					(xf.IsStyle ? 0xFFF : xf.ParentIndex & 0xFFF) << 4));
-				w.Write((byte)(xf.HorizontalAlignment & 0x07 | (xf.WrapText ? 0x08 : 0) | ((int)xf.VerticalAlignment & 0x07) << 4));
-				w.Write(xf.Rotation);
-				w.Write((byte)(xf.Indent & 0x0F | (xf.ShrinkToFit ? 0x10 : 0)));
-				w.Write((byte)(xf.UsedAttributes & 0xFC));
-				w.Write(border1);
-				w.Write(border2);
-				w.Write((ushort)(ColorIndex(xf.FillForegroundColor, 64) | ColorIndex(xf.FillBackgroundColor, 65) << 7));
-			});
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write((ushort)fontIndex);
+			w.Write((ushort)xf.FormatIndex);
+			w.Write((ushort)((xf.Locked ? 0x01 : 0) | (xf.Hidden ? 0x02 : 0) | (xf.IsStyle ? 0x04 : 0) |
+				(xf.IsStyle ? 0xFFF : xf.ParentIndex & 0xFFF) << 4));
+			w.Write((byte)(xf.HorizontalAlignment & 0x07 | (xf.WrapText ? 0x08 : 0) | ((int)xf.VerticalAlignment & 0x07) << 4));
+			w.Write(xf.Rotation);
+			w.Write((byte)(xf.Indent & 0x0F | (xf.ShrinkToFit ? 0x10 : 0)));
+			w.Write((byte)(xf.UsedAttributes & 0xFC));
+			w.Write(border1);
+			w.Write(border2);
+			w.Write((ushort)(ColorIndex(xf.FillForegroundColor, 64) | ColorIndex(xf.FillBackgroundColor, 65) << 7));
+			return data.ToArray();
 		}
 
 		/// <summary>
@@ -546,52 +536,50 @@ namespace BELLAVAN.Spreadsheet
 				firstColumn = Math.Min(firstColumn, cell.CellIndex.ColumnIndex);
 				lastColumn = Math.Max(lastColumn, cell.CellIndex.ColumnIndex);
 			}
-			WriteRecord(RecordID.DIMENSIONS, Data(w =>
-			{
-				w.Write(lastRow < 0 ? 0 : firstRow);
-				w.Write(lastRow + 1);
-				w.Write((short)(lastRow < 0 ? 0 : firstColumn));
-				w.Write((short)(lastColumn + 1));
-				w.Write((short)0);
-			}));
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write(lastRow < 0 ? 0 : firstRow);
+			w.Write(lastRow + 1);
+			w.Write((short)(lastRow < 0 ? 0 : firstColumn));
+			w.Write((short)(lastColumn + 1));
+			w.Write((short)0);
+			WriteRecord(RecordID.DIMENSIONS, data.ToArray());
 
 			foreach (BasicExcelCell cell in cells)
 				WriteCell(cell);
 
 			ExcelViewOptions view = sheet._ViewOptions;
 			bool active = sheetIndex == Math.Max(0, Math.Min(workbook._Options.ActiveWorksheet, workbook.Worksheets.Count - 1));
-			WriteRecord(RecordID.WINDOW_2, Data(w =>
-			{
-				// The view's option bits (no frozen panes: no PANE record is written); selected and
-				// shown in the window when active.
-				w.Write((short)((view.ShowFormulas ? 0x0001 : 0) | (view.ShowGridLines ? 0x0002 : 0) |
-					(view.ShowHeaders ? 0x0004 : 0) | (view.ShowZeros ? 0x0010 : 0) |
-					(view.DefaultGridColor ? 0x0020 : 0) | (view.RightToLeft ? 0x0040 : 0) |
-					(view.ShowOutline ? 0x0080 : 0) | (active ? 0x0600 : 0) | (view.PageBreakPreview ? 0x0800 : 0)));
-				w.Write((short)0);
-				w.Write((short)0);
-				w.Write(0x00000040);
-				w.Write((short)0);
-				w.Write((short)0);
-				w.Write(0);
-			}));
+			// The view's option bits (no frozen panes: no PANE record is written); selected and
+			// shown in the window when active.
+			data.SetLength(0);
+			w.Write((short)((view.ShowFormulas ? 0x0001 : 0) | (view.ShowGridLines ? 0x0002 : 0) |
+				(view.ShowHeaders ? 0x0004 : 0) | (view.ShowZeros ? 0x0010 : 0) |
+				(view.DefaultGridColor ? 0x0020 : 0) | (view.RightToLeft ? 0x0040 : 0) |
+				(view.ShowOutline ? 0x0080 : 0) | (active ? 0x0600 : 0) | (view.PageBreakPreview ? 0x0800 : 0)));
+			w.Write((short)0);
+			w.Write((short)0);
+			w.Write(0x00000040);
+			w.Write((short)0);
+			w.Write((short)0);
+			w.Write(0);
+			WriteRecord(RecordID.WINDOW_2, data.ToArray());
 
 			List<MergedCellRange> merged = sheet.MergedRanges;
 			// At most 1026 ranges a record.
 			for (int start = 0; start < merged.Count; start += 1026)
 			{
 				int count = Math.Min(1026, merged.Count - start);
-				WriteRecord(RecordID.MERGEDCELLS, Data(w =>
+				data.SetLength(0);
+				w.Write((short)count);
+				for (int i = start; i < start + count; i++)
 				{
-					w.Write((short)count);
-					for (int i = start; i < start + count; i++)
-					{
-						w.Write((short)merged[i].FirstRow);
-						w.Write((short)merged[i].LastRow);
-						w.Write((short)merged[i].FirstColumn);
-						w.Write((short)merged[i].LastColumn);
-					}
-				}));
+					w.Write((short)merged[i].FirstRow);
+					w.Write((short)merged[i].LastRow);
+					w.Write((short)merged[i].FirstColumn);
+					w.Write((short)merged[i].LastColumn);
+				}
+				WriteRecord(RecordID.MERGEDCELLS, data.ToArray());
 			}
 			foreach (BasicExcelCell cell in cells)
 			{
@@ -717,12 +705,11 @@ namespace BELLAVAN.Spreadsheet
 		void WriteCell(BasicExcelCell cell)
 		{
 			int row = cell.CellIndex.RowIndex, column = cell.CellIndex.ColumnIndex, xf = CellXF(cell);
-			Action<BinaryWriter> header = w =>
-			{
-				w.Write((ushort)row);
-				w.Write((ushort)column);
-				w.Write((ushort)xf);
-			};
+			MemoryStream data = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(data);
+			w.Write((ushort)row);
+			w.Write((ushort)column);
+			w.Write((ushort)xf);
 
 			if (cell.IsFormula)
 			{
@@ -730,27 +717,28 @@ namespace BELLAVAN.Spreadsheet
 				string text = Label(result);
 				bool isError = text != null && ErrorCode(text) >= 0;
 				byte[] rpn = FormulaParser.RemoveNegativeIndex(cell._RPN);
-				WriteRecord(RecordID.FORMULA, Data(w =>
+				if (result is bool || isError || text != null)
 				{
-					header(w);
-					if (result is bool || isError || text != null)
-					{
-						w.Write((byte)(result is bool ? 1 : isError ? 2 : text.Length == 0 ? 3 : 0));
-						w.Write((byte)0);
-						w.Write((byte)(result is bool ? ((bool)result ? 1 : 0) : isError ? ErrorCode(text) : 0));
-						w.Write((byte)0);
-						w.Write((short)0);
-						w.Write((ushort)0xFFFF);
-					}
-					else
-						w.Write(ToNumber(result));
+					w.Write((byte)(result is bool ? 1 : isError ? 2 : text.Length == 0 ? 3 : 0));
+					w.Write((byte)0);
+					w.Write((byte)(result is bool ? ((bool)result ? 1 : 0) : isError ? ErrorCode(text) : 0));
+					w.Write((byte)0);
 					w.Write((short)0);
-					w.Write(0);
-					w.Write((ushort)rpn.Length);
-					w.Write(rpn);
-				}));
+					w.Write((ushort)0xFFFF);
+				}
+				else
+					w.Write(ToNumber(result));
+				w.Write((short)0);
+				w.Write(0);
+				w.Write((ushort)rpn.Length);
+				w.Write(rpn);
+				WriteRecord(RecordID.FORMULA, data.ToArray());
 				if (text != null && text.Length > 0 && !isError)
-					WriteRecord(RecordID.STRING, Data(w => WriteString(w, text, false)));
+				{
+					data.SetLength(0);
+					WriteString(w, text, false);
+					WriteRecord(RecordID.STRING, data.ToArray());
+				}
 				return;
 			}
 
@@ -758,27 +746,22 @@ namespace BELLAVAN.Spreadsheet
 			string label = Label(value);
 			if (value is bool || IsError(cell))
 			{
-				WriteRecord(RecordID.BOOLERR, Data(w =>
-				{
-					header(w);
-					w.Write((byte)(value is bool ? ((bool)value ? 1 : 0) : ErrorCode(label)));
-					w.Write((byte)(value is bool ? 0 : 1));
-				}));
+				w.Write((byte)(value is bool ? ((bool)value ? 1 : 0) : ErrorCode(label)));
+				w.Write((byte)(value is bool ? 0 : 1));
+				WriteRecord(RecordID.BOOLERR, data.ToArray());
 			}
 			else if (IsEmpty(value) || label != null && label.Length == 0)
-				WriteRecord(RecordID.BLANK, Data(header));
+				WriteRecord(RecordID.BLANK, data.ToArray());
 			else if (label != null)
-				WriteRecord(RecordID.LABELSST, Data(w =>
-				{
-					header(w);
-					w.Write(sharedIndex[label]);
-				}));
+			{
+				w.Write(sharedIndex[label]);
+				WriteRecord(RecordID.LABELSST, data.ToArray());
+			}
 			else
-				WriteRecord(RecordID.NUMBER, Data(w =>
-				{
-					header(w);
-					w.Write(ToNumber(value));
-				}));
+			{
+				w.Write(ToNumber(value));
+				WriteRecord(RecordID.NUMBER, data.ToArray());
+			}
 		}
 
 		static bool IsEmpty(object value)
