@@ -380,9 +380,7 @@ namespace BELLAVAN.Spreadsheet
 		internal short Width = 0x3A5C;
 		internal short Height = 0x23BE;
 		internal short Options = 0x0038;
-		internal short ActiveSheet;
 		internal short FirstVisibleSheet;
-		internal short SelectedSheets = 1;
 		internal short TabRatio = 0x0258;
 
 		/// <summary>
@@ -400,33 +398,23 @@ namespace BELLAVAN.Spreadsheet
 			Width = reader.ReadInt16();
 			Height = reader.ReadInt16();
 			Options = reader.ReadInt16();
-			ActiveSheet = reader.ReadInt16();
+			reader.ReadInt16();		// the active sheet, which the sheets' WINDOW2 records tell
 			FirstVisibleSheet = reader.ReadInt16();
-			SelectedSheets = reader.ReadInt16();
+			reader.ReadInt16();		// the number of selected sheets
 			TabRatio = reader.ReadInt16();
 		}
 	}
 
 	/// <summary>
-	/// The WINDOW2 record of a sheet: its view options (bit 9: the sheet is the active one), the
-	/// top row and left column shown and the grid line colour.
+	/// The WINDOW2 record of a sheet: its view options (bit 9: the sheet is the active one).
 	/// </summary>
 	internal class Window2
 	{
 		internal int option;
 
-		internal int TopRow;
-
-		internal int LeftColumn;
-
-		internal int GridLineColor;
-
 		internal Window2(GenericBiff biff)
 		{
 			option = BitConverter.ToUInt16(biff.Data, 0);
-			TopRow = BitConverter.ToUInt16(biff.Data, 2);
-			LeftColumn = BitConverter.ToUInt16(biff.Data, 4);
-			GridLineColor = BitConverter.ToUInt16(biff.Data, 6);
 		}
 	}
 
@@ -459,21 +447,8 @@ namespace BELLAVAN.Spreadsheet
 	/// </summary>
 	internal class Supbook
 	{
-		internal int SheetCount;
-
-		/// <summary>
-		/// True for the workbook itself.
-		/// </summary>
-		internal bool IsInternal;
-
-		/// <summary>
-		/// Reads the sheet count and the marker 0x0401 of the workbook itself (another marker or a
-		/// path stands for an add-in or an external workbook).
-		/// </summary>
 		internal Supbook(GenericBiff biff)
 		{
-			SheetCount = BitConverter.ToUInt16(biff.Data, 0);
-			IsInternal = biff.Length == 4 && BitConverter.ToUInt16(biff.Data, 2) == 0x0401;
 		}
 
 		/// <summary>
@@ -481,8 +456,6 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal Supbook(int sheetCount)
 		{
-			SheetCount = sheetCount;
-			IsInternal = true;
 		}
 	}
 
@@ -771,18 +744,12 @@ namespace BELLAVAN.Spreadsheet
 	}
 
 	/// <summary>
-	/// The INDEX record of a sheet: its first row and the row after its last.
+	/// The INDEX record of a sheet; the reader needs none of its row positions.
 	/// </summary>
 	internal class Index
 	{
-		internal int FirstRow;
-
-		internal int LastRowAfter;
-
 		internal Index(GenericBiff biff)
 		{
-			FirstRow = BitConverter.ToInt32(biff.Data, 4);
-			LastRowAfter = BitConverter.ToInt32(biff.Data, 8);
 		}
 	}
 
@@ -1200,10 +1167,6 @@ namespace BELLAVAN.Spreadsheet
 
 		internal int FirstCol;
 
-		internal int LastRow;
-
-		internal int LastCol;
-
 		internal string TextMark;
 
 		internal string Link;
@@ -1219,10 +1182,9 @@ namespace BELLAVAN.Spreadsheet
 		{
 			BinaryReader reader = new BinaryReader(new MemoryStream(biff.Data));
 			FirstRow = reader.ReadUInt16();
-			LastRow = reader.ReadUInt16();
+			reader.ReadUInt16();
 			FirstCol = reader.ReadUInt16();
-			LastCol = reader.ReadUInt16();
-			reader.ReadBytes(20);
+			reader.ReadBytes(22);
 			Options = new HyperlinkOptions(reader.ReadInt32());
 			if (Options.HasDisplayName)
 				Description = ReadString(reader);
