@@ -157,7 +157,7 @@ namespace BELLAVAN.Spreadsheet
 
 			static string AbsoluteReference(int row, int column)
 			{
-				return "$" + ColumnName(column) + "$" + (row + 1).ToString(CultureInfo.InvariantCulture);
+				return "$" + ExcelColumn.ColumnIndexToName(column + 1) + "$" + (row + 1).ToString(CultureInfo.InvariantCulture);
 			}
 
 			#endregion
@@ -371,7 +371,7 @@ namespace BELLAVAN.Spreadsheet
 				else if (value != null)
 				{
 					text = Convert.ToString(value, invariant);
-					if ((formula != null || cell.CellType == TypeOfCells.BoolErr) && Array.IndexOf(ErrorValues, text) >= 0)
+					if ((formula != null || cell.CellType == TypeOfCells.BoolErr) && BOOLERR.ErrorCode(text) >= 0)
 						type = "e";
 					else if (formula != null)
 						type = "str";
@@ -394,8 +394,6 @@ namespace BELLAVAN.Spreadsheet
 					writer.WriteElementString("v", MainNamespace, text);
 				writer.WriteEndElement();
 			}
-
-			static readonly string[] ErrorValues = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
 
 			/// <summary>
 			/// The formula text of a formula cell without its leading =, with commas between the
@@ -446,18 +444,7 @@ namespace BELLAVAN.Spreadsheet
 			/// </summary>
 			static string CellReference(int row, int column)
 			{
-				return ColumnName(column) + (row + 1).ToString(CultureInfo.InvariantCulture);
-			}
-
-			/// <summary>
-			/// The column letters of a zero-based column index: 0 is A, 26 is AA.
-			/// </summary>
-			static string ColumnName(int column)
-			{
-				string name = string.Empty;
-				for (column++; column > 0; column = (column - 1) / 26)
-					name = (char)('A' + (column - 1) % 26) + name;
-				return name;
+				return ExcelColumn.ColumnIndexToName(column + 1) + (row + 1).ToString(CultureInfo.InvariantCulture);
 			}
 
 			#endregion
@@ -530,10 +517,7 @@ namespace BELLAVAN.Spreadsheet
 					if (format != null && !numberFormats.Contains(format))
 						numberFormats.Add(format);
 					ExcelCellFont font = xf.Font ?? cellFormats[0].Font;
-					int fontId = font == null ? 0 : -1;
-					for (int j = 0; j < fonts.Count && fontId < 0; j++)
-						if (fonts[j].SameAs(font))
-							fontId = j;
+					int fontId = font == null ? 0 : ExcelCellFontCollection.IndexOf(fonts, font);
 					if (fontId < 0)
 					{
 						fontId = fonts.Count;

@@ -369,8 +369,6 @@ namespace BELLAVAN.Spreadsheet
 	/// </summary>
 	internal class FunctionSUM : Function
 	{
-		private static readonly string[] Errors = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
-
 		public FunctionSUM(int locationId)
 		{
 			string[] Names = { "SUM", "SUMMER", "SUMME", "SUMA", "SOMME", "SOMMA", "SOMA" };
@@ -395,7 +393,7 @@ namespace BELLAVAN.Spreadsheet
 			{
 				if (value is string)
 				{
-					if (Array.IndexOf(Errors, value) >= 0)
+					if (BOOLERR.ErrorCode((string)value) >= 0)
 						return value;
 				}
 				else if (!(value is bool) && Functions.IsDouble(value))

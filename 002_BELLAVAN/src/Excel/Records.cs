@@ -1097,21 +1097,26 @@ namespace BELLAVAN.Spreadsheet
 				BoolError = ErrorText(biff.Data[6]);
 		}
 
+		/// <summary>The error texts and, at the same positions, their BIFF8 codes.</summary>
+		static readonly string[] ErrorTexts = { "#NULL!", "#DIV/0!", "#VALUE!", "#REF!", "#NAME?", "#NUM!", "#N/A" };
+		static readonly byte[] ErrorCodes = { 0x00, 0x07, 0x0F, 0x17, 0x1D, 0x24, 0x2A };
+
 		/// <summary>
-		/// The text of an error code.
+		/// The text of an error code; #N/A for an unknown code.
 		/// </summary>
 		internal static string ErrorText(byte code)
 		{
-			switch (code)
-			{
-				case 0x00: return "#NULL!";
-				case 0x07: return "#DIV/0!";
-				case 0x0F: return "#VALUE!";
-				case 0x17: return "#REF!";
-				case 0x1D: return "#NAME?";
-				case 0x24: return "#NUM!";
-				default: return "#N/A";
-			}
+			int index = Array.IndexOf(ErrorCodes, code);
+			return index < 0 ? "#N/A" : ErrorTexts[index];
+		}
+
+		/// <summary>
+		/// The BIFF8 code of an error text, or -1 for a text that is no error value.
+		/// </summary>
+		internal static int ErrorCode(string text)
+		{
+			int index = Array.IndexOf(ErrorTexts, text);
+			return index < 0 ? -1 : ErrorCodes[index];
 		}
 	}
 

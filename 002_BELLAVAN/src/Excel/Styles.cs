@@ -197,8 +197,16 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal int IndexOf(ExcelCellFont font)
 		{
-			for (int i = 0; i < Fonts.Count; i++)
-				if (Fonts[i].SameAs(font))
+			return IndexOf(Fonts, font);
+		}
+
+		/// <summary>
+		/// The position in the list of a font equal to the given one, or -1.
+		/// </summary>
+		internal static int IndexOf(List<ExcelCellFont> fonts, ExcelCellFont font)
+		{
+			for (int i = 0; i < fonts.Count; i++)
+				if (fonts[i].SameAs(font))
 					return i;
 			return -1;
 		}

@@ -405,9 +405,8 @@ namespace BELLAVAN.Spreadsheet
 		int FontIndex(ExcelCellFont font)
 		{
 			int index = fonts.IndexOf(font);
-			for (int i = 0; i < fonts.Count && index < 0; i++)
-				if (fonts[i].SameAs(font))
-					index = i;
+			if (index < 0)
+				index = ExcelCellFontCollection.IndexOf(fonts, font);
 			if (index < 0)
 			{
 				index = fonts.Count;
@@ -715,13 +714,13 @@ namespace BELLAVAN.Spreadsheet
 			{
 				object result = cell._Value;
 				string text = Label(result);
-				bool isError = text != null && ErrorCode(text) >= 0;
+				bool isError = text != null && BOOLERR.ErrorCode(text) >= 0;
 				byte[] rpn = FormulaParser.RemoveNegativeIndex(cell._RPN);
 				if (result is bool || isError || text != null)
 				{
 					w.Write((byte)(result is bool ? 1 : isError ? 2 : text.Length == 0 ? 3 : 0));
 					w.Write((byte)0);
-					w.Write((byte)(result is bool ? ((bool)result ? 1 : 0) : isError ? ErrorCode(text) : 0));
+					w.Write((byte)(result is bool ? ((bool)result ? 1 : 0) : isError ? BOOLERR.ErrorCode(text) : 0));
 					w.Write((byte)0);
 					w.Write((short)0);
 					w.Write((ushort)0xFFFF);
@@ -746,7 +745,7 @@ namespace BELLAVAN.Spreadsheet
 			string label = Label(value);
 			if (value is bool || IsError(cell))
 			{
-				w.Write((byte)(value is bool ? ((bool)value ? 1 : 0) : ErrorCode(label)));
+				w.Write((byte)(value is bool ? ((bool)value ? 1 : 0) : BOOLERR.ErrorCode(label)));
 				w.Write((byte)(value is bool ? 0 : 1));
 				WriteRecord(RecordID.BOOLERR, data.ToArray());
 			}
@@ -786,7 +785,7 @@ namespace BELLAVAN.Spreadsheet
 		static bool IsError(BasicExcelCell cell)
 		{
 			string text = cell.Value as string;
-			return cell.CellType == TypeOfCells.BoolErr && text != null && ErrorCode(text) >= 0;
+			return cell.CellType == TypeOfCells.BoolErr && text != null && BOOLERR.ErrorCode(text) >= 0;
 		}
 
 		/// <summary>
@@ -797,24 +796,6 @@ namespace BELLAVAN.Spreadsheet
 			if (value is DateTime)
 				return ((DateTime)value).ToOADate() - (workbook.DMode.Is1904 ? 1462 : 0);
 			return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
-		}
-
-		/// <summary>
-		/// The BIFF8 code of an error text, or -1.
-		/// </summary>
-		static int ErrorCode(string text)
-		{
-			switch (text)
-			{
-				case "#NULL!": return 0x00;
-				case "#DIV/0!": return 0x07;
-				case "#VALUE!": return 0x0F;
-				case "#REF!": return 0x17;
-				case "#NAME?": return 0x1D;
-				case "#NUM!": return 0x24;
-				case "#N/A": return 0x2A;
-				default: return -1;
-			}
 		}
 
 		#endregion
