@@ -124,6 +124,39 @@ namespace BELLAVAN.Tests
 			Assert.Equal("last; field", sheet.Cells[1, 3].Value);
 			Assert.Equal("quoted", sheet.Cells[2, 3].Value);
 			Assert.Equal(TypeOfCells.Blank, sheet.Cells[2, 1].CellType);
+
+			sheet = ExcelWorkbook.ReadCSV(new MemoryStream(Encoding.ASCII.GetBytes("a;\"open\nend")), ';', Encoding.ASCII).Worksheets[0];
+			Assert.Equal("open\nend", sheet.Cells[0, 1].Value);
+		}
+
+		[Fact]
+		public void PicturesShareAnEqualStoredImageAndKeepTheirImagesAfterARemove()
+		{
+			ExcelPictureCollection pictures = new ExcelWorkbook().Worksheets.Add("S").ExcelPictureList;
+			string red = Path.GetTempFileName(), blue = Path.GetTempFileName();
+			try
+			{
+				using (Bitmap bitmap = new Bitmap(4, 3))
+				{
+					bitmap.SetPixel(0, 0, Color.Red);
+					bitmap.Save(red, System.Drawing.Imaging.ImageFormat.Png);
+					bitmap.SetPixel(0, 0, Color.Blue);
+					bitmap.Save(blue, System.Drawing.Imaging.ImageFormat.Png);
+				}
+				pictures.Add(red);
+				pictures.Add(blue);
+				pictures.Add(red);
+				pictures[0].Image = Image.FromFile(blue);
+				Assert.Equal(new[] { 1, 1, 0 }, new[] { pictures[0]._ImageIndex, pictures[1]._ImageIndex, pictures[2]._ImageIndex });
+
+				pictures.RemoveAt(2);
+				Assert.Equal(new[] { 0, 0 }, new[] { pictures[0]._ImageIndex, pictures[1]._ImageIndex });
+			}
+			finally
+			{
+				File.Delete(red);
+				File.Delete(blue);
+			}
 		}
 
 		[Fact]

@@ -171,6 +171,14 @@ namespace BELLAVAN.Tests
 			}
 		}
 
+		[Fact]
+		public void SharedFormulaOverMoreThan255ColumnsIsSpreadToItsLastColumn()
+		{
+			ExcelWorksheet sheet = ReadSheet("<cellXfs count=\"1\"><xf/></cellXfs>",
+				"<row r=\"1\"><c r=\"A1\"><f t=\"shared\" ref=\"A1:IW1\" si=\"0\">1+1</f><v>2</v></c></row>").Worksheets[0];
+			Assert.Equal(2.0, sheet.Cells["IW1"].Value);
+		}
+
 		#endregion
 
 		#region Package

@@ -88,6 +88,7 @@ namespace BELLAVAN.Tests
 					bitmap.Save(imageFile, System.Drawing.Imaging.ImageFormat.Png);
 				values.ExcelPictureList.Add(imageFile);
 				values.ExcelPictureList[0].SetPosition(5, 1, 7, 3);
+				values.ExcelPictureList[0].Descriptor = "Logo & <mark>";
 
 				ExcelWorkbook read = RoundTrip(workbook);
 
@@ -126,6 +127,7 @@ namespace BELLAVAN.Tests
 					picture.Anchor.To.Column, picture.Anchor.To.Row });
 				Assert.Equal(new Size(4, 3), picture.Image.Size);
 				Assert.Equal("twoCell", picture.Anchor.EditAs);
+				Assert.Equal("Logo & <mark>", picture.Descriptor);
 
 				ExcelCellHyperlink url = sheet.Cells[5, 0].Hyperlink;
 				Assert.Equal("https://example.org/page", url.Link);

@@ -165,6 +165,7 @@ namespace BELLAVAN.Spreadsheet
 
 			if (stream.Length <= 0)
 			{
+				stream.Close();
 				throw new ArgumentException("The file is empty.");
 			}
 
@@ -261,11 +262,16 @@ namespace BELLAVAN.Spreadsheet
 		{
 			ExcelWorkbook workbook = new ExcelWorkbook();
 			workbook.password = password;
-			CompoundFile compoundFile = new CompoundFile(excelStream);
+			try
+			{
+				CompoundFile compoundFile = new CompoundFile(excelStream);
 
-			workbook.ReadWorkbookStream(compoundFile.FindStream("Workbook"));
-
-			excelStream.Close();
+				workbook.ReadWorkbookStream(compoundFile.FindStream("Workbook"));
+			}
+			finally
+			{
+				excelStream.Close();
+			}
 			return workbook;
 		}
 
@@ -274,12 +280,18 @@ namespace BELLAVAN.Spreadsheet
 			ExcelWorkbook workbook = new ExcelWorkbook();
 			workbook.password = password;
 			workbook.Progress += readingProgressHandler;
-			CompoundFile compoundFile = new CompoundFile(excelStream);
+			try
+			{
+				CompoundFile compoundFile = new CompoundFile(excelStream);
 
-			workbook.ReadWorkbookStream(compoundFile.FindStream("Workbook"));
+				workbook.ReadWorkbookStream(compoundFile.FindStream("Workbook"));
+			}
+			finally
+			{
+				excelStream.Close();
+			}
 
 			workbook.Progress -= readingProgressHandler;
-			excelStream.Close();
 			return workbook;
 		}
 
@@ -403,7 +415,7 @@ namespace BELLAVAN.Spreadsheet
 							}
 							if (workbookStream.Position >= progressingValue)
 							{
-								progressingValue += progressingValue;
+								progressingValue += workbookStream.Length / 95f;
 								OnProgress(1f);
 							}
 						}
@@ -664,7 +676,7 @@ namespace BELLAVAN.Spreadsheet
 							// update progress status
 							if (workbookStream.Position >= progressingValue)
 							{
-								progressingValue += progressingValue;
+								progressingValue += workbookStream.Length / 95f;
 								OnProgress(1f);
 							}
 						} while (genericBiff.Id != (short)RecordID.EOF);
@@ -921,7 +933,7 @@ namespace BELLAVAN.Spreadsheet
 					int lengthJ = shrFmla.LastCol - shrFmla.FirstCol;
 
 					for (int n = 0; n <= lengthI; n++)
-						for (byte m = 0; m <= lengthJ; m++)
+						for (int m = 0; m <= lengthJ; m++)
 						{
 							try
 							{
@@ -1667,7 +1679,7 @@ namespace BELLAVAN.Spreadsheet
 				if (str[i] == '"')
 					indissolubleFlag = !indissolubleFlag;
 
-			if (indissolubleFlag)
+			if (indissolubleFlag && !reader.EndOfStream)
 			{
 				str += "\n";
 				str += ReadLine(reader, indissolubleFlag);

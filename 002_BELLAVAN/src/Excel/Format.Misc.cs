@@ -1285,7 +1285,7 @@ namespace BELLAVAN.Spreadsheet
         /// <returns>Hash value.</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this._RichString == null ? 0 : this._RichString.GetHashCode();
         }
     }
 }

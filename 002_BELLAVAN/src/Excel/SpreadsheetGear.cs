@@ -515,15 +515,15 @@ namespace BELLAVAN.Spreadsheet
                     if (text.Substring(i, oldTextLength) == oldText)
                     {
                         l ++;
-                    }
 
-                    if (l == number)
-                    {
-                        text = text.Remove(i, oldTextLength);
+                        if (l == number)
+                        {
+                            text = text.Remove(i, oldTextLength);
 
-                        text = text.Insert(i, newText);
+                            text = text.Insert(i, newText);
 
-                        break;
+                            break;
+                        }
                     }
                 }
             }
@@ -772,18 +772,16 @@ namespace BELLAVAN.Spreadsheet
 
             for (int i = 0; i < OriginalImageList.Count; i++)
             {
+                OriginalStream = new MemoryStream();
+
                 OriginalImageList[i].Save(OriginalStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 
                 if (UserStream.Length != OriginalStream.Length)
                 {
-                    this.OriginalImageList.Add(UserImage);
-
-                    return OriginalImageList.Count - 1;
+                    continue;
                 }
 
                 Byte[] UserByte = UserStream.GetBuffer();
-
-                UserStream.Dispose();
 
                 Byte[] OriginalByte = OriginalStream.GetBuffer();
 
@@ -806,6 +804,8 @@ namespace BELLAVAN.Spreadsheet
                     return i;
                 }
             }
+
+            UserStream.Dispose();
 
             this.OriginalImageList.Add(UserImage);
 
@@ -860,8 +860,8 @@ namespace BELLAVAN.Spreadsheet
                     stw.Write("<xdr:pic><xdr:nvPicPr><xdr:cNvPr ");
 
                     stw.Write("id=\"" + ExcPictur.Id.ToString() + "\" ");
-                    stw.Write("name=\"" + ExcPictur.Name + "\" ");
-                    stw.Write("descr=\"" + ExcPictur.Descriptor + "\" />");
+                    stw.Write("name=\"" + System.Security.SecurityElement.Escape(ExcPictur.Name) + "\" ");
+                    stw.Write("descr=\"" + System.Security.SecurityElement.Escape(ExcPictur.Descriptor) + "\" />");
 
                     stw.Write("<xdr:cNvPicPr><a:picLocks noChangeAspect=\"1\" /></xdr:cNvPicPr></xdr:nvPicPr>");
 
@@ -879,8 +879,8 @@ namespace BELLAVAN.Spreadsheet
                     stw.Write("<xdr:graphicFrame macro=\"\"><xdr:nvGraphicFramePr><xdr:cNvPr ");
                     
                     stw.Write("id=\"" + ExcPictur.Id.ToString() + "\" ");
-                    stw.Write("name=\"" + ExcPictur.Name + "\" ");
-                    stw.Write("descr=\"" + ExcPictur.Descriptor + "\" />");
+                    stw.Write("name=\"" + System.Security.SecurityElement.Escape(ExcPictur.Name) + "\" ");
+                    stw.Write("descr=\"" + System.Security.SecurityElement.Escape(ExcPictur.Descriptor) + "\" />");
 
                     stw.Write("<xdr:cNvGraphicFramePr><a:graphicFrameLocks /></xdr:cNvGraphicFramePr></xdr:nvGraphicFramePr>");
 
@@ -1007,7 +1007,7 @@ namespace BELLAVAN.Spreadsheet
 
                     p.Id -= 1;
 
-                    ExcelPictureList[i].Name = "Picture" + (ExcelPictureList[i].Id - 1).ToString();
+                    ExcelPictureList[i].Name = "Picture " + (ExcelPictureList[i].Id - 1).ToString();
                 }
             }
             else
@@ -1016,13 +1016,18 @@ namespace BELLAVAN.Spreadsheet
 
                 ExcelPictureList.RemoveAt(PictureIndex);
 
-                for (int i = PictureIndex; i < ExcelPictureList.Count; i++)
+                for (int i = 0; i < ExcelPictureList.Count; i++)
                 {
                     if (ExcelPictureList[i]._ImageIndex >= index)
                     {
                         ExcelPicture p = ExcelPictureList[i];
 
                         p._ImageIndex -= 1;
+                    }
+
+                    if (i < PictureIndex)
+                    {
+                        continue;
                     }
 
                     ExcelPicture pic = ExcelPictureList[i];
