@@ -16,10 +16,18 @@ namespace WebApplication1
     public partial class Default : System.Web.UI.Page
     {
         /// <summary>
-        /// Static, so the table outlives each page instance and the click handlers on later
-        /// postbacks see the rows built or added earlier.
+        /// Kept in the user's session, so the table outlives each page instance and the click
+        /// handlers on later postbacks see the rows built or added earlier by the same user.
         /// </summary>
-        public static DataTable table = new DataTable();
+        public DataTable table
+        {
+            get
+            {
+                if (Session["table"] == null)
+                    Session["table"] = new DataTable();
+                return (DataTable)Session["table"];
+            }
+        }
 
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -128,8 +136,18 @@ namespace WebApplication1
                     break;
                 case "HTML":
                     Response.ContentType = "text/html";
-                    byte[] body = this.Request.BinaryRead(this.Request.TotalBytes);
-                    Response.Write(HttpUtility.HtmlEncode(this.Request.ContentEncoding.GetString(body)));
+                    Response.Write("<table><tr>");
+                    foreach (DataColumn column in table.Columns)
+                        Response.Write("<th>" + HttpUtility.HtmlEncode(column.ColumnName) + "</th>");
+                    Response.Write("</tr>");
+                    foreach (DataRow row in table.Rows)
+                    {
+                        Response.Write("<tr>");
+                        foreach (object value in row.ItemArray)
+                            Response.Write("<td>" + HttpUtility.HtmlEncode(value) + "</td>");
+                        Response.Write("</tr>");
+                    }
+                    Response.Write("</table>");
                     Response.Flush();
                     Response.End();
                     break;

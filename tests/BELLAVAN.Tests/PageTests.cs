@@ -29,7 +29,9 @@ namespace BELLAVAN.Tests
 			try
 			{
 				string url = "http://127.0.0.1:" + port + "/Default.aspx";
-				string page = WaitForPage(url);
+				WebClient user = new WebClient();
+				string page = WaitForPage(url, user);
+				user.Headers[HttpRequestHeader.Cookie] = user.ResponseHeaders[HttpResponseHeader.SetCookie].Split(';')[0];
 				Assert.Contains("<td>Gracie</td>", page);
 				Assert.Equal(5, Regex.Matches(page, "<td>\\d+</td>").Count);
 
@@ -40,19 +42,21 @@ namespace BELLAVAN.Tests
 				form["TextBox4"] = "F";
 				form["TextBox5"] = "Mathematician";
 				form["Button1"] = "Add";
-				page = Post(url, form);
+				page = Post(url, form, user);
 				Assert.Contains("<td>6</td><td>Ada</td><td>Lovelace</td><td>F</td><td>12.10.1815</td><td>Mathematician</td>", page);
 
+				// Another user's first load leaves this user's rows as they are.
+				Assert.DoesNotContain("<td>6</td>", WaitForPage(url, new WebClient()));
 				form = HiddenFields(page);
 				form["Button2"] = "Remove";
-				page = Post(url, form);
+				page = Post(url, form, user);
 				Assert.DoesNotContain("<td>6</td>", page);
 				Assert.Contains("<td>5</td>", page);
 
 				form = HiddenFields(page);
 				form["RadioButtonList1"] = "CSV";
 				form["Button3"] = "Export";
-				page = Post(url, form);
+				page = Post(url, form, user);
 				Assert.Contains("A valid licence code is needed", page);
 			}
 			finally
@@ -71,15 +75,14 @@ namespace BELLAVAN.Tests
 			return port;
 		}
 
-		static string WaitForPage(string url)
+		static string WaitForPage(string url, WebClient client)
 		{
 			DateTime end = DateTime.Now.AddMinutes(3);
 			while (true)
 			{
 				try
 				{
-					using (WebClient client = new WebClient())
-						return client.DownloadString(url);
+					return client.DownloadString(url);
 				}
 				catch (WebException) when (DateTime.Now < end)
 				{
@@ -97,23 +100,20 @@ namespace BELLAVAN.Tests
 			return fields;
 		}
 
-		static string Post(string url, Dictionary<string, string> form)
+		static string Post(string url, Dictionary<string, string> form, WebClient client)
 		{
 			StringBuilder body = new StringBuilder();
 			foreach (KeyValuePair<string, string> field in form)
 				body.Append(body.Length == 0 ? "" : "&").Append(Uri.EscapeDataString(field.Key)).Append('=').Append(Uri.EscapeDataString(field.Value));
-			using (WebClient client = new WebClient())
+			client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+			try
 			{
-				client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-				try
-				{
-					return client.UploadString(url, body.ToString());
-				}
-				catch (WebException error) when (error.Response != null)
-				{
-					using (StreamReader reader = new StreamReader(error.Response.GetResponseStream()))
-						return reader.ReadToEnd();
-				}
+				return client.UploadString(url, body.ToString());
+			}
+			catch (WebException error) when (error.Response != null)
+			{
+				using (StreamReader reader = new StreamReader(error.Response.GetResponseStream()))
+					return reader.ReadToEnd();
 			}
 		}
 	}
