@@ -220,10 +220,13 @@ namespace BELLAVAN.Spreadsheet
 		{
 			IList<int> keys = columnDescriptorList.Keys;
 			ColumnDescriptor tempColumn;
+			// The removed column's entry goes first, so each move below keeps the count and the
+			// positions of the keys not yet visited.
+			columnDescriptorList.Remove(index);
 			for (int i = 0; i < keys.Count; i++)
 			{
 				// Works upward, so each entry above index moves onto the key one lower than it
-				// had. The entry after index replaces the one at index.
+				// had.
 				if (keys[i] > index)
 				{
 					tempColumn = columnDescriptorList[keys[i]];
@@ -236,12 +239,14 @@ namespace BELLAVAN.Spreadsheet
 
 		internal void InsertColumnDescriptor(int index, ColumnDescriptor descriptor)
 		{
-			// Takes keys 0..Count-1 to be contiguous and moves them downward, so none is
-			// overwritten before it is moved.
-			for (int i = columnDescriptorList.Keys.Count - 1; i >= index; i--)
+			// Moves each key from index up one higher, the highest first, so none is overwritten
+			// before it is moved.
+			IList<int> keys = columnDescriptorList.Keys;
+			for (int i = keys.Count - 1; i >= 0 && keys[i] >= index; i--)
 			{
-				columnDescriptorList[i].ColumnIndex++;
-				columnDescriptorList[i + 1] = columnDescriptorList[i];
+				columnDescriptorList[keys[i]].ColumnIndex++;
+				columnDescriptorList[keys[i] + 1] = columnDescriptorList[keys[i]];
+				columnDescriptorList.Remove(keys[i]);
 			}
 			columnDescriptorList[index] = descriptor;
 		}

@@ -201,6 +201,23 @@ namespace BELLAVAN.Tests
 			Assert.Equal((byte)TypeOfBorderLine.None, read.Cells["B2"].CellXF.BottomLineStyle);
 		}
 
+		[Fact]
+		public void ColumnWidthsMoveWithRemovedAndInsertedColumns()
+		{
+			ColumnDescriptorCollection widths = new ExcelWorkbook().Worksheets.Add("S").ColumnWidths;
+			widths.SetColumnWidth(2, 14);
+			widths.SetColumnWidth(3, 21);
+			widths.SetColumnWidth(5, 35);
+			widths.SetColumnWidth(7, 49);
+			widths.RemoveColumnInfo(2);
+			Assert.Equal(new[] { 21, 35, 49 }, new[] { widths.GetColumnWidth(2), widths.GetColumnWidth(4), widths.GetColumnWidth(6) });
+			Assert.Equal(3, widths.Count);
+
+			widths.InsertColumnDescriptor(3, new ColumnDescriptor(3, 256, 0, null));
+			Assert.Equal(new[] { 21, 7, 35, 49 }, new[] { widths.GetColumnWidth(2), widths.GetColumnWidth(3), widths.GetColumnWidth(5), widths.GetColumnWidth(7) });
+			Assert.Equal(new[] { 2, 3, 5, 7 }, new[] { widths.Values[0].ColumnIndex, widths.Values[1].ColumnIndex, widths.Values[2].ColumnIndex, widths.Values[3].ColumnIndex });
+		}
+
 		#endregion
 
 		#region Rules
