@@ -399,6 +399,10 @@ namespace BELLAVAN.Spreadsheet
 		/// <returns>True if objects iqual, false otherwise.</returns>
 		public static bool operator ==(ExcelCellBorders lhs, ExcelCellBorders rhs)
 		{
+			if (ReferenceEquals(lhs, rhs))
+				return true;
+			if (ReferenceEquals(lhs, null) || ReferenceEquals(rhs, null))
+				return false;
 			// Colours are compared on R, G and B only. Two colours that differ only in alpha or in
 			// their known-colour name count as equal.
 			if (lhs.leftLineColor.R != rhs.leftLineColor.R)
@@ -492,7 +496,7 @@ namespace BELLAVAN.Spreadsheet
 			try
 			{
 				// Any object that is not an ExcelCellBorders makes the cast throw, and the result
-				// is then false.
+				// is then false; a null obj casts to null and compares unequal to this.
 				cellBordersForEqual = (ExcelCellBorders)obj;
 			}
 			catch (Exception)
@@ -509,7 +513,9 @@ namespace BELLAVAN.Spreadsheet
 		/// <returns>Hash code of ExcelCellBorders object.</returns>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// Built from line styles and diagonal type, which == compares too, so equal objects hash alike.
+			return (int)leftLineStyle | (int)rightLineStyle << 4 | (int)topLineStyle << 8 | (int)bottomLineStyle << 12
+				| (int)diagonalLineStyle << 16 | (int)diagonal << 20;
 		}
 
 	}

@@ -249,6 +249,8 @@ namespace BELLAVAN.Tests
 			Assert.False(b.CellXF.WrapText);
 			Assert.Equal(TypeOfUnderline.None, b.CellXF.Font._Underline);
 			Assert.Equal(TypeOfBorderLine.None, b.Style.Borders.TopLineStyle);
+			Assert.True(b.Style.Borders != null);
+			Assert.False(b.Style.Borders.Equals(null));
 		}
 
 		[Fact]
