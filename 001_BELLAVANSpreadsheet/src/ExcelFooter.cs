@@ -203,14 +203,14 @@ namespace BELLAVAN.Spreadsheet
 		}
 
 		/// <summary>
-		/// Only an exactly empty string counts as no footer; text made of spaces still counts as a
-		/// footer.
+		/// Null and an exactly empty string count as no footer; text made of spaces still counts
+		/// as a footer.
 		/// </summary>
 		internal bool IsFooter
 		{
 			get
 			{
-				if ( FooterStr == "" )
+				if ( string.IsNullOrEmpty(FooterStr) )
 				{
 					return false;
 				}

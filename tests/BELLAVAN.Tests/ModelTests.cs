@@ -218,6 +218,13 @@ namespace BELLAVAN.Tests
 			Assert.Equal(new[] { 2, 3, 5, 7 }, new[] { widths.Values[0].ColumnIndex, widths.Values[1].ColumnIndex, widths.Values[2].ColumnIndex, widths.Values[3].ColumnIndex });
 		}
 
+		[Fact]
+		public void EmptyFooterRecordIsNoFooter()
+		{
+			ExcelFooter footer = new ExcelFooter(new GenericBiff(new MemoryStream(new byte[] { 0x15, 0, 0, 0 })));
+			Assert.False(footer.IsFooter);
+		}
+
 		#endregion
 
 		#region Rules
