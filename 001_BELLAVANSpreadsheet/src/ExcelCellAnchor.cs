@@ -57,8 +57,8 @@ namespace BELLAVAN.Spreadsheet
 
             foreach (System.Xml.XmlNode xmln in XmlCellAnchorTag.ChildNodes)
             {
-                // Name includes any namespace prefix, so only these exact spellings match,
-                // prefixed for from and to and unprefixed for the rest.
+                // Name includes any namespace prefix, so only these exact spellings match, each
+                // with the xdr prefix.
                 switch (xmln.Name)
                 {
                     case "xdr:from":
@@ -67,17 +67,17 @@ namespace BELLAVAN.Spreadsheet
                     case "xdr:to":
                         this._To = new ExcelCellAnchorAddress(xmln);
                         continue;
-                    case "pic":
+                    case "xdr:pic":
                         continue;
-                    case "clientData":
+                    case "xdr:clientData":
                         continue;
-                    case "cxnSp":
+                    case "xdr:cxnSp":
                         continue;
-                    case "graphicFrame":
+                    case "xdr:graphicFrame":
                         continue;
-                    case "grpSp":
+                    case "xdr:grpSp":
                         continue;
-                    case "sp":
+                    case "xdr:sp":
                         continue;
                     default:
                         // Any other child name ends the whole read, so each new child kind needs

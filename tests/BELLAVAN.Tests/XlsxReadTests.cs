@@ -171,6 +171,17 @@ namespace BELLAVAN.Tests
 			}
 		}
 
+		[Fact]
+		public void TwoCellAnchorOfAPictureIsRead()
+		{
+			System.Xml.XmlDocument drawing = new System.Xml.XmlDocument();
+			drawing.LoadXml("<xdr:twoCellAnchor editAs=\"oneCell\" xmlns:xdr=\"http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing\">" +
+				"<xdr:from><xdr:col>4</xdr:col></xdr:from><xdr:to><xdr:row>3</xdr:row></xdr:to><xdr:pic/><xdr:clientData/></xdr:twoCellAnchor>");
+			ExcelCellAnchor anchor = new ExcelCellAnchor(drawing.DocumentElement);
+			Assert.Equal(new[] { 4, 3 }, new[] { anchor.From.Column, anchor.To.Row });
+			Assert.Equal("oneCell", anchor.EditAs);
+		}
+
 		#endregion
 
 		#region Package
