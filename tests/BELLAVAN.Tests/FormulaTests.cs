@@ -127,6 +127,23 @@ namespace BELLAVAN.Tests
 			AssertValue(9.0, sheet.Cells[0, 5].Value, "F1");
 		}
 
+		[Fact]
+		public void SharedFormulaWithConstantsOrBeyondRow32768()
+		{
+			// SharedFormulas.xls (LibreOffice): A1:A3 hold 1, 2, 3; B1:D3 and B40001:B40003 the shared
+			// formulas below, whose constants hold the bytes 0x2C and 0x3A.
+			ExcelWorksheet sheet = Read("SharedFormulas.xls").Worksheets[0];
+			for (int row = 0; row < 3; row++)
+			{
+				string a = "A" + (row + 1);
+				Assert.Equal(a + "&\";,\"", sheet.Cells[row, 1]._FormulaString);
+				Assert.Equal("58+" + a, sheet.Cells[row, 2]._FormulaString);
+				Assert.Equal("IF(" + a + ">1;" + a + ";44)", sheet.Cells[row, 3]._FormulaString);
+				Assert.Equal(a + "*2", sheet.Cells[row + 40000, 1]._FormulaString);
+				AssertValue(2.0 * (row + 1), sheet.Cells[row + 40000, 1].Value, "B" + (row + 40001));
+			}
+		}
+
 		[Theory]
 		[InlineData("Formulas.xls")]
 		[InlineData("Formulas.xlsx")]

@@ -166,8 +166,8 @@ namespace BELLAVAN.Spreadsheet
 				BinaryReader biffReader = new BinaryReader(biffStream);
 				// Record layout: two 16-bit rows, two 8-bit columns, one skipped byte, a count
 				// byte, a 16-bit length, then that many formula bytes.
-				FirstRow = biffReader.ReadInt16();
-				LastRow = biffReader.ReadInt16();
+				FirstRow = biffReader.ReadUInt16();
+				LastRow = biffReader.ReadUInt16();
 				FirstCol = biffReader.ReadByte();
 				LastCol = biffReader.ReadByte();
 				biffReader.ReadByte();

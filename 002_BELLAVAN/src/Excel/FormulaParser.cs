@@ -1895,6 +1895,49 @@ namespace BELLAVAN.Spreadsheet
 					ShiftRelative(RPN, i + 1, i + 3, RowIndex, ColIndex);
 					i = i + 4;
 				}
+				else
+					switch (RPN[i])
+					{
+						case 0x17:
+							i += BitConverter.ToUInt16(RPN, i + 1) + 2;
+							break;
+						case 0x19:
+						case 0x22:
+						case 0x42:
+						case 0x62:
+							i += 3;
+							break;
+						case 0x1E:
+						case 0x21:
+						case 0x41:
+						case 0x61:
+							i += 2;
+							break;
+						case 0x1F:
+						case 0x25:
+						case 0x45:
+						case 0x65:
+						case 0x2D:
+						case 0x4D:
+						case 0x6D:
+							i += 8;
+							break;
+						case 0x24:
+						case 0x44:
+						case 0x64:
+							i += 4;
+							break;
+						case 0x3A:
+						case 0x5A:
+						case 0x7A:
+							i += 6;
+							break;
+						case 0x3B:
+						case 0x5B:
+						case 0x7B:
+							i += 10;
+							break;
+					}
 			return RPN;
 		}
 
@@ -2115,6 +2158,10 @@ namespace BELLAVAN.Spreadsheet
 					case 0x19:
 						i = i + 3;
 						break;
+					case 0x1D:
+						i = i + 1;
+						break;
+					case 0x1E:
 					case 0x21:
 					case 0x41:
 					case 0x61:
@@ -2131,6 +2178,7 @@ namespace BELLAVAN.Spreadsheet
 						i = i + 4;
 						break;
 
+					case 0x1F:
 					case 0x25:
 					case 0x45:
 					case 0x65:
