@@ -192,6 +192,18 @@ namespace BELLAVAN.Tests
 		}
 
 		[Theory]
+		[InlineData("36+A2", "36+A3")]
+		[InlineData("10.25+A2", "10.25+A3")]
+		public void InsertingARowMovesOnlyTheReferences(string formula, string expected)
+		{
+			// The constants 36 and 10.25 hold the byte 0x24 of a cell reference.
+			ExcelWorksheet sheet = NewSheet();
+			byte[] rpn = FormulaParser.StringToRPN(formula, sheet);
+			FormulaParser.ReplaceRef(ref rpn, 0, true, true);
+			Assert.Equal(expected, FormulaParser.RPNToString(rpn, sheet.ParentWbook));
+		}
+
+		[Theory]
 		[InlineData("2*(1*2+3)", 10.0)]
 		[InlineData("7-2-1", 4.0)]
 		[InlineData("--3", 3.0)]

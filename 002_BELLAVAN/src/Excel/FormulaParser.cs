@@ -2002,15 +2002,20 @@ namespace BELLAVAN.Spreadsheet
 						RPN[i + 7] = (byte)Ref[3];
 						i += 8;
 						break;
+					case 0x1E:
 					case 0x21:
 					case 0x41:
 					case 0x61:
 						i += 2;
 						break;
+					case 0x19:
 					case 0x22:
 					case 0x42:
 					case 0x62:
 						i += 3;
+						break;
+					case 0x1F:
+						i += 8;
 						break;
 					case 0x17:
 						int StrLen = BitConverter.ToUInt16(RPN, i + 1);
@@ -2106,6 +2111,7 @@ namespace BELLAVAN.Spreadsheet
 						ShiftRelative(RPNAns, i + 1, i + 3, RowIndex, ColIndex);
 						i += 4;
 						break;
+					case 0x19:
 					case 0x22:
 					case 0x42:
 					case 0x62:
