@@ -203,12 +203,21 @@ namespace BELLAVAN.Tests
 			Assert.Equal(expected, FormulaParser.RPNToString(rpn, sheet.ParentWbook));
 		}
 
+		[Fact]
+		public void RangeOfAnXlsMemFuncTokenKeepsItsDollarSigns()
+		{
+			// tMemFunc holding tRef A1, tRef $B$2 and the range operator, then tInt 1 and +.
+			byte[] rpn = { 0x29, 11, 0, 0x24, 0, 0, 0, 0xC0, 0x24, 1, 0, 1, 0, 0x11, 0x1E, 1, 0, 0x03 };
+			Assert.Equal("A1:$B$2+1", FormulaParser.RPNToString(rpn, NewSheet().ParentWbook));
+		}
+
 		[Theory]
 		[InlineData("2*(1*2+3)", 10.0)]
 		[InlineData("7-2-1", 4.0)]
 		[InlineData("--3", 3.0)]
 		[InlineData("-2^2", 4.0)]
 		[InlineData("50%-1", -0.5)]
+		[InlineData("\"ä\"&\"b\"", "äb")]
 		public void OperatorsComputeAsExcel(string formula, object expected)
 		{
 			AssertValue(expected, Compute(formula, null), formula);
@@ -223,6 +232,7 @@ namespace BELLAVAN.Tests
 		[InlineData("x", "IF(A1;1;2)", "#VALUE!")]
 		[InlineData(1.0, "IF(A2>=0;1;2)", 1.0)]
 		[InlineData(1.0, "IF(A2>0;1;2)", 2.0)]
+		[InlineData(5.0, "IF(A1>2;\"a;b\";\"c,d\")", "a;b")]
 		public void IfTakesTwoOrThreeArguments(object a1, string formula, object expected)
 		{
 			AssertValue(expected, Compute(formula, NewSheet(a1)), formula);

@@ -177,9 +177,9 @@ namespace BELLAVAN.Spreadsheet
 						}
 
 					list.Add(0x17);
-					AddBytes(ref list, (Int16)s.Length);
 					UTF8Encoding utf8 = new UTF8Encoding();
 					byte[] chars = utf8.GetBytes(s);
+					AddBytes(ref list, (Int16)chars.Length);
 					for (int j3 = 0; j3 < chars.Length; j3++)
 						list.Add(chars[j3]);
 					i += s.Length + 1;
@@ -296,6 +296,7 @@ namespace BELLAVAN.Spreadsheet
 							byte cnt = 0;
 							int CutPos = 0;
 							List<string> ParampGIf = new List<string>();
+							bool WithinQuotes = false;
 							for (int j = 0; j <= CorFormula.Length; j++)
 							{
 								if (j == CorFormula.Length)
@@ -303,6 +304,10 @@ namespace BELLAVAN.Spreadsheet
 									ParampGIf.Add(CorFormula.Substring(CutPos, (j - CutPos)));
 									break;
 								}
+								if (CorFormula[j] == '\"')
+									WithinQuotes = !WithinQuotes;
+								if (WithinQuotes)
+									continue;
 								if (CorFormula[j] == '(')
 									cnt++;
 								if (CorFormula[j] == ')')
@@ -890,10 +895,10 @@ namespace BELLAVAN.Spreadsheet
 									Ref[1] = bytesInf[k + 3];
 									if (Ref[1] > -1 && Ref[0] > -1)
 									{
-										if (bytesInf[k + 6] == 0x80 || bytesInf[k + 6] == 0x0)
+										if (bytesInf[k + 4] == 0x80 || bytesInf[k + 4] == 0x0)
 											strRet = strRet + "$";
 										strRet = strRet + ExcelColumn.ColumnIndexToName(Ref[1] + 1);
-										if (bytesInf[k + 6] == 0x40 || bytesInf[k + 6] == 0x0)
+										if (bytesInf[k + 4] == 0x40 || bytesInf[k + 4] == 0x0)
 											strRet = strRet + "$";
 										strRet = strRet + (Ref[0] + 1);
 									}
