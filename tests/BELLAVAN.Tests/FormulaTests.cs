@@ -127,6 +127,23 @@ namespace BELLAVAN.Tests
 			AssertValue(9.0, sheet.Cells[0, 5].Value, "F1");
 		}
 
+		[Fact]
+		public void SharedFormulaWithConstantsOrBeyondRow32768()
+		{
+			// SharedFormulas.xls (LibreOffice): A1:A3 hold 1, 2, 3; B1:D3 and B40001:B40003 the shared
+			// formulas below, whose constants hold the bytes 0x2C and 0x3A.
+			ExcelWorksheet sheet = Read("SharedFormulas.xls").Worksheets[0];
+			for (int row = 0; row < 3; row++)
+			{
+				string a = "A" + (row + 1);
+				Assert.Equal(a + "&\";,\"", sheet.Cells[row, 1]._FormulaString);
+				Assert.Equal("58+" + a, sheet.Cells[row, 2]._FormulaString);
+				Assert.Equal("IF(" + a + ">1;" + a + ";44)", sheet.Cells[row, 3]._FormulaString);
+				Assert.Equal(a + "*2", sheet.Cells[row + 40000, 1]._FormulaString);
+				AssertValue(2.0 * (row + 1), sheet.Cells[row + 40000, 1].Value, "B" + (row + 40001));
+			}
+		}
+
 		[Theory]
 		[InlineData("Formulas.xls")]
 		[InlineData("Formulas.xlsx")]
@@ -175,11 +192,32 @@ namespace BELLAVAN.Tests
 		}
 
 		[Theory]
+		[InlineData("36+A2", "36+A3")]
+		[InlineData("10.25+A2", "10.25+A3")]
+		public void InsertingARowMovesOnlyTheReferences(string formula, string expected)
+		{
+			// The constants 36 and 10.25 hold the byte 0x24 of a cell reference.
+			ExcelWorksheet sheet = NewSheet();
+			byte[] rpn = FormulaParser.StringToRPN(formula, sheet);
+			FormulaParser.ReplaceRef(ref rpn, 0, true, true);
+			Assert.Equal(expected, FormulaParser.RPNToString(rpn, sheet.ParentWbook));
+		}
+
+		[Fact]
+		public void RangeOfAnXlsMemFuncTokenKeepsItsDollarSigns()
+		{
+			// tMemFunc holding tRef A1, tRef $B$2 and the range operator, then tInt 1 and +.
+			byte[] rpn = { 0x29, 11, 0, 0x24, 0, 0, 0, 0xC0, 0x24, 1, 0, 1, 0, 0x11, 0x1E, 1, 0, 0x03 };
+			Assert.Equal("A1:$B$2+1", FormulaParser.RPNToString(rpn, NewSheet().ParentWbook));
+		}
+
+		[Theory]
 		[InlineData("2*(1*2+3)", 10.0)]
 		[InlineData("7-2-1", 4.0)]
 		[InlineData("--3", 3.0)]
 		[InlineData("-2^2", 4.0)]
 		[InlineData("50%-1", -0.5)]
+		[InlineData("\"ä\"&\"b\"", "äb")]
 		public void OperatorsComputeAsExcel(string formula, object expected)
 		{
 			AssertValue(expected, Compute(formula, null), formula);
@@ -194,6 +232,7 @@ namespace BELLAVAN.Tests
 		[InlineData("x", "IF(A1;1;2)", "#VALUE!")]
 		[InlineData(1.0, "IF(A2>=0;1;2)", 1.0)]
 		[InlineData(1.0, "IF(A2>0;1;2)", 2.0)]
+		[InlineData(5.0, "IF(A1>2;\"a;b\";\"c,d\")", "a;b")]
 		public void IfTakesTwoOrThreeArguments(object a1, string formula, object expected)
 		{
 			AssertValue(expected, Compute(formula, NewSheet(a1)), formula);

@@ -177,9 +177,9 @@ namespace BELLAVAN.Spreadsheet
 						}
 
 					list.Add(0x17);
-					AddBytes(ref list, (Int16)s.Length);
 					UTF8Encoding utf8 = new UTF8Encoding();
 					byte[] chars = utf8.GetBytes(s);
+					AddBytes(ref list, (Int16)chars.Length);
 					for (int j3 = 0; j3 < chars.Length; j3++)
 						list.Add(chars[j3]);
 					i += s.Length + 1;
@@ -296,6 +296,7 @@ namespace BELLAVAN.Spreadsheet
 							byte cnt = 0;
 							int CutPos = 0;
 							List<string> ParampGIf = new List<string>();
+							bool WithinQuotes = false;
 							for (int j = 0; j <= CorFormula.Length; j++)
 							{
 								if (j == CorFormula.Length)
@@ -303,6 +304,10 @@ namespace BELLAVAN.Spreadsheet
 									ParampGIf.Add(CorFormula.Substring(CutPos, (j - CutPos)));
 									break;
 								}
+								if (CorFormula[j] == '\"')
+									WithinQuotes = !WithinQuotes;
+								if (WithinQuotes)
+									continue;
 								if (CorFormula[j] == '(')
 									cnt++;
 								if (CorFormula[j] == ')')
@@ -890,10 +895,10 @@ namespace BELLAVAN.Spreadsheet
 									Ref[1] = bytesInf[k + 3];
 									if (Ref[1] > -1 && Ref[0] > -1)
 									{
-										if (bytesInf[k + 6] == 0x80 || bytesInf[k + 6] == 0x0)
+										if (bytesInf[k + 4] == 0x80 || bytesInf[k + 4] == 0x0)
 											strRet = strRet + "$";
 										strRet = strRet + ExcelColumn.ColumnIndexToName(Ref[1] + 1);
-										if (bytesInf[k + 6] == 0x40 || bytesInf[k + 6] == 0x0)
+										if (bytesInf[k + 4] == 0x40 || bytesInf[k + 4] == 0x0)
 											strRet = strRet + "$";
 										strRet = strRet + (Ref[0] + 1);
 									}
@@ -1895,6 +1900,49 @@ namespace BELLAVAN.Spreadsheet
 					ShiftRelative(RPN, i + 1, i + 3, RowIndex, ColIndex);
 					i = i + 4;
 				}
+				else
+					switch (RPN[i])
+					{
+						case 0x17:
+							i += BitConverter.ToUInt16(RPN, i + 1) + 2;
+							break;
+						case 0x19:
+						case 0x22:
+						case 0x42:
+						case 0x62:
+							i += 3;
+							break;
+						case 0x1E:
+						case 0x21:
+						case 0x41:
+						case 0x61:
+							i += 2;
+							break;
+						case 0x1F:
+						case 0x25:
+						case 0x45:
+						case 0x65:
+						case 0x2D:
+						case 0x4D:
+						case 0x6D:
+							i += 8;
+							break;
+						case 0x24:
+						case 0x44:
+						case 0x64:
+							i += 4;
+							break;
+						case 0x3A:
+						case 0x5A:
+						case 0x7A:
+							i += 6;
+							break;
+						case 0x3B:
+						case 0x5B:
+						case 0x7B:
+							i += 10;
+							break;
+					}
 			return RPN;
 		}
 
@@ -1959,15 +2007,20 @@ namespace BELLAVAN.Spreadsheet
 						RPN[i + 7] = (byte)Ref[3];
 						i += 8;
 						break;
+					case 0x1E:
 					case 0x21:
 					case 0x41:
 					case 0x61:
 						i += 2;
 						break;
+					case 0x19:
 					case 0x22:
 					case 0x42:
 					case 0x62:
 						i += 3;
+						break;
+					case 0x1F:
+						i += 8;
 						break;
 					case 0x17:
 						int StrLen = BitConverter.ToUInt16(RPN, i + 1);
@@ -2063,6 +2116,7 @@ namespace BELLAVAN.Spreadsheet
 						ShiftRelative(RPNAns, i + 1, i + 3, RowIndex, ColIndex);
 						i += 4;
 						break;
+					case 0x19:
 					case 0x22:
 					case 0x42:
 					case 0x62:
@@ -2115,6 +2169,10 @@ namespace BELLAVAN.Spreadsheet
 					case 0x19:
 						i = i + 3;
 						break;
+					case 0x1D:
+						i = i + 1;
+						break;
+					case 0x1E:
 					case 0x21:
 					case 0x41:
 					case 0x61:
@@ -2131,6 +2189,7 @@ namespace BELLAVAN.Spreadsheet
 						i = i + 4;
 						break;
 
+					case 0x1F:
 					case 0x25:
 					case 0x45:
 					case 0x65:
