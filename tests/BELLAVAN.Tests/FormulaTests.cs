@@ -180,7 +180,7 @@ namespace BELLAVAN.Tests
 		[InlineData("SUM(A1;$B$2;3.5)")]
 		[InlineData("IF(A1>=0;\"y\";\"n\")")]
 		[InlineData("TIME(12;30;0)")]
-		[InlineData("SUBSTITUTE(A1;\"a\";\"b\";2)")]
+		[InlineData("SUBSTITUTE(A1;\"ä\";\"b\";2)")]
 		[InlineData("ROUNDUP(PI();2)*TAN(A1)")]
 		[InlineData("FALSE")]
 		[InlineData("'Sheet2'!B3*2")]

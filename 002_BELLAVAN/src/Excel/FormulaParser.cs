@@ -177,8 +177,9 @@ namespace BELLAVAN.Spreadsheet
 						}
 
 					list.Add(0x17);
-					UTF8Encoding utf8 = new UTF8Encoding();
-					byte[] chars = utf8.GetBytes(s);
+					// One byte a character, as a BIFF8 compressed string holds it.
+					Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
+					byte[] chars = latin1.GetBytes(s);
 					AddBytes(ref list, (Int16)chars.Length);
 					for (int j3 = 0; j3 < chars.Length; j3++)
 						list.Add(chars[j3]);
@@ -1395,8 +1396,8 @@ namespace BELLAVAN.Spreadsheet
 						case 0x17:
 							int s;
 							s = BitConverter.ToUInt16(RPN, i + 1);
-							UTF8Encoding utf8 = new UTF8Encoding();
-							string str = utf8.GetString(RPN, i + 3, s);
+							Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
+							string str = latin1.GetString(RPN, i + 3, s);
 							stack.Push(str);
 							i = i + s + 2;
 							break;
