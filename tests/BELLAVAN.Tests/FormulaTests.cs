@@ -218,6 +218,7 @@ namespace BELLAVAN.Tests
 		[InlineData("-2^2", 4.0)]
 		[InlineData("50%-1", -0.5)]
 		[InlineData("\"ä\"&\"b\"", "äb")]
+		[InlineData("SUBSTITUTE(\"a(b\";\"(\";\"-\")", "a-b")]
 		public void OperatorsComputeAsExcel(string formula, object expected)
 		{
 			AssertValue(expected, Compute(formula, null), formula);

@@ -2255,8 +2255,13 @@ namespace BELLAVAN.Spreadsheet
 		{
 			byte cnt = 0;
 			string retStr = "";
+			bool WithinQuotes = false;
 			for (int i = StartInd; i < Formula.Length; i++)
 			{
+				if (Formula[i] == '\"')
+					WithinQuotes = !WithinQuotes;
+				if (WithinQuotes)
+					continue;
 				if (Formula[i] == '(')
 					cnt++;
 				if (Formula[i] == ')')
