@@ -1902,48 +1902,7 @@ namespace BELLAVAN.Spreadsheet
 					i = i + 4;
 				}
 				else
-					switch (RPN[i])
-					{
-						case 0x17:
-							i += BitConverter.ToUInt16(RPN, i + 1) + 2;
-							break;
-						case 0x19:
-						case 0x22:
-						case 0x42:
-						case 0x62:
-							i += 3;
-							break;
-						case 0x1E:
-						case 0x21:
-						case 0x41:
-						case 0x61:
-							i += 2;
-							break;
-						case 0x1F:
-						case 0x25:
-						case 0x45:
-						case 0x65:
-						case 0x2D:
-						case 0x4D:
-						case 0x6D:
-							i += 8;
-							break;
-						case 0x24:
-						case 0x44:
-						case 0x64:
-							i += 4;
-							break;
-						case 0x3A:
-						case 0x5A:
-						case 0x7A:
-							i += 6;
-							break;
-						case 0x3B:
-						case 0x5B:
-						case 0x7B:
-							i += 10;
-							break;
-					}
+					i += TokenDataLength(RPN, i);
 			return RPN;
 		}
 
@@ -2037,46 +1996,6 @@ namespace BELLAVAN.Spreadsheet
 			for (int i = 0; i < OriginalRPN.Length; i++)
 				switch (OriginalRPN[i])
 				{
-					case 0x17:
-						i += BitConverter.ToUInt16(OriginalRPN, i + 1) + 2;
-						break;
-					case 0x19:
-						i += 3;
-						break;
-					case 0x1E:
-					case 0x21:
-					case 0x41:
-					case 0x61:
-						i += 2;
-						break;
-					case 0x1F:
-						i += 8;
-						break;
-					case 0x24:
-					case 0x44:
-					case 0x64:
-						i += 4;
-						break;
-					case 0x22:
-					case 0x42:
-					case 0x62:
-						i += 3;
-						break;
-					case 0x25:
-					case 0x45:
-					case 0x65:
-						i += 8;
-						break;
-					case 0x3A:
-					case 0x5A:
-					case 0x7A:
-						i += 6;
-						break;
-					case 0x3B:
-					case 0x5B:
-					case 0x7B:
-						i += 10;
-						break;
 					case 0x2D:
 					case 0x2D + 32:
 					case 0x2D + 64:
@@ -2085,7 +2004,54 @@ namespace BELLAVAN.Spreadsheet
 						ShiftRelative(OriginalRPN, i + 3, i + 7, RowIndex, ColumnIndex);
 						i += 8;
 						break;
+					default:
+						i += TokenDataLength(OriginalRPN, i);
+						break;
 				}
+		}
+
+		/// <summary>
+		/// The count of data bytes that follow the token at Index, for the tokens that the
+		/// shared-formula walks step over; 0 for any other token.
+		/// </summary>
+		private static int TokenDataLength(byte[] RPN, int Index)
+		{
+			switch (RPN[Index])
+			{
+				case 0x17:
+					return BitConverter.ToUInt16(RPN, Index + 1) + 2;
+				case 0x19:
+				case 0x22:
+				case 0x42:
+				case 0x62:
+					return 3;
+				case 0x1E:
+				case 0x21:
+				case 0x41:
+				case 0x61:
+					return 2;
+				case 0x1F:
+				case 0x25:
+				case 0x45:
+				case 0x65:
+				case 0x2D:
+				case 0x4D:
+				case 0x6D:
+					return 8;
+				case 0x24:
+				case 0x44:
+				case 0x64:
+					return 4;
+				case 0x3A:
+				case 0x5A:
+				case 0x7A:
+					return 6;
+				case 0x3B:
+				case 0x5B:
+				case 0x7B:
+					return 10;
+			}
+			return 0;
 		}
 		internal static byte[] GetValidRPN(int RowIndex, int ColIndex, ExcelWorksheet Wsheet, SHRFMLA ShrFrma)
 		{
