@@ -21,11 +21,11 @@ namespace BELLAVAN.Tests
 		public void PageShowsAddsRemovesAndExportAnswersTheLicenceError()
 		{
 			string root = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(root, "003_WebApplication1")))
+			while (!Directory.Exists(Path.Combine(root, "WebApplication1")))
 				root = Path.GetDirectoryName(root);
 			int port = FreePort();
 			Process server = Process.Start(new ProcessStartInfo("setsid",
-				"003_WebApplication1/start.sh " + port) { WorkingDirectory = root, UseShellExecute = false });
+				"WebApplication1/start.sh " + port) { WorkingDirectory = root, UseShellExecute = false });
 			try
 			{
 				string url = "http://127.0.0.1:" + port + "/Default.aspx";

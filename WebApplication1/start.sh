@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds the page and serves it: fastcgi-mono-server4 runs the web root (src) on a loopback port and
 # nginx listens on 127.0.0.1:PORT in front of it. Both stop when this script ends.
-# Usage: 003_WebApplication1/start.sh [PORT]   (default 8080)
+# Usage: WebApplication1/start.sh [PORT]   (default 8080)
 set -euo pipefail
 port="${1:-8080}"
 here="$(cd "$(dirname "$0")" && pwd)"
