@@ -85,7 +85,7 @@ namespace BELLAVAN.Spreadsheet
 							Debug.Assert(false, "Error in the FormulaParser.Parse. Compare function ( Functions.IsNumber(parsed string) ).");
 							throw new FormulaException("Error in the formula string.");
 						}
-					i += (Convert.ToString(s, ci).Length - 1);
+					i += (s.Length - 1);
 					if (stack.Count > 0)
 					{
 						if (stack.Peek().ToString() == "_-")
@@ -334,14 +334,14 @@ namespace BELLAVAN.Spreadsheet
 							#region ADD tIF
 
 							list.Add(0x19);
-							list.Add((byte)0x2);
+							list.Add(0x2);
 							//Here we can get value that less 2**16
 							AddBytes(ref list, (Int16)(then.Length + 4));
 							for (int z = 0; z < then.Length; z++)
 								list.Add(then[z]);
 
 							list.Add(0x19);
-							list.Add((byte)0x8);
+							list.Add(0x8);
 							//Here we can get value that less 2**16
 							if (ParampGIf.Count == 3)
 								AddBytes(ref list, (Int16)(_else.Length + 7));
@@ -354,7 +354,7 @@ namespace BELLAVAN.Spreadsheet
 									list.Add(_else[z]);
 
 								list.Add(0x19);
-								list.Add((byte)0x8);
+								list.Add(0x8);
 								//Here we can get value that less 2**16
 								AddBytes(ref list, (Int16)0x3);
 							}
@@ -533,7 +533,7 @@ namespace BELLAVAN.Spreadsheet
 
 
 										#endregion
-										cellAddrs[j2] = ExcelCellCollection.GetSimpleIndex(cells[j2], (short)WSheet.WorksheetNumber);
+										cellAddrs[j2] = ExcelCellCollection.GetSimpleIndex(cells[j2], WSheet.WorksheetNumber);
 									}
 								}
 
@@ -813,7 +813,7 @@ namespace BELLAVAN.Spreadsheet
 					case 0x63:
 						int defNameIndx;
 						defNameIndx = BitConverter.ToInt16(bytesInf, k + 1);
-						strRet = strRet + Workbook.defineCellNameList.GetCellName(System.Convert.ToInt32(defNameIndx)).name;
+						strRet = strRet + Workbook.defineCellNameList.GetCellName(defNameIndx).name;
 						k += 3;
 						break;
 
@@ -885,7 +885,7 @@ namespace BELLAVAN.Spreadsheet
 								case 0x23:
 								case 0x43:
 								case 0x63:
-									strRet = strRet + Workbook.defineCellNameList.GetCellName((int)BitConverter.ToInt16(bytesInf, k + 1)).name;
+									strRet = strRet + Workbook.defineCellNameList.GetCellName(BitConverter.ToInt16(bytesInf, k + 1)).name;
 									break;
 
 								case 0x24:
@@ -1242,7 +1242,7 @@ namespace BELLAVAN.Spreadsheet
 									else
 										degree[j] = Convert.ToDouble(stack.Pop());
 							}
-							retObj = Math.Pow(Convert.ToDouble(degree[1]), Convert.ToDouble(degree[0]));
+							retObj = Math.Pow(degree[1], degree[0]);
 							stack.Push(retObj);
 							break;
 
@@ -1504,7 +1504,7 @@ namespace BELLAVAN.Spreadsheet
 						case 0x23:
 						case 0x43:
 						case 0x63:
-							CellName cellName = Wsheet.ParentWbook.defineCellNameList.GetCellName((int)BitConverter.ToInt16(RPN, i + 1));
+							CellName cellName = Wsheet.ParentWbook.defineCellNameList.GetCellName(BitConverter.ToInt16(RPN, i + 1));
 							if (cellName.IsRange())
 							{
 								int numberOfRows = cellName.bottomRight.RowIndex - cellName.topLeft.RowIndex + 1;
@@ -1592,7 +1592,7 @@ namespace BELLAVAN.Spreadsheet
 									case 0x43:
 									case 0x63:
 										{
-											CellName cellName1 = Wsheet.ParentWbook.defineCellNameList.GetCellName((int)BitConverter.ToInt16(RPN, i + 1));
+											CellName cellName1 = Wsheet.ParentWbook.defineCellNameList.GetCellName(BitConverter.ToInt16(RPN, i + 1));
 											Ref[2 * j] = (Int16)cellName1.topLeft.RowIndex;
 											Ref[2 * j + 1] = (Int16)(cellName1.topLeft.ColumnIndex);
 										}
