@@ -13,8 +13,7 @@ namespace BELLAVAN.Spreadsheet
 		public static byte[] StringToRPN(string Formula, ExcelWorksheet WSheet)
 		{
 			byte Count;
-			byte[] RPN = Parse(Formula, WSheet, null, out Count);
-			return RPN;
+			return Parse(Formula, WSheet, null, out Count);
 		}
 		private static byte[] Parse(string Formula, ExcelWorksheet WSheet, Function Func, out byte Count)
 		{
@@ -811,9 +810,7 @@ namespace BELLAVAN.Spreadsheet
 					case 0x23:
 					case 0x43:
 					case 0x63:
-						int defNameIndx;
-						defNameIndx = BitConverter.ToInt16(bytesInf, k + 1);
-						strRet = strRet + Workbook.defineCellNameList.GetCellName(defNameIndx).name;
+						strRet = strRet + Workbook.defineCellNameList.GetCellName(BitConverter.ToInt16(bytesInf, k + 1)).name;
 						k += 3;
 						break;
 
@@ -1115,8 +1112,7 @@ namespace BELLAVAN.Spreadsheet
 					#endregion
 				}
 			}
-			List<byte> retbl = stack.Pop();
-			return retbl.ToArray();
+			return stack.Pop().ToArray();
 		}
 		public static object Calculate(byte[] RPN, ExcelWorksheet Wsheet)
 		{
@@ -1214,11 +1210,7 @@ namespace BELLAVAN.Spreadsheet
 									if (!Functions.IsDouble(stack.Peek()))
 										throw new OperandOfFunctionException("Operand in peak of stack is not double. Operation /.");
 									else
-									{
-										Object buf;
-										buf = stack.Pop();
-										difunity[j] = Convert.ToDouble(buf, ci);
-									}
+										difunity[j] = Convert.ToDouble(stack.Pop(), ci);
 							}
 							if (difunity[0] == 0)
 								throw new DivideByZeroException("Division by zero.");
@@ -1259,8 +1251,7 @@ namespace BELLAVAN.Spreadsheet
 								else
 									CloSE[j] = Convert.ToString(stack.Pop(), ci);
 							}
-							string strTxt = CloSE[1] + CloSE[0];
-							stack.Push(strTxt);
+							stack.Push(CloSE[1] + CloSE[0]);
 							break;
 
 						case 0x09:
@@ -1397,8 +1388,7 @@ namespace BELLAVAN.Spreadsheet
 							int s;
 							s = BitConverter.ToUInt16(RPN, i + 1);
 							Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
-							string str = latin1.GetString(RPN, i + 3, s);
-							stack.Push(str);
+							stack.Push(latin1.GetString(RPN, i + 3, s));
 							i = i + s + 2;
 							break;
 
@@ -1446,9 +1436,7 @@ namespace BELLAVAN.Spreadsheet
 							break;
 
 						case 0x1f:
-							double buff;
-							buff = BitConverter.ToDouble(RPN, i + 1);
-							stack.Push(buff);
+							stack.Push(BitConverter.ToDouble(RPN, i + 1));
 							i = i + 8;
 							break;
 
@@ -2245,9 +2233,7 @@ namespace BELLAVAN.Spreadsheet
 			byte bRet = Type;
 			if (Func != null)
 			{
-				char sBuff;
-				sBuff = Func.ParamClass[Count];
-				switch (sBuff)
+				switch (Func.ParamClass[Count])
 				{
 					case 'R':
 						bRet += 32;
@@ -2285,9 +2271,7 @@ namespace BELLAVAN.Spreadsheet
 
 			if (Func != null && (!Functions.IsOperator(LeftChar) && !Functions.IsOperator(RightChar)))
 			{
-				char sBuff;
-				sBuff = Func.ParamClass[Count];
-				switch (sBuff)
+				switch (Func.ParamClass[Count])
 				{
 					case 'R':
 						bRet += 32;
@@ -2310,8 +2294,7 @@ namespace BELLAVAN.Spreadsheet
 		{
 			byte bRet;
 			byte[] retArr = new byte[RPN.Length + 2];
-			String hexStr = String.Format("{0:X}", RPN[0]);
-			char[] IdOfToken = hexStr.ToCharArray();
+			char[] IdOfToken = String.Format("{0:X}", RPN[0]).ToCharArray();
 			RPN.CopyTo(retArr, 2);
 			switch (IdOfToken[0])
 			{
@@ -2347,9 +2330,7 @@ namespace BELLAVAN.Spreadsheet
 				bRet = 0x02;
 			else
 				bRet = 0x01;
-			char sBuff;
-			sBuff = Func.RetClass;
-			switch (sBuff)
+			switch (Func.RetClass)
 			{
 				case 'R':
 					bRet += 32;
@@ -2452,11 +2433,8 @@ namespace BELLAVAN.Spreadsheet
 		}
 		private static int SetOperandInStack(List<byte> RPN, int StartPos, int Length, Stack<List<byte>> stack)
 		{
-			List<byte> tempbl = new List<byte>();
-			tempbl = RPN.GetRange(StartPos, Length);
-			stack.Push(tempbl);
-			Length = Length - 1;
-			return Length;
+			stack.Push(RPN.GetRange(StartPos, Length));
+			return Length - 1;
 		}
 		private static void SetFunctionInStack(List<byte> RPN, int StartPos, int Length, int Count, Stack<List<byte>> stack)
 		{
