@@ -20,7 +20,7 @@ namespace BELLAVAN.Spreadsheet
 			Stack<byte> stack = new Stack<byte>();
 			List<byte> list = new List<byte>();
 			string s = "";
-			byte obuff;
+			byte argCount;
 			byte optionalParams = 0;
 			//Decimal separator.
 			Formula = CommaToSemicolon(Formula);
@@ -252,7 +252,7 @@ namespace BELLAVAN.Spreadsheet
 										break;
 									}
 							}
-							bytes = Parse(s, WSheet, Func, out obuff);
+							bytes = Parse(s, WSheet, Func, out argCount);
 							bytes = GetIDOf3DRef(bytes, indRef);
 							foreach (var b in bytes)
 								list.Add(b);
@@ -295,13 +295,13 @@ namespace BELLAVAN.Spreadsheet
 							//must be 2 or 3 parameters
 							byte cnt = 0;
 							int CutPos = 0;
-							List<string> ParampGIf = new List<string>();
+							List<string> IfArgs = new List<string>();
 							bool WithinQuotes = false;
 							for (int j = 0; j <= CorFormula.Length; j++)
 							{
 								if (j == CorFormula.Length)
 								{
-									ParampGIf.Add(CorFormula.Substring(CutPos, (j - CutPos)));
+									IfArgs.Add(CorFormula.Substring(CutPos, (j - CutPos)));
 									break;
 								}
 								if (CorFormula[j] == '\"')
@@ -316,16 +316,16 @@ namespace BELLAVAN.Spreadsheet
 								{
 									if (cnt == 0)
 									{
-										ParampGIf.Add(CorFormula.Substring(CutPos, (j - CutPos)));
+										IfArgs.Add(CorFormula.Substring(CutPos, (j - CutPos)));
 										CutPos = j + 1;
 									}
 								}
 							}
-							byte[] condition = Parse(ParampGIf[0], WSheet, new FunctionIF(Functions.LocId), out obuff);
-							byte[] then = Parse(ParampGIf[1], WSheet, new FunctionIF(Functions.LocId), out obuff);
+							byte[] condition = Parse(IfArgs[0], WSheet, new FunctionIF(Functions.LocId), out argCount);
+							byte[] then = Parse(IfArgs[1], WSheet, new FunctionIF(Functions.LocId), out argCount);
 							byte[] _else = new byte[0];
-							if (ParampGIf.Count == 3)
-								_else = Parse(ParampGIf[2], WSheet, new FunctionIF(Functions.LocId), out obuff);
+							if (IfArgs.Count == 3)
+								_else = Parse(IfArgs[2], WSheet, new FunctionIF(Functions.LocId), out argCount);
 
 							for (int z = 0; z < condition.Length; z++)
 								list.Add(condition[z]);
@@ -342,12 +342,12 @@ namespace BELLAVAN.Spreadsheet
 							list.Add(0x19);
 							list.Add(0x8);
 							//Here we can get value that less 2**16
-							if (ParampGIf.Count == 3)
+							if (IfArgs.Count == 3)
 								AddBytes(ref list, (Int16)(_else.Length + 7));
 							else
 								AddBytes(ref list, (Int16)(_else.Length + 3));
 
-							if (ParampGIf.Count == 3)
+							if (IfArgs.Count == 3)
 							{
 								for (int z = 0; z < _else.Length; z++)
 									list.Add(_else[z]);
@@ -361,7 +361,7 @@ namespace BELLAVAN.Spreadsheet
 							#endregion
 
 							list.Add(0x22);
-							list.Add((byte)ParampGIf.Count);
+							list.Add((byte)IfArgs.Count);
 							list.Add(0x1);
 							list.Add(0x0);
 
@@ -371,10 +371,10 @@ namespace BELLAVAN.Spreadsheet
 						else
 						{
 							string CorFormula = CorollaryFormula(Formula, i + s.Length);
-							list.AddRange(Parse(CorFormula, WSheet, Functions.GetFunction(s), out obuff));
+							list.AddRange(Parse(CorFormula, WSheet, Functions.GetFunction(s), out argCount));
 
 							if ((s.ToUpper() == Functions.GetFunction(4).LocalName ||
-								s.ToUpper() == Functions.GetFunction(4).Name) && obuff == 1)
+								s.ToUpper() == Functions.GetFunction(4).Name) && argCount == 1)
 							{
 								//SUM with one argument is written as tAttrSum
 								list.Add(0x19);
@@ -386,7 +386,7 @@ namespace BELLAVAN.Spreadsheet
 							{
 								list.Add(GetIDOfRetFunc(Functions.GetFunction(s)));
 								if (Functions.GetFunction(s).IsFuncVar)
-									list.Add(obuff);
+									list.Add(argCount);
 								AddBytes(ref list, Functions.GetFunction(s).ID);
 							}
 							i += s.Length + CorFormula.Length + 1;
@@ -448,7 +448,7 @@ namespace BELLAVAN.Spreadsheet
 													break;
 												}
 										}
-										bytes = Parse(s, WSheet, Func, out obuff);
+										bytes = Parse(s, WSheet, Func, out argCount);
 										bytes = GetIDOf3DRef(bytes, indRef);
 										list.AddRange(bytes);
 										i += s.Length;
@@ -2254,11 +2254,11 @@ namespace BELLAVAN.Spreadsheet
 			}
 			return bRet;
 		}
-		private static byte[] GetIDOfRefErr(Function Func, byte Count, bool Type, char LeftChar, char RightChar)
+		private static byte[] GetIDOfRefErr(Function Func, byte Count, bool IsArea, char LeftChar, char RightChar)
 		{
 			byte bRet;
 			byte[] retArr;
-			if (Type)
+			if (IsArea)
 				{
 					bRet = 0x0B;
 					retArr = new byte[(4+4+1)];
