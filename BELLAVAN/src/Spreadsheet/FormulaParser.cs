@@ -761,13 +761,13 @@ namespace BELLAVAN.Spreadsheet
 						strRet = strRet + ')';
 						break;
 					case 0x17:
-						int L1;
-						L1 = BitConverter.ToUInt16(bytesInf, k + 1);
+						int StrLen;
+						StrLen = BitConverter.ToUInt16(bytesInf, k + 1);
 						strRet = strRet + "\"";
-						for (int i = 0; i < L1; i++)
+						for (int i = 0; i < StrLen; i++)
 							strRet = strRet + (char)(bytesInf[k + 3 + i]);
 						strRet = strRet + "\"";
-						k = k + L1 + 2;
+						k = k + StrLen + 2;
 						break;
 					case 0x19:
 						if (bytesInf[k + 1] == 0x10)
@@ -1197,24 +1197,24 @@ namespace BELLAVAN.Spreadsheet
 							break;
 
 						case 0x06:
-							double[] difunity;
-							difunity = new double[2];
-							for (int j = 0; j < (difunity.Length); j++)
+							double[] divide;
+							divide = new double[2];
+							for (int j = 0; j < (divide.Length); j++)
 							{
 								if (stack.Peek().ToString() == "")
 								{
 									stack.Pop();
-									difunity[j] = 0;
+									divide[j] = 0;
 								}
 								else
 									if (!Functions.IsDouble(stack.Peek()))
 										throw new OperandOfFunctionException("Operand in peak of stack is not double. Operation /.");
 									else
-										difunity[j] = Convert.ToDouble(stack.Pop(), ci);
+										divide[j] = Convert.ToDouble(stack.Pop(), ci);
 							}
-							if (difunity[0] == 0)
+							if (divide[0] == 0)
 								throw new DivideByZeroException("Division by zero.");
-							retObj = difunity[1] / difunity[0];
+							retObj = divide[1] / divide[0];
 							stack.Push(retObj);
 							break;
 
@@ -1239,19 +1239,19 @@ namespace BELLAVAN.Spreadsheet
 							break;
 
 						case 0x08:
-							string[] CloSE;
-							CloSE = new string[2];
-							for (int j = 0; j < (CloSE.Length); j++)
+							string[] concat;
+							concat = new string[2];
+							for (int j = 0; j < (concat.Length); j++)
 							{
 								if (stack.Peek() == null)
 								{
-									CloSE[j] = String.Empty;
+									concat[j] = String.Empty;
 									stack.Pop();
 								}
 								else
-									CloSE[j] = Convert.ToString(stack.Pop(), ci);
+									concat[j] = Convert.ToString(stack.Pop(), ci);
 							}
-							stack.Push(CloSE[1] + CloSE[0]);
+							stack.Push(concat[1] + concat[0]);
 							break;
 
 						case 0x09:
@@ -1452,13 +1452,13 @@ namespace BELLAVAN.Spreadsheet
 						case 0x41:
 						case 0x61:
 
-							Int16 interTemp;
-							interTemp = BitConverter.ToInt16(RPN, i + 1);
-							byte count = Functions.GetFunction(interTemp).NumOfArgMax;
+							Int16 funcId;
+							funcId = BitConverter.ToInt16(RPN, i + 1);
+							byte count = Functions.GetFunction(funcId).NumOfArgMax;
 							object[] param = new object[count];
 							for (int j = 0; j < count; j++)
 								param[j] = stack.Pop();
-							retObj = Functions.Calculate(interTemp, param);
+							retObj = Functions.Calculate(funcId, param);
 							stack.Push(retObj);
 							i = i + 2;
 							break;
@@ -1470,7 +1470,7 @@ namespace BELLAVAN.Spreadsheet
 							ArrayList reargus = new ArrayList();
 							for (int j = 0; j < RPN[i + 1]; j++)
 								argus.Add(stack.Pop());
-							interTemp = BitConverter.ToInt16(RPN, i + 2);
+							funcId = BitConverter.ToInt16(RPN, i + 2);
 							for (int j = 0; j < argus.Count; j++)
 							{
 								if (Functions.Is2DRef(argus[j]))
@@ -1484,7 +1484,7 @@ namespace BELLAVAN.Spreadsheet
 							}
 							param = new object[reargus.Count];
 							(reargus).CopyTo(param);
-							retObj = Functions.Calculate(interTemp, param);
+							retObj = Functions.Calculate(funcId, param);
 							stack.Push(retObj);
 							i = i + 3;
 							break;
