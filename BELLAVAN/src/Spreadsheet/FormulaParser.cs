@@ -1385,11 +1385,11 @@ namespace BELLAVAN.Spreadsheet
 							break;
 
 						case 0x17:
-							int s;
-							s = BitConverter.ToUInt16(RPN, i + 1);
+							int StrLen;
+							StrLen = BitConverter.ToUInt16(RPN, i + 1);
 							Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
-							stack.Push(latin1.GetString(RPN, i + 3, s));
-							i = i + s + 2;
+							stack.Push(latin1.GetString(RPN, i + 3, StrLen));
+							i = i + StrLen + 2;
 							break;
 
 						case 0x19:
