@@ -867,21 +867,21 @@ namespace BELLAVAN.Spreadsheet
 		void ReadXLSXDocument(Package XLSXDocument)
 		{
 			Uri workbookUri = new Uri("/xl/workbook.xml", UriKind.Relative);
-			Uri SharedStringsUri = new Uri("/xl/sharedStrings.xml", UriKind.Relative);
-			if (XLSXDocument.HasPackagePart(SharedStringsUri))
-				Sst = new SST(XLSXDocument.GetPart(SharedStringsUri), this);
+			Uri partUri = new Uri("/xl/sharedStrings.xml", UriKind.Relative);
+			if (XLSXDocument.HasPackagePart(partUri))
+				Sst = new SST(XLSXDocument.GetPart(partUri), this);
 			else
 			{
 				Sst = new SST(this);
 				OnProgress(19);
 			}
-			SharedStringsUri = new Uri("/xl/theme/theme1.xml", UriKind.Relative);
-			if (XLSXDocument.HasPackagePart(SharedStringsUri))
-				ReadThemeXmlDocument(XLSXDocument.GetPart(SharedStringsUri));
-			SharedStringsUri = new Uri("/xl/styles.xml", UriKind.Relative);
-			if (!XLSXDocument.HasPackagePart(SharedStringsUri))
+			partUri = new Uri("/xl/theme/theme1.xml", UriKind.Relative);
+			if (XLSXDocument.HasPackagePart(partUri))
+				ReadThemeXmlDocument(XLSXDocument.GetPart(partUri));
+			partUri = new Uri("/xl/styles.xml", UriKind.Relative);
+			if (!XLSXDocument.HasPackagePart(partUri))
 				throw new ExcelException("Not found styles part.");
-			ReadStyleXmlDocument(XLSXDocument.GetPart(SharedStringsUri));
+			ReadStyleXmlDocument(XLSXDocument.GetPart(partUri));
 			if (!XLSXDocument.HasPackagePart(workbookUri))
 				throw new ExcelException("Not found workbook part.");
 			else
