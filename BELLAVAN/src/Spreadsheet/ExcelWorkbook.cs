@@ -1014,17 +1014,17 @@ namespace BELLAVAN.Spreadsheet
 		private ExcelCellAddress[] ParseExcelCellAddress(XmlNode tag_definedName)
 		{
 			string rangeName = tag_definedName.InnerText;
-			string worksheetName;
+			string rangeAddress;
 			ExcelCellAddress topLeft, bottomRight;
 
 			string[] words = rangeName.Split('!');
 			words[0] = words[0].Replace("'", "");
-			worksheetName = words[1].Replace("$", "");
-			string[] wwords = worksheetName.Split(':');
-			topLeft = ExcelCellCollection.GetSimpleIndex(wwords[0],
+			rangeAddress = words[1].Replace("$", "");
+			string[] cellAddresses = rangeAddress.Split(':');
+			topLeft = ExcelCellCollection.GetSimpleIndex(cellAddresses[0],
 				_Worksheets[words[0]].WorksheetNumber);
-			if (wwords.Length == 2)
-				bottomRight = ExcelCellCollection.GetSimpleIndex(wwords[1],
+			if (cellAddresses.Length == 2)
+				bottomRight = ExcelCellCollection.GetSimpleIndex(cellAddresses[1],
 					_Worksheets[words[0]].WorksheetNumber);
 			else
 				bottomRight = topLeft;
