@@ -832,9 +832,9 @@ namespace BELLAVAN.Spreadsheet
 		{
 			if (password != String.Empty)
 			{
-				CompoundFile OLStream = new CompoundFile(ExcelStream);
-				Stream encryptionInfoStream = OLStream.FindStream("EncryptionInfo");
-				Stream encryptedPackageStream = OLStream.FindStream("EncryptedPackage");
+				CompoundFile compoundFile = new CompoundFile(ExcelStream);
+				Stream encryptionInfoStream = compoundFile.FindStream("EncryptionInfo");
+				Stream encryptedPackageStream = compoundFile.FindStream("EncryptedPackage");
 				PackageDecrypter decrypter = new PackageDecrypter(encryptionInfoStream, encryptedPackageStream);
 				ExcelWorkbook workbook = ReadXLSX(decrypter.Decrypt(password));
 				workbook.password = password;
@@ -850,9 +850,9 @@ namespace BELLAVAN.Spreadsheet
 		{
 			if (password != String.Empty)
 			{
-				CompoundFile OLStream = new CompoundFile(ExcelStream);
-				Stream encryptionInfoStream = OLStream.FindStream("EncryptionInfo");
-				Stream encryptedPackageStream = OLStream.FindStream("EncryptedPackage");
+				CompoundFile compoundFile = new CompoundFile(ExcelStream);
+				Stream encryptionInfoStream = compoundFile.FindStream("EncryptionInfo");
+				Stream encryptedPackageStream = compoundFile.FindStream("EncryptedPackage");
 				PackageDecrypter decrypter = new PackageDecrypter(encryptionInfoStream, encryptedPackageStream);
 				ExcelWorkbook workbook = ReadXLSX(decrypter.Decrypt(password), readingProgressHandler);
 				workbook.password = password;
