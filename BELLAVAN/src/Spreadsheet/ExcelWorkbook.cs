@@ -652,10 +652,10 @@ namespace BELLAVAN.Spreadsheet
 									break;
 
 								case (int)RecordID.MERGEDCELLS:
-									MergeredExcelCellsCollection megr = new MergeredExcelCellsCollection(genericBiff);
-									for (int i = 0; i < megr.Count; i++)
+									MergeredExcelCellsCollection mergedCells = new MergeredExcelCellsCollection(genericBiff);
+									for (int i = 0; i < mergedCells.Count; i++)
 									{
-										worksheet.Rows[megr[i].FirstRow][megr[i].FirstColumn].MergedCells = megr[i];
+										worksheet.Rows[mergedCells[i].FirstRow][mergedCells[i].FirstColumn].MergedCells = mergedCells[i];
 									}
 									break;
 
