@@ -651,7 +651,7 @@ namespace BELLAVAN.Spreadsheet
 									worksheet.ShrFmlaList.Add(shrFmla);
 									break;
 
-								case (int)RecordID.MERGEDCELLS:
+								case (short)RecordID.MERGEDCELLS:
 									MergeredExcelCellsCollection mergedCells = new MergeredExcelCellsCollection(genericBiff);
 									for (int i = 0; i < mergedCells.Count; i++)
 									{
