@@ -127,8 +127,7 @@ namespace BELLAVAN.Spreadsheet
 
 		static bool CheckFileNameIsURL(string fileName)
 		{
-			string filePath = fileName;
-			string[] words = filePath.Split('/');
+			string[] words = fileName.Split('/');
 
 			if (words.Length > 1)
 			{
