@@ -409,7 +409,7 @@ namespace BELLAVAN.Spreadsheet
 									break;
 
 								default:
-									// Record not currently undetermined
+									// Other records are not read
 									break;
 							}
 							if (workbookStream.Position >= progressingValue)
@@ -669,7 +669,7 @@ namespace BELLAVAN.Spreadsheet
 									break;
 
 								default:
-									// Record not currently undetermined
+									// Other records are not read
 									break;
 							}
 							// update progress status
