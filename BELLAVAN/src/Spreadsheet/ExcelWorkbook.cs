@@ -1650,15 +1650,15 @@ namespace BELLAVAN.Spreadsheet
 		{
 			List<string> words = new List<string>();
 			string workBuffer;
-			bool flag = false;
+			bool inQuotes = false;
 			int first = 0;
 
 			for (int i = 0; i < InputString.Length; i++)
 			{
 				if (InputString[i] == '"')
-					flag = !flag;
+					inQuotes = !inQuotes;
 
-				if (InputString[i] == Delimeter && !flag)
+				if (InputString[i] == Delimeter && !inQuotes)
 				{
 					workBuffer = InputString.Substring(first, i - first);
 					workBuffer = workBuffer.Replace("\"", "");
