@@ -958,7 +958,7 @@ namespace BELLAVAN.Spreadsheet
 
 		private List<Relationship> ReadWorksheetDefinition(XmlNode tag_sheets, PackagePart WorkbookPart)
 		{
-			List<Relationship> rilist = new List<Relationship>(); 
+			List<Relationship> relationships = new List<Relationship>(); 
 			foreach (XmlNode node in tag_sheets.ChildNodes)
 				if (node.Name == "sheet")
 					foreach (XmlAttribute attribute in node.Attributes)
@@ -967,8 +967,8 @@ namespace BELLAVAN.Spreadsheet
 						else if (attribute.Name == "state" && (attribute.Value == "hidden" || attribute.Value == "veryHidden"))
 							_Worksheets[_Worksheets.Count - 1].ViewOptions.isHidden = true;
 						else if (attribute.Name == "r:id")
-							rilist.Add(WorkbookPart.GetRelationship(attribute.Value));
-			return rilist;
+							relationships.Add(WorkbookPart.GetRelationship(attribute.Value));
+			return relationships;
 		}
 
 		private void ReadDefinedCellNames(XmlNode tag_definedNames)
