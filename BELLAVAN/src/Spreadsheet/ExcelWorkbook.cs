@@ -328,9 +328,9 @@ namespace BELLAVAN.Spreadsheet
 							switch (genericBiff.Id)
 							{
 								case (short)RecordID.FONT:
-									ExcelCellFont excelFonts =
+									ExcelCellFont font =
 										new ExcelCellFont(genericBiff);
-									Fonts.AddFont(excelFonts, false);
+									Fonts.AddFont(font, false);
 									break;
 
 								case (short)RecordID.FORMAT:
