@@ -99,8 +99,6 @@ namespace BELLAVAN.Spreadsheet
 	/// </summary>
 	internal class ContinuedRecordReader
 	{
-		const short ContinueId = 0x003C;
-
 		readonly List<byte[]> parts = new List<byte[]>();
 		int part;
 		int position;
@@ -112,7 +110,7 @@ namespace BELLAVAN.Spreadsheet
 		internal ContinuedRecordReader(GenericBiff biff, Stream stream)
 		{
 			parts.Add(biff.Data);
-			while (stream.Length - stream.Position >= 4 && PeekId(stream) == ContinueId)
+			while (stream.Length - stream.Position >= 4 && PeekId(stream) == (short)RecordID.CONTINUE)
 			{
 				GenericBiff next = new GenericBiff(stream);
 				if (biff.Decrypter != null)
@@ -1003,8 +1001,6 @@ namespace BELLAVAN.Spreadsheet
 	/// </summary>
 	internal class FORMULA
 	{
-		const short StringId = 0x0207;
-
 		internal CellRecordProperties BasicProperts;
 
 		/// <summary>
@@ -1039,7 +1035,7 @@ namespace BELLAVAN.Spreadsheet
 				case 0:
 					Num = string.Empty;
 					if (workbookStream.Length - workbookStream.Position >= 4 &&
-						ContinuedRecordReader.PeekId(workbookStream) == StringId)
+						ContinuedRecordReader.PeekId(workbookStream) == (short)RecordID.STRING)
 					{
 						GenericBiff stringBiff = new GenericBiff(workbookStream);
 						if (biff.Decrypter != null)
