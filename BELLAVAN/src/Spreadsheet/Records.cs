@@ -180,7 +180,7 @@ namespace BELLAVAN.Spreadsheet
 					NextPart();
 					twoBytes = (ReadByte() & 0x01) != 0;
 				}
-				builder.Append(twoBytes ? (char)ReadUInt16() : (char)Encoding1252.GetChars(new byte[] { ReadByte() })[0]);
+				builder.Append(twoBytes ? (char)ReadUInt16() : Encoding1252.GetChars(new byte[] { ReadByte() })[0]);
 			}
 			return builder.ToString();
 		}
@@ -883,7 +883,7 @@ namespace BELLAVAN.Spreadsheet
 		internal RkValue(int rk)
 		{
 			double number = (rk & 0x02) != 0
-				? (double)(rk >> 2)
+				? rk >> 2
 				: BitConverter.Int64BitsToDouble((long)(rk & unchecked((int)0xFFFFFFFC)) << 32);
 			value = (rk & 0x01) != 0 ? number / 100 : number;
 		}
