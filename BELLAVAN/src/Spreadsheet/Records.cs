@@ -564,7 +564,7 @@ namespace BELLAVAN.Spreadsheet
 		internal int worksheetInd = -1;
 
 		/// <summary>
-		/// The name; a built-in name such as Print_Area by its name without prefix.
+		/// The name; a built-in name by its _xlnm. name, the print area as Print_Area without the prefix.
 		/// </summary>
 		internal string name;
 
