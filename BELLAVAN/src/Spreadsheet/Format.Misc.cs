@@ -45,12 +45,12 @@ namespace BELLAVAN.Spreadsheet
 		/// <summary>
 		/// Initialize an instance of the Sector class.
 		/// </summary>
-		/// <param name="steam">A stream contains sector data.</param>
-		public Sector(Stream steam)
+		/// <param name="stream">A stream contains sector data.</param>
+		public Sector(Stream stream)
 		{
 			// Uses the standard sector size; mini sectors must go through the two-argument
 			// constructor.
-			ReadSector(steam, SECTOR_SIZE);
+			ReadSector(stream, SECTOR_SIZE);
 		}
 
 		/// <summary>
