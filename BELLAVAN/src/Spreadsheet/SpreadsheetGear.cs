@@ -1188,7 +1188,7 @@ namespace BELLAVAN.Spreadsheet
                     Stream ministream = this.Sectors[sectorID].GetStream();
                     while (ministream.Position != ministream.Length)
                     {
-                        Sector minisect = new Sector(ministream, 64);
+                        Sector minisect = new Sector(ministream, Sector.SECTOR_SIZE_MINI);
                         this.MiniSectors.Add(minisect);
                     }
                 }
@@ -1207,11 +1207,11 @@ namespace BELLAVAN.Spreadsheet
             for (int loop = 0; loop < Streams.Length; loop++)
             {
                 MemoryStream stream = new MemoryStream();
-                if (Streams[loop].Length < 4096)
+                if (Streams[loop].Length < XlsHeader.MiniStreamCutoff)
                 {
                     // Avoid to use Mini Fat
                     Streams[loop].WriteTo(stream);
-                    stream.SetLength(4096);
+                    stream.SetLength(XlsHeader.MiniStreamCutoff);
                 }
                 else
                 {
@@ -1230,7 +1230,7 @@ namespace BELLAVAN.Spreadsheet
                     this.Sectors.Add(sect);
                     this.FAT.Add(this.Sectors.Count);
                 }
-                this.FAT[this.FAT.Count - 1] = -2;
+                this.FAT[this.FAT.Count - 1] = Sector.ENDOFCHAIN;
             }
 
             this.Header.sectDirStart = this.Sectors.Count;
@@ -1241,15 +1241,15 @@ namespace BELLAVAN.Spreadsheet
                 this.Sectors.Add(sect);
                 this.FAT.Add(this.Sectors.Count);
             }
-            this.FAT[this.FAT.Count - 1] = -2;
+            this.FAT[this.FAT.Count - 1] = Sector.ENDOFCHAIN;
 
             MemoryStream fatstream;
             Sector fatsect;
             do
             {
-                this.FAT.Add(-3);
+                this.FAT.Add(Sector.FATSECT);
                 fatstream = this.FAT.GetStream();
-                fatstream.Position = this.Header.numSectFat * 512;
+                fatstream.Position = this.Header.numSectFat * Sector.SECTOR_SIZE;
                 fatsect = new Sector(fatstream);
                 this.Sectors.Add(fatsect);
                 this.Header.numSectFat++;
@@ -1273,9 +1273,9 @@ namespace BELLAVAN.Spreadsheet
                         stm.Position = stm.Length - 4;
                         bw.Write(this.Sectors.Count);
                     }
-                    this.FAT.Add(-4);
+                    this.FAT.Add(Sector.DIFSECT);
                     fatstream = this.FAT.GetStream();
-                    fatstream.Position = (109 + this.Header.sectDif) * 512;
+                    fatstream.Position = (109 + this.Header.sectDif) * Sector.SECTOR_SIZE;
                     fatstream.Position -= 4 * this.Header.sectDif;
                     fatsect = new Sector(fatstream);
                     this.Sectors.Add(fatsect);
