@@ -1380,7 +1380,7 @@ namespace BELLAVAN.Spreadsheet
         /// <returns> The ID of the node.</returns>
         private static int GetNodeID(RedBlackTreeNode<DirectoryEntry> node)
         {
-            if ((object)node == (object)RedBlackTreeNode<DirectoryEntry>.Nil)
+            if (node == RedBlackTreeNode<DirectoryEntry>.Nil)
             {
                 return -1;
             }
