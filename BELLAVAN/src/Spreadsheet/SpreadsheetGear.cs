@@ -193,13 +193,7 @@ namespace BELLAVAN.Spreadsheet
         /// <returns>Tag for gradient fill.</returns>
         public XmlElement CreateGradientFillTag(XmlDocument ParentDocument)
         {
-            #region Fields
-
-            XmlElement GradientFill = ParentDocument.CreateElement("gradientFill", "http://schemas.openxmlformats.org/spreadsheetml/2006/main");
-
-            #endregion
-
-            return GradientFill;
+            return ParentDocument.CreateElement("gradientFill", "http://schemas.openxmlformats.org/spreadsheetml/2006/main");
         }
 
         /// <summary>
@@ -212,9 +206,7 @@ namespace BELLAVAN.Spreadsheet
         {
             #region Switch
 
-            int Angle = Degree;
-
-            switch (Angle)
+            switch (Degree)
             {
                 case 0:
                     if (Position05)
@@ -379,8 +371,7 @@ namespace BELLAVAN.Spreadsheet
         /// <returns>A number between 0 (12:00:00 AM) and 0.999988426 (11:59:59 PM).</returns>
         public override object Calculate(object[] Values)
         {
-            string timeText = Convert.ToString(Values[0], CultureInfo.CurrentCulture);
-            DateTime dt = DateTime.Parse(timeText);
+            DateTime dt = DateTime.Parse(Convert.ToString(Values[0], CultureInfo.CurrentCulture));
             return new FunctionTIME(locationId).Calculate(Convert.ToDouble(dt.Hour), Convert.ToDouble(dt.Minute), Convert.ToDouble(dt.Second));
         }
     }
