@@ -994,9 +994,7 @@ namespace BELLAVAN.Spreadsheet
 
                 for (int i = PictureIndex; i < ExcelPictureList.Count; i++)
                 {
-                    ExcelPicture p = ExcelPictureList[i];
-
-                    p.Id -= 1;
+                    ExcelPictureList[i].Id -= 1;
 
                     ExcelPictureList[i].Name = "Picture " + (ExcelPictureList[i].Id - 1).ToString();
                 }
@@ -1011,9 +1009,7 @@ namespace BELLAVAN.Spreadsheet
                 {
                     if (ExcelPictureList[i]._ImageIndex >= index)
                     {
-                        ExcelPicture p = ExcelPictureList[i];
-
-                        p._ImageIndex -= 1;
+                        ExcelPictureList[i]._ImageIndex -= 1;
                     }
 
                     if (i < PictureIndex)
@@ -1021,9 +1017,7 @@ namespace BELLAVAN.Spreadsheet
                         continue;
                     }
 
-                    ExcelPicture pic = ExcelPictureList[i];
-
-                    pic.Id -= 1;
+                    ExcelPictureList[i].Id -= 1;
 
                     ExcelPictureList[i].Name = "Picture " + (ExcelPictureList[i].Id - 1).ToString();
                 }
