@@ -347,7 +347,6 @@ namespace BELLAVAN.Spreadsheet
 			// DValues[0] holds the digit count and DValues[1] the number being rounded.
 			double[] DValues = Functions.ObjectToDouble(Values);
 			int signX = Math.Sign(DValues[0]);
-			double Val1 = 0;
 			double step = 0;
 			// Positive digits give step = 10^-digits; for example, 2 gives 0.1 * 0.1 = 0.01.
 			if (signX > 0)
@@ -382,9 +381,7 @@ namespace BELLAVAN.Spreadsheet
 			{
 				TrDiv += Math.Sign(Div);
 			}
-			Val1 = TrDiv * step;
-
-			return Val1;
+			return TrDiv * step;
 		}
 	}
 	#endregion
