@@ -488,7 +488,7 @@ namespace BELLAVAN.Spreadsheet
 
             double number = -1;
 
-            int l = 0;
+            int occurrence = 0;
    
             if(v_num == 4)
             {
@@ -505,9 +505,9 @@ namespace BELLAVAN.Spreadsheet
                 {
                     if (text.Substring(i, oldTextLength) == oldText)
                     {
-                        l ++;
+                        occurrence ++;
 
-                        if (l == number)
+                        if (occurrence == number)
                         {
                             text = text.Remove(i, oldTextLength);
 
