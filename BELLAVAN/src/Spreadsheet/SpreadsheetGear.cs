@@ -704,9 +704,9 @@ namespace BELLAVAN.Spreadsheet
 
             DrawingDocument.Load(new MemoryStream(DrawingPart.PartData));
 
-            XmlNode ChildNodes = DrawingDocument.ChildNodes[1];
+            XmlNode WsDrNode = DrawingDocument.ChildNodes[1];
 
-            XmlNodeList NodeList = ChildNodes.ChildNodes;
+            XmlNodeList NodeList = WsDrNode.ChildNodes;
 
             if (NodeList != null)
             {
