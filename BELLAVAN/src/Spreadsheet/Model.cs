@@ -693,11 +693,11 @@ namespace BELLAVAN.Spreadsheet
 		/// <summary>
 		/// The letters of a one-based column number (FormulaParser passes index + 1): 1 "A", 26 "Z", 27 "AA".
 		/// </summary>
-		internal static string ColumnIndexToName(int index)
+		internal static string ColumnIndexToName(int number)
 		{
 			string name = "";
-			for (; index > 0; index = (index - 1) / 26)
-				name = (char)('A' + (index - 1) % 26) + name;
+			for (; number > 0; number = (number - 1) / 26)
+				name = (char)('A' + (number - 1) % 26) + name;
 			return name;
 		}
 	}
