@@ -138,7 +138,7 @@ namespace BELLAVAN.Spreadsheet
 			w.Write(window.Height);
 			w.Write(window.Options);
 			w.Write((short)active);
-			w.Write((short)Math.Min((int)window.FirstVisibleSheet, active));
+			w.Write((short)Math.Min(window.FirstVisibleSheet, active));
 			w.Write((short)1);
 			w.Write(window.TabRatio);
 			WriteRecord(RecordID.WINDOW1, data.ToArray());
