@@ -424,7 +424,7 @@ namespace BELLAVAN.Spreadsheet
 			if (font == null)
 				font = workbook.Fonts[Math.Min(xf.FontIndex, workbook.Fonts.Count - 1)];
 			int fontIndex = FontIndex(font);
-			byte fill = (byte)xf.FillPattern > 18 ? (byte)1 : (byte)xf.FillPattern;
+			byte fill = (byte)xf.FillPattern > 18 ? (byte)TypeOfFillPattern.Solid : (byte)xf.FillPattern;
 			uint border1 = (uint)(xf.LeftLineStyle & 0x0F) | (uint)(xf.RightLineStyle & 0x0F) << 4 |
 				(uint)(xf.TopLineStyle & 0x0F) << 8 | (uint)(xf.BottomLineStyle & 0x0F) << 12 |
 				(uint)ColorIndex(xf.LeftLineColor, 64) << 16 | (uint)ColorIndex(xf.RightLineColor, 64) << 23 |
