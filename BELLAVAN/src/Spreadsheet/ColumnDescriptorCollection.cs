@@ -122,7 +122,7 @@ namespace BELLAVAN.Spreadsheet
 				}
 				for (int i = min; i <= max; i++)
 				{
-					BasicExcelCellStyle cellStyle = new BasicExcelCellStyle(parentSheet.parentWbook.XfTable[style + 21], new BasicExcelCell(parentSheet));
+					BasicExcelCellStyle cellStyle = new BasicExcelCellStyle(parentSheet.parentWbook.XfTable[style + XFCollection.FirstXmlCellXF], new BasicExcelCell(parentSheet));
 					ColumnDescriptor columnDescriptor = new ColumnDescriptor((int)(i - 1), (int)width, hidden, cellStyle);
 					// The min and max attributes are one-based and the keys zero-based. A later
 					// col element covering the same column replaces the earlier one.
@@ -255,7 +255,7 @@ namespace BELLAVAN.Spreadsheet
 		{
 			MemoryStream stream = new MemoryStream();
 			BinaryWriter writer = new BinaryWriter(stream);
-			writer.Write((short)85);
+			writer.Write((short)RecordID.DEFCOLWIDT);
 			writer.Write((short)2);
 			writer.Write((short)((defColWidth * 7) / 256 / 8));
 			int[] col;

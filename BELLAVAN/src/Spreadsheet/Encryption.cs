@@ -104,8 +104,8 @@ namespace BELLAVAN.Spreadsheet
 			Skip(4);
 			switch ((ushort)biff.Id)
 			{
-				case 0x0809: // BOF
-				case 0x002F: // FILEPASS
+				case (ushort)RecordID.BOF:
+				case (ushort)RecordID.FILEPASS:
 				case 0x0194: // USREXCL
 				case 0x0195: // FILELOCK
 				case 0x00E1: // INTERFACEHDR
@@ -113,7 +113,7 @@ namespace BELLAVAN.Spreadsheet
 				case 0x0138: // RRDHEAD
 					Skip(biff.Length);
 					break;
-				case 0x0085: // BOUNDSHEET: the stream position is not encrypted
+				case (ushort)RecordID.BOUNDSHEET: // the stream position is not encrypted
 					int plain = Math.Min(4, biff.Length);
 					Skip(plain);
 					Transform(biff.Data, plain, biff.Length - plain);

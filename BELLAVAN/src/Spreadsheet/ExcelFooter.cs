@@ -227,7 +227,7 @@ namespace BELLAVAN.Spreadsheet
 			BinaryWriter Writer = new BinaryWriter( Strm );
 			// The record starts with its ID and then its body length, each written as a 16-bit
 			// value.
-			Writer.Write((short) 0x0015);//footer record ID
+			Writer.Write((short)RecordID.FOOTER);
 
 			// write the record length
 			Writer.Write((short)(FooterStr.Length * 2 + 3));
