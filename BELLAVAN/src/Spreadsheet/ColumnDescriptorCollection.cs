@@ -123,7 +123,7 @@ namespace BELLAVAN.Spreadsheet
 				for (int i = min; i <= max; i++)
 				{
 					BasicExcelCellStyle cellStyle = new BasicExcelCellStyle(parentSheet.parentWbook.XfTable[style + XFCollection.FirstXmlCellXF], new BasicExcelCell(parentSheet));
-					ColumnDescriptor columnDescriptor = new ColumnDescriptor((int)(i - 1), (int)width, hidden, cellStyle);
+					ColumnDescriptor columnDescriptor = new ColumnDescriptor(i - 1, (int)width, hidden, cellStyle);
 					// The min and max attributes are one-based and the keys zero-based. A later
 					// col element covering the same column replaces the earlier one.
 					columnDescriptorList[i - 1] = columnDescriptor;
@@ -156,8 +156,7 @@ namespace BELLAVAN.Spreadsheet
 				double floatWidth = doubleWidth * 7;
 				double integerPart = Math.Truncate(floatWidth);
 				if (floatWidth - integerPart != 0) integerPart++;
-				int intWidth = (int)integerPart;
-				return intWidth;
+				return (int)integerPart;
 			}
 			else
 			{
@@ -174,8 +173,7 @@ namespace BELLAVAN.Spreadsheet
 			}
 			// Reverses GetColumnWidth, so 70 gives 70 / 7 * 256 = 2560. Convert.ToInt16 rounds to
 			// the nearest value and throws OverflowException above 32767.
-			double b = colWidth / 7.0;
-			short width = Convert.ToInt16(b * 256);
+			short width = Convert.ToInt16(colWidth / 7.0 * 256);
 			if (columnDescriptorList.ContainsKey(colIndex))
 			{
 				ColumnDescriptor column = columnDescriptorList[colIndex];
@@ -307,7 +305,7 @@ namespace BELLAVAN.Spreadsheet
 					// Passes defaultStyle.BasicStyle as is, where GetColumnDescriptor wraps it in
 					// a new BasicExcelCellStyle.
 					BasicExcelCellStyle style = this.parentSheet.defaultStyle.BasicStyle;
-					columnDescriptorList[index] = new ColumnDescriptor((int)index, defColWidth, 0, style);
+					columnDescriptorList[index] = new ColumnDescriptor(index, defColWidth, 0, style);
 					return columnDescriptorList[index];
 				}
 			}
@@ -347,9 +345,7 @@ namespace BELLAVAN.Spreadsheet
 				}
 				// The value 896 gives 896 / 7 * 256 = 32768, and Convert.ToInt16 then throws
 				// OverflowException. The largest value accepted is 895.
-				double b = value / 7.0;
-				short width = Convert.ToInt16(b * 256);
-				defColWidth = width;
+				defColWidth = Convert.ToInt16(value / 7.0 * 256);
 			}
 		}
 
