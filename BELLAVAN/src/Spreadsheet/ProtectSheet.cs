@@ -232,44 +232,44 @@ namespace BELLAVAN.Spreadsheet
         /// </summary>
         internal System.Xml.XmlElement CreateTagProtection(System.Xml.XmlDocument parentDocument)
         {
-            System.Xml.XmlElement sparestagprotection = parentDocument.CreateElement("sheetProtection", XmlNamespaceURI.SpreadsheetMain);
-            sparestagprotection.SetAttribute("sheet", "1");
+            System.Xml.XmlElement sheetProtection = parentDocument.CreateElement("sheetProtection", XmlNamespaceURI.SpreadsheetMain);
+            sheetProtection.SetAttribute("sheet", "1");
             // These actions are blocked by default, so "0" is written only when the property
             // allows them.
             if (autoFilter)
-                sparestagprotection.SetAttribute("autoFilter", "0");
+                sheetProtection.SetAttribute("autoFilter", "0");
             if (deleteColumns)
-                sparestagprotection.SetAttribute("deleteColumns", "0");
+                sheetProtection.SetAttribute("deleteColumns", "0");
             if (deleteRows)
-                sparestagprotection.SetAttribute("deleteRows", "0");
+                sheetProtection.SetAttribute("deleteRows", "0");
             if (formatCells)
-                sparestagprotection.SetAttribute("formatCells", "0");
+                sheetProtection.SetAttribute("formatCells", "0");
             if (formatColumns)
-                sparestagprotection.SetAttribute("formatColumns", "0");
+                sheetProtection.SetAttribute("formatColumns", "0");
             if (formatRows)
-                sparestagprotection.SetAttribute("formatRows", "0");
+                sheetProtection.SetAttribute("formatRows", "0");
             if (insertColumns)
-                sparestagprotection.SetAttribute("insertColumns", "0");
+                sheetProtection.SetAttribute("insertColumns", "0");
             if (insertHyperlinks)
-                sparestagprotection.SetAttribute("insertHyperlinks", "0");
+                sheetProtection.SetAttribute("insertHyperlinks", "0");
             if (insertRows)
-                sparestagprotection.SetAttribute("insertRows", "0");
+                sheetProtection.SetAttribute("insertRows", "0");
             // Objects and scenarios are allowed by default in the schema, so "1" is written to
             // block them when the property is false.
             if (!objects)
-                sparestagprotection.SetAttribute("objects", "1");
+                sheetProtection.SetAttribute("objects", "1");
             if (pivotTables)
-                sparestagprotection.SetAttribute("pivotTables", "0");
+                sheetProtection.SetAttribute("pivotTables", "0");
             if (!scenarios)
-                sparestagprotection.SetAttribute("scenarios", "1");
+                sheetProtection.SetAttribute("scenarios", "1");
             // Cell selection is allowed by default; "1" blocks it when the property is false.
             if (!selectLockedCells)
-                sparestagprotection.SetAttribute("selectLockedCells", "1");
+                sheetProtection.SetAttribute("selectLockedCells", "1");
             if (!selectUnlockedCells)
-                sparestagprotection.SetAttribute("selectUnlockedCells", "1");
+                sheetProtection.SetAttribute("selectUnlockedCells", "1");
             if (sort)
-                sparestagprotection.SetAttribute("sort", "0");
-            return sparestagprotection;
+                sheetProtection.SetAttribute("sort", "0");
+            return sheetProtection;
         }
     }
 }
