@@ -1,5 +1,4 @@
 using System;
-using FormatException = BELLAVAN.Spreadsheet.ExcelDataFormatException;
 using Xml = System.Xml;
 
 namespace BELLAVAN.Spreadsheet
@@ -26,9 +25,7 @@ namespace BELLAVAN.Spreadsheet
 			Column = 0;
 			ColumnOffset = 0;
 
-			Xml.XmlNodeList XmlAnchorAddressChildren = XmlAnchorAddress.ChildNodes;
-
-			foreach( Xml.XmlNode node in XmlAnchorAddressChildren )
+			foreach( Xml.XmlNode node in XmlAnchorAddress.ChildNodes )
 			{
 				// Child nodes are matched by their prefixed name, so "xdr:col" only matches when
 				// that exact prefix is used.
