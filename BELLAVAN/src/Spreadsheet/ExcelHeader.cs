@@ -32,7 +32,7 @@ namespace BELLAVAN.Spreadsheet
             {
                 // Two bytes per character plus the 4 bytes of type and length written by GetStream
                 // and the 3 counted in its length field; "Page" gives 8 + 7 = 15.
-                return ((long)((HeaderStr.Length * 2) + 7));
+                return (HeaderStr.Length * 2) + 7;
             }
         }
 
