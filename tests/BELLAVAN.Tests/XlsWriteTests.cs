@@ -116,7 +116,7 @@ namespace BELLAVAN.Tests
 			// Sectors 0-108 and 110 hold the FAT, 109 the DIF, 111 the directory, 112-119 a stream.
 			int[] fat = new int[110 * 128];
 			for (int i = 0; i < fat.Length; i++)
-				fat[i] = i < 109 || i == 110 ? Sector.FATSECT : i == 109 ? Sector.DIFSECT : i > 112 && i < 120 ? i : Sector.FREETEXT;
+				fat[i] = i < 109 || i == 110 ? Sector.FATSECT : i == 109 ? Sector.DIFSECT : i > 112 && i < 120 ? i : Sector.FREESECT;
 			fat[111] = fat[119] = Sector.ENDOFCHAIN;
 			for (int i = 112; i < 119; i++)
 				fat[i] = i + 1;
@@ -135,7 +135,7 @@ namespace BELLAVAN.Tests
 				writer.Write(fat[i]);
 			writer.Write(110);
 			for (int i = 1; i < 127; i++)
-				writer.Write(Sector.FREETEXT);
+				writer.Write(Sector.FREESECT);
 			writer.Write(Sector.ENDOFCHAIN);
 			for (int i = 109 * 128; i < fat.Length; i++)
 				writer.Write(fat[i]);

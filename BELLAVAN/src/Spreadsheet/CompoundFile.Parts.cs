@@ -23,7 +23,7 @@ namespace BELLAVAN.Spreadsheet
 		{
 			sectFat = new int[109];
 			for (int i = 0; i < sectFat.Length; i++)
-				sectFat[i] = Sector.FREETEXT;
+				sectFat[i] = Sector.FREESECT;
 			sectDifStart = Sector.ENDOFCHAIN;
 			sectMiniFatStart = Sector.ENDOFCHAIN;
 		}
@@ -183,7 +183,7 @@ namespace BELLAVAN.Spreadsheet
 			MemoryStream stream = new MemoryStream(count * 4);
 			BinaryWriter writer = new BinaryWriter(stream);
 			for (int i = 0; i < count; i++)
-				writer.Write(i < entries.Count ? entries[i] : Sector.FREETEXT);
+				writer.Write(i < entries.Count ? entries[i] : Sector.FREESECT);
 			writer.Flush();
 			stream.Position = 0;
 			return stream;

@@ -18,7 +18,7 @@ namespace BELLAVAN.Spreadsheet
 		/// <summary>
 		/// Free sector magic number
 		/// </summary>
-		public const int FREETEXT = -1;
+		public const int FREESECT = -1;
 		/// <summary>
 		/// Fat sector magick number
 		/// </summary>
