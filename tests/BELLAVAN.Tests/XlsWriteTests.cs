@@ -124,7 +124,7 @@ namespace BELLAVAN.Tests
 			header.numSectFat = 110;
 			header.sectDirStart = 111;
 			header.sectDifStart = 109;
-			header.sectDif = 1;
+			header.numSectDif = 1;
 			for (int i = 0; i < 109; i++)
 				header.sectFat[i] = i;
 

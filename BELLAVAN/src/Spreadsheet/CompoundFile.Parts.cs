@@ -44,7 +44,7 @@ namespace BELLAVAN.Spreadsheet
 			sectMiniFatStart = BitConverter.ToInt32(data, 60);
 			numSectMiniFat = BitConverter.ToInt32(data, 64);
 			sectDifStart = BitConverter.ToInt32(data, 68);
-			sectDif = BitConverter.ToInt32(data, 72);
+			numSectDif = BitConverter.ToInt32(data, 72);
 			sectFat = new int[109];
 			for (int i = 0; i < 109; i++)
 				sectFat[i] = BitConverter.ToInt32(data, 76 + 4 * i);
@@ -54,7 +54,7 @@ namespace BELLAVAN.Spreadsheet
 		internal int sectDifStart;
 
 		/// <summary>Number of DIF sectors.</summary>
-		internal int sectDif;
+		internal int numSectDif;
 
 		/// <summary>First sector of the mini FAT chain.</summary>
 		internal int sectMiniFatStart;
@@ -92,7 +92,7 @@ namespace BELLAVAN.Spreadsheet
 			writer.Write(sectMiniFatStart);
 			writer.Write(numSectMiniFat);
 			writer.Write(sectDifStart);
-			writer.Write(sectDif);
+			writer.Write(numSectDif);
 			foreach (int sector in sectFat)
 				writer.Write(sector);
 			writer.Flush();
@@ -123,7 +123,7 @@ namespace BELLAVAN.Spreadsheet
 		internal FatTable(CompoundFile compoundFile)
 		{
 			XlsHeader header = compoundFile.Header;
-			DifTable dif = header.sectDif > 0 ? new DifTable(compoundFile) : null;
+			DifTable dif = header.numSectDif > 0 ? new DifTable(compoundFile) : null;
 			for (int i = 0; i < header.numSectFat; i++)
 			{
 				int sectorID = i < 109 ? header.sectFat[i] : dif[i - 109];

@@ -220,7 +220,7 @@ namespace BELLAVAN.Spreadsheet
             SectorCollection sectors = CompoundFile.Sectors;
             
             int currentIndex = CompoundFile.Header.sectDifStart;
-            int numberOFDif = CompoundFile.Header.sectDif;
+            int numberOFDif = CompoundFile.Header.numSectDif;
             difTable = new List<int>();
             HashSet<int> visitedSectors = new HashSet<int>();
             //Read the DIF table

@@ -1251,7 +1251,7 @@ namespace BELLAVAN.Spreadsheet
             {
                 do
                 {
-                    if (this.Header.sectDif > 0)
+                    if (this.Header.numSectDif > 0)
                     {
                         MemoryStream stm = this.Sectors[this.Sectors.Count - 1].GetStream();
                         BinaryWriter bw = new BinaryWriter(stm);
@@ -1260,14 +1260,14 @@ namespace BELLAVAN.Spreadsheet
                     }
                     this.FAT.Add(Sector.DIFSECT);
                     fatstream = this.FAT.GetStream();
-                    fatstream.Position = (109 + this.Header.sectDif) * Sector.SECTOR_SIZE;
-                    fatstream.Position -= 4 * this.Header.sectDif;
+                    fatstream.Position = (109 + this.Header.numSectDif) * Sector.SECTOR_SIZE;
+                    fatstream.Position -= 4 * this.Header.numSectDif;
                     fatsect = new Sector(fatstream);
                     this.Sectors.Add(fatsect);
-                    this.Header.sectDif++;
+                    this.Header.numSectDif++;
                 }
                 while (fatstream.Position < fatstream.Length);
-                this.Header.sectDifStart = this.Sectors.Count - this.Header.sectDif;
+                this.Header.sectDifStart = this.Sectors.Count - this.Header.numSectDif;
             }
 
             MemoryStream result = new MemoryStream();
