@@ -424,7 +424,7 @@ namespace BELLAVAN.Spreadsheet
 					{
 						ExcelWorksheet worksheet =
 							Worksheets.Add(BoundSheets[Worksheets.Count].Name);
-						if(BoundSheets[Worksheets.Count - 1].Type != 0)
+						if(BoundSheets[Worksheets.Count - 1].State != 0)
 							worksheet._ViewOptions.isHidden = true;
 
 						if (isEncrypt)

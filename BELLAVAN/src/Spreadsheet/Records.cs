@@ -321,7 +321,7 @@ namespace BELLAVAN.Spreadsheet
 		/// <summary>
 		/// The sheet's state: 0 visible, 1 hidden, 2 very hidden.
 		/// </summary>
-		internal int Type;
+		internal int State;
 
 		/// <summary>
 		/// Reads the stream position of the sheet's BOF (4 bytes, not needed here), the state byte,
@@ -329,7 +329,7 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal BoundSheet(GenericBiff biff)
 		{
-			Type = biff.Data[4] & 0x03;
+			State = biff.Data[4] & 0x03;
 			Name = ReadShortString(biff.Data, 6);
 		}
 
