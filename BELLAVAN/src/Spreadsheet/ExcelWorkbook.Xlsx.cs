@@ -64,7 +64,7 @@ namespace BELLAVAN.Spreadsheet
 			/// </summary>
 			internal MemoryStream Save()
 			{
-				CellFormat(workbook.XfTable[15]);
+				CellFormat(workbook.XfTable[WorkbookWriter.DefaultCellXF]);
 
 				PackagePart workbookPart = package.CreatePart(new Uri("/xl/workbook.xml", UriKind.Relative),
 					ContentTypeBase + "sheet.main+xml");

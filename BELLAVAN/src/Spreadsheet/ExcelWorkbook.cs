@@ -1116,7 +1116,7 @@ namespace BELLAVAN.Spreadsheet
 			if (stylesheet.GetElementsByTagName("cellXfs").Count > 0)
 				XfTable.AddXmlCellXfs(stylesheet.GetElementsByTagName("cellXfs")[0], Fonts, Formats, xmlBorderCollection, xmlFillCollection, this);
 
-			XfTable[15] = xmlCellStyleXFCollection[0];
+			XfTable[WorkbookWriter.DefaultCellXF] = xmlCellStyleXFCollection[0];
 		}
 
 		private void ReadWorksheetXmlDocument(ExcelWorksheet Worksheet, PackagePart WorksheetPart, float sheetPercent)

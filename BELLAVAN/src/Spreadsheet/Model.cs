@@ -125,7 +125,7 @@ namespace BELLAVAN.Spreadsheet
 		/// </summary>
 		internal XF DefaultXF
 		{
-			get { return parentWbook.XfTable.Count > 15 ? parentWbook.XfTable[15] : new XF(); }
+			get { return parentWbook.XfTable.Count > WorkbookWriter.DefaultCellXF ? parentWbook.XfTable[WorkbookWriter.DefaultCellXF] : new XF(); }
 		}
 
 		#endregion

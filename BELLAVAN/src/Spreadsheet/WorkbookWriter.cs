@@ -15,7 +15,7 @@ namespace BELLAVAN.Spreadsheet
 		const int MaxRecordData = 8224;
 
 		/// <summary>The cell XF of a cell without a style of its own.</summary>
-		const int DefaultCellXF = 15;
+		internal const int DefaultCellXF = 15;
 
 		readonly ExcelWorkbook workbook;
 		readonly MemoryStream stream = new MemoryStream();
