@@ -291,32 +291,32 @@ namespace BELLAVAN.Spreadsheet
 
 						if (s.ToUpper() == Functions.GetFunction(1).LocalName | s.ToUpper() == Functions.GetFunction(1).Name)
 						{//if
-							string CorFormula = CorollaryFormula(Formula, i + 2);
+							string Arguments = FunctionArguments(Formula, i + 2);
 							//must be 2 or 3 parameters
 							byte cnt = 0;
 							int CutPos = 0;
 							List<string> IfArgs = new List<string>();
 							bool WithinQuotes = false;
-							for (int j = 0; j <= CorFormula.Length; j++)
+							for (int j = 0; j <= Arguments.Length; j++)
 							{
-								if (j == CorFormula.Length)
+								if (j == Arguments.Length)
 								{
-									IfArgs.Add(CorFormula.Substring(CutPos, (j - CutPos)));
+									IfArgs.Add(Arguments.Substring(CutPos, (j - CutPos)));
 									break;
 								}
-								if (CorFormula[j] == '\"')
+								if (Arguments[j] == '\"')
 									WithinQuotes = !WithinQuotes;
 								if (WithinQuotes)
 									continue;
-								if (CorFormula[j] == '(')
+								if (Arguments[j] == '(')
 									cnt++;
-								if (CorFormula[j] == ')')
+								if (Arguments[j] == ')')
 									cnt--;
-								if (CorFormula[j] == ';' || CorFormula[j] == ',')
+								if (Arguments[j] == ';' || Arguments[j] == ',')
 								{
 									if (cnt == 0)
 									{
-										IfArgs.Add(CorFormula.Substring(CutPos, (j - CutPos)));
+										IfArgs.Add(Arguments.Substring(CutPos, (j - CutPos)));
 										CutPos = j + 1;
 									}
 								}
@@ -365,13 +365,13 @@ namespace BELLAVAN.Spreadsheet
 							list.Add(0x1);
 							list.Add(0x0);
 
-							i += CorFormula.Length + 3;
+							i += Arguments.Length + 3;
 							continue;
 						}
 						else
 						{
-							string CorFormula = CorollaryFormula(Formula, i + s.Length);
-							list.AddRange(Parse(CorFormula, WSheet, Functions.GetFunction(s), out argCount));
+							string Arguments = FunctionArguments(Formula, i + s.Length);
+							list.AddRange(Parse(Arguments, WSheet, Functions.GetFunction(s), out argCount));
 
 							if ((s.ToUpper() == Functions.GetFunction(4).LocalName ||
 								s.ToUpper() == Functions.GetFunction(4).Name) && argCount == 1)
@@ -389,7 +389,7 @@ namespace BELLAVAN.Spreadsheet
 									list.Add(argCount);
 								AddBytes(ref list, Functions.GetFunction(s).ID);
 							}
-							i += s.Length + CorFormula.Length + 1;
+							i += s.Length + Arguments.Length + 1;
 						}
 					}
 					else
@@ -2205,7 +2205,7 @@ namespace BELLAVAN.Spreadsheet
 			}
 			return Formula;
 		}
-		private static string CorollaryFormula(string Formula, int StartInd)
+		private static string FunctionArguments(string Formula, int StartInd)
 		{
 			byte cnt = 0;
 			string retStr = "";
