@@ -57,7 +57,7 @@ namespace BELLAVAN.Spreadsheet
 
             int Degree = 0;
 
-            string type = "liner";
+            string type = "linear";
 
             float Left = 0;
 
@@ -166,7 +166,7 @@ namespace BELLAVAN.Spreadsheet
 
                 #region Setting of Fill Type
 
-                if (type == "liner")
+                if (type == "linear")
                 {
                     FillType = (byte)GetLinerGradientFill(Degree, Position05);
 
